@@ -1,0 +1,7 @@
+namespace Eta.Domain.Enums;
+
+public enum EtaEnvironment
+{
+    Preproduction,
+    Production
+}

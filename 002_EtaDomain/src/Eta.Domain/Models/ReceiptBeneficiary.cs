@@ -1,0 +1,12 @@
+using System.Text.Json.Serialization;
+
+namespace Eta.Domain.Models;
+
+public class ReceiptBeneficiary
+{
+    [JsonPropertyName("amount")]
+    public double Amount { get; set; } = 0;
+
+    [JsonPropertyName("rate")]
+    public double Rate { get; set; } = 0;
+}
