@@ -68,4 +68,19 @@ namespace Eta.Domain.Models
 
         public List<ErpFetchedInvoiceLine> Lines { get; set; } = new();
     }
+
+    public class ErpFetchedInvoiceLine
+    {
+        public string ItemCode { get; set; } = "";
+        public string ItemName { get; set; } = "";
+        public string ItemType { get; set; } = "EGS";
+        public double Quantity { get; set; }
+        public string UnitType { get; set; } = "EA";
+        public double UnitPrice { get; set; }
+        public double DiscountAmount { get; set; }
+        public double NetAmount { get; set; }
+        public double VatRate { get; set; }
+        public double VatAmount { get; set; }
+        public double TotalAmount { get; set; }
+    }
 }

@@ -69,6 +69,23 @@ namespace Eta.Domain.Models
         public string ReceiptVersion { get; set; } = "1.2";
     }
 
+    public class ActivationRequest
+    {
+        public string LicenseKey { get; set; } = "";
+        public string HardwareId { get; set; } = "";
+        public string MachineName { get; set; } = "";
+        public string AppVersion { get; set; } = "";
+        public string OsVersion { get; set; } = "";
+    }
+
+    public class HeartbeatRequest
+    {
+        public string LicenseKey { get; set; } = "";
+        public string HardwareId { get; set; } = "";
+        public string AppVersion { get; set; } = "";
+        public string OsVersion { get; set; } = "";
+    }
+
     public class SyncConfigRequest
     {
         public string LicenseKey { get; set; } = "";
