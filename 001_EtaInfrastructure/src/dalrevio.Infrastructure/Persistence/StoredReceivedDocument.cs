@@ -25,7 +25,7 @@ namespace Eta.Infrastructure.Persistence
         public double WhtAmount { get; set; }
         public double TotalAmount { get; set; }
         public string Status { get; set; } = "Valid";
-        public string RawJson { get; set; } = null!;
+        public string? RawJson { get; set; }
         public DateTime SyncedAt { get; set; } = DateTime.UtcNow;
 
         [NotMapped]
