@@ -7,5 +7,6 @@ int port = args.Length > 0 && int.TryParse(args[0], out var p) ? p : 5080;
 string? seedPath = args.Length > 1 ? args[1] : Path.Combine(AppContext.BaseDirectory, "seed.json");
 
 var app = StubHost.Create(port, seedPath);
-Console.WriteLine($"ETA stub servers listening on http://127.0.0.1:{port}");
-app.Run();
+app.Start();
+Console.WriteLine("ETA stub servers listening on " + string.Join(", ", app.Urls));
+app.WaitForShutdown();

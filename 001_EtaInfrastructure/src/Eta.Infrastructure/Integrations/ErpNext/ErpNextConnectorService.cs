@@ -161,8 +161,8 @@ namespace Eta.Infrastructure.Integrations.ErpNext
                 
                 var payload = new
                 {
-                    doctype = "Sales Invoice",
-                    name = invoiceName,
+                    reference_doctype = "Sales Invoice",
+                    reference_name = invoiceName,
                     content = commentBody,
                     comment_email = "erp-notify@mail.example",
                     comment_by = "Aspect Tax Suite"
