@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
-using Eta.Core.Builders;
 using Eta.Core.Security;
 using Eta.Core.Serialization;
 using Eta.Core.Validation;
@@ -61,7 +60,7 @@ namespace Eta.Desktop
             string? errorReason = null;
             try
             {
-                var env = (branch?.EnvironmentType == "Production") ? EtaEnvironment.Production : EtaEnvironment.Pre_Production;
+                var env = (branch?.EnvironmentType == "Production") ? EtaEnvironment.Production : EtaEnvironment.Preproduction;
                 var tokenResp = await _etaApi.AuthenticatePosAsync(clientId, clientSecret, serial!, os, env, clientSecret2);
 
                 var package = new ReceiptSubmissionPackage { Receipts = new List<Receipt> { _lastConstructedReceipt } };
@@ -149,7 +148,7 @@ namespace Eta.Desktop
             try
             {
                 Mouse.OverrideCursor = Cursors.Wait;
-                var env = (branch.EnvironmentType == "Production") ? EtaEnvironment.Production : EtaEnvironment.Pre_Production;
+                var env = (branch.EnvironmentType == "Production") ? EtaEnvironment.Production : EtaEnvironment.Preproduction;
 
                 var token = await _etaApi.GetInvoiceTokenAsync(branch.ClientId, branch.ClientSecret, env);
                 int updatedCount = 0;
@@ -253,7 +252,7 @@ namespace Eta.Desktop
                 BtnFetchSentInvoicesOvertimeFromEta.IsEnabled = false;
                 BtnFetchSentInvoicesOvertimeFromEta.Content = "⏳ جارٍ جلب الفواتير الصادرة...";
 
-                var env = (branch.EnvironmentType == "Production") ? EtaEnvironment.Production : EtaEnvironment.Pre_Production;
+                var env = (branch.EnvironmentType == "Production") ? EtaEnvironment.Production : EtaEnvironment.Preproduction;
 
                 var token = await _etaApi.GetInvoiceTokenAsync(branch.ClientId, branch.ClientSecret, env);
 

@@ -1,10 +1,8 @@
 using Eta.Domain.Enums;
 using Eta.Desktop.UI;
 using Eta.Domain.Models;
-using Eta.Infrastructure.Data;
 using Eta.Infrastructure.Http;
 using Eta.Infrastructure.Licensing;
-using Eta.Infrastructure.Services;
 using Eta.Core.Validation;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Win32;
@@ -310,6 +308,7 @@ namespace Eta.Desktop
                 branch.Name = TxtSettingsCompanyName.Text.Trim();
 
             branch.RegistrationNumber = TxtSettingsRin.Text.Trim();
+            branch.TaxNumber = branch.RegistrationNumber;
             branch.ActivityCode = TxtSettingsActivityCode.Text.Trim();
             branch.BranchId = TxtSettingsBranchId.Text.Trim();
             branch.ClientId = TxtSettingsClientId.Text.Trim();
@@ -364,7 +363,7 @@ namespace Eta.Desktop
                     _db.Licenses.Add(newLicense);
                 }
 
-                CheckAndApplyLicenseState(reloadConfig: false);
+                CheckAndApplyLicenseState(false);
             }
 
             _db.SaveChanges();
@@ -441,7 +440,7 @@ namespace Eta.Desktop
 
                 ClearAllDemoAndMockupData(false);
 
-                int count = await SyncProductsFromEtaInternalAsync(tokenResp.AccessToken, env, branch);
+                int count = await ImportCatalogFromEtaPortalAsync(branch, tokenResp.AccessToken, env);
 
                 ZenneLia.Show(
                     $"✅ تمت مزامنة الأصناف والأكواد من منظومة الضرائب المصرية بنجاح!\n\n" +

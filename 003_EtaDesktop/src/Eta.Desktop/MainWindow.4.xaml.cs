@@ -11,7 +11,6 @@ using Eta.Domain.Models;
 using Eta.Infrastructure.Http;
 using Eta.Infrastructure.Licensing;
 using Eta.Infrastructure.Persistence;
-using Eta.Infrastructure.Services;
 using Eta.Desktop.UI;
 
 namespace Eta.Desktop;
@@ -316,7 +315,7 @@ public partial class MainWindow : Window
             if (tokenRes != null && !string.IsNullOrWhiteSpace(tokenRes.AccessToken))
             {
                 ClearAllDemoAndMockupData(false);
-                int syncedCount = await SyncProductsFromEtaInternalAsync(tokenRes.AccessToken, env, branch);
+                int syncedCount = await ImportCatalogFromEtaPortalAsync(branch, tokenRes.AccessToken, env);
 
                 ZenneLia.Show(
                     $"✅ تم الاتصال بنجاح مع بوابة مصلحة الضرائب المصرية ({branch.EnvironmentType})!\n\n" +

@@ -6,7 +6,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using Microsoft.EntityFrameworkCore;
 using Eta.Infrastructure;
-using Eta.Core.Services;
 using Eta.Desktop.UI;
 using QRCoder;
 using Eta.Desktop.Services;

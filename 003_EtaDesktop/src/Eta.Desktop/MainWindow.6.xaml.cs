@@ -105,7 +105,7 @@ namespace Eta.Desktop
                 string signature = _signer.Sign(Encoding.UTF8.GetBytes(canonicalJson), branch.TokenPin, null);
                 doc.Signatures = new List<Signature> { new Signature { SignatureType = "I", Value = signature } };
 
-                EtaEnvironment env = branch.EnvironmentType == "Production" ? EtaEnvironment.Production : EtaEnvironment.Preprod;
+                EtaEnvironment env = branch.EnvironmentType == "Production" ? EtaEnvironment.Production : EtaEnvironment.Preproduction;
                 var tokenRes = await _etaApi.GetInvoiceTokenAsync(branch.ClientId, branch.ClientSecret, env, null);
 
                 var package = new DocumentSubmissionPackage { Documents = new List<Document> { doc } };
@@ -241,7 +241,7 @@ namespace Eta.Desktop
                     string signature = _signer.Sign(Encoding.UTF8.GetBytes(canonicalJson), branch.TokenPin, null);
                     doc.Signatures = new List<Signature> { new Signature { SignatureType = "I", Value = signature } };
 
-                    EtaEnvironment env = branch.EnvironmentType == "Production" ? EtaEnvironment.Production : EtaEnvironment.Preprod;
+                    EtaEnvironment env = branch.EnvironmentType == "Production" ? EtaEnvironment.Production : EtaEnvironment.Preproduction;
                     var tokenRes = await _etaApi.GetInvoiceTokenAsync(branch.ClientId, branch.ClientSecret, env, null);
                     var package = new DocumentSubmissionPackage { Documents = new List<Document> { doc } };
                     var submitRes = await _etaApi.SubmitDocumentsAsync(package, tokenRes.AccessToken, branch.DocumentTypeVersion ?? "1.0", env);

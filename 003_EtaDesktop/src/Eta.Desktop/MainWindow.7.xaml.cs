@@ -1,11 +1,9 @@
-using Eta.Core.Services;
 using System.Net.Http;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
-using Eta.Core.ViewModels;
 using WpfBrushes = System.Windows.Media.Brushes;
 using WpfColor = System.Windows.Media.Color;
 using Microsoft.EntityFrameworkCore;
@@ -707,7 +705,7 @@ namespace Eta.Desktop
             TxtBulkSearch.TextChanged += TxtBulkSearch_TextChanged;
             BtnClearBulkList.Click += BtnClearBulkList_Click;
             BtnExportBulkResults.Click += BtnExportBulkResults_Click;
-            BtnSubmitBulkToEta.Click += BtnSubmitBulkToEta_Click;
+            BtnSubmitBulkToEta.Click += OnSubmitBulkInvoicesClick;
             DgBulkInvoices.MouseDoubleClick += DgBulkInvoices_MouseDoubleClick;
 
             // Bulk receipts

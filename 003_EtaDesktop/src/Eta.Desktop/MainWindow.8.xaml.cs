@@ -5,9 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Eta.Core.Canonicalization;
 using Eta.Desktop.UI;
-using Eta.Core.Signing;
 using Eta.Core.Validation;
-using Eta.Desktop.Views;
 using Eta.Infrastructure.Integrations;
 using Eta.Domain.Enums;
 using Eta.Domain.Models;
@@ -64,7 +62,7 @@ namespace Eta.Desktop
 
             try
             {
-                var etaEnv = activeBranch.EnvironmentType == "Production" ? EtaEnvironment.Production : EtaEnvironment.PreProduction;
+                var etaEnv = activeBranch.EnvironmentType == "Production" ? EtaEnvironment.Production : EtaEnvironment.Preproduction;
 
                 TxtBulkProgressLabel.Text = "جارٍ المصادقة مع مصلحة الضرائب...";
                 var tokenResponse = await _etaApi.GetInvoiceTokenAsync(activeBranch.ClientId, activeBranch.ClientSecret, etaEnv);

@@ -17,7 +17,7 @@ namespace Eta.Desktop
     {
         private async void BtnSubmitInvoice_Click(object sender, RoutedEventArgs e)
         {
-            if (!CheckAndApplyLicenseState(showMessage: false))
+            if (!CheckAndApplyLicenseState(false))
             {
                 ZenneLia.Show("لا يمكن إرسال الفاتورة: ترخيص المنظومة موقوف أو غير مفعّل على هذا الجهاز.", "تنبيه أمني", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
@@ -86,7 +86,7 @@ namespace Eta.Desktop
                 BtnSubmitInvoice.IsEnabled = false;
                 BtnSubmitInvoice.Content = "⏳ جارٍ الاتصال والإرسال...";
 
-                var env = branch.EnvironmentType == "Production" ? EtaEnvironment.Production : EtaEnvironment.PreProduction;
+                var env = branch.EnvironmentType == "Production" ? EtaEnvironment.Production : EtaEnvironment.Preproduction;
                 var tokenResponse = await _etaApi.GetInvoiceTokenAsync(branch.ClientId!, branch.ClientSecret!, env);
 
                 var package = new DocumentSubmissionPackage

@@ -30,10 +30,10 @@ public partial class MainWindow
 
             var result = await _erpNextService.FetchInvoicesAsync(url, key, secret);
 
-            if (result.Success)
+            if (result.success)
             {
                 int addedCount = 0;
-                foreach (var inv in result.Invoices)
+                foreach (var inv in result.invoices)
                 {
                     // تحقق مما إذا كان ERP ID موجوداً مسبقاً في قائمة الفواتير المعلقة
                     if (!_erpInvoices.Any(x => x.ErpSource == "ERPNext" && x.ErpId == inv.ErpId))
@@ -44,11 +44,11 @@ public partial class MainWindow
                 }
 
                 UpdateErpQueueCount();
-                ZenneLia.Show($"{result.Message}\nتمت إضافة {addedCount} فواتير جديدة إلى قائمة الإرسال بالمنظومة.", "سحب فواتير ERPNext", MessageBoxButton.OK, MessageBoxImage.Information);
+                ZenneLia.Show($"{result.message}\nتمت إضافة {addedCount} فواتير جديدة إلى قائمة الإرسال بالمنظومة.", "سحب فواتير ERPNext", MessageBoxButton.OK, MessageBoxImage.Information);
             }
             else
             {
-                ZenneLia.Show(result.Message, "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                ZenneLia.Show(result.message, "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
         }
         catch (Exception ex)

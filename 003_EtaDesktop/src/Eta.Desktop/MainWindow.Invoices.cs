@@ -95,7 +95,7 @@ var branch = _db.Branches.FirstOrDefault();
 
         try
         {
-            var env = branch.EnvironmentType == "Production" ? EtaEnvironment.Production : EtaEnvironment.PreProduction;
+            var env = branch.EnvironmentType == "Production" ? EtaEnvironment.Production : EtaEnvironment.Preproduction;
             var tokenResp = await _etaApi.GetInvoiceTokenAsync(branch.ClientId, branch.ClientSecret, env);
 
             bool shouldSign = ChkAutoSignInvoices?.IsChecked == true || branch.AutoSignInvoiceOnSend;
@@ -191,9 +191,9 @@ var branch = _db.Branches.FirstOrDefault();
                     {
                         var package = new DocumentSubmissionPackage { Documents = validDocsInIteration };
 
-                        var res = await _etaApi.SubmitDocumentsDetailedAsync(package, tokenResp.AccessToken, branch.DocumentTypeVersion, env);
-                        string sentPayload = res.RequestPayloadJson;
-                        string receivedPayload = res.ResponsePayloadJson;
+                        var (res, requestJson, responseJson) = await _etaApi.SubmitDocumentsDetailedAsync(package, tokenResp.AccessToken, branch.DocumentTypeVersion, env);
+                        string sentPayload = requestJson;
+                        string receivedPayload = responseJson;
                         lastPayload = sentPayload;
 
                         for (int i = 0; i < recordsInIteration.Count; i++)

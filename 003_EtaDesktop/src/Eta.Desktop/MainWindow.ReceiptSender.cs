@@ -81,7 +81,7 @@ namespace Eta.Desktop
             ZenneLia.Show($"تم حذف {eligibleToDelete.Count} إيصال بنجاح.", "تم الحذف", MessageBoxButton.OK, MessageBoxImage.Information);
         } private async void BtnSendSelectedReceipts_Click(object sender, RoutedEventArgs e)
         {
-            if (!CheckAndApplyLicenseState(silent: false))
+            if (!CheckAndApplyLicenseState(false))
             {
                 ZenneLia.Show("لا يمكن الإرسال: ترخيص المنظومة موقوف أو غير مفعّل على هذا الجهاز.", "تنبيه أمني", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;

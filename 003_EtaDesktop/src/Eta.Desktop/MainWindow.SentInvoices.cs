@@ -315,7 +315,7 @@ namespace Eta.Desktop
             try
             {
                 Mouse.OverrideCursor = Cursors.Wait;
-                var env = branch.EnvironmentType == "Production" ? Eta.Domain.Enums.EtaEnvironment.Production : Eta.Domain.Enums.EtaEnvironment.PreProduction;
+                var env = branch.EnvironmentType == "Production" ? Eta.Domain.Enums.EtaEnvironment.Production : Eta.Domain.Enums.EtaEnvironment.Preproduction;
                 var tokenResponse = await _etaApi.GetInvoiceTokenAsync(branch.ClientId, branch.ClientSecret, env, null);
 
                 byte[] pdfBytes = await _etaApi.DownloadDocumentPdfAsync(selected.Uuid, tokenResponse.AccessToken, branch.DocumentTypeVersion, env, "ar");

@@ -6,28 +6,9 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
-using Eta.Core.DependencyInjection;
-using Eta.Core.Interfaces.Certificate;
-using Eta.Core.Interfaces.Document;
-using Eta.Core.Interfaces.Receipt;
-using Eta.Core.Interfaces.Invoice;
-using Eta.Core.Interfaces.Authentication;
-using Eta.Core.Interfaces.Codetable;
-using Eta.Core.Interfaces.Cosigning;
-using Eta.Core.Interfaces.Notifications;
-using Eta.Core.Interfaces.Batch;
-using Eta.Core.Interfaces.Services;
-using Eta.Core.Models;
-using Eta.Core.Models.Certificate;
-using Eta.Core.Models.Document;
 using Eta.Infrastructure.Persistence;
 using Eta.Domain.Models;
-using Eta.Infrastructure.Services.Hardware;
-using Eta.Infrastructure.Services.Pos;
 using System.Text.Json;
-using Eta.Desktop.POS;
-using Eta.Core.Services;
-using Eta.Infrastructure.Setup;
 
 namespace Eta.Desktop
 {
@@ -90,7 +71,7 @@ namespace Eta.Desktop
             // Clear pre-seeded demo data once real company details are configured
             if (firstBranch != null && ((!string.IsNullOrWhiteSpace(firstBranch.RegistrationNumber) && firstBranch.RegistrationNumber != "123456789") || !string.IsNullOrWhiteSpace(firstBranch.ClientId) || !string.IsNullOrWhiteSpace(firstBranch.ClientIdPos)))
             {
-                ClearAllDemoAndMockupData(clearRealData: false);
+                ClearAllDemoAndMockupData(notify: false);
             }
 
             // Load POS Settings (Branch, Store, Device) from local DB
@@ -198,7 +179,7 @@ namespace Eta.Desktop
         {
             int totalInvoices = _db.Documents.Count();
             int totalReceipts = _db.Receipts.Count();
-            double totalSales = _db.Documents.Sum(d => d.TotalSales).GetValueOrDefault() + _db.Receipts.Sum(r => r.TotalSales).GetValueOrDefault();
+            double totalSales = _db.Documents.Sum(d => d.TotalSales) + _db.Receipts.Sum(r => r.TotalSales);
             double totalVat = totalSales * 0.14;
 
             LblStatInvoices.Text = totalInvoices.ToString();

@@ -413,7 +413,7 @@ namespace Eta.Desktop
             string currentUuid = _chainingService.ComputeAndChainUuid(_lastConstructedReceipt, prevHash);
             TxtReceiptChainedUuid.Text = $"UUID: {currentUuid}";
 
-            var ETA_ENV = (branchInfo.EnvironmentType == "Production") ? EtaEnvironment.Production : EtaEnvironment.Preprod;
+            var ETA_ENV = (branchInfo.EnvironmentType == "Production") ? EtaEnvironment.Production : EtaEnvironment.Preproduction;
             string qrText = _chainingService.GenerateQrCodeUrl(_lastConstructedReceipt, ETA_ENV);
 
             // Create real, scannable QR code image inside the UI

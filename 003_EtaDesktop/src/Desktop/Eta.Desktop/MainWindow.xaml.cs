@@ -192,7 +192,7 @@ namespace Eta.Desktop
         }
         private async void BtnSubmitBulkReceiptsToEta_Click(object sender, RoutedEventArgs e)
         {
-            if (!CheckAndApplyLicenseState(showPopupIfBlocked: false))
+            if (!CheckAndApplyLicenseState(false))
             {
                 Eta.Desktop.UI.ZenneLia.Show("لا يمكن الإرسال: ترخيص المنظومة موقوف أو غير مفعّل على هذا الجهاز.", "تنبيه أمني", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;

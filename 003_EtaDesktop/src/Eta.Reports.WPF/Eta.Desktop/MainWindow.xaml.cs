@@ -25,7 +25,6 @@ using System.Windows.Controls;
 using System.Text.Json;
 using System.Windows.Threading;
 using System.Security.Cryptography;
-using Eta.Infrastructure.Logging;
 
 namespace Eta.Desktop
 {

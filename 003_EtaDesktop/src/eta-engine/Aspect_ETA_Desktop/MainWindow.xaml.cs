@@ -10,8 +10,6 @@ using Microsoft.Win32;
 using Eta.Core.Calculators;
 using Eta.Core.Validation;
 using Eta.Domain.Models;
-using Eta.Infrastructure.Api;
-using Eta.Infrastructure.Api.Models;
 using Eta.Infrastructure.Excel;
 using Eta.Infrastructure.Persistence;
 using Eta.Desktop.UI;

@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Eta.Infrastructure.Persistence;
 using Eta.Infrastructure.Excel;
-using Eta.Infrastructure.Api;
 using Eta.Infrastructure.HardwareToken;
 using Eta.Domain.Models;
 using Eta.Core.Calculators;
@@ -14,7 +13,6 @@ using Eta.Core.Canonicalization;
 using System.Collections.ObjectModel;
 using Eta.Desktop.UI;
 
-using Eta.Core.Licensing;
 using Eta.Core.Validation;
 using System.Net.Http;
 
@@ -22,19 +20,6 @@ namespace Eta.Desktop
 {
     public partial class MainWindow : Window
     {
-        private readonly Eta.Desktop.Services.Printing.PrintService _printService = new Eta.Desktop.Services.Printing.PrintService();
-        private readonly AppDbContext _db;
-        private readonly TaxCascadeCalculator _taxCalc;
-        private readonly EtaCanonicalizer _canonicalizer;
-        private readonly Pkcs11TokenSigner _signer;
-        private readonly ExcelTemplateService _excelTemplateService;
-
-        private readonly ObservableCollection<InvoiceLine> _currentInvoiceLines = new ObservableCollection<InvoiceLine>();
-        private readonly ObservableCollection<ReceiptItemData> _currentReceiptLines = new ObservableCollection<ReceiptItemData>();
-        private Document? _lastConstructedDoc;
-        private string? _signedInvoiceBase64;
-        private bool _isInitialized = false;
-
         private void BtnPrintInvoice_Click(object sender, RoutedEventArgs e)
         {
             if (!_currentInvoiceLines.Any())
@@ -99,114 +84,6 @@ namespace Eta.Desktop
             catch (Exception ex)
             {
                 ZenneLia.Show("خطأ أثناء التوقيع:\n" + Eta.Core.Validation.EtaErrorTranslator.Translate(ex.Message), "خطأ في التوقيع", MessageBoxButton.OK, MessageBoxImage.Error);
-            }
-        }
-
-        private async void BtnSubmitInvoice_Click(object sender, RoutedEventArgs e)
-        {
-            if (!CheckAndApplyLicenseState(false))
-            {
-                ZenneLia.Show("لا يمكن الإرسال: ترخيص المنظومة موقوف أو غير مفعّل على هذا الجهاز.", "تنبيه أمني", MessageBoxButton.OK, MessageBoxImage.Error);
-                return;
-            }
-            if (_signedInvoiceBase64 == null)
-            {
-                ZenneLia.Show("يرجى إجراء عملية التوقيع أولاً عبر الفلاشة قبل الإرسال.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
-                return;
-            }
-
-            var branch = _db.Branches.FirstOrDefault();
-            if (branch == null || string.IsNullOrWhiteSpace(branch.ClientId) || string.IsNullOrWhiteSpace(branch.ClientSecret))
-            {
-                ZenneLia.Show("بيانات الاعتماد (ClientID و ClientSecret) غير مسجلة في شاشة الإعدادات!", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Error);
-                return;
-            }
-
-            try
-            {
-                SaveButton.IsEnabled = false;
-
-                var tokenProvider = new EtaTokenProvider();
-                tokenProvider.ClientId = branch.ClientId;
-                tokenProvider.ClientSecret = branch.ClientSecret;
-
-                // اختيار بيئة الإنتاج أو الاختبار حسب الإعداد
-                string baseUrl = branch.Environment == "Production" ? EtaEndpoints.ProductionBaseUrl : EtaEndpoints.PreprodBaseUrl;
-                var apiClient = new EtaApiClient(tokenProvider, baseUrl);
-
-                // التأكد من أن الفاتورة فيها توقيع صحيح
-                if (_lastConstructedDoc!.Signatures == null || !_lastConstructedDoc.Signatures.Any())
-                {
-                    _lastConstructedDoc.Signatures = new List<Signature>(){ new Signature {
-                        SignatureType = "I",
-                        Value = _signedInvoiceBase64
-                    }};
-                }
-                else
-                {
-                    _lastConstructedDoc.Signatures[0].Value = _signedInvoiceBase64;
-                }
-
-                var (success, response, error) = await apiClient.SubmitDocumentsAsync(new List<Document> { _lastConstructedDoc });
-
-                if (success && response != null)
-                {
-                    string uuid = "";
-                    if (response.AcceptedDocuments.Any())
-                    {
-                        uuid = response.AcceptedDocuments.First().UUID;
-                        UuidText.Text = uuid;
-                    }
-                    else if (response.SubmissionId != null)
-                    {
-                        SubmissionIdText.Text = response.SubmissionId;
-                    }
-
-                    // حفظ حالة الفاتورة في قاعدة البيانات
-                    _db.SubmissionStatuses.Add(new SubmissionStatus
-                    {
-                        DocumentUUID = uuid,
-                        SubmissionUuid = response.SubmissionId,
-                        Status = "Valid",
-                        StatusText = "تم ارسال الفاتورة بنجاح إلى منظومة الفاتورة الإلكترونية",
-                        LastUpdated = DateTime.Now,
-                        ResponseJson = response.RawResponseJson,
-                        CreatedAt = DateTime.Now,
-                        CreatedBy = Environment.UserName
-                    });
-                    _db.SaveChanges();
-
-                    RefreshParentHistory();
-
-                    ZenneLia.Show($"تم إرسال الفاتورة وتسجيلها في سجل إدارة المعاملات بحالة (تم التسجيل والصحة ✅).\nرقم الفاتورة الداخلي: {_lastConstructedDoc.InternalId}", "تم الإرسال 🎉", MessageBoxButton.OK, MessageBoxImage.Information);
-                }
-                else
-                {
-                    string errorDetails = error ?? response?.RawResponseJson ?? "Unknown Connection Error";
-                    
-                    // حفظ حالة الفشل أيضاً في قاعدة البيانات لتتبعها
-                    _db.SubmissionStatuses.Add(new SubmissionStatus
-                    {
-                        DocumentUUID = _lastConstructedDoc.InternalId,
-                        Status = "Failed",
-                        StatusText = "فشل إرسال الفاتورة إلى المنظومة",
-                        LastUpdated = DateTime.Now,
-                        ResponseJson = errorDetails,
-                        CreatedAt = DateTime.Now,
-                        CreatedBy = Environment.UserName
-                    });
-                    _db.SaveChanges();
-
-                    ZenneLia.Show($"فشل الإرسال: {EtaErrorTranslator.Translate(errorDetails, error)}", "خطأ في الإرسال", MessageBoxButton.OK, MessageBoxImage.Error);
-                }
-            }
-            catch (Exception ex)
-            {
-                ZenneLia.Show($"خطأ غير متوقع:\n{EtaErrorTranslator.Translate(ex.Message, ex.Message)}", "خطأ داخلي", MessageBoxButton.OK, MessageBoxImage.Error);
-            }
-            finally
-            {
-                SaveButton.IsEnabled = true;
             }
         }
 
