@@ -124,7 +124,7 @@ namespace Eta.Infrastructure.Integrations.HotFolder
 
                 // معالجة وإرسال الفواتير دفعة واحدة مجمعة
                 int successCount = 0;
-                var env = branch.EnvironmentType == "Production" ? EtaEnvironment.Production : EtaEnvironment.Preprod;
+                var env = branch.EnvironmentType == "Production" ? EtaEnvironment.Production : EtaEnvironment.Preproduction;
 
                 // طلب توكن وصول مباشرة
                 var token = await _etaApi.GetInvoiceTokenAsync(branch.ClientId, branch.ClientSecret, env);

@@ -23,6 +23,9 @@ namespace Eta.Infrastructure.HardwareToken
             "OcsCryptolib_pkcs11.dll"
         };
 
+        /// <summary>PKCS#11 module used when a caller passes no custom driver (e.g. /usr/lib/softhsm/libsofthsm2.so).</summary>
+        public string? DriverPath { get; set; }
+
         /// <summary>
         /// Searches common installation paths for the hardware token driver
         /// </summary>
@@ -62,7 +65,7 @@ namespace Eta.Infrastructure.HardwareToken
         /// </summary>
         public string Sign(byte[] data, string tokenPin, string? customDriver = null)
         {
-            string driverPath = FindInstalledDriver(customDriver);
+            string driverPath = FindInstalledDriver(customDriver ?? DriverPath);
 
             // Load library and request active slots
             var factories = new Net.Pkcs11Interop.HighLevelAPI.Pkcs11InteropFactories();
@@ -111,7 +114,7 @@ namespace Eta.Infrastructure.HardwareToken
 
                             // Create standard ESS SigningCertificateV2 reference
                             var essCertIdV2 = new EssCertIDv2(
-                                new AlgorithmIdentifier(new DerObjectIdentifier("2.16.840.1.101.3.4.2.1")), // OID for SHA256
+                                new Org.BouncyCastle.Asn1.X509.AlgorithmIdentifier(new DerObjectIdentifier("2.16.840.1.101.3.4.2.1")), // OID for SHA256
                                 certHash
                             );
 
