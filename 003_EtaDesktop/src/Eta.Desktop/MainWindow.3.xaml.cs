@@ -343,25 +343,6 @@ namespace Eta.Desktop
                             Eta.Infrastructure.Licensing.LicenseManager.BuildCanonicalSealPayload(license));
                     }
                 }
-                else
-                {
-                    var newLicense = new LicenseInfo
-                    {
-                        LicenseKey = newLicenseKey,
-                        ClientName = !string.IsNullOrWhiteSpace(branch.Name) ? branch.Name : "عميل Aspect",
-                        HardwareId = _fingerprintService.GetHardwareId(),
-                        IssuedAt = DateTime.UtcNow,
-                        ExpiresAt = DateTime.UtcNow.AddYears(1), // Standard yearly license
-                        IsActive = true,
-                        IsRevoked = false,
-                        RevocationReason = "",
-                        GracePeriodDays = 7,
-                        LastCheckedAt = DateTime.UtcNow
-                    };
-                    newLicense.Signature = Eta.Infrastructure.Security.CredentialProtectionService.ComputeLocalSeal(
-                        Eta.Infrastructure.Licensing.LicenseManager.BuildCanonicalSealPayload(newLicense));
-                    _db.Licenses.Add(newLicense);
-                }
 
                 CheckAndApplyLicenseState(false);
             }
