@@ -411,8 +411,8 @@ namespace Eta.Infrastructure.Integrations.HotFolder
                 }
                 catch (IOException)
                 {
-                    await Task.Delay(delayMs);
                 }
+                await Task.Delay(delayMs);
             }
             return false;
         }
