@@ -56,6 +56,23 @@ public class AppDbContextTests
         Assert.Equal(("R-1", false, 400, (string?)null), (log.InternalId, log.IsSuccess, log.StatusCode, log.RequestPayloadJson));
     }
 
+    [Fact]
+    public void Document_and_receipt_found_by_the_history_fetch_save_without_raw_json()
+    {
+        using var tmp = new TempDb();
+        using (var db = tmp.Open())
+        {
+            db.EnsureAllTablesCreated();
+            db.Documents.Add(new StoredDocument { Uuid = "D-UUID", InternalId = "ETA-D-UUID", IssuerId = "113355779", Status = "Valid", TotalAmount = 114 });
+            db.Receipts.Add(new StoredReceipt { Uuid = "R-UUID", ReceiptNumber = "REC-R-UUID", SellerRin = "113355779", Status = "Valid", TotalAmount = 57 });
+            db.SaveChanges();
+        }
+
+        using var db2 = tmp.Open();
+        Assert.Equal(("ETA-D-UUID", (string?)null), (db2.Documents.Single().InternalId, db2.Documents.Single().RawJson));
+        Assert.Equal(("REC-R-UUID", (string?)null), (db2.Receipts.Single().ReceiptNumber, db2.Receipts.Single().RawJson));
+    }
+
     [Theory]
     [InlineData("legacy-plain-secret", "legacy-plain-secret")] // stored before encryption existed: read as is
     [InlineData("ENC1:AAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAA", "")] // ciphertext this machine cannot open

@@ -139,7 +139,7 @@ public class TokenSigningTests : IClassFixture<SoftHsmToken>
         var stored = db.Documents.Single();
         Assert.Equal(("HF-1", "Submitted"), (stored.InternalId, stored.Status));
         Assert.False(string.IsNullOrEmpty(stored.SubmissionId));
-        var doc = JsonSerializer.Deserialize<Document>(stored.RawJson)!;
+        var doc = JsonSerializer.Deserialize<Document>(stored.RawJson!)!;
         AssertEtaSignature(doc.Signatures.Single().Value, Encoding.UTF8.GetBytes(new EtaCanonicalizer().Canonicalize(doc)));
     }
 

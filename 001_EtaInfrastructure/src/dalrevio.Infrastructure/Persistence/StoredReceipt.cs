@@ -19,7 +19,7 @@ namespace Eta.Infrastructure.Persistence
         public double TotalAmount { get; set; }
         public string? QrCodeUrl { get; set; }
         public string Status { get; set; } = "Submitted";
-        public string RawJson { get; set; } = null!;
+        public string? RawJson { get; set; }
         public string? ErrorMessage { get; set; }
         public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
 
