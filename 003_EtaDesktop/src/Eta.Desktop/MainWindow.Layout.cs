@@ -198,7 +198,7 @@ namespace Eta.Desktop
             // ---------- DataGrid columns (row types put in ItemsSource) ----------
             // InvoiceLine
             Cols(DgInvoiceLines, Col("الوصف", "Description"), Col("كود الصنف", "ItemCode"), Col("الكمية", "Quantity"), Col("سعر الوحدة", "UnitValue.AmountEgp", Money),
-                Col("الخصم", "ItemsDiscount", Money), Col("إجمالي المبيعات", "SalesTotal", Money), Col("الصافي", "NetTotal", Money), Col("الإجمالي", "Total", Money));
+                Col("الخصم", "Discount.Amount", Money), Col("إجمالي المبيعات", "SalesTotal", Money), Col("الصافي", "NetTotal", Money), Col("الإجمالي", "Total", Money));
             // ReceiptItemData
             Cols(DgReceiptLines, Col("الوصف", "Description"), Col("كود الصنف", "ItemCode"), Col("الكمية", "Quantity"), Col("سعر الوحدة", "UnitPrice", Money),
                 Col("إجمالي البيع", "TotalSale", Money), Col("الصافي", "NetSale", Money), Col("الإجمالي", "Total", Money));
