@@ -329,21 +329,6 @@ namespace Eta.Desktop
             var newLicenseKey = TxtLicenseKey.Text.Trim().ToUpperInvariant();
             if (!string.IsNullOrWhiteSpace(newLicenseKey))
             {
-                var license = _db.Licenses
-                    .OrderByDescending(l => l.IsActive)
-                    .ThenByDescending(l => l.LastCheckedAt)
-                    .FirstOrDefault();
-                   
-                if (license != null)
-                {
-                    if (!string.Equals(license.LicenseKey, newLicenseKey, StringComparison.OrdinalIgnoreCase))
-                    {
-                        license.LicenseKey = newLicenseKey;
-                        license.Signature = Eta.Infrastructure.Security.CredentialProtectionService.ComputeLocalSeal(
-                            Eta.Infrastructure.Licensing.LicenseManager.BuildCanonicalSealPayload(license));
-                    }
-                }
-
                 CheckAndApplyLicenseState(false);
             }
 
