@@ -140,7 +140,7 @@ public partial class MainWindow : Window
 
     private async void BtnCheckHeartbeat_Click(object sender, RoutedEventArgs e)
     {
-        var serverUrl = string.IsNullOrWhiteSpace(TxtSettingsServerUrl.Text) ? "https://license-server.example" : TxtSettingsServerUrl.Text.Trim();
+        var serverUrl = string.IsNullOrWhiteSpace(TxtSettingsServerUrl.Text) ? LicenseManager.DefaultServerBaseUrl : TxtSettingsServerUrl.Text.Trim();
 
         try
         {
@@ -190,7 +190,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        const string serverUrl = "https://license-server.example";
+        var serverUrl = string.IsNullOrWhiteSpace(TxtSettingsServerUrl.Text) ? LicenseManager.DefaultServerBaseUrl : TxtSettingsServerUrl.Text.Trim();
         var (success, message, etaConfig) = await _licenseManager.ActivateOnlineAsync(serverUrl, key, "عميل Aspect");
 
         if (success)
@@ -217,7 +217,7 @@ public partial class MainWindow : Window
 
     private async void BtnOverlayRecheck_Click(object sender, RoutedEventArgs e)
     {
-        const string serverUrl = "https://license-server.example";
+        var serverUrl = string.IsNullOrWhiteSpace(TxtSettingsServerUrl.Text) ? LicenseManager.DefaultServerBaseUrl : TxtSettingsServerUrl.Text.Trim();
         try
         {
             Mouse.OverrideCursor = Cursors.Wait;

@@ -324,7 +324,7 @@ public partial class MainWindow : Window
 
     private async Task CheckRemoteHeartbeatAsync()
     {
-        string serverUrl = string.IsNullOrWhiteSpace(TxtSettingsServerUrl.Text) ? "https://licensing-server.example" : TxtSettingsServerUrl.Text.Trim();
+        string serverUrl = string.IsNullOrWhiteSpace(TxtSettingsServerUrl.Text) ? LicenseManager.DefaultServerBaseUrl : TxtSettingsServerUrl.Text.Trim();
         var (isAllowed, isActive, message) = await _licenseManager.CheckRemoteHeartbeatAsync(serverUrl);
 
         Dispatcher.Invoke(() =>
@@ -348,7 +348,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        string serverUrl = string.IsNullOrWhiteSpace(TxtSettingsServerUrl.Text) ? "https://licensing-server.example" : TxtSettingsServerUrl.Text.Trim();
+        string serverUrl = string.IsNullOrWhiteSpace(TxtSettingsServerUrl.Text) ? LicenseManager.DefaultServerBaseUrl : TxtSettingsServerUrl.Text.Trim();
         var (success, message, cloudConfig) = await _licenseManager.ActivateOnlineAsync(serverUrl, key, "عميل Aspect");
 
         if (success && cloudConfig != null)
@@ -377,7 +377,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        string serverUrl = string.IsNullOrWhiteSpace(TxtSettingsServerUrl.Text) ? "https://licensing-server.example" : TxtSettingsServerUrl.Text.Trim();
+        string serverUrl = string.IsNullOrWhiteSpace(TxtSettingsServerUrl.Text) ? LicenseManager.DefaultServerBaseUrl : TxtSettingsServerUrl.Text.Trim();
         
         try
         {

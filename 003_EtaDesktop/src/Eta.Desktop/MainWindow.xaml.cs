@@ -22,7 +22,7 @@ namespace Eta.Desktop
             TxtOverlayHardwareId.Text = hwid;
 
             // 2. Load real subscription status
-            TxtSettingsServerUrl.Text = "https://aspect.selrinia.example";
+            TxtSettingsServerUrl.Text = Environment.GetEnvironmentVariable("ETA_LICENSE_SERVER_URL") is { Length: > 0 } url ? url : Eta.Infrastructure.Licensing.LicenseManager.DefaultServerBaseUrl;
 
             LicenseInfo lic = _db.Licenses.OrderByDescending(l => l.IsActive).ThenByDescending(l => l.LastCheckedAt).FirstOrDefault();
             if (lic != null && !string.IsNullOrWhiteSpace(lic.LicenseKey))
