@@ -43,6 +43,8 @@ public class TaxCascadeCalculatorTests
         Assert.Equal(226.1772, line.Total, 5);
         Assert.Equal(220, result.TotalAmount);
         Assert.Equal(28, doc.TaxTotals.Single(t => t.TaxType == "T1").Amount);
+        Assert.Equal(47.98, result.TotalTaxAmount, 5);      // T1 + T2 + T5
+        Assert.Equal(1.8, result.TotalWithholdingAmount, 5); // T4
     }
 
     [Fact]
@@ -79,6 +81,14 @@ public class EtaCanonicalizerTests
         var canonical = new EtaCanonicalizer().Canonicalize(json);
 
         Assert.Equal("\"ISSUER\"\"NAME\"\"شركة\"\"ID\"\"123\"\"INVOICELINES\"\"INVOICELINES\"\"QUANTITY\"\"1\"\"INVOICELINES\"\"QUANTITY\"\"2.5\"\"FLAG\"\"true\"", canonical);
+    }
+
+    [Fact]
+    public void Array_of_plain_values_keeps_each_value_after_the_repeated_name()
+    {
+        var canonical = new EtaCanonicalizer().Canonicalize("{\"tags\":[\"a\",7]}");
+
+        Assert.Equal("\"TAGS\"\"TAGS\"\"a\"\"TAGS\"\"7\"", canonical);
     }
 
     [Fact]

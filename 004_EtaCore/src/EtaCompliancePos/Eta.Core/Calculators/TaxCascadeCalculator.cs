@@ -147,6 +147,8 @@ namespace Eta.Core.Calculators
                 TotalSalesAmount = doc.TotalSalesAmount,
                 TotalDiscountAmount = doc.TotalDiscountAmount,
                 NetAmount = doc.NetAmount,
+                TotalTaxAmount = Math.Round(doc.TaxTotals.Where(t => t.TaxType != "T4").Sum(t => t.Amount), 2),
+                TotalWithholdingAmount = Math.Round(doc.TaxTotals.Where(t => t.TaxType == "T4").Sum(t => t.Amount), 2),
                 TotalAmount = doc.TotalAmount,
                 TaxTotals = doc.TaxTotals
             };

@@ -78,6 +78,10 @@ namespace Eta.Core.Canonicalization
                     SerializeNode(item, sb);
                 }
             }
+            else if (node is JsonValue value)
+            {
+                SerializeValue(value, sb);
+            }
         }
 
         private void SerializeValue(JsonValue val, StringBuilder sb)
