@@ -237,7 +237,7 @@ public partial class MainWindow : Window
                 var pageRecords = await _etaApi.SearchReceiptsAsync(posTokenRes.AccessToken, branch.DocumentTypeVersionPos, environment, fromDate, toDate, pageNo, pageSize);
                 if (!pageRecords.Any())
                 {
-                    if (pageNo != 1)
+                    if (pageNo != 1 || fromDate.HasValue || toDate.HasValue)
                         break;
 
                     pageRecords = await _etaApi.GetRecentReceiptsAsync(posTokenRes.AccessToken, branch.DocumentTypeVersionPos, environment, 1, pageSize);

@@ -49,8 +49,8 @@ namespace Eta.Desktop
             }
 
             // Flow: User selected specific rows/checkboxes
-            var validSelected = selectedFromGrid.Where(r => string.Equals(r.Status, "Valid", StringComparison.OrdinalIgnoreCase)).ToList();
-            var eligibleToDelete = selectedFromGrid.Where(r => !string.Equals(r.Status, "Valid", StringComparison.OrdinalIgnoreCase)).ToList();
+            var validSelected = selectedFromGrid.Where(r => string.Equals(r.Status, "Valid", StringComparison.OrdinalIgnoreCase) || string.Equals(r.Status, "Submitted", StringComparison.OrdinalIgnoreCase)).ToList();
+            var eligibleToDelete = selectedFromGrid.Where(r => !string.Equals(r.Status, "Valid", StringComparison.OrdinalIgnoreCase) && !string.Equals(r.Status, "Submitted", StringComparison.OrdinalIgnoreCase)).ToList();
 
             if (validSelected.Any())
             {
@@ -124,7 +124,7 @@ namespace Eta.Desktop
                 }
             }
 
-            var readyReceipts = selectedReceipts.Where(r => r.Status != "Valid").ToList();
+            var readyReceipts = selectedReceipts.Where(r => r.Status != "Valid" && r.Status != "Submitted").ToList();
             if (!readyReceipts.Any())
             {
                 ZenneLia.Show("جميع الإيصالات المحددة مرسلة ومعتمدة مسبقاً لدى مصلحة الضرائب.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -150,6 +150,7 @@ namespace Eta.Desktop
 
                 int successCount = 0;
                 var receiptsToSubmit = new List<Domain.Models.Receipt>();
+                string previousUuid = branch.LastReceiptUuid ?? "";
 
                 foreach (var rRec in readyReceipts)
                 {
@@ -160,7 +161,10 @@ namespace Eta.Desktop
                         {
                             ideaReceipt = JsonSerializer.Deserialize<Domain.Models.Receipt>(rRec.RawJson);
                         }
-                        catch { }
+                        catch (Exception ex)
+                        {
+                            throw new InvalidOperationException($"بيانات الإيصال المحفوظة ({rRec.ReceiptNumber}) تالفة ولا يمكن إرسالها.", ex);
+                        }
                     }
 
                     if (ideaReceipt == null)
@@ -227,13 +231,14 @@ namespace Eta.Desktop
                         };
                     }
 
-                    _chainingService.ComputeAndChainUuid(ideaReceipt, branch.LastReceiptUuid ?? "");
-                    branch.LastReceiptUuid = ideaReceipt.Header.Uuid;
+                    _chainingService.ComputeAndChainUuid(ideaReceipt, previousUuid);
+                    previousUuid = ideaReceipt.Header.Uuid;
                     receiptsToSubmit.Add(ideaReceipt);
                 }
 
                 var package = new Domain.Models.ReceiptSubmissionPackage { Receipts = receiptsToSubmit };
                 var (jsonRes, payloadJson, responseJson) = await _etaApi.SubmitReceiptsDetailedAsync(package, tokenResponse.AccessToken, branch.DocumentTypeVersionPos, env);
+                branch.LastReceiptUuid = previousUuid;
 
                 for (int i = 0; i < readyReceipts.Count; i++)
                 {
@@ -244,6 +249,8 @@ namespace Eta.Desktop
                     var rejected = jsonRes.RejectedDocuments?.FirstOrDefault(r => r.InternalId == rRec.ReceiptNumber);
 
                     rRec.Uuid = idRec.Header.Uuid;
+                    rRec.PreviousUuid = idRec.Header.PreviousUuid;
+                    rRec.RawJson = JsonSerializer.Serialize(idRec, Eta.Core.Serialization.EtaJsonOptions.Relaxed);
                     rRec.IsSelected = false;
 
                     if (accepted != null)

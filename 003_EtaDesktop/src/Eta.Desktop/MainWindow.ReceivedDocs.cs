@@ -138,10 +138,10 @@ namespace Eta.Desktop
                         pageNo,
                         pageSize);
 
-                    // بديل تلقائي: إذا لم ترجع المصلحة أي نتائج في الصفحة الأولى، نسترجع أحدث الفواتير
+                    // بديل تلقائي: إذا لم ترجع المصلحة أي نتائج في الصفحة الأولى دون تحديد فترة، نسترجع أحدث الفواتير
                     if (!records.Any())
                     {
-                        if (pageNo != 1)
+                        if (pageNo != 1 || fromDate.HasValue || toDate.HasValue)
                         {
                             break;
                         }
@@ -150,7 +150,7 @@ namespace Eta.Desktop
                         // نتحقق يدويًا مما إذا كانت هذه الفواتير مرسلة لنا (مشتريات) أو مع فلتر الرقم الضريبي
                         if (!string.IsNullOrWhiteSpace(branch.RegistrationNumber))
                         {
-                            records = records.Where(r => r.ReceiverId == branch.RegistrationNumber || string.IsNullOrWhiteSpace(r.ReceiverId)).ToList();
+                            records = records.Where(r => r.IssuerId != branch.RegistrationNumber && (r.ReceiverId == branch.RegistrationNumber || string.IsNullOrWhiteSpace(r.ReceiverId))).ToList();
                         }
                     }
 
@@ -158,7 +158,7 @@ namespace Eta.Desktop
 
                     foreach (var rec in records)
                     {
-                        var existing = _db.ReceivedDocuments.FirstOrDefault(x => x.Uuid == rec.Uuid || (!string.IsNullOrEmpty(rec.InternalId) && x.InternalId == rec.InternalId));
+                        var existing = _db.ReceivedDocuments.FirstOrDefault(x => x.Uuid == rec.Uuid || (!string.IsNullOrEmpty(rec.InternalId) && x.InternalId == rec.InternalId && x.IssuerId == rec.IssuerId));
                         if (existing == null)
                         {
                             // فصل التواريخ
@@ -167,7 +167,7 @@ namespace Eta.Desktop
 
                             // حسابات مالية
                             double calcNet = rec.NetAmount > 0 ? rec.NetAmount : rec.TotalSales;
-                            double calcVat = rec.Total > calcNet ? (rec.Total - calcNet) : calcNet * 0.14;
+                            double calcVat = rec.Total > calcNet ? (rec.Total - calcNet) : 0;
                             double calcWht = calcNet * 0.01;
 
                             _db.ReceivedDocuments.Add(new StoredReceivedDocument

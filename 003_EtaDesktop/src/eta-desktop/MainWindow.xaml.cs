@@ -51,6 +51,7 @@ namespace Eta.Desktop
                             _currentReceiptLines.Add(row.ParsedItem!);
                             acceptedCount++;
                         }
+                        _lastConstructedReceipt = null;
                         UpdateReceiptSummary();
                         ZenneLia.Show($"تم استيراد {acceptedCount} صنف بنجاح إلى الإيصال!", "نجاح الاستيراد", MessageBoxButton.OK, MessageBoxImage.Information);
                     }
@@ -131,20 +132,23 @@ namespace Eta.Desktop
                 var branchInfo = _db.Branches.FirstOrDefault() ?? new Branch();
                 var jsonPayload = JsonSerializer.Serialize(_lastConstructedReceipt, EtaJsonOptions.Relaxed);
 
-                _db.Receipts.Add(new StoredReceipt
+                if (!_db.Receipts.Any(r => r.Uuid == _lastConstructedReceipt.Header.Uuid))
                 {
-                    Uuid = _lastConstructedReceipt.Header.Uuid,
-                    PreviousUuid = _lastConstructedReceipt.Header.PreviousUuid,
-                    ReceiptNumber = _lastConstructedReceipt.Header.ReceiptNumber,
-                    DateTimeIssued = DateTime.Parse(_lastConstructedReceipt.Header.DateTimeIssued),
-                    SellerRin = _lastConstructedReceipt.Seller.Rin,
-                    BuyerName = _lastConstructedReceipt.Buyer.Name,
-                    TotalSales = _lastConstructedReceipt.TotalSales,
-                    NetAmount = _lastConstructedReceipt.NetAmount,
-                    TotalAmount = _lastConstructedReceipt.TotalAmount,
-                    Status = "Draft",
-                    RawJson = jsonPayload
-                });
+                    _db.Receipts.Add(new StoredReceipt
+                    {
+                        Uuid = _lastConstructedReceipt.Header.Uuid,
+                        PreviousUuid = _lastConstructedReceipt.Header.PreviousUuid,
+                        ReceiptNumber = _lastConstructedReceipt.Header.ReceiptNumber,
+                        DateTimeIssued = DateTime.Parse(_lastConstructedReceipt.Header.DateTimeIssued),
+                        SellerRin = _lastConstructedReceipt.Seller.Rin,
+                        BuyerName = _lastConstructedReceipt.Buyer.Name,
+                        TotalSales = _lastConstructedReceipt.TotalSales,
+                        NetAmount = _lastConstructedReceipt.NetAmount,
+                        TotalAmount = _lastConstructedReceipt.TotalAmount,
+                        Status = "Draft",
+                        RawJson = jsonPayload
+                    });
+                }
 
                 await _db.SaveChangesAsync();
                 RefreshSentReceiptsList();
@@ -289,10 +293,10 @@ namespace Eta.Desktop
                 };
             }
 
-            // للإيصالات أقل من 25,000 جنيه: لا يشترط الرقم القومي، فنترك Id = null.
+            // للإيصالات أقل من 25,000 جنيه: لا يشترط الرقم القومي، فنترك Id = null للفرد (P) إن لم يكن رقماً قومياً صحيحاً.
             if (receiptTotal < 25000)
             {
-                if (buyer.Id == null || buyer.Id.Length != 14 || buyer.Id.All(c => c == '0'))
+                if (buyer.Id == null || (buyer.Type == "P" && buyer.Id.Length != 14) || buyer.Id.All(c => c == '0'))
                 {
                     buyer.Id = null;
                 }

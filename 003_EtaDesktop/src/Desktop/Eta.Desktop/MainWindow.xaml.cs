@@ -264,7 +264,7 @@ namespace Eta.Desktop
                         string recordJson = JsonSerializer.Serialize(rec, EtaJsonOptions.Relaxed);
                         var rejectedRecord = response.RejectedDocuments?.FirstOrDefault();
                         var acceptedRecord = response.AcceptedDocuments?.FirstOrDefault();
-                        if (rejectedRecord != null || (acceptedRecord == null && response.RejectedDocuments?.Any() == true))
+                        if (rejectedRecord != null || acceptedRecord == null)
                         {
                             string rejectionReason = EtaErrorTranslator.ExtractEtaErrorMessage(respJson);
                             item.EtaStatus = "Rejected";
