@@ -31,9 +31,17 @@ namespace Eta.Desktop
 
             // 1. Fetch approved code usage requests from the portal
             List<EtaCodeItemRecord> etaCodes = new();
+            bool etaCodesFetched = false;
             try
             {
-                etaCodes = await _etaApi.GetMyCodeUsageRequestsAsync(token, env, 1, 100);
+                // Page through all approved codes: strict filtering below must see the full list
+                for (int page = 1; ; page++)
+                {
+                    var pageCodes = await _etaApi.GetMyCodeUsageRequestsAsync(token, env, page, 100);
+                    etaCodes.AddRange(pageCodes);
+                    if (pageCodes.Count < 100) break;
+                }
+                etaCodesFetched = true;
             }
             catch (Exception)
             {
@@ -108,6 +116,7 @@ namespace Eta.Desktop
             catch (Exception) { }
 
             // Upsert valid codes from ETA list
+            var productCount = _db.Products.Count();
             if (etaCodes.Any())
             {
                 foreach (var code in etaCodes)
@@ -139,7 +148,7 @@ namespace Eta.Desktop
                     {
                         _db.Products.Add(new Product
                         {
-                            RowCode = $"PRD-{(_db.Products.Count() + 1):D3}",
+                            RowCode = $"PRD-{++productCount:D3}",
                             ItemCode = code.ItemCode,
                             ItemCodeType = codeType,
                             DescriptionArabic = arabicName,
@@ -187,7 +196,7 @@ namespace Eta.Desktop
                     {
                         _db.Products.Add(new Product
                         {
-                            RowCode = $"PRD-{(_db.Products.Count() + 1):D3}",
+                            RowCode = $"PRD-{++productCount:D3}",
                             ItemCode = itemCode,
                             ItemCodeType = itemCode.StartsWith("EG") ? "EGS" : "GS1",
                             DescriptionArabic = "صنف مسجل برقم " + itemCode,
@@ -219,7 +228,7 @@ namespace Eta.Desktop
                 {
                     if (_db.Products.FirstOrDefault(p => p.ItemCode == sp.ItemCode) == null)
                     {
-                        sp.RowCode = $"PRD-{(_db.Products.Count() + 1):D3}";
+                        sp.RowCode = $"PRD-{++productCount:D3}";
                         sp.RegistrationTaxFlag = activeRegNo;
                         _db.Products.Add(sp);
                         addedCount++;
@@ -227,9 +236,9 @@ namespace Eta.Desktop
                 }
             }
 
-            // Strict filtering: remove any local products that are not in the approved ETA portal list
+            // Strict filtering: remove any local products that are not in the approved ETA portal list (only when that list was fetched)
             var allValidCodes = new HashSet<string>(etaCodes.Select(c => c.ItemCode).Concat(liveFiscalCardMap.Keys), StringComparer.OrdinalIgnoreCase);
-            if (allValidCodes.Any())
+            if (etaCodesFetched && allValidCodes.Any())
             {
                 var localProductsToRemove = _db.Products.ToList().Where(p => !allValidCodes.Contains(p.ItemCode)).ToList();
                 if (localProductsToRemove.Any())

@@ -135,7 +135,7 @@ namespace Eta.Desktop.UI
             {
                 ProductResult = new Product
                 {
-                    RowCode = $"PRD-{DateTime.Now:fff}",
+                    RowCode = $"PRD-{DateTime.Now:yyyyMMddHHmmssfff}",
                     ItemCodeType = "EGS",
                     UnitCode = "EA",
                     UnitDescAr = "قطعة",
@@ -174,7 +174,6 @@ namespace Eta.Desktop.UI
             TxtParentCodeLookupValue.Text = p.ParentCodeLookupValue;
             TxtRegistrationTaxFlag.Text = p.RegistrationTaxFlag;
             TxtPrice.Text = p.Price.ToString("0.00", CultureInfo.InvariantCulture);
-            TxtTaxRate.Text = p.TaxRate.ToString("0.##", CultureInfo.InvariantCulture);
 
             if (string.Equals(p.ItemCodeType, "GS1", StringComparison.OrdinalIgnoreCase))
             {
@@ -199,6 +198,8 @@ namespace Eta.Desktop.UI
             // Set tax type and subtype
             CmbTaxType.SelectedValue = string.IsNullOrWhiteSpace(p.TaxType) ? "T1" : p.TaxType;
             UpdateTaxSubTypes(p.TaxType ?? "T1", p.TaxSubType ?? "V009");
+            // Set the stored rate after the selectors, whose change handlers load the default rates
+            TxtTaxRate.Text = p.TaxRate.ToString("0.##", CultureInfo.InvariantCulture);
             UpdateTaxSummaryBanner();
         }
 
@@ -346,13 +347,17 @@ namespace Eta.Desktop.UI
             else if (!string.IsNullOrWhiteSpace(CmbUnitCode.Text))
             {
                 unitCode = CmbUnitCode.Text.Trim().ToUpperInvariant();
+                // Custom unit: keep the stored descriptions of the same unit, else describe it by its code
+                bool sameUnit = string.Equals(unitCode, ProductResult.UnitCode, StringComparison.OrdinalIgnoreCase);
+                unitNameAr = sameUnit ? ProductResult.UnitDescAr : unitCode;
+                unitNameEn = sameUnit ? ProductResult.UnitDescEn : unitCode;
             }
 
             string taxType = (CmbTaxType.SelectedValue as string) ?? "T1";
             string taxSub = (CmbTaxSubType.SelectedValue as string) ?? (string.IsNullOrWhiteSpace(CmbTaxSubType.Text) ? "V009" : CmbTaxSubType.Text.Trim());
 
             ProductResult.RowCode = string.IsNullOrWhiteSpace(TxtRowCode.Text.Trim())
-                ? $"PRD-{DateTime.Now:fff}"
+                ? $"PRD-{DateTime.Now:yyyyMMddHHmmssfff}"
                 : TxtRowCode.Text.Trim();
 
             ProductResult.ItemCode = code;

@@ -34,7 +34,7 @@ namespace Eta.Desktop.UI
             {
                 CustomerResult = new Customer
                 {
-                    RowCode = string.IsNullOrWhiteSpace(suggestedCode) ? $"CUST-{DateTime.Now:fff}" : suggestedCode,
+                    RowCode = string.IsNullOrWhiteSpace(suggestedCode) ? $"CUST-{DateTime.Now:yyyyMMddHHmmssfff}" : suggestedCode,
                     CustomerType = "B",
                     Country = "EG"
                 };
@@ -149,7 +149,7 @@ namespace Eta.Desktop.UI
                 regNo = digitsOnly;
             }
 
-            CustomerResult!.RowCode = string.IsNullOrWhiteSpace(TxtRowCode.Text.Trim()) ? $"CUST-{DateTime.Now:fff}" : TxtRowCode.Text.Trim();
+            CustomerResult!.RowCode = string.IsNullOrWhiteSpace(TxtRowCode.Text.Trim()) ? $"CUST-{DateTime.Now:yyyyMMddHHmmssfff}" : TxtRowCode.Text.Trim();
             CustomerResult.Name = name;
             CustomerResult.CustomerType = typ;
             CustomerResult.RegistrationNumber = regNo;

@@ -94,7 +94,7 @@ public partial class App : Application
                 DbContext.SaveChanges();
             }
 
-            if (!DbContext.Products.Any() && !shouldSkipResetOrSeed && existingBranch == null)
+            if (!DbContext.Products.Any() && !shouldSkipResetOrSeed)
             {
                 DbContext.Products.AddRange(
                     new Product { RowCode = "PRD001", ItemCode = "EG-123456789-001", ItemCodeType = "EGS", DescriptionArabic = "خدمات استشارات ودعم فني", DescriptionEnglish = "Technical Consulting Services", Price = 1000.0, UnitCode = "EA", UnitDescAr = "خدمة", UnitDescEn = "Each" },

@@ -34,7 +34,7 @@ namespace Eta.Desktop.Services.Printing
             ("مليار", "ملياران", "مليارات", "ملياراً")
         };
 
-        public static string ToArabicWords(decimal amount) => ToArabicWords((double)amount);
+        public static string ToArabicWords(decimal amount) => ToArabicWords((double)Math.Round(amount, 2, MidpointRounding.AwayFromZero));
 
         public static string ToArabicWords(double amount)
         {

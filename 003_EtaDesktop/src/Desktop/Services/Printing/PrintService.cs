@@ -100,10 +100,10 @@ namespace Eta.Desktop.Services.Printing
         // -------------------------------------------------------------
         public FrameworkElement BuildInvoiceVisual(Document doc, Branch branch, string? uuid = null)
         {
-            var effectiveUuid = !string.IsNullOrWhiteSpace(uuid) ? uuid : doc.InternalId;
+            var effectiveUuid = uuid;
             
-            // بناء رابط التحقق والمشاركة الرسمي للفاتورة
-            var qrContent = GetOfficialInvoiceShareUrl(effectiveUuid, branch.EnvironmentType);
+            // بناء رابط التحقق والمشاركة الرسمي للفاتورة (فقط عند توفر المعرف الرسمي UUID)
+            var qrContent = !string.IsNullOrWhiteSpace(effectiveUuid) ? GetOfficialInvoiceShareUrl(effectiveUuid, branch.EnvironmentType) : null;
 
             var container = new Border
             {
@@ -328,7 +328,7 @@ namespace Eta.Desktop.Services.Printing
             var summaryStack = new StackPanel();
             summaryBorder.Child = summaryStack;
 
-            var vatTotal = doc.TaxTotals.FirstOrDefault(t => t.TaxType == "T1")?.Amount ?? (doc.NetAmount * 0.14);
+            var vatTotal = doc.TaxTotals.FirstOrDefault(t => t.TaxType == "T1")?.Amount ?? 0.0;
             var fintTotal = doc.TaxTotals.FirstOrDefault(t => t.TaxType == "T4")?.Amount ?? 0.0;
 
             AddSummaryLine(summaryStack, "إجمالي المبيعات:", doc.TotalSalesAmount.ToString("N2") + " EGP", null, 9.5);
@@ -578,7 +578,7 @@ namespace Eta.Desktop.Services.Printing
 
             var summaryGrid = new Grid();
             summaryGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            summaryGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(110) });
+            summaryGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(280) });
 
             // إضافة الـ QR Code
             var qrImage = GenerateQrBitmap(qrContent);
