@@ -89,7 +89,7 @@ namespace Eta.Desktop
                 }
             }
             double curRate = Document.InvoiceLines?.FirstOrDefault()?.UnitValue?.CurrencyExchangeRate ?? 1.0;
-            TxtExchangeRate.Text = curRate.ToString("F2");
+            TxtExchangeRate.Text = curRate.ToString("0.00###");
 
             _lines.Clear();
             if (Document.InvoiceLines != null)
@@ -104,7 +104,7 @@ namespace Eta.Desktop
                         Description = line.Description ?? "",
                         UnitType = line.UnitType ?? "EA",
                         Quantity = line.Quantity,
-                        UnitPrice = line.UnitValue?.AmountEgp ?? 0.0,
+                        UnitPrice = line.UnitValue?.AmountSold ?? line.UnitValue?.AmountEgp ?? 0.0,
                         DiscountAmount = line.Discount?.Amount ?? 0.0,
                         TaxType = taxItem?.TaxType ?? "T1",
                         TaxSubType = taxItem?.SubType ?? "V009",
@@ -286,7 +286,7 @@ namespace Eta.Desktop
             Document.Receiver.Id = rId;
 
             if (Document.Receiver.Address == null) Document.Receiver.Address = new Address();
-            Document.Receiver.Address.Country = rType == "F" ? "SA" : "EG";
+            Document.Receiver.Address.Country = rType == "F" ? Document.Receiver.Address.Country : "EG";
             Document.Receiver.Address.Governate = !string.IsNullOrWhiteSpace(TxtGovernate.Text.Trim()) ? TxtGovernate.Text.Trim() : "Cairo";
             Document.Receiver.Address.RegionCity = !string.IsNullOrWhiteSpace(TxtCity.Text.Trim()) ? TxtCity.Text.Trim() : "Nasr City";
             Document.Receiver.Address.Street = !string.IsNullOrWhiteSpace(TxtStreet.Text.Trim()) ? TxtStreet.Text.Trim() : "Main St";

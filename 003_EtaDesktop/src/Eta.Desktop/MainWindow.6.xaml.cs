@@ -111,7 +111,7 @@ namespace Eta.Desktop
                 var package = new DocumentSubmissionPackage { Documents = new List<Document> { doc } };
                 var submitRes = await _etaApi.SubmitDocumentsAsync(package, tokenRes.AccessToken, branch.DocumentTypeVersion ?? "1.0", env);
 
-                string actualUuid = submitRes.AcceptedDocuments?.FirstOrDefault()?.Uuid ?? Guid.NewGuid().ToString("N");
+                string actualUuid = submitRes.AcceptedDocuments?.FirstOrDefault()?.Uuid ?? throw new InvalidOperationException(Eta.Core.Validation.EtaErrorTranslator.ExtractEtaErrorMessage(System.Text.Json.JsonSerializer.Serialize(submitRes)));
 
                 _db.Documents.Add(new StoredDocument
                 {
@@ -199,7 +199,7 @@ namespace Eta.Desktop
                             Id = branch.TaxNumber,
                             Name = branch.Name,
                             Type = "B",
-                            Address = new Address { Country = "EG", Governate = "Cairo", RegionCity = "Cairo", Street = "Main St", BuildingNumber = "1" }
+                            Address = new Address { Country = branch.Country ?? "EG", Governate = branch.Governate ?? "Cairo", RegionCity = branch.RegionCity ?? "Cairo", Street = branch.Street ?? "Main St", BuildingNumber = branch.BuildingNumber ?? "1", PostalCode = branch.PostalCode ?? "11511" }
                         },
                         Receiver = new Receiver
                         {
@@ -246,7 +246,7 @@ namespace Eta.Desktop
                     var package = new DocumentSubmissionPackage { Documents = new List<Document> { doc } };
                     var submitRes = await _etaApi.SubmitDocumentsAsync(package, tokenRes.AccessToken, branch.DocumentTypeVersion ?? "1.0", env);
 
-                    string actualUuid = submitRes.AcceptedDocuments?.FirstOrDefault()?.Uuid ?? Guid.NewGuid().ToString("N");
+                    string actualUuid = submitRes.AcceptedDocuments?.FirstOrDefault()?.Uuid ?? throw new InvalidOperationException(Eta.Core.Validation.EtaErrorTranslator.ExtractEtaErrorMessage(System.Text.Json.JsonSerializer.Serialize(submitRes)));
                     _db.Documents.Add(new StoredDocument
                     {
                         Uuid = actualUuid,
@@ -264,6 +264,17 @@ namespace Eta.Desktop
                         Status = "Submitted",
                         RawJson = System.Text.Json.JsonSerializer.Serialize(doc)
                     });
+                    await _db.SaveChangesAsync();
+
+                    // Notify source Business ERP (Odoo/ERPNext) of successful submission
+                    if (inv.ErpSource == "Odoo")
+                    {
+                        await _odooService.NotifyOdooInvoiceSubmittedAsync(TxtOdooUrl.Text.Trim(), TxtOdooDb.Text.Trim(), TxtOdooUser.Text.Trim(), TxtOdooPass.Password.Trim(), inv.ErpId, actualUuid, submitRes.SubmissionId ?? "");
+                    }
+                    else if (inv.ErpSource == "ERPNext")
+                    {
+                        await _erpNextService.NotifyErpNextSubmittedAsync(TxtErpNextUrl.Text.Trim(), TxtErpNextKey.Text.Trim(), TxtErpNextSecret.Password.Trim(), inv.ErpId, actualUuid, submitRes.SubmissionId ?? "");
+                    }
 
                     inv.Status = "Submitted";
                     inv.EtaUuid = actualUuid;
@@ -277,7 +288,6 @@ namespace Eta.Desktop
                 }
             }
 
-            await _db.SaveChangesAsync();
             DgErpInvoices.Items.Refresh();
             RefreshSentInvoicesList();
             UpdateDashboardStats();

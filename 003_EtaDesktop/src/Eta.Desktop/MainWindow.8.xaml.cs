@@ -127,7 +127,7 @@ namespace Eta.Desktop
                         var acceptedRecord = submissionResponse.AcceptedDocuments?.FirstOrDefault();
                         var rejectedRecord = submissionResponse.RejectedDocuments?.FirstOrDefault();
 
-                        if (rejectedRecord != null || (acceptedRecord == null && submissionResponse.RejectedDocuments?.Any() == true))
+                        if (rejectedRecord != null || acceptedRecord == null)
                         {
                             string errorDetail = Core.Validation.EtaErrorTranslator.ExtractEtaErrorMessage(responseJson);
                             rowItem.EtaStatus = "Rejected";
@@ -276,10 +276,10 @@ namespace Eta.Desktop
                         _db.TransmissionLogs.Add(failedLogEntry);
                     }
 
+                    await _db.SaveChangesAsync();
                     UpdateBulkStats();
                 }
 
-                await _db.SaveChangesAsync();
                 RefreshSentInvoicesList();
                 UpdateDashboardStats();
                 RefreshBulkInvoicesGrid();

@@ -100,7 +100,7 @@ namespace Eta.Desktop
                 var rejected = submissionResponse.RejectedDocuments?.FirstOrDefault();
                 var accepted = submissionResponse.AcceptedDocuments?.FirstOrDefault();
 
-                if (rejected != null || (accepted == null && (submissionResponse.RejectedDocuments?.Any() == true)))
+                if (rejected != null || accepted == null)
                 {
                     var detailedError = EtaErrorTranslator.ExtractEtaErrorMessage(responsePayload);
                     
@@ -194,7 +194,14 @@ namespace Eta.Desktop
 
                 if (ZenneLia.Show($"تم إرسال الفاتورة بنجاح إلى مصلحة الضرائب المصرية!\nمعرّف المستند (UUID):\n{finalUuid}\n\nهل ترغب في طباعة الفاتورة الضريبية الآن؟", "نجاح الإرسال", MessageBoxButton.YesNo, MessageBoxImage.Information) == MessageBoxResult.Yes)
                 {
-                    _printService.PrintInvoice(_lastConstructedDoc, branch, finalUuid);
+                    try
+                    {
+                        _printService.PrintInvoice(_lastConstructedDoc, branch, finalUuid);
+                    }
+                    catch (Exception printEx)
+                    {
+                        ZenneLia.Show("خطأ أثناء إعداد الطباعة:\n" + EtaErrorTranslator.Translate(printEx.Message), "خطأ طباعة", MessageBoxButton.OK, MessageBoxImage.Error);
+                    }
                 }
 
                 _currentInvoiceLines.Clear();
@@ -227,7 +234,11 @@ namespace Eta.Desktop
                     });
                     await _db.SaveChangesAsync();
                 }
-                catch { /* Ignore logging errors */ }
+                catch
+                {
+                    /* Ignore logging errors, but stop tracking the unsaved entries so later saves do not retry them */
+                    foreach (var entry in _db.ChangeTracker.Entries().Where(en => en.State == EntityState.Added).ToList()) entry.State = EntityState.Detached;
+                }
 
                 ZenneLia.Show($"تعذر إرسال الفاتورة:\n{translatedError}", "خطأ في الإرسال", MessageBoxButton.OK, MessageBoxImage.Error);
             }

@@ -90,7 +90,16 @@ public partial class MainWindow
                     importedCount++;
                 }
 
-                await _db.SaveChangesAsync();
+                try
+                {
+                    await _db.SaveChangesAsync();
+                }
+                catch
+                {
+                    // إلغاء تتبع المسودات التي تعذر حفظها حتى لا تعيد عمليات الحفظ اللاحقة محاولة حفظها
+                    foreach (var entry in _db.ChangeTracker.Entries<StoredDocument>().Where(en => en.State == EntityState.Added).ToList()) entry.State = EntityState.Detached;
+                    throw;
+                }
                 Mouse.OverrideCursor = null;
 
                 // تحديث جدول الفواتير المرسلة وعدادات لوحة التحكم

@@ -120,7 +120,15 @@ var branch = _db.Branches.FirstOrDefault();
                     Document? doc = null;
                     if (!string.IsNullOrWhiteSpace(record.RawJson))
                     {
-                        try { doc = JsonSerializer.Deserialize<Document>(record.RawJson); } catch { }
+                        try { doc = JsonSerializer.Deserialize<Document>(record.RawJson); }
+                        catch (Exception jsonEx)
+                        {
+                            record.Status = "Failed";
+                            record.ErrorMessage = EtaErrorTranslator.Translate(jsonEx.Message);
+                            rejectedCount++;
+                            if (!errors.Contains(record.ErrorMessage)) errors.Add(record.ErrorMessage);
+                            continue;
+                        }
                     }
 
                     if (doc == null)
@@ -222,7 +230,7 @@ var branch = _db.Branches.FirstOrDefault();
                             }
                             else
                             {
-                                if (res.AcceptedDocuments != null && res.AcceptedDocuments.Count > i)
+                                if (res.AcceptedDocuments != null && res.AcceptedDocuments.Count > i && string.IsNullOrEmpty(res.AcceptedDocuments[i].InternalId))
                                 {
                                     rec.Uuid = res.AcceptedDocuments[i].Uuid;
                                     rec.SubmissionId = res.SubmissionId ?? "";
@@ -252,10 +260,10 @@ var branch = _db.Branches.FirstOrDefault();
                             Method = "POST",
                             Environment = branch.EnvironmentType,
                             StatusCode = 202,
-                            IsSuccess = rejectedCount == 0,
+                            IsSuccess = recordsInIteration.All(d => d.Status == "Submitted"),
                             RequestPayloadJson = sentPayload,
                             ResponsePayloadJson = receivedPayload,
-                            ErrorMessage = errors.Any() ? string.Join("; ", errors.Take(3)) : null,
+                            ErrorMessage = recordsInIteration.Any(d => d.Status == "Rejected") ? string.Join("; ", recordsInIteration.Where(d => d.Status == "Rejected").Select(d => d.ErrorMessage).Distinct().Take(3)) : null,
                             Timestamp = DateTime.UtcNow
                         });
                     }
@@ -291,9 +299,10 @@ var branch = _db.Branches.FirstOrDefault();
                         catch { }
                     }
                 }
+
+                await _db.SaveChangesAsync();
             }
 
-            await _db.SaveChangesAsync();
             RefreshSentInvoicesList();
             UpdateDashboardStats();
 
