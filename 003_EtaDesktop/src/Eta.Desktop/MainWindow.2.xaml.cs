@@ -194,7 +194,8 @@ namespace Eta.Desktop
 
                     if (!string.IsNullOrWhiteSpace(etaStatus))
                     {
-                        if (doc.Status != etaStatus)
+                        bool statusChanged = doc.Status != etaStatus;
+                        if (statusChanged)
                         {
                             doc.Status = etaStatus;
                             updatedCount++;
@@ -205,8 +206,10 @@ namespace Eta.Desktop
 
                         if (etaStatus == "Invalid" || etaStatus == "Rejected")
                         {
-                            doc.ErrorMessage = !string.IsNullOrWhiteSpace(rejReason) ? rejReason : "تم تصنيف الفاتورة كغير صالحة من مصلحة الضرائب.";
-                            updatedCount++;
+                            string reason = !string.IsNullOrWhiteSpace(rejReason) ? rejReason : "تم تصنيف الفاتورة كغير صالحة من مصلحة الضرائب.";
+                            if (!statusChanged && doc.ErrorMessage != reason)
+                                updatedCount++;
+                            doc.ErrorMessage = reason;
                         }
                         else if (etaStatus == "Valid")
                         {

@@ -360,9 +360,11 @@ namespace Eta.Desktop
 
                 UpdateErpQueueCount();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Ignore UI load errors safely
+                // The form now holds defaults: saving it would overwrite the stored settings
+                if (BtnSaveErpSettings != null) BtnSaveErpSettings.IsEnabled = false;
+                ZenneLia.Show($"خطأ أثناء تحميل إعدادات الـ ERP، وتم تعطيل الحفظ حتى لا تُستبدل الإعدادات المحفوظة:\n{ex.Message}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 

@@ -113,15 +113,16 @@ public partial class MainWindow : Window
                 TxtCustomersCountBadge.Text = $"العدد: {filteredList.Count} من أصل {customers.Count}";
             }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-            // Suppress
+            UI.ZenneLia.Show($"خطأ أثناء استرجاع قائمة العملاء: {ex.Message}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 
     private void BtnAddCustomer_Click(object sender, RoutedEventArgs e)
     {
-        var nextCode = $"CUST-{_db.Customers.Count() + 1:D3}";
+        var lastNo = _db.Customers.Select(c => c.RowCode).AsEnumerable().Select(code => int.TryParse(code?.Replace("CUST-", ""), out var n) ? n : 0).DefaultIfEmpty().Max();
+        var nextCode = $"CUST-{lastNo + 1:D3}";
         var dlg = new UI.CustomerDialog(null, nextCode)
         {
             Owner = this
@@ -140,7 +141,8 @@ public partial class MainWindow : Window
 
     private void BtnQuickAddCustomer_Click(object sender, RoutedEventArgs e)
     {
-        var nextCode = $"CUST-{_db.Customers.Count() + 1:D3}";
+        var lastNo = _db.Customers.Select(c => c.RowCode).AsEnumerable().Select(code => int.TryParse(code?.Replace("CUST-", ""), out var n) ? n : 0).DefaultIfEmpty().Max();
+        var nextCode = $"CUST-{lastNo + 1:D3}";
         var dlg = new UI.CustomerDialog(null, nextCode)
         {
             Owner = this
@@ -256,12 +258,14 @@ public partial class MainWindow : Window
 
             if (saveDialog.ShowDialog() == true)
             {
+                string Csv(string? value) => (value ?? "").Replace("\"", "\"\"");
+
                 var sb = new System.Text.StringBuilder();
                 sb.AppendLine("كود العميل,اسم العميل,نوع العميل,رقم التسجيل أو القومي,الهاتف,الدولة,المحافظة,المدينة,الشارع,رقم المبنى,الرمز البريدي");
 
                 foreach (var c in customerList)
                 {
-                    sb.AppendLine($"\"{c.RowCode}\",\"{c.Name}\",\"{c.CustomerType}\",\"{c.RegistrationNumber}\",\"{c.Phone}\",\"{c.Country}\",\"{c.Governate}\",\"{c.RegionCity}\",\"{c.Street}\",\"{c.BuildingNumber}\",\"{c.PostalCode}\"");
+                    sb.AppendLine($"\"{Csv(c.RowCode)}\",\"{Csv(c.Name)}\",\"{Csv(c.CustomerType)}\",\"{Csv(c.RegistrationNumber)}\",\"{Csv(c.Phone)}\",\"{Csv(c.Country)}\",\"{Csv(c.Governate)}\",\"{Csv(c.RegionCity)}\",\"{Csv(c.Street)}\",\"{Csv(c.BuildingNumber)}\",\"{Csv(c.PostalCode)}\"");
                 }
 
                 System.IO.File.WriteAllText(saveDialog.FileName, sb.ToString(), System.Text.Encoding.UTF8);

@@ -252,8 +252,9 @@ namespace Eta.Desktop
                     LblStatSentInvSales.Text = $"{filteredList.Sum(d => d.TotalAmount):N2} EGP";
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Eta.Desktop.UI.ZenneLia.Show($"خطأ أثناء استرجاع قائمة الفواتير المرسلة: {ex.Message}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -321,8 +322,9 @@ namespace Eta.Desktop
                     LblStatSentRecSales.Text = $"{filteredList.Sum(r => r.TotalAmount):N2} EGP";
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Eta.Desktop.UI.ZenneLia.Show($"خطأ أثناء استرجاع قائمة الإيصالات المرسلة: {ex.Message}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         
         }
@@ -424,7 +426,10 @@ namespace Eta.Desktop
                     CmbCustomers.SelectedIndex = 0;
                 }
             }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                Eta.Desktop.UI.ZenneLia.Show($"خطأ أثناء البحث في قائمة العملاء: {ex.Message}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
     }
 }

@@ -47,7 +47,10 @@ namespace Eta.Desktop
                     }
                 }
             }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                ZenneLia.Show($"خطأ أثناء البحث في قائمة الأصناف: {EtaErrorTranslator.Translate(ex.Message)}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         private void CmbInvoiceProducts_SelectionChanged(object sender, SelectionChangedEventArgs e)

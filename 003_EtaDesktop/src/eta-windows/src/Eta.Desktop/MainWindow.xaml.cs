@@ -74,8 +74,9 @@ public partial class MainWindow : Window
             LoadPosSettingsFromDatabase();
             if (DgPosDevices != null) DgPosDevices.Items.Refresh();
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            Eta.Desktop.UI.ZenneLia.Show("تعذر تفعيل نقطة البيع المختارة:\n\n" + ex.Message, "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 

@@ -20,7 +20,14 @@ namespace Eta.Desktop
     {
         private void BtnPurgeUnrelatedProducts_Click(object sender, RoutedEventArgs e)
         {
-            ClearAllDemoAndMockupData(true);
+            var confirm = Eta.Desktop.UI.ZenneLia.Show(
+                "هل ترغب في حذف الأصناف التجريبية والأصناف غير المرتبطة برقم التسجيل الضريبي لشركتكم من دليل الأصناف؟",
+                "تأكيد حذف الأصناف غير المرتبطة", MessageBoxButton.YesNo, MessageBoxImage.Warning);
+
+            if (confirm == MessageBoxResult.Yes)
+            {
+                ClearAllDemoAndMockupData(true, productsOnly: true);
+            }
         }
 
         private void BtnClearAllDemoData_Click(object sender, RoutedEventArgs e)
@@ -35,7 +42,7 @@ namespace Eta.Desktop
             }
         }
 
-        public int ClearAllDemoAndMockupData(bool notify = false)
+        public int ClearAllDemoAndMockupData(bool notify = false, bool productsOnly = false)
         {
             int cleaned = 0;
             try
@@ -66,7 +73,7 @@ namespace Eta.Desktop
                     c.RegistrationNumber == "123456789" ||
                     (c.Name != null && (c.Name.Contains("(تجريبي)") || c.Name.Contains("شركة النور للتوريدات (B2B)") || c.Name.Contains("سامي خالد يوسف (مستهلك نهائي B2C)")))
                 ).ToList();
-                if (mockCustomers.Any())
+                if (!productsOnly && mockCustomers.Any())
                 {
                     cleaned += mockCustomers.Count;
                     _db.Customers.RemoveRange(mockCustomers);
@@ -79,7 +86,7 @@ namespace Eta.Desktop
                     (!string.IsNullOrEmpty(d.InternalId) && (d.InternalId.StartsWith("DEMO") || d.InternalId.StartsWith("MOCK") || d.InternalId == "INV-001")) ||
                     (!string.IsNullOrEmpty(d.Uuid) && (d.Uuid.StartsWith("00000000-0000") || d.Uuid.Contains("demo") || d.Uuid.Contains("mock")))
                 ).ToList();
-                if (mockDocs.Any())
+                if (!productsOnly && mockDocs.Any())
                 {
                     cleaned += mockDocs.Count;
                     _db.Documents.RemoveRange(mockDocs);
@@ -91,7 +98,7 @@ namespace Eta.Desktop
                     (!string.IsNullOrEmpty(r.ReceiptNumber) && (r.ReceiptNumber.StartsWith("DEMO") || r.ReceiptNumber.StartsWith("MOCK") || r.ReceiptNumber == "REC-001")) ||
                     (!string.IsNullOrEmpty(r.Uuid) && (r.Uuid.StartsWith("DEMO") || r.Uuid.StartsWith("MOCK") || r.Uuid.StartsWith("00000000-0000")))
                 ).ToList();
-                if (mockReceipts.Any())
+                if (!productsOnly && mockReceipts.Any())
                 {
                     cleaned += mockReceipts.Count;
                     _db.Receipts.RemoveRange(mockReceipts);
@@ -103,7 +110,7 @@ namespace Eta.Desktop
                     string.IsNullOrWhiteSpace(d.ClientId) &&
                     string.IsNullOrWhiteSpace(d.ClientSecret)
                 ).ToList();
-                if (placeholderPos.Any())
+                if (!productsOnly && placeholderPos.Any())
                 {
                     if (_db.PosDevices.Any(d => !placeholderPos.Contains(d)))
                     {
@@ -113,7 +120,7 @@ namespace Eta.Desktop
                 }
 
                 // 6. Sanitize Branch title
-                if (userBranch != null && userBranch.Name != null && userBranch.Name.Contains("(تجريبي)"))
+                if (!productsOnly && userBranch != null && userBranch.Name != null && userBranch.Name.Contains("(تجريبي)"))
                 {
                     userBranch.Name = userBranch.Name.Replace("(تجريبي)", "").Trim();
                     if (string.IsNullOrWhiteSpace(userBranch.Name))
@@ -151,9 +158,14 @@ namespace Eta.Desktop
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // silent cleanup, ignore failures
+                // the cleanup failed: nothing counts as cleaned, and the user is told when he asked for it
+                cleaned = 0;
+                if (notify)
+                {
+                    Eta.Desktop.UI.ZenneLia.Show("تعذر تنظيف البيانات التجريبية: " + ex.Message, "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+                }
             }
             return cleaned;
         }
@@ -234,9 +246,9 @@ namespace Eta.Desktop
                     TxtProductsCountBadge.Text = $"العدد: {displayList.Count()} من أصل {list.Count}";
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Silent catch to prevent UI blocks
+                Eta.Desktop.UI.ZenneLia.Show("خطأ أثناء استرجاع قائمة الأصناف: " + ex.Message, "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
