@@ -67,7 +67,7 @@ namespace Eta.Desktop
                 var (submitResp, sentJson, rawResponse) = await _etaApi.SubmitReceiptsDetailedAsync(package, tokenResp.AccessToken, branch!.DocumentTypeVersionPos!, env);
                 reqJson = sentJson;
 
-                bool isRejected = (submitResp.RejectedDocuments?.FirstOrDefault() != null) || (submitResp.AcceptedDocuments?.FirstOrDefault() == null && submitResp.RejectedDocuments != null && submitResp.RejectedDocuments.Any());
+                bool isRejected = (submitResp.RejectedDocuments?.FirstOrDefault() != null) || submitResp.AcceptedDocuments?.FirstOrDefault() == null;
 
                 string rawJson = System.Text.Json.JsonSerializer.Serialize(_lastConstructedReceipt, EtaJsonOptions.Relaxed);
 
@@ -106,6 +106,7 @@ namespace Eta.Desktop
                     Endpoint = "/api/v1/receiptsubmissions", Method = "POST", Environment = branch.EnvironmentType, StatusCode = 202, IsSuccess = true,
                     RequestPayloadJson = sentJson, ResponsePayloadJson = rawResponse, Timestamp = DateTime.UtcNow
                 });
+                branch.LastReceiptUuid = _lastConstructedReceipt.Header.Uuid;
                 await _db.SaveChangesAsync();
 
                 if (ZenneLia.Show($"✅ تم إرسال واعتماد الإيصال بنجاح من مصلحة الضرائب المصرية!\n\nمعرّف الإيصال (UUID):\n{_lastConstructedReceipt.Header.Uuid}\n\nالرقم الداخلي: {_lastConstructedReceipt.Header.ReceiptNumber}\n\nهل ترغب في طباعة بون الإيصال (80mm) الآن؟", "نجاح الإرسال والاعتماد", MessageBoxButton.YesNo, MessageBoxImage.Information) == MessageBoxResult.Yes)

@@ -437,8 +437,6 @@ namespace Eta.Desktop
                 }
 
                 ImgQrCode.Source = qrBitmap;
-                branchInfo.LastReceiptUuid = currentUuid;
-                _db.SaveChanges();
             }
         }
 
