@@ -92,10 +92,16 @@ public class UpdateManagerService
     }
 
     /// <summary>
-    /// ينزّل حزمة التثبيت إلى ملف مؤقت مع الإبلاغ عن نسبة التقدم، ثم يشغّل معالج التثبيت.
+    /// ينزّل حزمة التثبيت من خادم التحديثات نفسه إلى ملف مؤقت مع الإبلاغ عن نسبة التقدم، ثم يشغّل معالج التثبيت.
     /// </summary>
     public async Task<(bool Success, string Message, string SavedPath)> DownloadAndLaunchInstallerAsync(string url, Action<int>? progress = null)
     {
+        var serverUrl = new Uri(ManifestUrl());
+        if (Uri.Compare(new Uri(url), serverUrl, UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) != 0)
+        {
+            return (false, $"رابط حزمة التثبيت لا يتبع خادم التحديثات ({serverUrl.GetLeftPart(UriPartial.Authority)}).", "");
+        }
+
         var fileName = Path.GetFileName(new Uri(url).LocalPath);
         if (string.IsNullOrWhiteSpace(fileName)) fileName = "Aspect_ETA_TaxPortal_Setup.exe";
         var savedPath = Path.Combine(Path.GetTempPath(), fileName);

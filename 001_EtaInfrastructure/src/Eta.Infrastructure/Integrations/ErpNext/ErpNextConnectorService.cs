@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
@@ -97,12 +98,12 @@ namespace Eta.Infrastructure.Integrations.ErpNext
                 {
                     var name = item?["name"]?.ToString() ?? "";
                     var customer = item?["customer_name"]?.ToString() ?? item?["customer"]?.ToString() ?? "عميل ERPNext";
-                    DateTime.TryParse(item?["posting_date"]?.ToString() ?? "", out var postDate);
+                    DateTime.TryParse(item?["posting_date"]?.ToString() ?? "", CultureInfo.InvariantCulture, DateTimeStyles.None, out var postDate);
                     if (postDate == default) postDate = DateTime.UtcNow;
 
-                    double.TryParse(item?["grand_total"]?.ToString(), out var grandTotal);
-                    double.TryParse(item?["net_total"]?.ToString(), out var netTotal);
-                    double.TryParse(item?["total_taxes_and_charges"]?.ToString(), out var totalVat);
+                    double.TryParse(item?["grand_total"]?.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var grandTotal);
+                    double.TryParse(item?["net_total"]?.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var netTotal);
+                    double.TryParse(item?["total_taxes_and_charges"]?.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var totalVat);
 
                     var invo = new ErpFetchedInvoice
                     {
@@ -128,7 +129,7 @@ namespace Eta.Infrastructure.Integrations.ErpNext
                         UnitType = "EA",
                         UnitPrice = invo.NetAmount,
                         NetAmount = invo.NetAmount,
-                        VatRate = 14,
+                        VatRate = invo.NetAmount > 0 ? Math.Round((invo.TotalVat / invo.NetAmount) * 100, 2) : 14,
                         VatAmount = invo.TotalVat,
                         TotalAmount = invo.GrandTotal
                     });

@@ -163,7 +163,7 @@ public class OdooConnectorService
                 var erpId = item?["id"]?.ToString() ?? "";
                 var number = item?["name"]?.ToString() ?? $"INV-{erpId}";
                 var dateStr = item?["invoice_date"]?.ToString() ?? "";
-                DateTime.TryParse(dateStr, out var date);
+                DateTime.TryParse(dateStr, CultureInfo.InvariantCulture, DateTimeStyles.None, out var date);
                 if (date == default) date = DateTime.UtcNow;
 
                 // العميل
@@ -202,7 +202,7 @@ public class OdooConnectorService
                     UnitType = "EA",
                     UnitPrice = inv.NetAmount,
                     NetAmount = inv.NetAmount,
-                    VatRate = 14.0,
+                    VatRate = inv.NetAmount > 0 ? Math.Round((inv.TotalVat / inv.NetAmount) * 100, 2) : 14.0,
                     VatAmount = inv.TotalVat,
                     TotalAmount = inv.GrandTotal
                 });
@@ -268,7 +268,7 @@ public class OdooConnectorService
                 .Replace("\"params_obj\":", "\"params\":"), Encoding.UTF8, "application/json");
 
             var resp = await _http.PostAsync(cleanUrl + "/jsonrpc", content);
-            return resp.IsSuccessStatusCode;
+            return resp.IsSuccessStatusCode && JsonNode.Parse(await resp.Content.ReadAsStringAsync())?["error"] == null;
         }
         catch
         {

@@ -218,9 +218,10 @@ public class SqlDatabaseConnectorService
                         }
                         lineReader.Close();
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
-                        // If line fetching fails for specific invoice, continue with header but add a default item line
+                        // If line fetching fails for specific invoice, report it instead of keeping partial or default lines
+                        return (false, $"خطأ أثناء جلب بنود الفاتورة {invoice.InvoiceNumber} من SQL Server: {ex.Message}", invoices);
                     }
                 }
             }
@@ -239,7 +240,7 @@ public class SqlDatabaseConnectorService
                         UnitType = "EA",
                         UnitPrice = inv.NetAmount > 0 ? inv.NetAmount : inv.GrandTotal,
                         NetAmount = inv.NetAmount > 0 ? inv.NetAmount : inv.GrandTotal,
-                        VatRate = inv.TotalVat > 0 && inv.NetAmount > 0 ? Math.Round((inv.TotalVat / inv.NetAmount) * 100, 2) : 14.0,
+                        VatRate = inv.NetAmount > 0 ? Math.Round((inv.TotalVat / inv.NetAmount) * 100, 2) : 14.0,
                         VatAmount = inv.TotalVat,
                         TotalAmount = inv.GrandTotal
                     });
