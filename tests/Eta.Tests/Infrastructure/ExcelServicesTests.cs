@@ -71,6 +71,25 @@ public class ExcelServicesTests
     }
 
     [Fact]
+    public void Bulk_invoice_in_foreign_currency_is_priced_in_egp_and_needs_its_exchange_rate()
+    {
+        using var tmp = new TempDb();
+        var path = tmp.File("bulk-usd.xlsx");
+        var svc = new BulkInvoiceExcelService();
+        svc.GenerateBulkInvoiceTemplate(path);
+        AppendRow(path, "INV-USD", "I", "2026-09-28", "4650", "F", "SA-1", "عميل أجنبي", "SA", "Riyadh", "x", "x", "1",
+            "USD", 50d, "", "EG-113355779-3001", "EGS", "خدمة", "EA", 1d, 100d, 10d, "T1", "V009", 14d, 0d);
+        AppendRow(path, "INV-NO-RATE", "I", "2026-09-28", "4650", "F", "SA-1", "عميل أجنبي", "SA", "Riyadh", "x", "x", "1",
+            "USD", "", "", "EG-113355779-3001", "EGS", "خدمة", "EA", 1d, 100d, 0d, "T1", "V009", 14d, 0d);
+
+        var result = svc.ImportBulkInvoices(path, Branch);
+
+        var usd = result.ValidInvoices.Single(d => d.InternalId == "INV-USD");
+        Assert.Equal((5000.0, 500.0, 4500.0, 5130.0), (usd.TotalSalesAmount, usd.TotalDiscountAmount, usd.NetAmount, usd.TotalAmount)); // 100 USD less 10 USD at 50
+        Assert.Contains(result.InvalidInvoices.Single(i => i.InternalId == "INV-NO-RATE").Errors, e => e.Contains("سعر الصرف"));
+    }
+
+    [Fact]
     public void Bulk_receipts_are_grouped_validated_and_results_exported()
     {
         using var tmp = new TempDb();

@@ -25,6 +25,7 @@ public class AppDbContextTests
         Assert.DoesNotContain("inv-secret", rawBranch);
         Assert.DoesNotContain("pos-secret", rawPos);
         Assert.NotEqual("", rawPos);
+        Assert.Equal(0L, tmp.Scalar("SELECT COUNT(*) FROM ReceivedDocuments")); // a real taxpayer's store gets no sample purchases
 
         using (var db = tmp.Open())
         {
@@ -116,6 +117,21 @@ public class UserManagerTests
             var bad = users.Authenticate("admin", "wrong");
             Assert.False(bad.Success);
             Assert.Null(bad.User);
+        }
+    }
+
+    [Fact]
+    public void Renamed_super_admin_is_not_recreated_with_the_built_in_password()
+    {
+        var (tmp, db, users) = Seeded();
+        using (tmp) using (db)
+        {
+            db.Users.Single(u => u.Username == "superadmin").Username = "owner";
+            db.SaveChanges();
+            db.SeedDefaultUsersIfEmpty();
+
+            Assert.False(users.Authenticate("superadmin", "SuperAdmin@2026").Success);
+            Assert.True(users.Authenticate("owner", "SuperAdmin@2026").User!.IsSuperAdmin);
         }
     }
 

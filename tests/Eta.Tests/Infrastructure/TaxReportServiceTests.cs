@@ -89,6 +89,23 @@ public class TaxReportServiceTests : IDisposable
     }
 
     [Fact]
+    public void Sent_invoices_export_totals_the_taxes_column_and_adds_no_vat_to_an_exempt_invoice()
+    {
+        var withWht = Doc("INV-W", Day, "Valid", 1000, 1000, 1130);
+        withWht.RawJson = System.Text.Json.JsonSerializer.Serialize(new Document { TaxTotals = { new TaxTotal { TaxType = "T1", Amount = 140 }, new TaxTotal { TaxType = "T4", Amount = 10 } } });
+        var exempt = Doc("INV-E", Day, "Valid", 500, 500, 500);
+        exempt.RawJson = System.Text.Json.JsonSerializer.Serialize(new Document());
+
+        var path = _tmp.File("sent.xlsx");
+        _reports.ExportSentInvoicesToExcel(new[] { withWht, exempt }, path);
+
+        using var wb = new XLWorkbook(path);
+        var ws = wb.Worksheet(1); // rows 3-4 the invoices, row 5 the grand total
+        Assert.Equal(0, ws.Cell(4, 19).GetDouble());
+        Assert.Equal((140.0, 150.0, 150.0), (ws.Cell(5, 19).GetDouble(), ws.Cell(3, 21).GetDouble(), ws.Cell(5, 21).GetDouble()));
+    }
+
+    [Fact]
     public void Pos_daily_z_report_covers_the_days_receipts_in_order()
     {
         var z = _reports.GeneratePosDailyZReport(Day.AddHours(15), null, "كاشير 1");

@@ -519,7 +519,7 @@ namespace Eta.Infrastructure.Reporting
             int rowItem = 3;
             int itemCounter = 1;
             
-            double totalSales = 0, totalDisc = 0, totalNet = 0, totalVat = 0, totalTax = 0, totalAmt = 0;
+            double totalSales = 0, totalDisc = 0, totalNet = 0, totalVat = 0, totalTax = 0, totalFullTax = 0, totalAmt = 0;
 
             for (int i = 0; i < list.Count; i++)
             {
@@ -565,7 +565,7 @@ namespace Eta.Infrastructure.Reporting
                 double exch = fullDoc?.InvoiceLines.FirstOrDefault()?.UnitValue.CurrencyExchangeRate ?? 1.0;
 
                 double discount = fullDoc?.TotalDiscountAmount ?? 0.0;
-                double vat = fullDoc?.TaxTotals.FirstOrDefault(t => t.TaxType == "T1")?.Amount ?? Math.Round(d.NetAmount * 0.14, 2);
+                double vat = fullDoc != null ? fullDoc.TaxTotals.FirstOrDefault(t => t.TaxType == "T1")?.Amount ?? 0.0 : Math.Round(d.NetAmount * 0.14, 2);
                 double wht = fullDoc?.TaxTotals.FirstOrDefault(t => t.TaxType == "T4")?.Amount ?? 0.0;
                 double fullTax = fullDoc != null ? fullDoc.TaxTotals.Sum(t => t.Amount) : Math.Round(d.TotalAmount - d.NetAmount, 2);
                 int itemsCount = fullDoc?.InvoiceLines.Count ?? 1;
@@ -575,6 +575,7 @@ namespace Eta.Infrastructure.Reporting
                 totalNet += d.NetAmount;
                 totalVat += vat;
                 totalTax += wht;
+                totalFullTax += fullTax;
                 totalAmt += d.TotalAmount;
 
                 // --- SHEET 1: SUMMARY ---
@@ -697,7 +698,7 @@ namespace Eta.Infrastructure.Reporting
             ws.Cell(rowS, 18).Value = totalNet;
             ws.Cell(rowS, 19).Value = totalVat;
             ws.Cell(rowS, 20).Value = totalTax;
-            ws.Cell(rowS, 21).Value = totalVat - totalTax;
+            ws.Cell(rowS, 21).Value = totalFullTax;
             ws.Cell(rowS, 22).Value = totalAmt;
 
             for (int col = 16; col <= 22; col++)

@@ -284,7 +284,7 @@ namespace Eta.Infrastructure.Persistence
                 else
                 {
                     // Update existing users safely without resetting passwords
-                    var superAdmin = Users.FirstOrDefault(u => u.Username.ToLower() == "superadmin");
+                    var superAdmin = Users.FirstOrDefault(u => u.Username.ToLower() == "superadmin") ?? Users.FirstOrDefault(u => u.Role == "SuperAdmin");
                     if (superAdmin == null)
                     {
                         var (superpasswd, superSalt) = Eta.Core.Security.PasswordHasher.HashPassword("SuperAdmin@2026");
@@ -336,8 +336,8 @@ namespace Eta.Infrastructure.Persistence
                     SaveChanges();
                 }
 
-                // 4. تشغيل Seeding للمستندات الواردة التجريبية (Received Documents للمشتريات والموردين)
-                if (!ReceivedDocuments.Any())
+                // 4. تشغيل Seeding للمستندات الواردة التجريبية (Received Documents للمشتريات والموردين) ما دام لا يوجد فرع مربوط بممول حقيقي
+                if (!ReceivedDocuments.Any() && !Branches.Any(b => (b.RegistrationNumber != "" && b.RegistrationNumber != "123456789") || b.ClientId != "" || b.ClientIdPos != ""))
                 {
                     var now = DateTime.Now;
                     ReceivedDocuments.AddRange(new[]

@@ -157,7 +157,7 @@ public class ExcelImportService
                         new TaxableItem
                         {
                             TaxType = taxTypeRaw,
-                            SubType = taxTypeRaw == "T1" ? "V009" : "W001",
+                            SubType = taxTypeRaw == "T1" ? "V009" : taxTypeRaw == "T2" ? "Tbl01" : "W001",
                             Rate = taxRate,
                             Amount = Math.Round(taxAmount, 2)
                         }

@@ -346,6 +346,10 @@ namespace Eta.Infrastructure.Excel
                         {
                             exchangeRate = parsedRate;
                         }
+                        else
+                        {
+                            errors.Add($"سعر الصرف (Exchange Rate) مطلوب للعملة {currency} (الصف {invRowIndex}).");
+                        }
                     }
 
                     string poRef = headerRow.Cell(15).GetString().Trim();
@@ -434,7 +438,7 @@ namespace Eta.Infrastructure.Excel
                             {
                                 double disc = 0.0;
                                 if (!string.IsNullOrWhiteSpace(discStr) && double.TryParse(discStr, out double d))
-                                    disc = Math.Max(0, d);
+                                    disc = Math.Round(Math.Max(0, d) * exchangeRate, 5);
 
                                 string tt = string.IsNullOrWhiteSpace(tType) ? "T1" : tType;
                                 string st = string.IsNullOrWhiteSpace(subType) ? "V009" : subType;
@@ -442,7 +446,7 @@ namespace Eta.Infrastructure.Excel
                                 if (!string.IsNullOrWhiteSpace(rateStr) && double.TryParse(rateStr, out double r))
                                     rate = Math.Max(0, r);
 
-                                double salesTotal = Math.Round(qty * priceSV, 5);
+                                double salesTotal = Math.Round(qty * priceSV * exchangeRate, 5);
                                 double netTotal = Math.Round(salesTotal - disc, 5);
                                 double taxAmt = Math.Round(netTotal * (rate / 100.0), 2);
                                 double total = Math.Round(netTotal + taxAmt, 2);
