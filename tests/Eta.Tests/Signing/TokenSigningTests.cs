@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -9,6 +10,7 @@ using ClosedXML.Excel;
 using Eta.Core.Canonicalization;
 using Eta.Core.Chaining;
 using Eta.Domain.Models;
+using Eta.Infrastructure.Http;
 using Eta.Infrastructure.Integrations.HotFolder;
 using Eta.Infrastructure.Integrations.LocalApi;
 using Eta.Infrastructure.Persistence;
@@ -52,6 +54,31 @@ public class TokenSigningTests : IClassFixture<SoftHsmToken>
         finally { _token.AddToStore(); }
     }
 
+    [Fact]
+    public void Sign_uses_current_certificate_when_last_years_one_is_still_in_the_store()
+    {
+        var data = Encoding.UTF8.GetBytes("x");
+        using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+        store.Open(OpenFlags.ReadWrite);
+        X509Certificate2 old;
+        while (true) // the expired certificate, listed before the current one
+        {
+            using var key = RSA.Create(2048);
+            var req = new CertificateRequest("CN=ETA Test Taxpayer, O=Test Co, C=EG", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            using var cert = req.Create(new X500DistinguishedName("CN=Egypt Trust Sealing CA, O=Egypt Trust, C=EG"), X509SignatureGenerator.CreateForRSA(key, RSASignaturePadding.Pkcs1),
+                DateTimeOffset.UtcNow.AddYears(-2), DateTimeOffset.UtcNow.AddYears(-1), RandomNumberGenerator.GetBytes(8));
+            using var withKey = cert.CopyWithPrivateKey(key);
+            old = X509CertificateLoader.LoadPkcs12(withKey.Export(X509ContentType.Pkcs12), null, X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
+            store.Add(old);
+            var order = store.Certificates.Select(c => c.Thumbprint).ToList();
+            if (order.IndexOf(old.Thumbprint) < order.IndexOf(_token.Certificate.Thumbprint)) break;
+            store.Remove(old);
+            old.Dispose();
+        }
+        try { Assert.Equal(_token.Certificate.Thumbprint, AssertEtaSignature(_token.Signer().Sign(data, SoftHsmToken.Pin), data).Thumbprint); }
+        finally { store.Remove(old); old.Dispose(); }
+    }
+
     // ---------- LocalSignerMicroservice ----------
 
     [Fact]
@@ -87,6 +114,26 @@ public class TokenSigningTests : IClassFixture<SoftHsmToken>
         var storedReceipt = db.Receipts.Single();
         Assert.Equal(("R-API-1", "Submitted", receipt.Header.Uuid), (storedReceipt.ReceiptNumber, storedReceipt.Status, storedReceipt.Uuid));
         Assert.False(string.IsNullOrEmpty((string?)rct["SubmissionId"]));
+
+        var (againCode, again) = await Post(http, "/api/v1/submit-receipt", receipt); // sent twice: the ETA rejects the repeated uuid
+        Assert.Equal((HttpStatusCode.BadRequest, false, "Invalid"), (againCode, (bool)again["Success"]!, (string?)again["Status"]));
+        var rejectedReceipt = db.Receipts.Single(r => r.Id != storedReceipt.Id);
+        Assert.Equal(("Invalid", receipt.Header.Uuid), (rejectedReceipt.Status, rejectedReceipt.Uuid));
+    }
+
+    [Fact]
+    public async Task Local_api_submits_invoices_sent_at_the_same_time()
+    {
+        using var env = new SignerEnv();
+        using var api = new LocalSignerMicroservice(env.Db, _token.Signer());
+        api.Start(FreePort());
+        using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{api.Port}") };
+
+        var ids = Enumerable.Range(1, 5).Select(i => $"API-PAR-{i}").ToArray();
+        var results = await Task.WhenAll(ids.Select(id => Post(http, "/api/v1/submit-invoice", Invoice(id))));
+        Assert.All(results, r => Assert.True(r.Code == HttpStatusCode.OK, r.Body.ToJsonString()));
+        using var db = env.Open();
+        Assert.Equal(ids, db.Documents.Select(d => d.InternalId).OrderBy(x => x).ToArray());
     }
 
     [Fact]
@@ -158,12 +205,62 @@ public class TokenSigningTests : IClassFixture<SoftHsmToken>
         Assert.Empty(db.Documents);
     }
 
+    [Fact]
+    public async Task Hot_folder_moves_file_whose_invoices_all_fail_validation_to_failed()
+    {
+        using var env = new SignerEnv();
+        var file = Path.Combine(env.Folder, "invalid.json");
+        var invalid = Invoice("HF-NO-LINES");
+        invalid.InvoiceLines.Clear();
+        File.WriteAllText(file, JsonSerializer.Serialize(invalid));
+
+        var (name, ok, _, hot) = await DropIntoHotFolder(env, file);
+        Assert.Equal(("invalid.json", false), (name, ok));
+        Assert.True(File.Exists(Path.Combine(hot.FailedFolder, "invalid.json")));
+        using var db = env.Open();
+        Assert.Empty(db.Documents);
+    }
+
+    [Fact]
+    public async Task Hot_folder_stores_invoice_rejected_by_eta_as_invalid_and_moves_file_to_failed()
+    {
+        using var env = new SignerEnv();
+        var file = Path.Combine(env.Folder, "rejected.json");
+        File.WriteAllText(file, JsonSerializer.Serialize(Invoice("HF-REJ")));
+
+        var (name, ok, _, hot) = await DropIntoHotFolder(env, file, new EtaApiClient(new HttpClient(new RejectingEta())));
+        Assert.Equal(("rejected.json", false), (name, ok));
+        Assert.True(File.Exists(Path.Combine(hot.FailedFolder, "rejected.json")));
+        using var db = env.Open();
+        var stored = db.Documents.Single();
+        Assert.Equal(("HF-REJ", "Invalid"), (stored.InternalId, stored.Status));
+    }
+
+    [Fact]
+    public async Task Hot_folder_processes_files_dropped_at_the_same_time()
+    {
+        using var env = new SignerEnv();
+        var results = new List<(string Name, bool Ok, string Message)>();
+        var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        using var hot = new HotFolderWatcherService(env.Db, _token.Signer());
+        hot.OnFileProcessed += (n, ok, msg) => { lock (results) { results.Add((n, ok, msg)); if (results.Count == 3) done.TrySetResult(); } };
+        hot.Start(Path.Combine(env.Folder, "hot"));
+        var ids = new[] { "HF-PAR-1", "HF-PAR-2", "HF-PAR-3" };
+        foreach (var id in ids) File.WriteAllText(Path.Combine(env.Folder, id + ".json"), JsonSerializer.Serialize(Invoice(id)));
+        foreach (var id in ids) File.Move(Path.Combine(env.Folder, id + ".json"), Path.Combine(hot.InFolder, id + ".json"));
+
+        await done.Task.WaitAsync(TimeSpan.FromSeconds(120));
+        Assert.All(results, r => Assert.True(r.Ok, r.Message));
+        using var db = env.Open();
+        Assert.Equal(ids, db.Documents.Select(d => d.InternalId).OrderBy(x => x).ToArray());
+    }
+
     // ---------- helpers ----------
 
-    private async Task<(string Name, bool Ok, string Message, HotFolderWatcherService Hot)> DropIntoHotFolder(SignerEnv env, string file)
+    private async Task<(string Name, bool Ok, string Message, HotFolderWatcherService Hot)> DropIntoHotFolder(SignerEnv env, string file, EtaApiClient? etaApi = null)
     {
         var done = new TaskCompletionSource<(string, bool, string)>(TaskCreationOptions.RunContinuationsAsynchronously);
-        var hot = new HotFolderWatcherService(env.Db, _token.Signer());
+        var hot = new HotFolderWatcherService(env.Db, _token.Signer(), etaApi);
         hot.OnFileProcessed += (n, ok, msg) => done.TrySetResult((n, ok, msg));
         hot.Start(Path.Combine(env.Folder, "hot"));
         File.Move(file, Path.Combine(hot.InFolder, Path.GetFileName(file)));
@@ -172,7 +269,7 @@ public class TokenSigningTests : IClassFixture<SoftHsmToken>
         return (name, ok, message, hot);
     }
 
-    private static void AssertEtaSignature(string base64, byte[] data)
+    private static X509Certificate2 AssertEtaSignature(string base64, byte[] data)
     {
         var cms = new SignedCms(new ContentInfo(new Oid("1.2.840.113549.1.7.5"), data), detached: true);
         cms.Decode(Convert.FromBase64String(base64));
@@ -183,6 +280,15 @@ public class TokenSigningTests : IClassFixture<SoftHsmToken>
         var essCert = SigningCertificateV2.GetInstance(Asn1Object.FromByteArray(certV2.Values[0].RawData)).GetCerts().Single();
         Assert.Equal(SHA256.HashData(signer.Certificate!.RawData), essCert.GetCertHash());
         Assert.Contains("Egypt Trust", signer.Certificate.Issuer);
+        return signer.Certificate;
+    }
+
+    /// <summary>The ETA stub, except that it rejects every submitted document, as the ETA does one it finds not valid.</summary>
+    private sealed class RejectingEta() : DelegatingHandler(new HttpClientHandler())
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
+            !request.RequestUri!.AbsolutePath.EndsWith("/documentsubmissions") ? await base.SendAsync(request, ct)
+            : new HttpResponseMessage(HttpStatusCode.Accepted) { Content = new StringContent("{\"submissionId\":\"S-REJ\",\"acceptedDocuments\":[],\"rejectedDocuments\":[{\"internalId\":\"HF-REJ\",\"error\":{\"code\":\"CF321\",\"message\":\"Document structure is not valid\"}}]}") };
     }
 
     private static async Task<(HttpStatusCode Code, JsonNode Body)> Post(HttpClient http, string path, object payload)

@@ -24,6 +24,7 @@ namespace Eta.Infrastructure.Integrations.HotFolder
         private readonly EtaApiClient _etaApi;
         private readonly EtaCanonicalizer _canonicalizer;
         private readonly DocumentValidator _validator;
+        private readonly SemaphoreSlim _gate = new(1, 1);
 
         public string BaseFolder { get; private set; } = @"C:\Aspect\HotFolder";
         public string InFolder => Path.Combine(BaseFolder, "In");
@@ -62,7 +63,24 @@ namespace Eta.Infrastructure.Integrations.HotFolder
                 EnableRaisingEvents = true
             };
 
-            _watcher.Created += async (s, e) => await HandleNewFileAsync(e.FullPath);
+            // الملفات تُعالج واحداً تلو الآخر (سياق قاعدة البيانات والتوكن لا يحتملان الاستخدام المتزامن)،
+            // ولا يُترك أي استثناء يخرج من معالج الحدث فيُنهي البرنامج
+            _watcher.Created += async (s, e) =>
+            {
+                await _gate.WaitAsync();
+                try
+                {
+                    await HandleNewFileAsync(e.FullPath);
+                }
+                catch (Exception ex)
+                {
+                    OnLog?.Invoke($"[HOT-FOLDER-ERROR] فشل معالجة الملف {e.Name}: {ex.Message}");
+                }
+                finally
+                {
+                    _gate.Release();
+                }
+            };
             
             OnLog?.Invoke($"[INFO] تم تفعيل مراقبة المجلد التلقائي (Hot Folder) في: {InFolder}");
         }
@@ -102,6 +120,7 @@ namespace Eta.Infrastructure.Integrations.HotFolder
                 return;
             }
 
+            int successCount = 0;
             try
             {
                 List<Document> documents = new();
@@ -123,7 +142,6 @@ namespace Eta.Infrastructure.Integrations.HotFolder
                 }
 
                 // معالجة وإرسال الفواتير دفعة واحدة مجمعة
-                int successCount = 0;
                 var env = branch.EnvironmentType == "Production" ? EtaEnvironment.Production : EtaEnvironment.Preproduction;
 
                 // طلب توكن وصول مباشرة
@@ -154,6 +172,7 @@ namespace Eta.Infrastructure.Integrations.HotFolder
 
                     // حفظ النتائج في قاعدة البيانات
                     var uuid = submissionResp.AcceptedDocuments?.FirstOrDefault()?.Uuid ?? Guid.NewGuid().ToString("N");
+                    bool isRejected = submissionResp.RejectedDocuments?.Any() == true;
 
                     _db.Documents.Add(new StoredDocument
                     {
@@ -169,14 +188,26 @@ namespace Eta.Infrastructure.Integrations.HotFolder
                         TotalSales = doc.TotalSalesAmount,
                         NetAmount = doc.NetAmount,
                         TotalAmount = doc.TotalAmount,
-                        Status = "Submitted",
+                        Status = isRejected ? "Invalid" : "Submitted",
                         RawJson = JsonSerializer.Serialize(doc)
                     });
+                    await _db.SaveChangesAsync();
+
+                    if (isRejected)
+                    {
+                        OnLog?.Invoke($"[WARN] تم رفض الفاتورة {doc.InternalId} من منظومة الضرائب.");
+                        continue;
+                    }
 
                     successCount++;
                 }
 
-                await _db.SaveChangesAsync();
+                if (successCount == 0)
+                {
+                    MoveToFailed(filePath, "لم يتم قبول أي فاتورة من الملف (أخطاء تحقق أو رفض من منظومة الضرائب).");
+                    OnFileProcessed?.Invoke(fileName, false, "لم يتم قبول أي فاتورة من الملف.");
+                    return;
+                }
 
                 // نجاح المعالجة
                 MoveToProcessed(filePath);
@@ -185,9 +216,11 @@ namespace Eta.Infrastructure.Integrations.HotFolder
             }
             catch (Exception ex)
             {
-                MoveToFailed(filePath, ex.Message);
-                OnLog?.Invoke($"[HOT-FOLDER-ERROR] فشل معالجة الملف {fileName}: {ex.Message}");
-                OnFileProcessed?.Invoke(fileName, false, ex.Message);
+                // الفواتير التي أُرسلت قبل الخطأ محفوظة، فيُنبَّه إليها حتى لا يُعاد إرسالها مع الملف
+                var error = successCount > 0 ? $"{ex.Message}\nتم إرسال {successCount} فاتورة من الملف قبل الخطأ، فلا تُعد إرسالها." : ex.Message;
+                MoveToFailed(filePath, error);
+                OnLog?.Invoke($"[HOT-FOLDER-ERROR] فشل معالجة الملف {fileName}: {error}");
+                OnFileProcessed?.Invoke(fileName, false, error);
             }
         }
 

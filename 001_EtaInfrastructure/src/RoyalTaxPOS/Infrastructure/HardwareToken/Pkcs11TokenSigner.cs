@@ -88,10 +88,11 @@ namespace Eta.Infrastructure.HardwareToken
                         store.Open(OpenFlags.ReadOnly);
                         X509Certificate2? foundCert = null;
 
+                        // Only a currently valid certificate with its private key, issued by Egypt Trust or MCDR
                         foreach (var cert in store.Certificates)
                         {
                             string issuer = cert.Issuer.ToUpperInvariant();
-                            if (issuer.Contains("MCDR") || issuer.Contains("TRUST") || issuer.Contains("EGYPT"))
+                            if ((issuer.Contains("MCDR") || issuer.Contains("EGYPT")) && cert.HasPrivateKey && cert.NotBefore <= DateTime.Now && DateTime.Now <= cert.NotAfter)
                             {
                                 foundCert = cert;
                                 break;

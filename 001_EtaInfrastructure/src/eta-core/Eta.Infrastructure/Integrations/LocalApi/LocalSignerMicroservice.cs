@@ -36,6 +36,7 @@ public class LocalSignerMicroservice : IDisposable
     private readonly EtaApiClient _etaApi;
     private readonly EtaCanonicalizer _canonicalizer;
     private readonly DocumentValidator _validator;
+    private readonly SemaphoreSlim _gate = new(1, 1);
 
     /// <summary>المنفذ الذي تعمل عليه الخدمة المحلية (الافتراضي 5055)</summary>
     public int Port { get; private set; } = 5055;
@@ -111,7 +112,13 @@ public class LocalSignerMicroservice : IDisposable
             try
             {
                 var context = await _listener.GetContextAsync();
-                _ = Task.Run(() => ProcessRequestAsync(context), ct);
+                // الطلبات تُعالج واحداً تلو الآخر: سياق قاعدة البيانات المشترك والتوكن لا يحتملان الاستخدام المتزامن
+                _ = Task.Run(async () =>
+                {
+                    await _gate.WaitAsync();
+                    try { await ProcessRequestAsync(context); }
+                    finally { _gate.Release(); }
+                }, ct);
             }
             catch (HttpListenerException)
             {
@@ -163,6 +170,13 @@ public class LocalSignerMicroservice : IDisposable
                     await WriteJsonResponseAsync(res, 401, new { Status = "Unauthorized", Error = "مفتاح API غير صحيح أو مفقود." });
                     return;
                 }
+            }
+            else if (req.Headers["Origin"] != null)
+            {
+                // بدون مفتاح API لا تُقبل طلبات صفحات المتصفح (ترويسة Origin)، وإلا استطاعت أي صفحة ويب مفتوحة التوقيع والإرسال
+                statusCode = 403;
+                await WriteJsonResponseAsync(res, 403, new { Status = "Forbidden", Error = "طلبات المتصفح تتطلب تفعيل مفتاح API." });
+                return;
             }
 
             // ==========================================
@@ -500,7 +514,8 @@ public class LocalSignerMicroservice : IDisposable
             };
 
             var submitResult = await _etaApi.SubmitReceiptsAsync(package, tokenRes.AccessToken, branch.DocumentTypeVersionPos, env);
-            string uuid = submitResult.AcceptedDocuments?.FirstOrDefault()?.Uuid ?? Guid.NewGuid().ToString("N");
+            string uuid = submitResult.AcceptedDocuments?.FirstOrDefault()?.Uuid ?? receiptObj.Header?.Uuid ?? "";
+            bool isRejected = submitResult.RejectedDocuments?.Any() == true;
 
             // 3. حفظ في قاعدة البيانات
             _db.Receipts.Add(new StoredReceipt
@@ -511,21 +526,22 @@ public class LocalSignerMicroservice : IDisposable
                 SellerRin = branch.TaxNumber,
                 BuyerName = receiptObj.Buyer?.Name ?? "مستهلك نهائي",
                 TotalAmount = receiptObj.TotalAmount,
-                Status = "Submitted",
+                Status = isRejected ? "Invalid" : "Submitted",
                 RawJson = JsonSerializer.Serialize(receiptObj, EtaJsonOptions.Relaxed)
             });
             await _db.SaveChangesAsync();
 
             // 4. الاستجابة
-            await WriteJsonResponseAsync(res, 200, new
+            await WriteJsonResponseAsync(res, isRejected ? 400 : 200, new
             {
-                Success = true,
+                Success = !isRejected,
                 Uuid = uuid,
                 SubmissionId = submitResult.SubmissionId,
-                Status = "Submitted",
-                Message = "تم اعتماد وإرسال الإيصال بنجاح لمنظومة الإيصال الإلكتروني ETA POS!"
+                Rejected = submitResult.RejectedDocuments,
+                Status = isRejected ? "Invalid" : "Submitted",
+                Message = isRejected ? "تم رفض الإيصال من منظومة الضرائب." : "تم اعتماد وإرسال الإيصال بنجاح لمنظومة الإيصال الإلكتروني ETA POS!"
             });
-            return 200;
+            return isRejected ? 400 : 200;
         }
         catch (Exception ex)
         {
