@@ -143,7 +143,8 @@ namespace Eta.Desktop
 
         private void BtnQuickAddCustomerReceipt_Click(object sender, RoutedEventArgs e)
         {
-            string suggestedCode = $"CUST-{(_db.Customers.Count() + 1):D3}";
+            var lastNo = _db.Customers.Select(c => c.RowCode).AsEnumerable().Select(code => int.TryParse(code?.Replace("CUST-", ""), out var n) ? n : 0).DefaultIfEmpty().Max();
+            string suggestedCode = $"CUST-{lastNo + 1:D3}";
             var dlg = new Eta.Desktop.UI.CustomerDialog(null, suggestedCode);
             dlg.Owner = this;
             if (dlg.ShowDialog() == true && dlg.CustomerResult != null)
