@@ -61,7 +61,7 @@ public class TokenSigningTests : IClassFixture<SoftHsmToken>
         using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
         store.Open(OpenFlags.ReadWrite);
         X509Certificate2 old;
-        while (true) // the expired certificate, listed before the current one
+        for (int tries = 1; ; tries++) // the expired certificate, listed before the current one (the store keeps no fixed order)
         {
             using var key = RSA.Create(2048);
             var req = new CertificateRequest("CN=ETA Test Taxpayer, O=Test Co, C=EG", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
@@ -71,7 +71,7 @@ public class TokenSigningTests : IClassFixture<SoftHsmToken>
             old = X509CertificateLoader.LoadPkcs12(withKey.Export(X509ContentType.Pkcs12), null, X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
             store.Add(old);
             var order = store.Certificates.Select(c => c.Thumbprint).ToList();
-            if (order.IndexOf(old.Thumbprint) < order.IndexOf(_token.Certificate.Thumbprint)) break;
+            if (tries == 50 || order.IndexOf(old.Thumbprint) < order.IndexOf(_token.Certificate.Thumbprint)) break;
             store.Remove(old);
             old.Dispose();
         }
