@@ -18,7 +18,7 @@ public partial class App : Application
     {
         if (AntiTamperGuard.IsDebuggerDetected())
         {
-            ZenneLia.Show(
+            AppMessageBox.Show(
                 "تم رصد محاولة تنقيح أو فحص غير مصرح به للذاكرة. تم إيقاف التشغيل لحماية بيانات المنظومة.",
                 "حماية Aspect Shield",
                 MessageBoxButton.OK,
@@ -29,7 +29,7 @@ public partial class App : Application
         }
 
         base.DispatcherUnhandledException += (sender, args) => {
-            ZenneLia.Show(
+            AppMessageBox.Show(
                 "خطأ أثناء تشغيل المنظومة:\n\n" + args.Exception.Message + "\n\n" + args.Exception.StackTrace,
                 "تنبيه نظام Aspect",
                 MessageBoxButton.OK,
@@ -40,7 +40,7 @@ public partial class App : Application
 
         AppDomain.CurrentDomain.UnhandledException += (sender, args) => {
             if (args.ExceptionObject is Exception ex) {
-                ZenneLia.Show(
+                AppMessageBox.Show(
                     "خطأ حرج:\n\n" + ex.Message,
                     "تنبيه نظام Aspect",
                     MessageBoxButton.OK,
@@ -105,7 +105,7 @@ public partial class App : Application
         }
         catch (Exception ex)
         {
-            ZenneLia.Show(
+            AppMessageBox.Show(
                 "خطأ أثناء إعداد قاعدة البيانات في بدء التشغيل:\n" + ex.Message,
                 "تنبيه بدء التشغيل",
                 MessageBoxButton.OK,

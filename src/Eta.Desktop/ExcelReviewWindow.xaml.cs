@@ -53,13 +53,13 @@ namespace Eta.Desktop
         {
             if (_validCount == 0)
             {
-                ZenneLia.Show("لا توجد بنود صالحة للاستيراد. يرجى مراجعة الأخطاء في ملف الإكسيل وتصحيحها.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show("لا توجد بنود صالحة للاستيراد. يرجى مراجعة الأخطاء في ملف الإكسيل وتصحيحها.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
             if (_invalidCount > 0)
             {
-                var result = ZenneLia.Show(
+                var result = AppMessageBox.Show(
                     $"يحتوي الملف على {_invalidCount} بند غير صالح سيتم تخطيها واستيراد {_validCount} بند صالح فقط.\nهل تريد المتابعة؟",
                     "تأكيد الاستيراد",
                     MessageBoxButton.YesNo,

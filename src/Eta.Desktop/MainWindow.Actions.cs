@@ -19,13 +19,13 @@ namespace Eta.Desktop
         {
             if (!CheckAndApplyLicenseState(false))
             {
-                ZenneLia.Show("لا يمكن إرسال الفاتورة: ترخيص المنظومة موقوف أو غير مفعّل على هذا الجهاز.", "تنبيه أمني", MessageBoxButton.OK, MessageBoxImage.Error);
+                AppMessageBox.Show("لا يمكن إرسال الفاتورة: ترخيص المنظومة موقوف أو غير مفعّل على هذا الجهاز.", "تنبيه أمني", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
 
             if (!_currentInvoiceLines.Any())
             {
-                ZenneLia.Show("يرجى إضافة بنود للفاتورة قبل الإرسال.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show("يرجى إضافة بنود للفاتورة قبل الإرسال.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
@@ -33,7 +33,7 @@ namespace Eta.Desktop
             var validation = _validator.ValidateInvoice(_lastConstructedDoc);
             if (!validation.IsValid)
             {
-                ZenneLia.Show(string.Join("\n", validation.Errors), "أخطاء في الفاتورة", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show(string.Join("\n", validation.Errors), "أخطاء في الفاتورة", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
@@ -41,7 +41,7 @@ namespace Eta.Desktop
             var branch = _db.Branches.FirstOrDefault();
             if (branch == null || string.IsNullOrWhiteSpace(branch.ClientId) || string.IsNullOrWhiteSpace(branch.ClientSecret))
             {
-                ZenneLia.Show("يرجى ضبط بيانات الـ Client ID والـ Client Secret في شاشة الإعدادات أولاً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show("يرجى ضبط بيانات الـ Client ID والـ Client Secret في شاشة الإعدادات أولاً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
@@ -53,7 +53,7 @@ namespace Eta.Desktop
                 {
                     if (string.IsNullOrWhiteSpace(branch.TokenPin))
                     {
-                        var res = ZenneLia.Show("التوقيع الإلكتروني التلقائي مفعل، لكن الرقم السري للتوكن (Token PIN) غير مسجل في إعدادات الشركة.\n\nهل ترغب في محاولة إرسال الفاتورة بدون توقيع؟ (قد ترفضها مصلحة الضرائب)", "تنبيه التوقيع الإلكتروني", MessageBoxButton.YesNo, MessageBoxImage.Warning);
+                        var res = AppMessageBox.Show("التوقيع الإلكتروني التلقائي مفعل، لكن الرقم السري للتوكن (Token PIN) غير مسجل في إعدادات الشركة.\n\nهل ترغب في محاولة إرسال الفاتورة بدون توقيع؟ (قد ترفضها مصلحة الضرائب)", "تنبيه التوقيع الإلكتروني", MessageBoxButton.YesNo, MessageBoxImage.Warning);
                         if (res != MessageBoxResult.Yes) return;
                     }
                     else
@@ -72,7 +72,7 @@ namespace Eta.Desktop
                         catch (Exception ex)
                         {
                             var translatedError = EtaErrorTranslator.Translate(ex.Message);
-                            var res = ZenneLia.Show($"تعذر التوقيع التلقائي للفاتورة عبر فلاشة التوكن:\n{translatedError}\n\nتأكد من تركيب فلاشة التوكن وصحة رمز الـ PIN.\n\nهل ترغب مع ذلك في محاولة إرسال الفاتورة بدون توقيع؟", "خطأ في التوقيع الإلكتروني بالتوكن", MessageBoxButton.YesNo, MessageBoxImage.Warning);
+                            var res = AppMessageBox.Show($"تعذر التوقيع التلقائي للفاتورة عبر فلاشة التوكن:\n{translatedError}\n\nتأكد من تركيب فلاشة التوكن وصحة رمز الـ PIN.\n\nهل ترغب مع ذلك في محاولة إرسال الفاتورة بدون توقيع؟", "خطأ في التوقيع الإلكتروني بالتوكن", MessageBoxButton.YesNo, MessageBoxImage.Warning);
                             if (res != MessageBoxResult.Yes) return;
                         }
                     }
@@ -147,7 +147,7 @@ namespace Eta.Desktop
                     RefreshSentInvoicesList();
                     UpdateDashboardStats();
 
-                    ZenneLia.Show($"تم رفض الفاتورة من قبل منظومة مصلحة الضرائب المصرية:\n\n{detailedError}\n\nتم حفظ الفاتورة بحالة (Rejected) وتسجيل تفاصيل الرفض في سجل الإرسال (Logs).", "رفض من مصلحة الضرائب", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    AppMessageBox.Show($"تم رفض الفاتورة من قبل منظومة مصلحة الضرائب المصرية:\n\n{detailedError}\n\nتم حفظ الفاتورة بحالة (Rejected) وتسجيل تفاصيل الرفض في سجل الإرسال (Logs).", "رفض من مصلحة الضرائب", MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
                 }
 
@@ -192,7 +192,7 @@ namespace Eta.Desktop
                 _db.TransmissionLogs.Add(submittedLogEntry);
                 await _db.SaveChangesAsync();
 
-                if (ZenneLia.Show($"تم إرسال الفاتورة بنجاح إلى مصلحة الضرائب المصرية!\nمعرّف المستند (UUID):\n{finalUuid}\n\nهل ترغب في طباعة الفاتورة الضريبية الآن؟", "نجاح الإرسال", MessageBoxButton.YesNo, MessageBoxImage.Information) == MessageBoxResult.Yes)
+                if (AppMessageBox.Show($"تم إرسال الفاتورة بنجاح إلى مصلحة الضرائب المصرية!\nمعرّف المستند (UUID):\n{finalUuid}\n\nهل ترغب في طباعة الفاتورة الضريبية الآن؟", "نجاح الإرسال", MessageBoxButton.YesNo, MessageBoxImage.Information) == MessageBoxResult.Yes)
                 {
                     try
                     {
@@ -200,7 +200,7 @@ namespace Eta.Desktop
                     }
                     catch (Exception printEx)
                     {
-                        ZenneLia.Show("خطأ أثناء إعداد الطباعة:\n" + EtaErrorTranslator.Translate(printEx.Message), "خطأ طباعة", MessageBoxButton.OK, MessageBoxImage.Error);
+                        AppMessageBox.Show("خطأ أثناء إعداد الطباعة:\n" + EtaErrorTranslator.Translate(printEx.Message), "خطأ طباعة", MessageBoxButton.OK, MessageBoxImage.Error);
                     }
                 }
 
@@ -240,7 +240,7 @@ namespace Eta.Desktop
                     foreach (var entry in _db.ChangeTracker.Entries().Where(en => en.State == EntityState.Added).ToList()) entry.State = EntityState.Detached;
                 }
 
-                ZenneLia.Show($"تعذر إرسال الفاتورة:\n{translatedError}", "خطأ في الإرسال", MessageBoxButton.OK, MessageBoxImage.Error);
+                AppMessageBox.Show($"تعذر إرسال الفاتورة:\n{translatedError}", "خطأ في الإرسال", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
             {

@@ -24,31 +24,31 @@ namespace Eta.Desktop
         {
             if (!CheckAndApplyLicenseState(false))
             {
-                ZenneLia.Show("لا يمكن الإرسال: ترخيص المنظومة موقوف أو غير مفعّل على هذا الجهاز.", "تنبيه أمني", MessageBoxButton.OK, MessageBoxImage.Error);
+                AppMessageBox.Show("لا يمكن الإرسال: ترخيص المنظومة موقوف أو غير مفعّل على هذا الجهاز.", "تنبيه أمني", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
             var selectedInvoices = _bulkInvoices.Where(x => x.IsSelected && x.IsValid && x.EtaStatus != "Accepted").ToList();
             if (!selectedInvoices.Any())
             {
-                ZenneLia.Show("يرجى تحديد فاتورة صالحة واحدة على الأقل للإرسال إلى مصلحة الضرائب.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show("يرجى تحديد فاتورة صالحة واحدة على الأقل للإرسال إلى مصلحة الضرائب.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
             var activeBranch = _db.Branches.FirstOrDefault();
             if (activeBranch == null || string.IsNullOrWhiteSpace(activeBranch.ClientId) || string.IsNullOrWhiteSpace(activeBranch.ClientSecret))
             {
-                ZenneLia.Show("يرجى ضبط بيانات الـ Client ID والـ Client Secret في شاشة الإعدادات أولاً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show("يرجى ضبط بيانات الـ Client ID والـ Client Secret في شاشة الإعدادات أولاً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
             bool autoSign = ChkAutoSignBulkInvoices?.IsChecked == true || activeBranch.AutoSignInvoiceOnSend;
             if (autoSign && string.IsNullOrWhiteSpace(activeBranch.TokenPin))
             {
-                if (ZenneLia.Show("التوقيع الإلكتروني التلقائي مفعل، لكن الرقم السري للتوكن (Token PIN) غير مسجل في إعدادات الشركة.\n\nهل ترغب في محاولة إرسال الفواتير بدون توقيع؟ (قد ترفضها مصلحة الضرائب)", "تنبيه التوقيع الإلكتروني", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
+                if (AppMessageBox.Show("التوقيع الإلكتروني التلقائي مفعل، لكن الرقم السري للتوكن (Token PIN) غير مسجل في إعدادات الشركة.\n\nهل ترغب في محاولة إرسال الفواتير بدون توقيع؟ (قد ترفضها مصلحة الضرائب)", "تنبيه التوقيع الإلكتروني", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
                     return;
             }
 
-            if (ZenneLia.Show($"سيتم الآن إرسال عدد ({selectedInvoices.Count}) فاتورة صالحة إلى منظومة مصلحة الضرائب المصرية ({activeBranch.EnvironmentType}).\n\nهل أنت متأكد من المتابعة؟", 
+            if (AppMessageBox.Show($"سيتم الآن إرسال عدد ({selectedInvoices.Count}) فاتورة صالحة إلى منظومة مصلحة الضرائب المصرية ({activeBranch.EnvironmentType}).\n\nهل أنت متأكد من المتابعة؟", 
                 "تأكيد الإرسال لمصلحة الضرائب", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
                 return;
 
@@ -285,7 +285,7 @@ namespace Eta.Desktop
                 RefreshBulkInvoicesGrid();
                 UpdateBulkStats();
 
-                ZenneLia.Show(
+                AppMessageBox.Show(
                     $"اكتملت عملية الإرسال المجمع إلى مصلحة الضرائب:\n\n" +
                     $"✅ فواتير مقبولة بنجاح: {successCount}\n" +
                     $"❌ فواتير مرفوضة أو تعذر إرسالها: {rejectedCount}\n\n" +
@@ -296,7 +296,7 @@ namespace Eta.Desktop
             }
             catch (Exception ex)
             {
-                ZenneLia.Show($"تعذر الاتصال بمصلحة الضرائب:\n{Eta.Core.Validation.EtaErrorTranslator.Translate(ex.Message)}", "خطأ في الاتصال", MessageBoxButton.OK, MessageBoxImage.Error);
+                AppMessageBox.Show($"تعذر الاتصال بمصلحة الضرائب:\n{Eta.Core.Validation.EtaErrorTranslator.Translate(ex.Message)}", "خطأ في الاتصال", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
             {

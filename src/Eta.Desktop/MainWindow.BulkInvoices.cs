@@ -19,7 +19,7 @@ public partial class MainWindow
     {
         if (!CheckAndApplyLicenseState(false))
         {
-            ZenneLia.Show("لا يمكن الاستيراد: ترخيص المنظومة موقوف أو غير مفعّل على هذا الجهاز.", "تنبيه أمني", MessageBoxButton.OK, MessageBoxImage.Error);
+            AppMessageBox.Show("لا يمكن الاستيراد: ترخيص المنظومة موقوف أو غير مفعّل على هذا الجهاز.", "تنبيه أمني", MessageBoxButton.OK, MessageBoxImage.Error);
             return;
         }
 
@@ -41,7 +41,7 @@ public partial class MainWindow
 
             if (result.ValidInvoicesCount == 0 && result.InvalidInvoicesCount == 0)
             {
-                ZenneLia.Show(result.GlobalWarnings.Any() ? string.Join("\n", result.GlobalWarnings) : "الملف المختار فارغ أو لا يحتوي على صفوف بيانات فواتير صالحة.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show(result.GlobalWarnings.Any() ? string.Join("\n", result.GlobalWarnings) : "الملف المختار فارغ أو لا يحتوي على صفوف بيانات فواتير صالحة.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
@@ -112,13 +112,13 @@ public partial class MainWindow
                     successMsg += $"\n(تم تخطي {skippedDuplicates} فاتورة لأن رقمها الداخلي مسجل بالفعل مسبقاً لمنع الازدواجية).";
                 }
 
-                ZenneLia.Show(successMsg, "تم الاستيراد بنجاح", MessageBoxButton.OK, MessageBoxImage.Information);
+                AppMessageBox.Show(successMsg, "تم الاستيراد بنجاح", MessageBoxButton.OK, MessageBoxImage.Information);
             }
         }
         catch (Exception ex)
         {
             Mouse.OverrideCursor = null;
-            ZenneLia.Show($"حدث خطأ أثناء معالجة ملف الإكسيل:\n{Eta.Core.Validation.EtaErrorTranslator.Translate(ex.Message)}", "خطأ في الاستيراد", MessageBoxButton.OK, MessageBoxImage.Error);
+            AppMessageBox.Show($"حدث خطأ أثناء معالجة ملف الإكسيل:\n{Eta.Core.Validation.EtaErrorTranslator.Translate(ex.Message)}", "خطأ في الاستيراد", MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 
@@ -126,7 +126,7 @@ public partial class MainWindow
     {
         if (!CheckAndApplyLicenseState(false))
         {
-            ZenneLia.Show("لا يمكن الاستيراد: ترخيص المنظومة موقوف أو غير مفعّل على هذا الجهاز.", "تنبيه أمني", MessageBoxButton.OK, MessageBoxImage.Error);
+            AppMessageBox.Show("لا يمكن الاستيراد: ترخيص المنظومة موقوف أو غير مفعّل على هذا الجهاز.", "تنبيه أمني", MessageBoxButton.OK, MessageBoxImage.Error);
             return;
         }
 
@@ -148,7 +148,7 @@ public partial class MainWindow
 
             if (result.AllItems.Count == 0)
             {
-                ZenneLia.Show(result.GlobalWarnings.Any() ? string.Join("\n", result.GlobalWarnings) : "الملف المختار فارغ أو لا يحتوي على صفوف بيانات فواتير صالحة.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show(result.GlobalWarnings.Any() ? string.Join("\n", result.GlobalWarnings) : "الملف المختار فارغ أو لا يحتوي على صفوف بيانات فواتير صالحة.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
@@ -169,7 +169,7 @@ public partial class MainWindow
 
             if (result.InvalidInvoicesCount > 0)
             {
-                ZenneLia.Show($"تم استيراد {result.AllItems.Count} فاتورة.\n" +
+                AppMessageBox.Show($"تم استيراد {result.AllItems.Count} فاتورة.\n" +
                     $"✅ فواتير صالحة: {result.ValidInvoicesCount}\n" +
                     $"❌ فواتير بها أخطاء: {result.InvalidInvoicesCount}\n\n" +
                     "تم تمييز الفواتير التي تحتوي على أخطاء باللون الأحمر. " +
@@ -178,14 +178,14 @@ public partial class MainWindow
             }
             else
             {
-                ZenneLia.Show($"تم استيراد وفحص {result.ValidInvoicesCount} فاتورة بنجاح وجميعها مطابقة لاشتراطات مصلحة الضرائب المصرية وجاهزة للإرسال!",
+                AppMessageBox.Show($"تم استيراد وفحص {result.ValidInvoicesCount} فاتورة بنجاح وجميعها مطابقة لاشتراطات مصلحة الضرائب المصرية وجاهزة للإرسال!",
                     "تم الفحص بنجاح", MessageBoxButton.OK, MessageBoxImage.Information);
             }
         }
         catch (Exception ex)
         {
             Mouse.OverrideCursor = null;
-            ZenneLia.Show($"حدث خطأ أثناء قراءة ملف الإكسيل:\n{Eta.Core.Validation.EtaErrorTranslator.Translate(ex.Message)}",
+            AppMessageBox.Show($"حدث خطأ أثناء قراءة ملف الإكسيل:\n{Eta.Core.Validation.EtaErrorTranslator.Translate(ex.Message)}",
                 "خطأ في القراءة", MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
@@ -282,7 +282,7 @@ public partial class MainWindow
     {
         if (row.EtaStatus == "Accepted")
         {
-            ZenneLia.Show("تم قبول هذه الفاتورة بالفعل لدى مصلحة الضرائب ولا يمكن تعديلها.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Information);
+            AppMessageBox.Show("تم قبول هذه الفاتورة بالفعل لدى مصلحة الضرائب ولا يمكن تعديلها.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
 
@@ -324,7 +324,7 @@ public partial class MainWindow
     {
         if (!_bulkInvoices.Any()) return;
 
-        var result = ZenneLia.Show("هل أنت متأكد من مسح جميع الفواتير من هذه القائمة؟",
+        var result = AppMessageBox.Show("هل أنت متأكد من مسح جميع الفواتير من هذه القائمة؟",
             "تأكيد المسح", MessageBoxButton.YesNo, MessageBoxImage.Question);
 
         if (result == MessageBoxResult.Yes)
@@ -339,7 +339,7 @@ public partial class MainWindow
     {
         if (!_bulkInvoices.Any())
         {
-            ZenneLia.Show("لا توجد فواتير في القائمة لتصديرها.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Information);
+            AppMessageBox.Show("لا توجد فواتير في القائمة لتصديرها.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
 
@@ -376,7 +376,7 @@ public partial class MainWindow
 
                 _bulkExcelService.ExportSubmissionResults(saveFileDialog.FileName, exportData);
 
-                var result = ZenneLia.Show($"تم تصدير التقرير بنجاح إلى:\n{saveFileDialog.FileName}\n\nهل ترغب في فتح الملف الآن؟",
+                var result = AppMessageBox.Show($"تم تصدير التقرير بنجاح إلى:\n{saveFileDialog.FileName}\n\nهل ترغب في فتح الملف الآن؟",
                     "تم التصدير", MessageBoxButton.YesNo, MessageBoxImage.Information);
 
                 if (result == MessageBoxResult.Yes)
@@ -387,7 +387,7 @@ public partial class MainWindow
             }
             catch (Exception ex)
             {
-                ZenneLia.Show($"تعذر التصدير: {Eta.Core.Validation.EtaErrorTranslator.Translate(ex.Message)}",
+                AppMessageBox.Show($"تعذر التصدير: {Eta.Core.Validation.EtaErrorTranslator.Translate(ex.Message)}",
                     "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }

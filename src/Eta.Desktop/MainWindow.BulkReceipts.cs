@@ -30,7 +30,7 @@ public partial class MainWindow
             {
                 _bulkReceiptExcelService.GenerateBulkReceiptTemplate(saveFileDialog.FileName);
 
-                var result = ZenneLia.Show($"تم تنزيل نموذج الإيصالات الإلكترونية المعتمد بنجاح في:\n{saveFileDialog.FileName}\n\nهل ترغب في فتح الملف الآن لتعبئته؟",
+                var result = AppMessageBox.Show($"تم تنزيل نموذج الإيصالات الإلكترونية المعتمد بنجاح في:\n{saveFileDialog.FileName}\n\nهل ترغب في فتح الملف الآن لتعبئته؟",
                     "تم تنزيل النموذج", MessageBoxButton.YesNo, MessageBoxImage.Information);
 
                 if (result == MessageBoxResult.Yes)
@@ -41,7 +41,7 @@ public partial class MainWindow
             }
             catch (Exception ex)
             {
-                ZenneLia.Show($"تعذر حفظ النموذج: {Eta.Core.Validation.EtaErrorTranslator.Translate(ex.Message)}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+                AppMessageBox.Show($"تعذر حفظ النموذج: {Eta.Core.Validation.EtaErrorTranslator.Translate(ex.Message)}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
     }
@@ -50,7 +50,7 @@ public partial class MainWindow
     {
         if (!CheckAndApplyLicenseState(false))
         {
-            ZenneLia.Show("لا يمكن الاستيراد: ترخيص المنظومة موقوف أو غير مفعّل على هذا الجهاز.", "تنبيه أمني", MessageBoxButton.OK, MessageBoxImage.Error);
+            AppMessageBox.Show("لا يمكن الاستيراد: ترخيص المنظومة موقوف أو غير مفعّل على هذا الجهاز.", "تنبيه أمني", MessageBoxButton.OK, MessageBoxImage.Error);
             return;
         }
 
@@ -73,7 +73,7 @@ public partial class MainWindow
 
             if (result.AllItems.Count == 0)
             {
-                ZenneLia.Show(result.GlobalWarnings.Any() ? string.Join("\n", result.GlobalWarnings) : "الملف المختار فارغ أو لا يحتوي على صفوف بيانات إيصالات صالحة.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show(result.GlobalWarnings.Any() ? string.Join("\n", result.GlobalWarnings) : "الملف المختار فارغ أو لا يحتوي على صفوف بيانات إيصالات صالحة.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
@@ -94,7 +94,7 @@ public partial class MainWindow
 
             if (result.InvalidReceiptsCount > 0)
             {
-                ZenneLia.Show($"تم استيراد {result.AllItems.Count} إيصال.\n" +
+                AppMessageBox.Show($"تم استيراد {result.AllItems.Count} إيصال.\n" +
                     $"✅ إيصالات صالحة: {result.ValidReceiptsCount}\n" +
                     $"❌ إيصالات بها أخطاء: {result.InvalidReceiptsCount}\n\n" +
                     "تم تمييز الإيصالات التي تحتوي على أخطاء باللون الأحمر. " +
@@ -103,14 +103,14 @@ public partial class MainWindow
             }
             else
             {
-                ZenneLia.Show($"تم استيراد وفحص {result.ValidReceiptsCount} إيصال بنجاح وجميعها مطابقة لاشتراطات مصلحة الضرائب وجاهزة للإرسال!",
+                AppMessageBox.Show($"تم استيراد وفحص {result.ValidReceiptsCount} إيصال بنجاح وجميعها مطابقة لاشتراطات مصلحة الضرائب وجاهزة للإرسال!",
                     "تم الفحص بنجاح", MessageBoxButton.OK, MessageBoxImage.Information);
             }
         }
         catch (Exception ex)
         {
             Mouse.OverrideCursor = null;
-            ZenneLia.Show($"حدث خطأ أثناء قراءة ملف الإكسيل:\n{Eta.Core.Validation.EtaErrorTranslator.Translate(ex.Message)}",
+            AppMessageBox.Show($"حدث خطأ أثناء قراءة ملف الإكسيل:\n{Eta.Core.Validation.EtaErrorTranslator.Translate(ex.Message)}",
                 "خطأ في القراءة", MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }

@@ -99,7 +99,7 @@ namespace Eta.Desktop
         {
             if (row.EtaStatus == "Accepted")
             {
-                Eta.Desktop.UI.ZenneLia.Show("تم قبول هذا الإيصال بالفعل لدى مصلحة الضرائب ولا يمكن تعديله.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Information);
+                Eta.Desktop.UI.AppMessageBox.Show("تم قبول هذا الإيصال بالفعل لدى مصلحة الضرائب ولا يمكن تعديله.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
             var initialErrors = string.IsNullOrWhiteSpace(row.ErrorMessages) 
@@ -127,7 +127,7 @@ namespace Eta.Desktop
         private void BtnClearBulkRecList_Click(object sender, RoutedEventArgs e)
         {
             if (!_bulkReceipts.Any()) return;
-            var res = Eta.Desktop.UI.ZenneLia.Show("هل أنت متأكد من مسح جميع الإيصالات من هذه القائمة؟", "تأكيد المسح", MessageBoxButton.YesNo, MessageBoxImage.Question);
+            var res = Eta.Desktop.UI.AppMessageBox.Show("هل أنت متأكد من مسح جميع الإيصالات من هذه القائمة؟", "تأكيد المسح", MessageBoxButton.YesNo, MessageBoxImage.Question);
             if (res == MessageBoxResult.Yes)
             {
                 _bulkReceipts.Clear();
@@ -139,7 +139,7 @@ namespace Eta.Desktop
         {
             if (!_bulkReceipts.Any())
             {
-                Eta.Desktop.UI.ZenneLia.Show("لا توجد إيصالات في القائمة لتصديرها.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Information);
+                Eta.Desktop.UI.AppMessageBox.Show("لا توجد إيصالات في القائمة لتصديرها.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
             var sfdlg = new Microsoft.Win32.SaveFileDialog
@@ -174,7 +174,7 @@ namespace Eta.Desktop
                         ErrorOrNotes = x.ErrorMessages
                     });
                     _bulkReceiptExcelService.ExportSubmissionResults(sfdlg.FileName, records);
-                    if (Eta.Desktop.UI.ZenneLia.Show(
+                    if (Eta.Desktop.UI.AppMessageBox.Show(
                         $"تم تصدير التقرير بنجاح إلى:\n{sfdlg.FileName}\n\nهل ترغب في فتح الملف الآن؟",
                         "تم التصدير",
                         MessageBoxButton.YesNo,
@@ -186,7 +186,7 @@ namespace Eta.Desktop
                 }
                 catch (Exception ex)
                 {
-                    Eta.Desktop.UI.ZenneLia.Show($"تعذر التصدير: {Eta.Core.Validation.EtaErrorTranslator.Translate(ex.Message)}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+                    Eta.Desktop.UI.AppMessageBox.Show($"تعذر التصدير: {Eta.Core.Validation.EtaErrorTranslator.Translate(ex.Message)}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
         }
@@ -194,13 +194,13 @@ namespace Eta.Desktop
         {
             if (!CheckAndApplyLicenseState(false))
             {
-                Eta.Desktop.UI.ZenneLia.Show("لا يمكن الإرسال: ترخيص المنظومة موقوف أو غير مفعّل على هذا الجهاز.", "تنبيه أمني", MessageBoxButton.OK, MessageBoxImage.Error);
+                Eta.Desktop.UI.AppMessageBox.Show("لا يمكن الإرسال: ترخيص المنظومة موقوف أو غير مفعّل على هذا الجهاز.", "تنبيه أمني", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
             var toSend = _bulkReceipts.Where(x => x.IsSelected && x.IsValid && x.EtaStatus != "Accepted").ToList();
             if (!toSend.Any())
             {
-                Eta.Desktop.UI.ZenneLia.Show("يرجى تحديد إيصال صالح واحد على الأقل للإرسال إلى مصلحة الضرائب.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                Eta.Desktop.UI.AppMessageBox.Show("يرجى تحديد إيصال صالح واحد على الأقل للإرسال إلى مصلحة الضرائب.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
             var branch = _db.Branches.FirstOrDefault();
@@ -214,10 +214,10 @@ namespace Eta.Desktop
             string osVersion = !string.IsNullOrWhiteSpace(selectedDev?.OsVersion) ? selectedDev.OsVersion : branch?.SystemVersion ?? "1.0";
             if (branch == null || string.IsNullOrWhiteSpace(clientId) || string.IsNullOrWhiteSpace(clientSecret))
             {
-                Eta.Desktop.UI.ZenneLia.Show("يرجى إدخال ClientId و ClientSecret الخاصة بنقطة البيع (POS) في الإعدادات أولاً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                Eta.Desktop.UI.AppMessageBox.Show("يرجى إدخال ClientId و ClientSecret الخاصة بنقطة البيع (POS) في الإعدادات أولاً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
-            if (Eta.Desktop.UI.ZenneLia.Show(
+            if (Eta.Desktop.UI.AppMessageBox.Show(
                 $"سيتم الآن تشفير التسلسل الزمني (UUID Chaining) وإرسال عدد ({toSend.Count}) إيصال صالح إلى منظومة الإيصال الإلكتروني ({branch.EnvironmentType}).\n\nهل أنت متأكد من المتابعة؟",
                 "تأكيد الإرسال لمصلحة الضرائب",
                 MessageBoxButton.YesNo,
@@ -398,7 +398,7 @@ namespace Eta.Desktop
                 UpdateDashboardStats();
                 RefreshBulkReceiptsGrid();
                 UpdateBulkReceiptStats();
-                Eta.Desktop.UI.ZenneLia.Show(
+                Eta.Desktop.UI.AppMessageBox.Show(
                     $"اكتملت عملية الإرسال المجمع للإيصالات إلى مصلحة الضرائب:\n\n" +
                     $"✅ إيصالات مقبولة بنجاح: {acceptedCount}\n" +
                     $"❌ إيصالات مرفوضة أو تعذر إرسالها: {rejectedCount}\n\n" +
@@ -409,7 +409,7 @@ namespace Eta.Desktop
             }
             catch (Exception ex)
             {
-                Eta.Desktop.UI.ZenneLia.Show($"تعذر الاتصال بمصلحة الضرائب:\n{Eta.Core.Validation.EtaErrorTranslator.Translate(ex.Message)}", "خطأ في الاتصال", MessageBoxButton.OK, MessageBoxImage.Error);
+                Eta.Desktop.UI.AppMessageBox.Show($"تعذر الاتصال بمصلحة الضرائب:\n{Eta.Core.Validation.EtaErrorTranslator.Translate(ex.Message)}", "خطأ في الاتصال", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
             {

@@ -44,16 +44,16 @@ public partial class MainWindow
                 }
 
                 UpdateErpQueueCount();
-                ZenneLia.Show($"{result.message}\nتمت إضافة {addedCount} فواتير جديدة إلى قائمة الإرسال بالمنظومة.", "سحب فواتير ERPNext", MessageBoxButton.OK, MessageBoxImage.Information);
+                AppMessageBox.Show($"{result.message}\nتمت إضافة {addedCount} فواتير جديدة إلى قائمة الإرسال بالمنظومة.", "سحب فواتير ERPNext", MessageBoxButton.OK, MessageBoxImage.Information);
             }
             else
             {
-                ZenneLia.Show(result.message, "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show(result.message, "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
         }
         catch (Exception ex)
         {
-            ZenneLia.Show($"خطأ أثناء استيراد فواتير ERPNext: {ex.Message}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+            AppMessageBox.Show($"خطأ أثناء استيراد فواتير ERPNext: {ex.Message}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
         }
         finally
         {
@@ -72,7 +72,7 @@ public partial class MainWindow
 
         if (string.IsNullOrWhiteSpace(server))
         {
-            ZenneLia.Show("يرجى إدخال اسم السيرفر (Server Name/Host).", "بيانات ناقصة", MessageBoxButton.OK, MessageBoxImage.Warning);
+            AppMessageBox.Show("يرجى إدخال اسم السيرفر (Server Name/Host).", "بيانات ناقصة", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
 
@@ -89,19 +89,19 @@ public partial class MainWindow
                 BadgeSqlStatus.Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0xDC, 0xFC, 0xE7)); // Light Green
                 TxtSqlStatus.Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0x16, 0x65, 0x34));
 
-                ZenneLia.Show(result.Message + "\n\nالاتصال نشط وجاهز لسحب الفواتير من قاعدة بيانات الـ ERP!", "نجاح الاتصال بـ SQL Server", MessageBoxButton.OK, MessageBoxImage.Information);
+                AppMessageBox.Show(result.Message + "\n\nالاتصال نشط وجاهز لسحب الفواتير من قاعدة بيانات الـ ERP!", "نجاح الاتصال بـ SQL Server", MessageBoxButton.OK, MessageBoxImage.Information);
             }
             else
             {
                 TxtSqlStatus.Text = "فشل الاتصال";
                 BadgeSqlStatus.Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0xFE, 0xF2, 0xF2)); // Light Red
                 TxtSqlStatus.Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0xDC, 0x26, 0x26));
-                ZenneLia.Show(result.Message, "فشل الاتصال بـ SQL Server", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show(result.Message, "فشل الاتصال بـ SQL Server", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
         }
         catch (Exception ex)
         {
-            ZenneLia.Show($"خطأ أثناء اختبار اتصال SQL Server: {ex.Message}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+            AppMessageBox.Show($"خطأ أثناء اختبار اتصال SQL Server: {ex.Message}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
         }
         finally
         {
@@ -122,7 +122,7 @@ public partial class MainWindow
 
         if (string.IsNullOrWhiteSpace(server) || string.IsNullOrWhiteSpace(headerQuery))
         {
-            ZenneLia.Show("يرجى التأكد من كتابة اسم السيرفر واستعلام جلب الفواتير (Header Query).", "بيانات ناقصة", MessageBoxButton.OK, MessageBoxImage.Warning);
+            AppMessageBox.Show("يرجى التأكد من كتابة اسم السيرفر واستعلام جلب الفواتير (Header Query).", "بيانات ناقصة", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
 
@@ -147,16 +147,16 @@ public partial class MainWindow
                 }
 
                 UpdateErpQueueCount();
-                ZenneLia.Show($"{result.Message}\nتمت إضافة {addedCount} فواتير جديدة إلى قائمة الفواتير المعلقة بالمنظومة.", "سحب فواتير SQL", MessageBoxButton.OK, MessageBoxImage.Information);
+                AppMessageBox.Show($"{result.Message}\nتمت إضافة {addedCount} فواتير جديدة إلى قائمة الفواتير المعلقة بالمنظومة.", "سحب فواتير SQL", MessageBoxButton.OK, MessageBoxImage.Information);
             }
             else
             {
-                ZenneLia.Show(result.Message, "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show(result.Message, "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
         }
         catch (Exception ex)
         {
-            ZenneLia.Show($"خطأ أثناء سحب الفواتير من SQL Server: {ex.Message}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+            AppMessageBox.Show($"خطأ أثناء سحب الفواتير من SQL Server: {ex.Message}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
         }
         finally
         {
@@ -192,7 +192,7 @@ public partial class MainWindow
                     TxtUpdateStatus.Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0xB4, 0x53, 0x09));
                     BtnApplyUpdate.IsEnabled = !string.IsNullOrWhiteSpace(result.DownloadUrl);
 
-                    ZenneLia.Show($"يتوفر إصدار جديد من منظومة Aspect (الإصدار {result.LatestVersion})!\n\nيمكنك الآن النقر على 'تنزيل وتثبيت التحديث' لتحديث المنظومة تلقائياً.", "تحديث جديد متاح", MessageBoxButton.OK, MessageBoxImage.Information);
+                    AppMessageBox.Show($"يتوفر إصدار جديد من منظومة Aspect (الإصدار {result.LatestVersion})!\n\nيمكنك الآن النقر على 'تنزيل وتثبيت التحديث' لتحديث المنظومة تلقائياً.", "تحديث جديد متاح", MessageBoxButton.OK, MessageBoxImage.Information);
                 }
                 else
                 {
@@ -201,18 +201,18 @@ public partial class MainWindow
                     TxtUpdateStatus.Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0x16, 0x65, 0x34));
                     BtnApplyUpdate.IsEnabled = false;
 
-                    ZenneLia.Show("أنت تعمل حالياً بأحدث إصدار معتمد من منظومة Aspect Enterprise Suite (v3.1.0).", "المنظومة محدثة", MessageBoxButton.OK, MessageBoxImage.Information);
+                    AppMessageBox.Show("أنت تعمل حالياً بأحدث إصدار معتمد من منظومة Aspect Enterprise Suite (v3.1.0).", "المنظومة محدثة", MessageBoxButton.OK, MessageBoxImage.Information);
                 }
             }
             else
             {
                 TxtUpdateNotes.Text = $"[ERROR] تعذر التحقق من التحديثات: {result.Message}";
-                ZenneLia.Show(result.Message ?? "تعذر التحقق من التحديثات السحابية.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show(result.Message ?? "تعذر التحقق من التحديثات السحابية.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
         }
         catch (Exception ex)
         {
-            ZenneLia.Show($"خطأ أثناء فحص التحديثات: {ex.Message}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+            AppMessageBox.Show($"خطأ أثناء فحص التحديثات: {ex.Message}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
         }
         finally
         {
@@ -225,11 +225,11 @@ public partial class MainWindow
     {
         if (_latestAvailableUpdate == null || string.IsNullOrWhiteSpace(_latestAvailableUpdate.DownloadUrl))
         {
-            ZenneLia.Show("لا يوجد تحديث جاهز للتحميل حالياً. يرجى فحص التحديثات أولاً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+            AppMessageBox.Show("لا يوجد تحديث جاهز للتحميل حالياً. يرجى فحص التحديثات أولاً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
 
-        var confirm = ZenneLia.Show($"هل ترغب في بدء تحميل حزمة التثبيت للإصدار {_latestAvailableUpdate.LatestVersion} وتحديث المنظومة الآن؟\n\nسيتم تشغيل معالج التثبيت تلقائياً بمجرد اكتمال التنزيل.",
+        var confirm = AppMessageBox.Show($"هل ترغب في بدء تحميل حزمة التثبيت للإصدار {_latestAvailableUpdate.LatestVersion} وتحديث المنظومة الآن؟\n\nسيتم تشغيل معالج التثبيت تلقائياً بمجرد اكتمال التنزيل.",
             "تأكيد تحديث المنظومة", MessageBoxButton.YesNo, MessageBoxImage.Question);
 
         if (confirm != MessageBoxResult.Yes) return;
@@ -257,7 +257,7 @@ public partial class MainWindow
             if (result.Success)
             {
                 TxtUpdateNotes.Text = $"[SUCCESS] تم تنزيل التحديث بنجاح وتشغيل معالج التثبيت من:\n{result.SavedPath}\nيرجى إتمام خطوات معالج التثبيت لتحديث المنظومة.";
-                var closeConfirm = ZenneLia.Show("تم إطلاق معالج التثبيت بنجاح.\n\nهل ترغب في إغلاق المنظومة الحالية الآن للسماح للمثبت باستبدال الملفات؟", "تشغيل معالج التثبيت", MessageBoxButton.YesNo, MessageBoxImage.Information);
+                var closeConfirm = AppMessageBox.Show("تم إطلاق معالج التثبيت بنجاح.\n\nهل ترغب في إغلاق المنظومة الحالية الآن للسماح للمثبت باستبدال الملفات؟", "تشغيل معالج التثبيت", MessageBoxButton.YesNo, MessageBoxImage.Information);
                 if (closeConfirm == MessageBoxResult.Yes)
                 {
                     System.Windows.Application.Current.Shutdown();
@@ -266,12 +266,12 @@ public partial class MainWindow
             else
             {
                 TxtUpdateNotes.Text = $"[ERROR] فشل التنزيل: {result.Message}";
-                ZenneLia.Show(result.Message, "فشل تحميل التحديث", MessageBoxButton.OK, MessageBoxImage.Error);
+                AppMessageBox.Show(result.Message, "فشل تحميل التحديث", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
         catch (Exception ex)
         {
-            ZenneLia.Show($"خطأ أثناء تنزيل التحديث: {ex.Message}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+            AppMessageBox.Show($"خطأ أثناء تنزيل التحديث: {ex.Message}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
         }
         finally
         {
@@ -330,7 +330,7 @@ public partial class MainWindow
             }
             catch (Exception ex)
             {
-                ZenneLia.Show($"تعذر تشغيل خادم التوقيع المحلي على المنفذ {port}:\n{ex.Message}", "خطأ تشغيل", MessageBoxButton.OK, MessageBoxImage.Error);
+                AppMessageBox.Show($"تعذر تشغيل خادم التوقيع المحلي على المنفذ {port}:\n{ex.Message}", "خطأ تشغيل", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
     }
@@ -377,7 +377,7 @@ public partial class MainWindow
             string path = TxtHotFolderPath.Text.Trim();
             if (string.IsNullOrWhiteSpace(path))
             {
-                ZenneLia.Show("يرجى تحديد مسار مجلد المراقبة أولاً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show("يرجى تحديد مسار مجلد المراقبة أولاً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
@@ -408,7 +408,7 @@ public partial class MainWindow
             }
             catch (Exception ex)
             {
-                ZenneLia.Show($"تعذر بدء مراقبة المجلد:\n{ex.Message}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+                AppMessageBox.Show($"تعذر بدء مراقبة المجلد:\n{ex.Message}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
     }

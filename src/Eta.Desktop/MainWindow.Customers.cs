@@ -115,7 +115,7 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            UI.ZenneLia.Show($"خطأ أثناء استرجاع قائمة العملاء: {ex.Message}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+            UI.AppMessageBox.Show($"خطأ أثناء استرجاع قائمة العملاء: {ex.Message}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 
@@ -135,7 +135,7 @@ public partial class MainWindow : Window
             _db.SaveChanges();
 
             RefreshCustomersList(newCust);
-            UI.ZenneLia.Show($"تمت إضافة العميل ({newCust.Name}) بنجاح إلى دليل العملاء.", "نجاح العملية", MessageBoxButton.OK, MessageBoxImage.Information);
+            UI.AppMessageBox.Show($"تمت إضافة العميل ({newCust.Name}) بنجاح إلى دليل العملاء.", "نجاح العملية", MessageBoxButton.OK, MessageBoxImage.Information);
         }
     }
 
@@ -162,7 +162,7 @@ public partial class MainWindow : Window
                 CmbCustomers.SelectedValue = newCust.Id;
             }
 
-            UI.ZenneLia.Show($"تمت إضافة العميل ({newCust.Name}) وتحديده تلقائياً للفاتورة الحالية.", "تمت الإضافة والتحديد", MessageBoxButton.OK, MessageBoxImage.Information);
+            UI.AppMessageBox.Show($"تمت إضافة العميل ({newCust.Name}) وتحديده تلقائياً للفاتورة الحالية.", "تمت الإضافة والتحديد", MessageBoxButton.OK, MessageBoxImage.Information);
         }
     }
 
@@ -170,7 +170,7 @@ public partial class MainWindow : Window
     {
         if (DgCustomers.SelectedItem is not Customer selected)
         {
-            UI.ZenneLia.Show("يرجى اختيار عميل من الجدول أولاً للقيام بتعديل بياناته.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+            UI.AppMessageBox.Show("يرجى اختيار عميل من الجدول أولاً للقيام بتعديل بياناته.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
 
@@ -183,7 +183,7 @@ public partial class MainWindow : Window
         {
             _db.SaveChanges();
             RefreshCustomersList(selected);
-            UI.ZenneLia.Show($"تم تحديث بيانات العميل ({selected.Name}) بنجاح.", "تم التحديث", MessageBoxButton.OK, MessageBoxImage.Information);
+            UI.AppMessageBox.Show($"تم تحديث بيانات العميل ({selected.Name}) بنجاح.", "تم التحديث", MessageBoxButton.OK, MessageBoxImage.Information);
         }
     }
 
@@ -199,14 +199,14 @@ public partial class MainWindow : Window
     {
         if (DgCustomers.SelectedItem is not Customer selected)
         {
-            UI.ZenneLia.Show("يرجى اختيار العميل المراد حذفه من الجدول.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+            UI.AppMessageBox.Show("يرجى اختيار العميل المراد حذفه من الجدول.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
 
         var usedInDocs = _db.Documents.Count(d => d.ReceiverName == selected.Name || d.ReceiverId == selected.RegistrationNumber);
         if (usedInDocs > 0)
         {
-            if (UI.ZenneLia.Show($"⚠️ تنبيه هام:\nالعميل ({selected.Name}) مسجل له عدد ({usedInDocs}) فاتورة سابقة في المنظومة.\n\nهل أنت متأكد من رغبتك في حذفه من دليل العملاء؟\n(لن تتأثر الفواتير المصدرة السابقة ولكن لن يظهر هذا العميل في القوائم الجديدة).", 
+            if (UI.AppMessageBox.Show($"⚠️ تنبيه هام:\nالعميل ({selected.Name}) مسجل له عدد ({usedInDocs}) فاتورة سابقة في المنظومة.\n\nهل أنت متأكد من رغبتك في حذفه من دليل العملاء؟\n(لن تتأثر الفواتير المصدرة السابقة ولكن لن يظهر هذا العميل في القوائم الجديدة).", 
                 "تأكيد حذف العميل", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
             {
                 return;
@@ -214,7 +214,7 @@ public partial class MainWindow : Window
         }
         else
         {
-            if (UI.ZenneLia.Show($"هل أنت متأكد من رغبتك في حذف العميل ({selected.Name}) من دليل العملاء نهائياً؟",
+            if (UI.AppMessageBox.Show($"هل أنت متأكد من رغبتك في حذف العميل ({selected.Name}) من دليل العملاء نهائياً؟",
                 "تأكيد حذف العميل", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
             {
                 return;
@@ -224,7 +224,7 @@ public partial class MainWindow : Window
         _db.Customers.Remove(selected);
         _db.SaveChanges();
         RefreshCustomersList();
-        UI.ZenneLia.Show($"تم حذف العميل ({selected.Name}) بنجاح.", "تم الحذف", MessageBoxButton.OK, MessageBoxImage.Information);
+        UI.AppMessageBox.Show($"تم حذف العميل ({selected.Name}) بنجاح.", "تم الحذف", MessageBoxButton.OK, MessageBoxImage.Information);
     }
 
     private void TxtCustomerSearch_TextChanged(object sender, TextChangedEventArgs e)
@@ -246,7 +246,7 @@ public partial class MainWindow : Window
             var customerList = DgCustomers.ItemsSource as IEnumerable<Customer> ?? _db.Customers.ToList();
             if (!customerList.Any())
             {
-                UI.ZenneLia.Show("لا توجد بيانات عملاء لتصديرها.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Information);
+                UI.AppMessageBox.Show("لا توجد بيانات عملاء لتصديرها.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
 
@@ -269,12 +269,12 @@ public partial class MainWindow : Window
                 }
 
                 System.IO.File.WriteAllText(saveDialog.FileName, sb.ToString(), System.Text.Encoding.UTF8);
-                UI.ZenneLia.Show("تم تصدير قائمة العملاء بنجاح!", "تصدير البيانات", MessageBoxButton.OK, MessageBoxImage.Information);
+                UI.AppMessageBox.Show("تم تصدير قائمة العملاء بنجاح!", "تصدير البيانات", MessageBoxButton.OK, MessageBoxImage.Information);
             }
         }
         catch (Exception ex)
         {
-            UI.ZenneLia.Show("تعذر تصدير بيانات العملاء: " + ex.Message, "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+            UI.AppMessageBox.Show("تعذر تصدير بيانات العملاء: " + ex.Message, "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 
@@ -348,7 +348,7 @@ public partial class MainWindow : Window
         string key = TxtLicenseKey.Text.Trim();
         if (string.IsNullOrWhiteSpace(key))
         {
-            UI.ZenneLia.Show("يرجى إدخال مفتاح الترخيص.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+            UI.AppMessageBox.Show("يرجى إدخال مفتاح الترخيص.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
 
@@ -362,7 +362,7 @@ public partial class MainWindow : Window
             message += "\n\nتم استيراد إعدادات الربط الضريبي السحابية بنجاح:\n" + syncReport;
         }
 
-        UI.ZenneLia.Show(message, success ? "نجاح التفعيل" : "خطأ في التفعيل", 
+        UI.AppMessageBox.Show(message, success ? "نجاح التفعيل" : "خطأ في التفعيل", 
             MessageBoxButton.OK, success ? MessageBoxImage.Information : MessageBoxImage.Error);
 
         if (CheckAndApplyLicenseState())
@@ -376,7 +376,7 @@ public partial class MainWindow : Window
         var license = _db.Licenses.FirstOrDefault(l => l.IsActive && !l.IsRevoked);
         if (license == null || string.IsNullOrWhiteSpace(license.LicenseKey))
         {
-            UI.ZenneLia.Show("لم يتم العثور على ترخيص نشط مفعل على هذا الجهاز. يرجى تفعيل البرنامج أولاً.", 
+            UI.AppMessageBox.Show("لم يتم العثور على ترخيص نشط مفعل على هذا الجهاز. يرجى تفعيل البرنامج أولاً.", 
                 "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
@@ -391,19 +391,19 @@ public partial class MainWindow : Window
 
             if (!success || config == null)
             {
-                UI.ZenneLia.Show(message, "فشل المزامنة السحابية", MessageBoxButton.OK, MessageBoxImage.Error);
+                UI.AppMessageBox.Show(message, "فشل المزامنة السحابية", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
 
             string report;
             ApplyCloudEtaConfig(config, out report);
-            UI.ZenneLia.Show("تم بنجاح جلب واستيراد إعدادات الربط الضريبي من خادم Aspect السحابي!\n\nتفاصيل البيانات المستوردة:\n" + report, 
+            UI.AppMessageBox.Show("تم بنجاح جلب واستيراد إعدادات الربط الضريبي من خادم Aspect السحابي!\n\nتفاصيل البيانات المستوردة:\n" + report, 
                 "نجاح المزامنة السحابية", MessageBoxButton.OK, MessageBoxImage.Information);
         }
         catch (Exception ex)
         {
             Mouse.OverrideCursor = null;
-            UI.ZenneLia.Show("حدث خطأ أثناء الاتصال بالخادم: " + ex.Message, "خطأ في الاتصال", MessageBoxButton.OK, MessageBoxImage.Error);
+            UI.AppMessageBox.Show("حدث خطأ أثناء الاتصال بالخادم: " + ex.Message, "خطأ في الاتصال", MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 }

@@ -24,7 +24,7 @@ namespace Eta.Desktop
         {
             if (!_currentInvoiceLines.Any())
             {
-                ZenneLia.Show("يرجى إضافة بنود للفاتورة أولاً لمعاينتها وطباعتها، أو اختيار فاتورة مسجلة من سجل المعاملات.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show("يرجى إضافة بنود للفاتورة أولاً لمعاينتها وطباعتها، أو اختيار فاتورة مسجلة من سجل المعاملات.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
@@ -37,12 +37,12 @@ namespace Eta.Desktop
                 bool success = _printService.PrintInvoice(_lastConstructedDoc!, companyBranch);
                 if (success)
                 {
-                    ZenneLia.Show("تم إرسال الفاتورة الضريبية إلى أمر الطباعة بنجاح.", "طباعة", MessageBoxButton.OK, MessageBoxImage.Information);
+                    AppMessageBox.Show("تم إرسال الفاتورة الضريبية إلى أمر الطباعة بنجاح.", "طباعة", MessageBoxButton.OK, MessageBoxImage.Information);
                 }
             }
             catch (Exception ex)
             {
-                ZenneLia.Show("خطأ أثناء إعداد الطباعة:\n" + Eta.Core.Validation.EtaErrorTranslator.Translate(ex.Message), "خطأ طباعة", MessageBoxButton.OK, MessageBoxImage.Error);
+                AppMessageBox.Show("خطأ أثناء إعداد الطباعة:\n" + Eta.Core.Validation.EtaErrorTranslator.Translate(ex.Message), "خطأ طباعة", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -50,20 +50,20 @@ namespace Eta.Desktop
         {
             if (!CheckAndApplyLicenseState(false))
             {
-                ZenneLia.Show("لا يمكن التوقيع الإلكتروني: ترخيص المنظومة موقوف أو غير مفعّل على هذا الجهاز.", "تنبيه أمني", MessageBoxButton.OK, MessageBoxImage.Error);
+                AppMessageBox.Show("لا يمكن التوقيع الإلكتروني: ترخيص المنظومة موقوف أو غير مفعّل على هذا الجهاز.", "تنبيه أمني", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
 
             if (!_currentInvoiceLines.Any())
             {
-                ZenneLia.Show("يرجى إضافة بنود للفاتورة أولاً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show("يرجى إضافة بنود للفاتورة أولاً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
             var branch = _db.Branches.FirstOrDefault();
             if (branch == null || string.IsNullOrWhiteSpace(branch.TokenPin))
             {
-                ZenneLia.Show("يرجى إدخال الرقم السري للتوكن (PIN) في شاشة الإعدادات أولاً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show("يرجى إدخال الرقم السري للتوكن (PIN) في شاشة الإعدادات أولاً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
@@ -79,11 +79,11 @@ namespace Eta.Desktop
                     Value = _signedInvoiceBase64
                 }};
                 
-                ZenneLia.Show("تم التوقيع الإلكتروني بنجاح عبر الفلاشة (USB Token)!", "نجاح", MessageBoxButton.OK, MessageBoxImage.Information);
+                AppMessageBox.Show("تم التوقيع الإلكتروني بنجاح عبر الفلاشة (USB Token)!", "نجاح", MessageBoxButton.OK, MessageBoxImage.Information);
             }
             catch (Exception ex)
             {
-                ZenneLia.Show("خطأ أثناء التوقيع:\n" + Eta.Core.Validation.EtaErrorTranslator.Translate(ex.Message), "خطأ في التوقيع", MessageBoxButton.OK, MessageBoxImage.Error);
+                AppMessageBox.Show("خطأ أثناء التوقيع:\n" + Eta.Core.Validation.EtaErrorTranslator.Translate(ex.Message), "خطأ في التوقيع", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -159,7 +159,7 @@ namespace Eta.Desktop
                 {
                     CmbReceiptCustomers.SelectedValue = newCust.Id;
                 }
-                ZenneLia.Show($"تمت إضافة العميل ({newCust.Name}) وتحديده تلقائياً للإيصال الحالي.", "تمت الإضافة والتحديد", MessageBoxButton.OK, MessageBoxImage.Information);
+                AppMessageBox.Show($"تمت إضافة العميل ({newCust.Name}) وتحديده تلقائياً للإيصال الحالي.", "تمت الإضافة والتحديد", MessageBoxButton.OK, MessageBoxImage.Information);
             }
         }
 
@@ -491,11 +491,11 @@ namespace Eta.Desktop
                 try
                 {
                     _excelTemplateService.GenerateReceiptTemplate(sfd.FileName);
-                    ZenneLia.Show($"تم تنزيل النموذج المعتمد للإيصالات في:\n{sfd.FileName}\n\nيمكنك ملء البنود ثم استخدام زر 'استيراد أصناف من إكسيل'.", "تم التنزيل", MessageBoxButton.OK, MessageBoxImage.Information);
+                    AppMessageBox.Show($"تم تنزيل النموذج المعتمد للإيصالات في:\n{sfd.FileName}\n\nيمكنك ملء البنود ثم استخدام زر 'استيراد أصناف من إكسيل'.", "تم التنزيل", MessageBoxButton.OK, MessageBoxImage.Information);
                 }
                 catch (Exception ex)
                 {
-                    ZenneLia.Show($"تعذر حفظ النموذج: {Eta.Core.Validation.EtaErrorTranslator.Translate(ex.Message)}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+                    AppMessageBox.Show($"تعذر حفظ النموذج: {Eta.Core.Validation.EtaErrorTranslator.Translate(ex.Message)}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
         }

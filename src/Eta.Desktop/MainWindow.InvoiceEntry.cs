@@ -49,7 +49,7 @@ namespace Eta.Desktop
             }
             catch (Exception ex)
             {
-                ZenneLia.Show($"خطأ أثناء البحث في قائمة الأصناف: {EtaErrorTranslator.Translate(ex.Message)}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+                AppMessageBox.Show($"خطأ أثناء البحث في قائمة الأصناف: {EtaErrorTranslator.Translate(ex.Message)}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -151,7 +151,7 @@ namespace Eta.Desktop
             var selectedProd = CmbInvoiceProducts.SelectedItem as Product;
             if (selectedProd == null)
             {
-                ZenneLia.Show("يرجى اختيار صنف أولاً من القائمة.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show("يرجى اختيار صنف أولاً من القائمة.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
@@ -200,7 +200,7 @@ namespace Eta.Desktop
             double totalPriceLine = qty * unitPrice;
             if (discount > totalPriceLine)
             {
-                ZenneLia.Show("قيمة الخصم لا يمكن أن تتجاوز إجمالي سعر البند.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show("قيمة الخصم لا يمكن أن تتجاوز إجمالي سعر البند.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
@@ -337,11 +337,11 @@ namespace Eta.Desktop
                 try
                 {
                     _excelTemplateService.GenerateInvoiceTemplate(saveFileDialog.FileName);
-                    ZenneLia.Show($"تم تنزيل النموذج المعتمد بنجاح في:\n{saveFileDialog.FileName}\n\nيمكنك ملء البنود ثم استخدام زر 'استيراد بنود من إكسيل'.", "تم التنزيل", MessageBoxButton.OK, MessageBoxImage.Information);
+                    AppMessageBox.Show($"تم تنزيل النموذج المعتمد بنجاح في:\n{saveFileDialog.FileName}\n\nيمكنك ملء البنود ثم استخدام زر 'استيراد بنود من إكسيل'.", "تم التنزيل", MessageBoxButton.OK, MessageBoxImage.Information);
                 }
                 catch (Exception ex)
                 {
-                    ZenneLia.Show($"تعذر حفظ النموذج: {EtaErrorTranslator.Translate(ex.Message)}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+                    AppMessageBox.Show($"تعذر حفظ النموذج: {EtaErrorTranslator.Translate(ex.Message)}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
         }
@@ -361,7 +361,7 @@ namespace Eta.Desktop
                     var importResult = _excelImportService.ImportInvoiceLines(openFileDialog.FileName);
                     if (importResult.TotalRows == 0)
                     {
-                        ZenneLia.Show("الملف المختار فارغ أو لا يحتوي على بنود في الجدول.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                        AppMessageBox.Show("الملف المختار فارغ أو لا يحتوي على بنود في الجدول.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                         return;
                     }
 
@@ -375,12 +375,12 @@ namespace Eta.Desktop
                             importedCount++;
                         }
                         RecalculateInvoiceTotals();
-                        ZenneLia.Show($"تم استيراد {importedCount} بند بنجاح وإضافتها للفاتورة الحالية!", "نجاح الاستيراد", MessageBoxButton.OK, MessageBoxImage.Information);
+                        AppMessageBox.Show($"تم استيراد {importedCount} بند بنجاح وإضافتها للفاتورة الحالية!", "نجاح الاستيراد", MessageBoxButton.OK, MessageBoxImage.Information);
                     }
                 }
                 catch (Exception ex)
                 {
-                    ZenneLia.Show($"خطأ أثناء قراءة ملف الإكسيل:\n{EtaErrorTranslator.Translate(ex.Message)}", "خطأ في الاستيراد", MessageBoxButton.OK, MessageBoxImage.Error);
+                    AppMessageBox.Show($"خطأ أثناء قراءة ملف الإكسيل:\n{EtaErrorTranslator.Translate(ex.Message)}", "خطأ في الاستيراد", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
         }
@@ -390,7 +390,7 @@ namespace Eta.Desktop
         {
             if (!_currentInvoiceLines.Any())
             {
-                ZenneLia.Show("يرجى إضافة بنود للفاتورة قبل الحفظ كمسودة.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show("يرجى إضافة بنود للفاتورة قبل الحفظ كمسودة.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
@@ -421,7 +421,7 @@ namespace Eta.Desktop
                 _db.Documents.Add(dbDoc);
                 await _db.SaveChangesAsync();
 
-                ZenneLia.Show($"تم حفظ الفاتورة ({_lastConstructedDoc.InternalId}) كمسودة معلقة بنجاح!\nيمكنك إرسالها لاحقاً بشكل فردي أو جماعي (Bulk Send).", "تم الحفظ كمسودة", MessageBoxButton.OK, MessageBoxImage.Information);
+                AppMessageBox.Show($"تم حفظ الفاتورة ({_lastConstructedDoc.InternalId}) كمسودة معلقة بنجاح!\nيمكنك إرسالها لاحقاً بشكل فردي أو جماعي (Bulk Send).", "تم الحفظ كمسودة", MessageBoxButton.OK, MessageBoxImage.Information);
 
                 _currentInvoiceLines.Clear();
                 TxtInvoiceInternalId.Text = $"INV-{DateTime.Now:yyyyMMddHHmmss}";
@@ -432,7 +432,7 @@ namespace Eta.Desktop
             }
             catch (Exception ex)
             {
-                ZenneLia.Show($"تعذر حفظ المسودة: {EtaErrorTranslator.Translate(ex.Message)}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+                AppMessageBox.Show($"تعذر حفظ المسودة: {EtaErrorTranslator.Translate(ex.Message)}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
     }

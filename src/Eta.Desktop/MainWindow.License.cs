@@ -153,23 +153,23 @@ public partial class MainWindow : Window
             {
                 LockOverlay.Visibility = Visibility.Visible;
                 TxtOverlayAlert.Text = "⚠️ " + message;
-                ZenneLia.Show(message, "تم إيقاف الترخيص عن بُعد", MessageBoxButton.OK, MessageBoxImage.Error);
+                AppMessageBox.Show(message, "تم إيقاف الترخيص عن بُعد", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             else
             {
-                ZenneLia.Show(message, isRemote ? "فحص نبضات سيرفر Aspect" : "فحص الترخيص المحلي", MessageBoxButton.OK, MessageBoxImage.Information);
+                AppMessageBox.Show(message, isRemote ? "فحص نبضات سيرفر Aspect" : "فحص الترخيص المحلي", MessageBoxButton.OK, MessageBoxImage.Information);
             }
         }
         catch (Exception ex)
         {
             Mouse.OverrideCursor = null;
-            ZenneLia.Show("خطأ أثناء فحص الترخيص: " + ex.Message, "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+            AppMessageBox.Show("خطأ أثناء فحص الترخيص: " + ex.Message, "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 
     private async void BtnResetLicenseLocal_Click(object sender, RoutedEventArgs e)
     {
-        var res = ZenneLia.Show(
+        var res = AppMessageBox.Show(
             "هل أنت متأكد من فك ارتباط الترخيص من هذا الجهاز؟\nسيتطلب البرنامج إعادة التفعيل بمفتاح صالح.",
             "تأكيد فك الارتباط", MessageBoxButton.YesNo, MessageBoxImage.Warning);
 
@@ -177,7 +177,7 @@ public partial class MainWindow : Window
         {
             await _licenseManager.ResetLocalLicenseAsync();
             CheckAndApplyLicenseState(false);
-            ZenneLia.Show("تم فك الترخيص من هذا الجهاز بنجاح.", "تم", MessageBoxButton.OK, MessageBoxImage.Information);
+            AppMessageBox.Show("تم فك الترخيص من هذا الجهاز بنجاح.", "تم", MessageBoxButton.OK, MessageBoxImage.Information);
         }
     }
 
@@ -205,7 +205,7 @@ public partial class MainWindow : Window
                 importSummary = "\n\nتم تهيئة واستيراد بيانات الشركة والربط الضريبي تلقائياً من خادم Aspect:\n" + sum;
             }
 
-            ZenneLia.Show("تم تفعيل المنظومة بنجاح وربطها بجهازك عبر سيرفر Aspect!" + importSummary, "تأكيد التفعيل", MessageBoxButton.OK, MessageBoxImage.Information);
+            AppMessageBox.Show("تم تفعيل المنظومة بنجاح وربطها بجهازك عبر سيرفر Aspect!" + importSummary, "تأكيد التفعيل", MessageBoxButton.OK, MessageBoxImage.Information);
             CheckAndApplyLicenseState(false);
             _heartbeatTimer.Start();
         }
@@ -227,13 +227,13 @@ public partial class MainWindow : Window
             var gateOk = CheckAndApplyLicenseState(false);
             if (isValid && gateOk)
             {
-                ZenneLia.Show("تم التحقق بنجاح من سيرفر Aspect! تم رفع الإيقاف والترخيص سارٍ.", "نجاح", MessageBoxButton.OK, MessageBoxImage.Information);
+                AppMessageBox.Show("تم التحقق بنجاح من سيرفر Aspect! تم رفع الإيقاف والترخيص سارٍ.", "نجاح", MessageBoxButton.OK, MessageBoxImage.Information);
                 _heartbeatTimer.Start();
             }
             else
             {
                 TxtOverlayAlert.Text = "⚠️ " + message;
-                ZenneLia.Show(message, "تنبيه الترخيص", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show(message, "تنبيه الترخيص", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
         }
         catch (Exception ex)
@@ -247,7 +247,7 @@ public partial class MainWindow : Window
     {
         var hwId = _fingerprintService.GetHardwareId();
         System.Windows.Clipboard.SetText(hwId);
-        ZenneLia.Show($"تم نسخ بصمة هذا الجهاز (Hardware Fingerprint) للحافظة بنجاح:\n\n{hwId}\n\nيمكنك إرسالها لمسؤول التراخيص لربط جهازك بالترخيص.", "نسخ البصمة", MessageBoxButton.OK, MessageBoxImage.Information);
+        AppMessageBox.Show($"تم نسخ بصمة هذا الجهاز (Hardware Fingerprint) للحافظة بنجاح:\n\n{hwId}\n\nيمكنك إرسالها لمسؤول التراخيص لربط جهازك بالترخيص.", "نسخ البصمة", MessageBoxButton.OK, MessageBoxImage.Information);
     }
 
     private bool IsCurrentSuperAdmin()
@@ -259,7 +259,7 @@ public partial class MainWindow : Window
     {
         if (!IsCurrentSuperAdmin())
         {
-            ZenneLia.Show("عذراً، قسم إعدادات الربط والترخيص محمي ومشفر ومخصص حصرياً لمدير النظام الأعلى (Super Admin).", "صلاحية غير كافية", MessageBoxButton.OK, MessageBoxImage.Warning);
+            AppMessageBox.Show("عذراً، قسم إعدادات الربط والترخيص محمي ومشفر ومخصص حصرياً لمدير النظام الأعلى (Super Admin).", "صلاحية غير كافية", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
         Nav_Click(NavSettings, new RoutedEventArgs());
@@ -296,12 +296,12 @@ public partial class MainWindow : Window
         {
             if (IsCurrentSuperAdmin())
             {
-                ZenneLia.Show("يرجى إدخال وتأكيد بيانات الربط (Client ID و Client Secret) في تبويب إعدادات المنظومة أولاً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show("يرجى إدخال وتأكيد بيانات الربط (Client ID و Client Secret) في تبويب إعدادات المنظومة أولاً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 Nav_Click(NavSettings, new RoutedEventArgs());
             }
             else
             {
-                ZenneLia.Show("لم يتم ضبط بيانات الربط بالضرائب بعد. يرجى مراجعة مدير النظام الأعلى (Super Admin) لضبط الإعدادات.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show("لم يتم ضبط بيانات الربط بالضرائب بعد. يرجى مراجعة مدير النظام الأعلى (Super Admin) لضبط الإعدادات.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
             return;
         }
@@ -317,7 +317,7 @@ public partial class MainWindow : Window
                 ClearAllDemoAndMockupData(false);
                 int syncedCount = await ImportCatalogFromEtaPortalAsync(branch, tokenRes.AccessToken, env);
 
-                ZenneLia.Show(
+                AppMessageBox.Show(
                     $"✅ تم الاتصال بنجاح مع بوابة مصلحة الضرائب المصرية ({branch.EnvironmentType})!\n\n" +
                     $"• صلاحية جلسة التوكن: {tokenRes.ExpiresIn} ثانية\n" +
                     $"• تم استرجاع ومزامنة: {syncedCount} صنفاً وكوداً مسجلاً مع نسب وضريبة كل صنف في دليل الأصناف المحلي.",
@@ -327,7 +327,7 @@ public partial class MainWindow : Window
         catch (Exception ex)
         {
             var translated = EtaErrorTranslator.Translate(ex.Message);
-            ZenneLia.Show("فشل الاتصال بمنظومة الضرائب المصرية:\n\n" + translated, "خطأ في الاتصال", MessageBoxButton.OK, MessageBoxImage.Error);
+            AppMessageBox.Show("فشل الاتصال بمنظومة الضرائب المصرية:\n\n" + translated, "خطأ في الاتصال", MessageBoxButton.OK, MessageBoxImage.Error);
         }
         finally
         {
@@ -339,7 +339,7 @@ public partial class MainWindow : Window
     {
         if (!IsCurrentSuperAdmin())
         {
-            ZenneLia.Show("عذراً، قسم إعدادات الربط والترخيص محمي ومشفر ومخصص حصرياً لمدير النظام الأعلى (Super Admin).", "صلاحية غير كافية", MessageBoxButton.OK, MessageBoxImage.Warning);
+            AppMessageBox.Show("عذراً، قسم إعدادات الربط والترخيص محمي ومشفر ومخصص حصرياً لمدير النظام الأعلى (Super Admin).", "صلاحية غير كافية", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
         Nav_Click(NavSettings, e);

@@ -29,11 +29,11 @@ namespace Eta.Desktop
                 var failedAll = _db.Receipts.Where(r => r.Status == "Failed" || r.Status == "Rejected" || r.Status == "Invalid").ToList();
                 if (!failedAll.Any())
                 {
-                    ZenneLia.Show("لا توجد إيصالات مرفوضة أو غير صالحة في السجلات المحلية لحذفها.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Information);
+                    AppMessageBox.Show("لا توجد إيصالات مرفوضة أو غير صالحة في السجلات المحلية لحذفها.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Information);
                     return;
                 }
 
-                var confirmAll = ZenneLia.Show(
+                var confirmAll = AppMessageBox.Show(
                     $"هل ترغب في حذف جميع الإيصالات المرفوضة وغير الصالحة من السجلات المحلية (العدد: {failedAll.Count} إيصال)؟\n\nتنبيه: لا يتم حذف أي إيصالات معتمدة (Valid).",
                     "تنظيف الإيصالات غير الصالحة", MessageBoxButton.YesNo, MessageBoxImage.Warning);
                 
@@ -44,7 +44,7 @@ namespace Eta.Desktop
 
                 RefreshSentReceiptsList();
                 UpdateDashboardStats();
-                ZenneLia.Show($"تم حذف {failedAll.Count} إيصال مرفوض بنجاح من قاعدة البيانات المحلية.", "تم الحذف", MessageBoxButton.OK, MessageBoxImage.Information);
+                AppMessageBox.Show($"تم حذف {failedAll.Count} إيصال مرفوض بنجاح من قاعدة البيانات المحلية.", "تم الحذف", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
 
@@ -54,7 +54,7 @@ namespace Eta.Desktop
 
             if (validSelected.Any())
             {
-                ZenneLia.Show(
+                AppMessageBox.Show(
                     "تحذير أمني وقانوني:\n" +
                     "يمنع منعاً باتاً حذف الإيصالات المعتمدة رسمياً (Valid) بموجب لوائح مصلحة الضرائب المصرية.\n\n" +
                     $"• عدد الإيصالات المعتمدة المحمية من الحذف: {validSelected.Count}\n" +
@@ -67,7 +67,7 @@ namespace Eta.Desktop
                 }
             }
 
-            var confirmSelected = ZenneLia.Show(
+            var confirmSelected = AppMessageBox.Show(
                 $"هل أنت متأكد من حذف {eligibleToDelete.Count} إيصال (مرفوض / غير صالح / مسودة) نهائياً من قاعدة البيانات المحلية؟",
                 "تأكيد حذف الإيصالات", MessageBoxButton.YesNo, MessageBoxImage.Warning);
 
@@ -78,12 +78,12 @@ namespace Eta.Desktop
 
             RefreshSentReceiptsList();
             UpdateDashboardStats();
-            ZenneLia.Show($"تم حذف {eligibleToDelete.Count} إيصال بنجاح.", "تم الحذف", MessageBoxButton.OK, MessageBoxImage.Information);
+            AppMessageBox.Show($"تم حذف {eligibleToDelete.Count} إيصال بنجاح.", "تم الحذف", MessageBoxButton.OK, MessageBoxImage.Information);
         } private async void BtnSendSelectedReceipts_Click(object sender, RoutedEventArgs e)
         {
             if (!CheckAndApplyLicenseState(false))
             {
-                ZenneLia.Show("لا يمكن الإرسال: ترخيص المنظومة موقوف أو غير مفعّل على هذا الجهاز.", "تنبيه أمني", MessageBoxButton.OK, MessageBoxImage.Error);
+                AppMessageBox.Show("لا يمكن الإرسال: ترخيص المنظومة موقوف أو غير مفعّل على هذا الجهاز.", "تنبيه أمني", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
 
@@ -92,12 +92,12 @@ namespace Eta.Desktop
             {
                 if (IsCurrentSuperAdmin())
                 {
-                    ZenneLia.Show("يرجى إدخال بيانات ربط نقاط البيع (ClientId & Secret POS) في الإعدادات أولاً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    AppMessageBox.Show("يرجى إدخال بيانات ربط نقاط البيع (ClientId & Secret POS) في الإعدادات أولاً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                     Nav_Click(NavSettings, new RoutedEventArgs());
                 }
                 else
                 {
-                    ZenneLia.Show("لم يتم ضبط بيانات ربط نقاط البيع (ClientId & Secret POS) بعد. يرجى مراجعة مدير النظام الأعلى (Super Admin) لضبط الإعدادات.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    AppMessageBox.Show("لم يتم ضبط بيانات ربط نقاط البيع (ClientId & Secret POS) بعد. يرجى مراجعة مدير النظام الأعلى (Super Admin) لضبط الإعدادات.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 }
                 return;
             }
@@ -109,7 +109,7 @@ namespace Eta.Desktop
             {
                 if (DgSentReceipts.SelectedItem is StoredReceipt singleSelected)
                 {
-                    var confirm = ZenneLia.Show($"لم تقم بتحديد مربعات الاختيار [✓].\nهل ترغب في إرسال إيصال الكاشير المحدد حالياً ({singleSelected.ReceiptNumber}) لمصلحة الضرائب؟", "تأكيد الإرسال", MessageBoxButton.YesNo, MessageBoxImage.Question);
+                    var confirm = AppMessageBox.Show($"لم تقم بتحديد مربعات الاختيار [✓].\nهل ترغب في إرسال إيصال الكاشير المحدد حالياً ({singleSelected.ReceiptNumber}) لمصلحة الضرائب؟", "تأكيد الإرسال", MessageBoxButton.YesNo, MessageBoxImage.Question);
                     if (confirm == MessageBoxResult.Yes)
                     {
                         singleSelected.IsSelected = true;
@@ -119,7 +119,7 @@ namespace Eta.Desktop
                 }
                 else
                 {
-                    ZenneLia.Show("يرجى تحديد إيصال واحد أو أكثر بالضغط على مربع الاختيار [✓] في الجدول لبدء الإرسال.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    AppMessageBox.Show("يرجى تحديد إيصال واحد أو أكثر بالضغط على مربع الاختيار [✓] في الجدول لبدء الإرسال.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
                 }
             }
@@ -127,11 +127,11 @@ namespace Eta.Desktop
             var readyReceipts = selectedReceipts.Where(r => r.Status != "Valid" && r.Status != "Submitted").ToList();
             if (!readyReceipts.Any())
             {
-                ZenneLia.Show("جميع الإيصالات المحددة مرسلة ومعتمدة مسبقاً لدى مصلحة الضرائب.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Information);
+                AppMessageBox.Show("جميع الإيصالات المحددة مرسلة ومعتمدة مسبقاً لدى مصلحة الضرائب.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
 
-            var confirmSend = ZenneLia.Show(
+            var confirmSend = AppMessageBox.Show(
                 $"أنت على وشك إرسال {readyReceipts.Count} إيصال كاشير إلى منظومة الإيصالات بمصلحة الضرائب.\nهل ترغب في المتابعة؟",
                 "تأكيد إرسال الإيصالات",
                 MessageBoxButton.YesNo,
@@ -300,11 +300,11 @@ namespace Eta.Desktop
 
                 RefreshSentReceiptsList();
                 UpdateDashboardStats();
-                ZenneLia.Show($"تم إرسال {successCount} إيصال كاشير بنجاح إلى منظومة الإيصالات بمصلحة الضرائب!", "نجاح الإرسال", MessageBoxButton.OK, MessageBoxImage.Information);
+                AppMessageBox.Show($"تم إرسال {successCount} إيصال كاشير بنجاح إلى منظومة الإيصالات بمصلحة الضرائب!", "نجاح الإرسال", MessageBoxButton.OK, MessageBoxImage.Information);
             }
             catch (Exception ex)
             {
-                ZenneLia.Show($"تعذر إرسال الإيصالات للمصلحة:\n{EtaErrorTranslator.Translate(ex.Message)}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+                AppMessageBox.Show($"تعذر إرسال الإيصالات للمصلحة:\n{EtaErrorTranslator.Translate(ex.Message)}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
             {
@@ -330,7 +330,7 @@ namespace Eta.Desktop
 
             if (selectedFromGrid == null)
             {
-                ZenneLia.Show("يرجى اختيار إيصال من الجدول لطباعته.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show("يرجى اختيار إيصال من الجدول لطباعته.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
@@ -389,7 +389,7 @@ namespace Eta.Desktop
             }
             catch (Exception ex)
             {
-                ZenneLia.Show($"خطأ أثناء طباعة الإيصال:\n{EtaErrorTranslator.Translate(ex.Message)}", "خطأ طباعة", MessageBoxButton.OK, MessageBoxImage.Error);
+                AppMessageBox.Show($"خطأ أثناء طباعة الإيصال:\n{EtaErrorTranslator.Translate(ex.Message)}", "خطأ طباعة", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
         private void BtnExportSentRecExcel_Click(object sender, RoutedEventArgs e)
@@ -397,7 +397,7 @@ namespace Eta.Desktop
             var activeReceiptsToExport = DgSentReceipts.ItemsSource as IEnumerable<StoredReceipt> ?? _db.Receipts.ToList();
             if (!activeReceiptsToExport.Any())
             {
-                ZenneLia.Show("لا توجد إيصالات متاحة للتصدير.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show("لا توجد إيصالات متاحة للتصدير.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
@@ -413,14 +413,14 @@ namespace Eta.Desktop
                 try
                 {
                     _reportService.ExportSentReceiptsToExcel(activeReceiptsToExport, saveDlg.FileName);
-                    if (ZenneLia.Show("تم تصدير إيصالات الكاشير إلى إكسيل بنجاح!\nهل ترغب في فتح الملف الآن؟", "نجاح التصدير", MessageBoxButton.YesNo, MessageBoxImage.Information) == MessageBoxResult.Yes)
+                    if (AppMessageBox.Show("تم تصدير إيصالات الكاشير إلى إكسيل بنجاح!\nهل ترغب في فتح الملف الآن؟", "نجاح التصدير", MessageBoxButton.YesNo, MessageBoxImage.Information) == MessageBoxResult.Yes)
                     {
                         System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(saveDlg.FileName) { UseShellExecute = true });
                     }
                 }
                 catch (Exception ex)
                 {
-                    ZenneLia.Show($"تعذر تصدير الملف: {ex.Message}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+                    AppMessageBox.Show($"تعذر تصدير الملف: {ex.Message}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
         }

@@ -38,7 +38,7 @@ namespace Eta.Desktop
                     var result = _excelImportService.ImportReceiptLines(openFileDialog.FileName);
                     if (result.TotalRows == 0)
                     {
-                        ZenneLia.Show("الملف المختار فارغ أو لا يحتوي على أصناف.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                        AppMessageBox.Show("الملف المختار فارغ أو لا يحتوي على أصناف.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                         return;
                     }
 
@@ -53,12 +53,12 @@ namespace Eta.Desktop
                         }
                         _lastConstructedReceipt = null;
                         UpdateReceiptSummary();
-                        ZenneLia.Show($"تم استيراد {acceptedCount} صنف بنجاح إلى الإيصال!", "نجاح الاستيراد", MessageBoxButton.OK, MessageBoxImage.Information);
+                        AppMessageBox.Show($"تم استيراد {acceptedCount} صنف بنجاح إلى الإيصال!", "نجاح الاستيراد", MessageBoxButton.OK, MessageBoxImage.Information);
                     }
                 }
                 catch (Exception ex)
                 {
-                    ZenneLia.Show("خطأ أثناء قراءة ملف الإكسيل:\n" + Eta.Core.Validation.EtaErrorTranslator.Translate(ex.Message), "خطأ في الاستيراد", MessageBoxButton.OK, MessageBoxImage.Error);
+                    AppMessageBox.Show("خطأ أثناء قراءة ملف الإكسيل:\n" + Eta.Core.Validation.EtaErrorTranslator.Translate(ex.Message), "خطأ في الاستيراد", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
         }
@@ -116,7 +116,7 @@ namespace Eta.Desktop
         {
             if (!_currentReceiptLines.Any())
             {
-                ZenneLia.Show("يرجى إضافة أصناف للإيصال قبل الحفظ.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show("يرجى إضافة أصناف للإيصال قبل الحفظ.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
@@ -154,7 +154,7 @@ namespace Eta.Desktop
                 RefreshSentReceiptsList();
                 UpdateDashboardStats();
 
-                var areYouSureMessageBox = ZenneLia.Show(
+                var areYouSureMessageBox = AppMessageBox.Show(
                     $"✅ تم حفظ مسودة الإيصال بنجاح!\n" +
                     $"الرقم الداخلي: {_lastConstructedReceipt.Header.ReceiptNumber}\n\n" +
                     $"هل ترغب في إرسال هذا الإيصال الآن إلى مصلحة الضرائب المصرية؟",
@@ -169,7 +169,7 @@ namespace Eta.Desktop
                 }
 
                 // Offer to clear the form for a new receipt
-                var clearForm = ZenneLia.Show(
+                var clearForm = AppMessageBox.Show(
                     "هل ترغب في فتح وتجهيز إيصال جديد الآن؟",
                     "إيصال جديد",
                     MessageBoxButton.YesNo, MessageBoxImage.Question);
@@ -178,7 +178,7 @@ namespace Eta.Desktop
             }
             catch (Exception ex)
             {
-                ZenneLia.Show("تعذر حفظ الإيصال: " + Eta.Core.Validation.EtaErrorTranslator.Translate(ex.Message), "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+                AppMessageBox.Show("تعذر حفظ الإيصال: " + Eta.Core.Validation.EtaErrorTranslator.Translate(ex.Message), "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -225,7 +225,7 @@ namespace Eta.Desktop
         {
             if (!_currentReceiptLines.Any())
             {
-                ZenneLia.Show("يرجى إضافة أصناف للإيصال أولاً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show("يرجى إضافة أصناف للإيصال أولاً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
@@ -241,7 +241,7 @@ namespace Eta.Desktop
 
             if (isReturn && string.IsNullOrWhiteSpace(originalUuid))
             {
-                ZenneLia.Show("⚠️ يرجى إدخال معرّف UUID للإيصال الأصلي المراد إرجاعه.",
+                AppMessageBox.Show("⚠️ يرجى إدخال معرّف UUID للإيصال الأصلي المراد إرجاعه.",
                     "بيانات المرتجع ناقصة", MessageBoxButton.OK, MessageBoxImage.Warning);
                 TxtReceiptOriginalUuid?.Focus();
                 return;
@@ -306,7 +306,7 @@ namespace Eta.Desktop
                 // إيصالات بقيمة >= 25,000 جنيه تتطلب رقماً قومياً صحيحاً للمشتري
                 if (buyer.Type == "P" && (string.IsNullOrWhiteSpace(buyer.Id) || buyer.Id.Length != 14 || buyer.Id.All(c => c == '0')))
                 {
-                    ZenneLia.Show(
+                    AppMessageBox.Show(
                         $"⚠️ تنبيه منظومة الإيصال الإلكتروني:\n" +
                         $"إجمالي الإيصال ({receiptTotal:N2} ج) يبلغ 25,000 جنيه أو أكثر.\n" +
                         $"وفقاً لتعليمات مصلحة الضرائب المصرية، يجب تسجيل الرقم القومي للمشتري (14 رقماً) بالضبط للإيصالات التي تبلغ 25,000 جنيه فأكثر لتفادي رفض الإيصال من المنظومة.\n\n" +
@@ -338,7 +338,7 @@ namespace Eta.Desktop
             var minimumAllowed = DateTime.UtcNow.AddHours(-24);
             if (utcTime < minimumAllowed)
             {
-                var messageBoxResult = ZenneLia.Show(
+                var messageBoxResult = AppMessageBox.Show(
                     $"⚠️ تنبيه توقيت مصلحة الضرائب المصرية:\n" +
                     $"تاريخ ووقت إصدار الإيصال ({issueDateTime:yyyy-MM-dd HH:mm}) يرجع لأكثر من 24 ساعة مضت.\n" +
                     $"وفقاً لتعليمات منظومة الإيصال الإلكتروني (ETA)، تقبل المنظومة فقط الإيصالات الصادرة خلال آخر 24 ساعة من لحظة الإرسال، وقد ترفض المنظومة هذا الإيصال.\n\n" +
@@ -361,7 +361,7 @@ namespace Eta.Desktop
             }
             else if (utcTime > DateTime.UtcNow.AddMinutes(5))
             {
-                ZenneLia.Show("⚠️ تاريخ ووقت إصدار الإيصال لا يمكن أن يكون مستقبلياً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show("⚠️ تاريخ ووقت إصدار الإيصال لا يمكن أن يكون مستقبلياً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
@@ -453,11 +453,11 @@ namespace Eta.Desktop
             {
                 bool success = _printService.PrintReceipt(_lastConstructedReceipt, branchInfo);
                 if (success)
-                    ZenneLia.Show("تم إرسال بون الإيصال 80mm إلى أمر الطباعة بنجاح.", "طباعة", MessageBoxButton.OK, MessageBoxImage.Information);
+                    AppMessageBox.Show("تم إرسال بون الإيصال 80mm إلى أمر الطباعة بنجاح.", "طباعة", MessageBoxButton.OK, MessageBoxImage.Information);
             }
             catch (Exception ex)
             {
-                ZenneLia.Show("خطأ أثناء طباعة الإيصال:\n" + Eta.Core.Validation.EtaErrorTranslator.Translate(ex.Message), "خطأ طباعة", MessageBoxButton.OK, MessageBoxImage.Error);
+                AppMessageBox.Show("خطأ أثناء طباعة الإيصال:\n" + Eta.Core.Validation.EtaErrorTranslator.Translate(ex.Message), "خطأ طباعة", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
     }

@@ -90,12 +90,12 @@ namespace Eta.Desktop
             {
                 if (IsCurrentSuperAdmin())
                 {
-                    Eta.Desktop.UI.ZenneLia.Show("يرجى إدخال بيانات الاعتماد (Client ID & Secret) في تبويب إعدادات الربط أولاً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    Eta.Desktop.UI.AppMessageBox.Show("يرجى إدخال بيانات الاعتماد (Client ID & Secret) في تبويب إعدادات الربط أولاً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                     Nav_Click(NavSettings, new RoutedEventArgs());
                 }
                 else
                 {
-                    Eta.Desktop.UI.ZenneLia.Show("لم يتم ضبط بيانات الاعتماد والربط بالضرائب (Client ID & Secret) بعد. يرجى مراجعة مدير النظام الأعلى (Super Admin) لضبط الإعدادات.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    Eta.Desktop.UI.AppMessageBox.Show("لم يتم ضبط بيانات الاعتماد والربط بالضرائب (Client ID & Secret) بعد. يرجى مراجعة مدير النظام الأعلى (Super Admin) لضبط الإعدادات.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 }
                 return;
             }
@@ -229,7 +229,7 @@ namespace Eta.Desktop
                 }
 
                 string dateRangeDesc = (fromDate.HasValue || toDate.HasValue) ? $"خلال الفترة المحددة ({fromDate:yyyy/MM/dd} إلى {toDate:yyyy/MM/dd})" : "لكافة الفترات السابقة";
-                Eta.Desktop.UI.ZenneLia.Show(
+                Eta.Desktop.UI.AppMessageBox.Show(
                     $"اكتملت مزامنة فواتير المشتريات المستلمة من مصلحة الضرائب المصرية {dateRangeDesc} بنجاح!\n\n" +
                     $"• إجمالي الفواتير المسترجعة من المصلحة: {totalFetched}\n" +
                     $"• عدد الفواتير الجديدة المضافة: {newCount}\n" +
@@ -239,7 +239,7 @@ namespace Eta.Desktop
             catch (Exception ex)
             {
                 var translated = Eta.Core.Validation.EtaErrorTranslator.Translate(ex.Message);
-                Eta.Desktop.UI.ZenneLia.Show("حدث خطأ أثناء الاتصال بمصلحة الضرائب لجلب فواتير المشتريات:\n\n" + translated, "خطأ في المزامنة", MessageBoxButton.OK, MessageBoxImage.Error);
+                Eta.Desktop.UI.AppMessageBox.Show("حدث خطأ أثناء الاتصال بمصلحة الضرائب لجلب فواتير المشتريات:\n\n" + translated, "خطأ في المزامنة", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
             {
@@ -256,7 +256,7 @@ namespace Eta.Desktop
 
             if (!list.Any())
             {
-                Eta.Desktop.UI.ZenneLia.Show("لا توجد فواتير مشتريات متاحة للتصدير.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                Eta.Desktop.UI.AppMessageBox.Show("لا توجد فواتير مشتريات متاحة للتصدير.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
@@ -272,7 +272,7 @@ namespace Eta.Desktop
                 try
                 {
                     _reportService.ExportReceivedInvoicesToExcel(list, saveFileDialog.FileName);
-                    var result = Eta.Desktop.UI.ZenneLia.Show($"تم تصدير فواتير المشتريات إلى إكسيل بنجاح!\nهل ترغب في فتح الملف الآن؟", "نجاح التصدير", MessageBoxButton.YesNo, MessageBoxImage.Information);
+                    var result = Eta.Desktop.UI.AppMessageBox.Show($"تم تصدير فواتير المشتريات إلى إكسيل بنجاح!\nهل ترغب في فتح الملف الآن؟", "نجاح التصدير", MessageBoxButton.YesNo, MessageBoxImage.Information);
                     if (result == MessageBoxResult.Yes)
                     {
                         System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(saveFileDialog.FileName) { UseShellExecute = true });
@@ -280,7 +280,7 @@ namespace Eta.Desktop
                 }
                 catch (Exception ex)
                 {
-                    Eta.Desktop.UI.ZenneLia.Show("تعذر تصدير الملف: " + ex.Message, "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+                    Eta.Desktop.UI.AppMessageBox.Show("تعذر تصدير الملف: " + ex.Message, "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
         }
@@ -290,7 +290,7 @@ namespace Eta.Desktop
             var selected = DgReceivedInvoices.SelectedItem as StoredReceivedDocument;
             if (selected == null)
             {
-                Eta.Desktop.UI.ZenneLia.Show("يرجى تحديد فاتورة مشتريات من الجدول أولاً للطباعة.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                Eta.Desktop.UI.AppMessageBox.Show("يرجى تحديد فاتورة مشتريات من الجدول أولاً للطباعة.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
@@ -305,11 +305,11 @@ namespace Eta.Desktop
             var selected = DgReceivedInvoices.SelectedItem as StoredReceivedDocument;
             if (selected == null)
             {
-                Eta.Desktop.UI.ZenneLia.Show("يرجى تحديد فاتورة مشتريات من الجدول أولاً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                Eta.Desktop.UI.AppMessageBox.Show("يرجى تحديد فاتورة مشتريات من الجدول أولاً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
-            Eta.Desktop.UI.ZenneLia.Show(
+            Eta.Desktop.UI.AppMessageBox.Show(
                 $"معلومات فاتورة المشتريات المستلمة من منظومة مصلحة الضرائب:\n\n" +
                 $"• معرّف الفاتورة (UUID): {selected.Uuid}\n" +
                 $"• الرقم الداخلي للمورد: {selected.InternalId}\n" +
@@ -332,13 +332,13 @@ namespace Eta.Desktop
             var selected = DgReceivedInvoices.SelectedItem as StoredReceivedDocument;
             if (selected == null)
             {
-                Eta.Desktop.UI.ZenneLia.Show("يرجى تحديد فاتورة مشتريات من الجدول لرفضها.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                Eta.Desktop.UI.AppMessageBox.Show("يرجى تحديد فاتورة مشتريات من الجدول لرفضها.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
             if (selected.Status == "Rejected")
             {
-                Eta.Desktop.UI.ZenneLia.Show("هذه الفاتورة تم رفضها بالفعل مسبقاً لدى مصلحة الضرائب.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Information);
+                Eta.Desktop.UI.AppMessageBox.Show("هذه الفاتورة تم رفضها بالفعل مسبقاً لدى مصلحة الضرائب.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
 
@@ -346,7 +346,7 @@ namespace Eta.Desktop
             var elapsed = DateTime.Now - selected.DateTimeIssued;
             if (elapsed.TotalHours > 72)
             {
-                var msgRes = Eta.Desktop.UI.ZenneLia.Show(
+                var msgRes = Eta.Desktop.UI.AppMessageBox.Show(
                     $"تنبيه قانوني:\nلقد مضى أكثر من 72 ساعة على إصدار هذه الفاتورة ({elapsed.TotalHours:F0} ساعة).\n" +
                     $"طبقاً لتعليمات مصلحة الضرائب المصرية، تنتهي المهلة القانونية لرفض المستند بعد 72 ساعة.\n" +
                     $"هل ترغب مع ذلك في محاولة إرسال طلب الرفض للمصلحة؟",
@@ -361,7 +361,7 @@ namespace Eta.Desktop
             var branch = _db.Branches.FirstOrDefault();
             if (branch == null || string.IsNullOrWhiteSpace(branch.ClientId))
             {
-                Eta.Desktop.UI.ZenneLia.Show("بيانات ربط المصلحة غير مكتملة في الإعدادات.", "خطأ", MessageBoxButton.OK, MessageBoxImage.Warning);
+                Eta.Desktop.UI.AppMessageBox.Show("بيانات ربط المصلحة غير مكتملة في الإعدادات.", "خطأ", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
@@ -379,12 +379,12 @@ namespace Eta.Desktop
                 await _db.SaveChangesAsync();
 
                 RefreshReceivedDocumentsList();
-                Eta.Desktop.UI.ZenneLia.Show($"تم تسجيل وإرسال رفض فاتورة المشتريات (UUID: {selected.Uuid}) رسمياً لدى مصلحة الضرائب المصرية بنجاح!", "تم الرفض", MessageBoxButton.OK, MessageBoxImage.Information);
+                Eta.Desktop.UI.AppMessageBox.Show($"تم تسجيل وإرسال رفض فاتورة المشتريات (UUID: {selected.Uuid}) رسمياً لدى مصلحة الضرائب المصرية بنجاح!", "تم الرفض", MessageBoxButton.OK, MessageBoxImage.Information);
             }
             catch (Exception ex)
             {
                 var translated = Eta.Core.Validation.EtaErrorTranslator.Translate(ex.Message);
-                Eta.Desktop.UI.ZenneLia.Show("فشل إرسال طلب الرفض للمصلحة:\n\n" + translated, "خطأ في الرفض", MessageBoxButton.OK, MessageBoxImage.Error);
+                Eta.Desktop.UI.AppMessageBox.Show("فشل إرسال طلب الرفض للمصلحة:\n\n" + translated, "خطأ في الرفض", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
             {

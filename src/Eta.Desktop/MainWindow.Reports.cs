@@ -72,7 +72,7 @@ namespace Eta.Desktop
                 try
                 {
                     _reportService.ExportVatReturnToExcel(_lastVatReturn, sfd.FileName);
-                    var res = ZenneLia.Show("تم تصدير إقرار ضريبة القيمة المضافة بنجاح!\nهل ترغب في فتح الملف الآن؟", "نجاح", MessageBoxButton.YesNo, MessageBoxImage.Information);
+                    var res = AppMessageBox.Show("تم تصدير إقرار ضريبة القيمة المضافة بنجاح!\nهل ترغب في فتح الملف الآن؟", "نجاح", MessageBoxButton.YesNo, MessageBoxImage.Information);
                     if (res == MessageBoxResult.Yes)
                     {
                         System.Diagnostics.Process.Start(new ProcessStartInfo(sfd.FileName) { UseShellExecute = true });
@@ -80,7 +80,7 @@ namespace Eta.Desktop
                 }
                 catch (Exception ex)
                 {
-                    ZenneLia.Show("تعذر تصدير الإقرار: " + ex.Message, "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+                    AppMessageBox.Show("تعذر تصدير الإقرار: " + ex.Message, "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
         }
@@ -128,7 +128,7 @@ namespace Eta.Desktop
                 try
                 {
                     _reportService.ExportWhtForm41ToExcel(_lastWht41, sfd.FileName);
-                    var res = ZenneLia.Show("تم تصدير بيان نموذج 41 ضرائب بنجاح!\nهل ترغب في فتح الملف الآن؟", "نجاح", MessageBoxButton.YesNo, MessageBoxImage.Information);
+                    var res = AppMessageBox.Show("تم تصدير بيان نموذج 41 ضرائب بنجاح!\nهل ترغب في فتح الملف الآن؟", "نجاح", MessageBoxButton.YesNo, MessageBoxImage.Information);
                     if (res == MessageBoxResult.Yes)
                     {
                         System.Diagnostics.Process.Start(new ProcessStartInfo(sfd.FileName) { UseShellExecute = true });
@@ -136,7 +136,7 @@ namespace Eta.Desktop
                 }
                 catch (Exception ex)
                 {
-                    ZenneLia.Show("تعذر تصدير النموذج: " + ex.Message, "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+                    AppMessageBox.Show("تعذر تصدير النموذج: " + ex.Message, "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
         }
@@ -180,7 +180,7 @@ namespace Eta.Desktop
                 try
                 {
                     _reportService.ExportSalesAnalyticsToExcel(_lastSalesAnalytics, sfd.FileName);
-                    var res = ZenneLia.Show("تم تصدير تحليل المبيعات والعملاء بنجاح!\nهل ترغب في فتح الملف الآن؟", "نجاح", MessageBoxButton.YesNo, MessageBoxImage.Information);
+                    var res = AppMessageBox.Show("تم تصدير تحليل المبيعات والعملاء بنجاح!\nهل ترغب في فتح الملف الآن؟", "نجاح", MessageBoxButton.YesNo, MessageBoxImage.Information);
                     if (res == MessageBoxResult.Yes)
                     {
                         System.Diagnostics.Process.Start(new ProcessStartInfo(sfd.FileName) { UseShellExecute = true });
@@ -188,7 +188,7 @@ namespace Eta.Desktop
                 }
                 catch (Exception ex)
                 {
-                    ZenneLia.Show("تعذر تصدير الملف: " + ex.Message, "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+                    AppMessageBox.Show("تعذر تصدير الملف: " + ex.Message, "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
         }
@@ -221,7 +221,7 @@ namespace Eta.Desktop
                 try
                 {
                     _reportService.ExportPurchasesAnalyticsToExcel(_lastPurchasesAnalytics, sfd.FileName);
-                    var res = ZenneLia.Show("تم تصدير تحليل المشتريات والموردين بنجاح!\nهل ترغب في فتح الملف الآن؟", "نجاح", MessageBoxButton.YesNo, MessageBoxImage.Information);
+                    var res = AppMessageBox.Show("تم تصدير تحليل المشتريات والموردين بنجاح!\nهل ترغب في فتح الملف الآن؟", "نجاح", MessageBoxButton.YesNo, MessageBoxImage.Information);
                     if (res == MessageBoxResult.Yes)
                     {
                         System.Diagnostics.Process.Start(new ProcessStartInfo(sfd.FileName) { UseShellExecute = true });
@@ -229,7 +229,7 @@ namespace Eta.Desktop
                 }
                 catch (Exception ex)
                 {
-                    ZenneLia.Show("تعذر تصدير الملف: " + ex.Message, "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+                    AppMessageBox.Show("تعذر تصدير الملف: " + ex.Message, "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
         }
@@ -266,7 +266,7 @@ namespace Eta.Desktop
                 try
                 {
                     _reportService.ExportPosDailyZToExcel(_lastPosDailyZ, sfd.FileName);
-                    var res = ZenneLia.Show("تم تصدير تقرير Z اليومي بنجاح!\nهل ترغب في فتح الملف الآن؟", "نجاح", MessageBoxButton.YesNo, MessageBoxImage.Information);
+                    var res = AppMessageBox.Show("تم تصدير تقرير Z اليومي بنجاح!\nهل ترغب في فتح الملف الآن؟", "نجاح", MessageBoxButton.YesNo, MessageBoxImage.Information);
                     if (res == MessageBoxResult.Yes)
                     {
                         System.Diagnostics.Process.Start(new ProcessStartInfo(sfd.FileName) { UseShellExecute = true });
@@ -274,7 +274,7 @@ namespace Eta.Desktop
                 }
                 catch (Exception ex)
                 {
-                    ZenneLia.Show("تعذر تصدير الملف: " + ex.Message, "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+                    AppMessageBox.Show("تعذر تصدير الملف: " + ex.Message, "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
         }
@@ -349,19 +349,19 @@ namespace Eta.Desktop
 
             if (!string.IsNullOrWhiteSpace(branch.ClientId) && !string.IsNullOrWhiteSpace(branch.ClientSecret))
             {
-                var res = ZenneLia.Show("تم حفظ إعدادات الشركة بنجاح!\n\nهل ترغب في فحص الاتصال بالمنظومة ومزامنة أكواد وأصناف وسلع شركتك المسجلة لدى مصلحة الضرائب الآن تلقائياً؟", "تأكيد المزامنة", MessageBoxButton.YesNo, MessageBoxImage.Question);
+                var res = AppMessageBox.Show("تم حفظ إعدادات الشركة بنجاح!\n\nهل ترغب في فحص الاتصال بالمنظومة ومزامنة أكواد وأصناف وسلع شركتك المسجلة لدى مصلحة الضرائب الآن تلقائياً؟", "تأكيد المزامنة", MessageBoxButton.YesNo, MessageBoxImage.Question);
                 if (res == MessageBoxResult.Yes)
                 {
                     await SyncProductsFromEtaAsync();
                 }
                 else
                 {
-                    ZenneLia.Show("تم حفظ إعدادات الشركة بنجاح!", "تأكيد", MessageBoxButton.OK, MessageBoxImage.Information);
+                    AppMessageBox.Show("تم حفظ إعدادات الشركة بنجاح!", "تأكيد", MessageBoxButton.OK, MessageBoxImage.Information);
                 }
             }
             else
             {
-                ZenneLia.Show("تم حفظ إعدادات الشركة بنجاح!", "تأكيد", MessageBoxButton.OK, MessageBoxImage.Information);
+                AppMessageBox.Show("تم حفظ إعدادات الشركة بنجاح!", "تأكيد", MessageBoxButton.OK, MessageBoxImage.Information);
             }
         }
 
@@ -388,12 +388,12 @@ namespace Eta.Desktop
             {
                 if (IsCurrentSuperAdmin())
                 {
-                    ZenneLia.Show("يرجى إدخال وتأكيد بيانات الربط (Client ID و Client Secret) في تبويب إعدادات المنظومة أولاً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    AppMessageBox.Show("يرجى إدخال وتأكيد بيانات الربط (Client ID و Client Secret) في تبويب إعدادات المنظومة أولاً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                     Nav_Click(NavSettings, new RoutedEventArgs());
                 }
                 else
                 {
-                    ZenneLia.Show("لم يتم ضبط بيانات الربط بالضرائب بعد. يرجى مراجعة مدير النظام الأعلى (Super Admin) لضبط الإعدادات.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    AppMessageBox.Show("لم يتم ضبط بيانات الربط بالضرائب بعد. يرجى مراجعة مدير النظام الأعلى (Super Admin) لضبط الإعدادات.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 }
                 return;
             }
@@ -408,7 +408,7 @@ namespace Eta.Desktop
 
                 int count = await ImportCatalogFromEtaPortalAsync(branch, tokenResp.AccessToken, env);
 
-                ZenneLia.Show(
+                AppMessageBox.Show(
                     $"✅ تمت مزامنة الأصناف والأكواد من منظومة الضرائب المصرية بنجاح!\n\n" +
                     $"• عدد الأصناف المحدثة/المضافة: {count}\n" +
                     $"• تم ربط وتحديث مسميات الأصناف، أكواد EGS/GS1، والضرائب الافتراضية المرتبطة بها.",
@@ -417,7 +417,7 @@ namespace Eta.Desktop
             catch (Exception ex)
             {
                 string translated = EtaErrorTranslator.Translate(ex.Message);
-                ZenneLia.Show("فشل جلب الأصناف من منظومة الضرائب المصرية:\n\n" + translated, "خطأ في المزامنة", MessageBoxButton.OK, MessageBoxImage.Error);
+                AppMessageBox.Show("فشل جلب الأصناف من منظومة الضرائب المصرية:\n\n" + translated, "خطأ في المزامنة", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
             {

@@ -32,7 +32,7 @@ namespace Eta.Desktop
             }
             if (selected == null)
             {
-                ZenneLia.Show("يرجى تحديد فاتورة من الجدول أولاً لإصدار إشعار دائن/مدين لها.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show("يرجى تحديد فاتورة من الجدول أولاً لإصدار إشعار دائن/مدين لها.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
@@ -74,7 +74,7 @@ namespace Eta.Desktop
             }
 
             string typeName = (docType == "C") ? "إشعار دائن (Credit Note)" : "إشعار مدين (Debit Note)";
-            ZenneLia.Show($"تم تجهيز بيانات {typeName} وربطه بالفاتورة الأصلية رقم ({selected.InternalId}) بنجاح.\n\nيرجى إضافة أو تعديل بنود المردودات المطلوبة ثم النقر على إرسال لمصلحة الضرائب.", "تم التجهيز", MessageBoxButton.OK, MessageBoxImage.Information);
+            AppMessageBox.Show($"تم تجهيز بيانات {typeName} وربطه بالفاتورة الأصلية رقم ({selected.InternalId}) بنجاح.\n\nيرجى إضافة أو تعديل بنود المردودات المطلوبة ثم النقر على إرسال لمصلحة الضرائب.", "تم التجهيز", MessageBoxButton.OK, MessageBoxImage.Information);
         }
 
         private void BtnOpenEtaOfficialPrint_Click(object sender, RoutedEventArgs e)
@@ -92,13 +92,13 @@ namespace Eta.Desktop
             }
             if (selected == null)
             {
-                ZenneLia.Show("يرجى اختيار فاتورة من الجدول لعرض النسخة الرسمية على بوابة الضرائب.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show("يرجى اختيار فاتورة من الجدول لعرض النسخة الرسمية على بوابة الضرائب.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
             if (string.IsNullOrWhiteSpace(selected.Uuid))
             {
-                ZenneLia.Show("هذه الفاتورة لا تحتوي على معرّف معتمد (UUID) من مصلحة الضرائب المصرية.\nيرجى إرسال الفاتورة للمصلحة أولاً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show("هذه الفاتورة لا تحتوي على معرّف معتمد (UUID) من مصلحة الضرائب المصرية.\nيرجى إرسال الفاتورة للمصلحة أولاً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
@@ -117,7 +117,7 @@ namespace Eta.Desktop
             }
             catch (Exception ex)
             {
-                ZenneLia.Show("تعذر فتح رابط النسخة الرسمية للمصلحة:\n" + ex.Message, "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+                AppMessageBox.Show("تعذر فتح رابط النسخة الرسمية للمصلحة:\n" + ex.Message, "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -144,11 +144,11 @@ namespace Eta.Desktop
 
                 if (!failedAll.Any())
                 {
-                    ZenneLia.Show("لا توجد فواتير مرفوضة أو غير صالحة في السجلات المحلية لحذفها.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Information);
+                    AppMessageBox.Show("لا توجد فواتير مرفوضة أو غير صالحة في السجلات المحلية لحذفها.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Information);
                     return;
                 }
 
-                var confirmAll = ZenneLia.Show($"هل ترغب في حذف جميع الفواتير المرفوضة وغير الصالحة من السجلات المحلية (العدد: {failedAll.Count} فاتورة)؟\n\nتنبيه: لا يتم حذف أي فواتير معتمدة (Valid).", "تنظيف الفواتير غير الصالحة", MessageBoxButton.YesNo, MessageBoxImage.Question);
+                var confirmAll = AppMessageBox.Show($"هل ترغب في حذف جميع الفواتير المرفوضة وغير الصالحة من السجلات المحلية (العدد: {failedAll.Count} فاتورة)؟\n\nتنبيه: لا يتم حذف أي فواتير معتمدة (Valid).", "تنظيف الفواتير غير الصالحة", MessageBoxButton.YesNo, MessageBoxImage.Question);
                 if (confirmAll != MessageBoxResult.Yes) return;
 
                 _db.Documents.RemoveRange(failedAll);
@@ -156,7 +156,7 @@ namespace Eta.Desktop
 
                 RefreshSentInvoicesList();
                 UpdateDashboardStats();
-                ZenneLia.Show($"تم حذف {failedAll.Count} فاتورة مرفوضة بنجاح من قاعدة البيانات المحلية.", "تم الحذف", MessageBoxButton.OK, MessageBoxImage.Information);
+                AppMessageBox.Show($"تم حذف {failedAll.Count} فاتورة مرفوضة بنجاح من قاعدة البيانات المحلية.", "تم الحذف", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
 
@@ -168,7 +168,7 @@ namespace Eta.Desktop
             // If there are valid items among the selection, we prevent deleting those
             if (validSelected.Any())
             {
-                ZenneLia.Show($"تحذير أمني وقانوني:\n" +
+                AppMessageBox.Show($"تحذير أمني وقانوني:\n" +
                     $"يمنع منعاً باتاً حذف الفواتير المعتمدة رسمياً (Valid) بموجب قانون الإجراءات الضريبية الموحد رقم 206 لسنة 2020.\n\n" +
                     $"• عدد الفواتير المعتمدة المحمية من الحذف: {validSelected.Count}\n" +
                     (eligibleToDelete.Any() ? $"• يمكنك فقط حذف الفواتير المرفوضة/غير الصالحة المتبقية ({eligibleToDelete.Count})." : "• يرجى تقديم طلب إلغاء رسمي للفاتورة المعتمدة خلال مهلة 72 ساعة بدلاً من الحذف."),
@@ -180,7 +180,7 @@ namespace Eta.Desktop
                 }
             }
 
-            var confirm = ZenneLia.Show($"هل أنت متأكد من حذف {eligibleToDelete.Count} فاتورة (مرفوضة / غير صالحة / مسودة) نهائياً من قاعدة البيانات المحلية؟\n\nيتيح لك ذلك تصحيح أخطاء التكويد والبيانات وإعادة استيرادها أو إرسالها.", "تأكيد حذف الفواتير", MessageBoxButton.YesNo, MessageBoxImage.Question);
+            var confirm = AppMessageBox.Show($"هل أنت متأكد من حذف {eligibleToDelete.Count} فاتورة (مرفوضة / غير صالحة / مسودة) نهائياً من قاعدة البيانات المحلية؟\n\nيتيح لك ذلك تصحيح أخطاء التكويد والبيانات وإعادة استيرادها أو إرسالها.", "تأكيد حذف الفواتير", MessageBoxButton.YesNo, MessageBoxImage.Question);
             if (confirm != MessageBoxResult.Yes) return;
 
             _db.Documents.RemoveRange(eligibleToDelete);
@@ -188,14 +188,14 @@ namespace Eta.Desktop
 
             RefreshSentInvoicesList();
             UpdateDashboardStats();
-            ZenneLia.Show($"تم حذف {eligibleToDelete.Count} فاتورة بنجاح.", "تم الحذف", MessageBoxButton.OK, MessageBoxImage.Information);
+            AppMessageBox.Show($"تم حذف {eligibleToDelete.Count} فاتورة بنجاح.", "تم الحذف", MessageBoxButton.OK, MessageBoxImage.Information);
         }
 
         private void BtnShowTransmissionLogs_Click(object sender, RoutedEventArgs e)
         {
             if (!IsCurrentSuperAdmin())
             {
-                ZenneLia.Show("سجلات الإرسال والاستجابة اللحظية (ETA Transmission Logs) مخصصة حصرياً لمدير النظام الأعلى (Super Admin).", 
+                AppMessageBox.Show("سجلات الإرسال والاستجابة اللحظية (ETA Transmission Logs) مخصصة حصرياً لمدير النظام الأعلى (Super Admin).", 
                                     "صلاحية مقيدة", 
                                     MessageBoxButton.OK, 
                                     MessageBoxImage.Warning);
@@ -226,7 +226,7 @@ namespace Eta.Desktop
             }
             if (selected == null)
             {
-                ZenneLia.Show("يرجى اختيار فاتورة من الجدول لطباعتها.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show("يرجى اختيار فاتورة من الجدول لطباعتها.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
@@ -281,7 +281,7 @@ namespace Eta.Desktop
             }
             catch (Exception ex)
             {
-                ZenneLia.Show("خطأ أثناء إعداد الطباعة:\n" + Eta.Core.Validation.EtaErrorTranslator.Translate(ex.Message), "خطأ طباعة", MessageBoxButton.OK, MessageBoxImage.Error);
+                AppMessageBox.Show("خطأ أثناء إعداد الطباعة:\n" + Eta.Core.Validation.EtaErrorTranslator.Translate(ex.Message), "خطأ طباعة", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -299,13 +299,13 @@ namespace Eta.Desktop
             }
             if (selected == null)
             {
-                ZenneLia.Show("يرجى اختيار فاتورة من الجدول أولاً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show("يرجى اختيار فاتورة من الجدول أولاً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
             if (string.IsNullOrWhiteSpace(selected.Uuid))
             {
-                ZenneLia.Show("هذه الفاتورة لم تصدر لها معرّف UUID من مصلحة الضرائب بعد. يرجى إرسالها أولاً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show("هذه الفاتورة لم تصدر لها معرّف UUID من مصلحة الضرائب بعد. يرجى إرسالها أولاً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
@@ -322,11 +322,11 @@ namespace Eta.Desktop
                 
                 string savePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "Invoice_" + selected.InternalId + ".pdf");
                 await File.WriteAllBytesAsync(savePath, pdfBytes);
-                ZenneLia.Show("تم تنزيل الفاتورة الرسمية PDF بنجاح على سطح المكتب:\n" + savePath, "نجاح", MessageBoxButton.OK, MessageBoxImage.Information);
+                AppMessageBox.Show("تم تنزيل الفاتورة الرسمية PDF بنجاح على سطح المكتب:\n" + savePath, "نجاح", MessageBoxButton.OK, MessageBoxImage.Information);
             }
             catch (Exception ex)
             {
-                ZenneLia.Show("تعذر تنزيل الـ PDF:\n" + Eta.Core.Validation.EtaErrorTranslator.Translate(ex.Message), "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+                AppMessageBox.Show("تعذر تنزيل الـ PDF:\n" + Eta.Core.Validation.EtaErrorTranslator.Translate(ex.Message), "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
             {
@@ -341,7 +341,7 @@ namespace Eta.Desktop
                         
             if (!items.Any())
             {
-                ZenneLia.Show("لا توجد فواتير مبيعات متاحة للتصدير.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show("لا توجد فواتير مبيعات متاحة للتصدير.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
@@ -357,7 +357,7 @@ namespace Eta.Desktop
                 try
                 {
                     _reportService.ExportSentInvoicesToExcel(items, saveDialog.FileName);
-                    if (ZenneLia.Show("تم تصدير فواتير المبيعات إلى إكسيل بنجاح!\nهل ترغب في فتح الملف الآن؟", 
+                    if (AppMessageBox.Show("تم تصدير فواتير المبيعات إلى إكسيل بنجاح!\nهل ترغب في فتح الملف الآن؟", 
                                             "نجاح التصدير", MessageBoxButton.YesNo, MessageBoxImage.Information) == MessageBoxResult.Yes)
                     {
                         Process.Start(new ProcessStartInfo(saveDialog.FileName) { UseShellExecute = true });
@@ -365,7 +365,7 @@ namespace Eta.Desktop
                 }
                 catch (Exception ex)
                 {
-                    ZenneLia.Show("تعذر تصدير الملف: " + ex.Message, "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+                    AppMessageBox.Show("تعذر تصدير الملف: " + ex.Message, "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
         }
@@ -386,7 +386,7 @@ namespace Eta.Desktop
                 {
                     _bulkExcelService.GenerateBulkInvoiceTemplate(saveDialog.FileName);
                     
-                    if (ZenneLia.Show(
+                    if (AppMessageBox.Show(
                         $"تم تنزيل النموذج الشامل المعتمد بنجاح في:\n{saveDialog.FileName}\n\n" +
                         "يحتوي الملف على ورقتين:\n" +
                         "1. ورقة بيانات الفواتير الشاملة (متعددة البنود والضرائب وتفاصيل المشترين)\n" +
@@ -401,7 +401,7 @@ namespace Eta.Desktop
                 }
                 catch (Exception ex)
                 {
-                    ZenneLia.Show("تعذر حفظ النموذج: " + Eta.Core.Validation.EtaErrorTranslator.Translate(ex.Message), "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+                    AppMessageBox.Show("تعذر حفظ النموذج: " + Eta.Core.Validation.EtaErrorTranslator.Translate(ex.Message), "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
         }

@@ -26,7 +26,7 @@ namespace Eta.Desktop
         {
             if (!CheckAndApplyLicenseState(false))
             {
-                ZenneLia.Show("لا يمكن إرسال الإيصال: ترخيص المنظومة موقوف أو غير مفعّل على هذا الجهاز.", "تنبيه أمني", MessageBoxButton.OK, MessageBoxImage.Error);
+                AppMessageBox.Show("لا يمكن إرسال الإيصال: ترخيص المنظومة موقوف أو غير مفعّل على هذا الجهاز.", "تنبيه أمني", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
             if (_lastConstructedReceipt == null)
@@ -52,7 +52,7 @@ namespace Eta.Desktop
 
             if (string.IsNullOrWhiteSpace(clientId) || string.IsNullOrWhiteSpace(clientSecret))
             {
-                ZenneLia.Show("يرجى إدخال ClientId و ClientSecret الخاصة بنقطة البيع (POS) المحددة في الإعدادات.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show("يرجى إدخال ClientId و ClientSecret الخاصة بنقطة البيع (POS) المحددة في الإعدادات.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
@@ -89,7 +89,7 @@ namespace Eta.Desktop
                     });
                     await _db.SaveChangesAsync();
                     RefreshSentReceiptsList(); UpdateDashboardStats();
-                    ZenneLia.Show("تم رفض الإيصال من قبل منظومة مصلحة الضرائب المصرية:\n\n" + errorReason + "\n\nتم حفظ الإيصال بحالة (Rejected) وتسجيل تفاصيل الرفض في سجل الإرسال (Logs).", "رفض الإيصال من مصلحة الضرائب", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    AppMessageBox.Show("تم رفض الإيصال من قبل منظومة مصلحة الضرائب المصرية:\n\n" + errorReason + "\n\nتم حفظ الإيصال بحالة (Rejected) وتسجيل تفاصيل الرفض في سجل الإرسال (Logs).", "رفض الإيصال من مصلحة الضرائب", MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
                 }
 
@@ -109,14 +109,14 @@ namespace Eta.Desktop
                 branch.LastReceiptUuid = _lastConstructedReceipt.Header.Uuid;
                 await _db.SaveChangesAsync();
 
-                if (ZenneLia.Show($"✅ تم إرسال واعتماد الإيصال بنجاح من مصلحة الضرائب المصرية!\n\nمعرّف الإيصال (UUID):\n{_lastConstructedReceipt.Header.Uuid}\n\nالرقم الداخلي: {_lastConstructedReceipt.Header.ReceiptNumber}\n\nهل ترغب في طباعة بون الإيصال (80mm) الآن؟", "نجاح الإرسال والاعتماد", MessageBoxButton.YesNo, MessageBoxImage.Information) == MessageBoxResult.Yes)
+                if (AppMessageBox.Show($"✅ تم إرسال واعتماد الإيصال بنجاح من مصلحة الضرائب المصرية!\n\nمعرّف الإيصال (UUID):\n{_lastConstructedReceipt.Header.Uuid}\n\nالرقم الداخلي: {_lastConstructedReceipt.Header.ReceiptNumber}\n\nهل ترغب في طباعة بون الإيصال (80mm) الآن؟", "نجاح الإرسال والاعتماد", MessageBoxButton.YesNo, MessageBoxImage.Information) == MessageBoxResult.Yes)
                 {
                     _printService.PrintReceipt(_lastConstructedReceipt, branch, null);
                 }
 
                 _currentReceiptLines.Clear();
                 UpdateReceiptSummary(); UpdateDashboardStats(); RefreshSentReceiptsList();
-                if (ZenneLia.Show("هل ترغب في فتح وتجهيز إيصال جديد الآن؟", "إيصال جديد", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
+                if (AppMessageBox.Show("هل ترغب في فتح وتجهيز إيصال جديد الآن؟", "إيصال جديد", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
                     BtnNewReceipt_Click(sender, e);
             }
             catch (Exception ex)
@@ -133,7 +133,7 @@ namespace Eta.Desktop
                     await _db.SaveChangesAsync();
                 } catch {}
 
-                ZenneLia.Show("تعذر إرسال الإيصال:\n" + errorReason, "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+                AppMessageBox.Show("تعذر إرسال الإيصال:\n" + errorReason, "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -142,7 +142,7 @@ namespace Eta.Desktop
             var branch = _db.Branches.FirstOrDefault();
             if (branch == null || string.IsNullOrWhiteSpace(branch.ClientId) || string.IsNullOrWhiteSpace(branch.ClientSecret))
             {
-                ZenneLia.Show("يرجى إدخال بيانات الاعتماد في شاشة الإعدادات أولاً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show("يرجى إدخال بيانات الاعتماد في شاشة الإعدادات أولاً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
@@ -226,14 +226,14 @@ namespace Eta.Desktop
                     UpdateDashboardStats();
                 }
 
-                ZenneLia.Show($"تم التحقق من حالات الفواتير مع مصلحة الضرائب المصرية بنجاح.\n\n" +
+                AppMessageBox.Show($"تم التحقق من حالات الفواتير مع مصلحة الضرائب المصرية بنجاح.\n\n" +
                                 $"• عدد الفواتير التي تم فحصها: {checkedCount}\n" +
                                 $"• عدد الفواتير التي تم تحديث حالاتها: {updatedCount}",
                                 "استعلام وتدقيق ETA", MessageBoxButton.OK, MessageBoxImage.Information);
             }
             catch (Exception ex)
             {
-                ZenneLia.Show("حدث خطأ أثناء الاستعلام من المصلحة:\n" + EtaErrorTranslator.Translate(ex.Message), "خطأ استعلام", MessageBoxButton.OK, MessageBoxImage.Error);
+                AppMessageBox.Show("حدث خطأ أثناء الاستعلام من المصلحة:\n" + EtaErrorTranslator.Translate(ex.Message), "خطأ استعلام", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
             {
@@ -246,7 +246,7 @@ namespace Eta.Desktop
             var branch = _db.Branches.FirstOrDefault();
             if (branch == null || string.IsNullOrWhiteSpace(branch.ClientId) || string.IsNullOrWhiteSpace(branch.ClientSecret))
             {
-                ZenneLia.Show("يرجى إدخال بيانات الاعتماد في شاشة الإعدادات أولاً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show("يرجى إدخال بيانات الاعتماد في شاشة الإعدادات أولاً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
@@ -376,7 +376,7 @@ namespace Eta.Desktop
                     ? $"خلال الفترة المحددة ({fromDate:yyyy/MM/dd} إلى {toDate:yyyy/MM/dd})"
                     : "لكافة الفترات السابقة";
 
-                ZenneLia.Show($"تم فحص وجلب الفواتير الصادرة من منظومة مصلحة الضرائب {dateRangeText} بنجاح:\n\n" +
+                AppMessageBox.Show($"تم فحص وجلب الفواتير الصادرة من منظومة مصلحة الضرائب {dateRangeText} بنجاح:\n\n" +
                                 $"• إجمالي الفواتير المسترجعة من المصلحة: {totalFetched}\n" +
                                 $"• فواتير جديدة تمت إضافتها: {newCount}\n" +
                                 $"• فواتير حالية تم تحديث حالاتها: {updatedCount}",
@@ -384,7 +384,7 @@ namespace Eta.Desktop
             }
             catch (Exception ex)
             {
-                ZenneLia.Show("حدث خطأ أثناء جلب الفواتير الصادرة من المصلحة:\n" + EtaErrorTranslator.Translate(ex.Message), "خطأ في الجلب", MessageBoxButton.OK, MessageBoxImage.Error);
+                AppMessageBox.Show("حدث خطأ أثناء جلب الفواتير الصادرة من المصلحة:\n" + EtaErrorTranslator.Translate(ex.Message), "خطأ في الجلب", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
             {

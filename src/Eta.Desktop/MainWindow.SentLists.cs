@@ -157,7 +157,7 @@ namespace Eta.Desktop
                 // Restrict Settings Tab (Index 8) to Super Admin
                 if (index == 8 && !IsCurrentSuperAdmin())
                 {
-                    Eta.Desktop.UI.ZenneLia.Show("عذراً، قسم إعدادات الربط والترخيص محمي ومشفر ومخصص حصرياً لمدير النظام الأعلى (Super Admin).\nيرجى مراجعة مسؤول النظام الأعلى.", "صلاحية غير كافية", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    Eta.Desktop.UI.AppMessageBox.Show("عذراً، قسم إعدادات الربط والترخيص محمي ومشفر ومخصص حصرياً لمدير النظام الأعلى (Super Admin).\nيرجى مراجعة مسؤول النظام الأعلى.", "صلاحية غير كافية", MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
                 }
 
@@ -254,7 +254,7 @@ namespace Eta.Desktop
             }
             catch (Exception ex)
             {
-                Eta.Desktop.UI.ZenneLia.Show($"خطأ أثناء استرجاع قائمة الفواتير المرسلة: {ex.Message}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+                Eta.Desktop.UI.AppMessageBox.Show($"خطأ أثناء استرجاع قائمة الفواتير المرسلة: {ex.Message}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -324,7 +324,7 @@ namespace Eta.Desktop
             }
             catch (Exception ex)
             {
-                Eta.Desktop.UI.ZenneLia.Show($"خطأ أثناء استرجاع قائمة الإيصالات المرسلة: {ex.Message}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+                Eta.Desktop.UI.AppMessageBox.Show($"خطأ أثناء استرجاع قائمة الإيصالات المرسلة: {ex.Message}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         
         }
@@ -428,7 +428,7 @@ namespace Eta.Desktop
             }
             catch (Exception ex)
             {
-                Eta.Desktop.UI.ZenneLia.Show($"خطأ أثناء البحث في قائمة العملاء: {ex.Message}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+                Eta.Desktop.UI.AppMessageBox.Show($"خطأ أثناء البحث في قائمة العملاء: {ex.Message}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
     }

@@ -21,26 +21,26 @@ public partial class MainWindow : Window
     {
         if (DgSentInvoices.SelectedItem is not StoredDocument doc)
         {
-            ZenneLia.Show("يرجى اختيار فاتورة من الجدول لإلغائها.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+            AppMessageBox.Show("يرجى اختيار فاتورة من الجدول لإلغائها.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
 
         if (string.IsNullOrWhiteSpace(doc.Uuid))
         {
-            ZenneLia.Show("لا يمكن إلغاء فاتورة لم يتم إرسالها لمصلحة الضرائب بعد.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+            AppMessageBox.Show("لا يمكن إلغاء فاتورة لم يتم إرسالها لمصلحة الضرائب بعد.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
 
         if (doc.Status == "Cancelled")
         {
-            ZenneLia.Show("هذه الفاتورة تم إلغاؤها بالفعل مسبقاً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Information);
+            AppMessageBox.Show("هذه الفاتورة تم إلغاؤها بالفعل مسبقاً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
 
         var hoursSinceIssue = (DateTime.Now - doc.DateTimeIssued).TotalHours;
         if (hoursSinceIssue > 72)
         {
-            var warnRes = ZenneLia.Show($"تنبيه المهلة القانونية:\nمضى أكثر من 72 ساعة على إصدار الفاتورة ({hoursSinceIssue:F0} ساعة).\nهل ترغب مع ذلك في إرسال طلب الإلغاء لمصلحة الضرائب؟", "تحذير 72 ساعة", MessageBoxButton.YesNo, MessageBoxImage.Warning);
+            var warnRes = AppMessageBox.Show($"تنبيه المهلة القانونية:\nمضى أكثر من 72 ساعة على إصدار الفاتورة ({hoursSinceIssue:F0} ساعة).\nهل ترغب مع ذلك في إرسال طلب الإلغاء لمصلحة الضرائب؟", "تحذير 72 ساعة", MessageBoxButton.YesNo, MessageBoxImage.Warning);
             if (warnRes != MessageBoxResult.Yes) return;
         }
 
@@ -67,11 +67,11 @@ public partial class MainWindow : Window
 
             RefreshSentInvoicesList();
             UpdateDashboardStats();
-            ZenneLia.Show($"تم إلغاء الفاتورة ({doc.InternalId}) رسمياً لدى مصلحة الضرائب المصرية بنجاح!", "تم الإلغاء", MessageBoxButton.OK, MessageBoxImage.Information);
+            AppMessageBox.Show($"تم إلغاء الفاتورة ({doc.InternalId}) رسمياً لدى مصلحة الضرائب المصرية بنجاح!", "تم الإلغاء", MessageBoxButton.OK, MessageBoxImage.Information);
         }
         catch (Exception ex)
         {
-            ZenneLia.Show("فشل إرسال طلب الإلغاء للمصلحة:\n" + EtaErrorTranslator.Translate(ex.Message), "خطأ في الإلغاء", MessageBoxButton.OK, MessageBoxImage.Error);
+            AppMessageBox.Show("فشل إرسال طلب الإلغاء للمصلحة:\n" + EtaErrorTranslator.Translate(ex.Message), "خطأ في الإلغاء", MessageBoxButton.OK, MessageBoxImage.Error);
         }
         finally
         {
@@ -86,12 +86,12 @@ public partial class MainWindow : Window
         {
             if (IsCurrentSuperAdmin())
             {
-                ZenneLia.Show("يرجى إدخال بيانات ربط نقاط البيع (ClientId & Secret POS) في الإعدادات أولاً للتحقق من المصلحة.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show("يرجى إدخال بيانات ربط نقاط البيع (ClientId & Secret POS) في الإعدادات أولاً للتحقق من المصلحة.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 Nav_Click(NavSettings, new RoutedEventArgs());
             }
             else
             {
-                ZenneLia.Show("لم يتم ضبط بيانات ربط نقاط البيع (ClientId & Secret POS) بعد. يرجى مراجعة مدير النظام الأعلى (Super Admin) لضبط الإعدادات.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show("لم يتم ضبط بيانات ربط نقاط البيع (ClientId & Secret POS) بعد. يرجى مراجعة مدير النظام الأعلى (Super Admin) لضبط الإعدادات.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
             return;
         }
@@ -170,7 +170,7 @@ public partial class MainWindow : Window
                 await _db.SaveChangesAsync();
                 RefreshSentReceiptsList();
                 UpdateDashboardStats();
-                ZenneLia.Show($"تم التحقق بنجاح من منظومة مصلحة الضرائب المصرية ({branch.EnvironmentType})!\n\n" +
+                AppMessageBox.Show($"تم التحقق بنجاح من منظومة مصلحة الضرائب المصرية ({branch.EnvironmentType})!\n\n" +
                                    $"• عدد الإيصالات التي تم فحصها: {checkedCount}\n" +
                                    $"• عدد الإيصالات التي تم تحديث حالاتها: {updatedCount}",
                                    "تحديث حالات الإيصالات", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -178,13 +178,13 @@ public partial class MainWindow : Window
             else
             {
                 RefreshSentReceiptsList();
-                ZenneLia.Show("تم الاتصال بنجاح بمنظومة مصلحة الضرائب المصرية (" + branch.EnvironmentType + ") وتدقيق الإيصالات.\n\nكافة حالات الإيصالات مطابقة ومحدثة ولا توجد تغييرات معلقة.",
+                AppMessageBox.Show("تم الاتصال بنجاح بمنظومة مصلحة الضرائب المصرية (" + branch.EnvironmentType + ") وتدقيق الإيصالات.\n\nكافة حالات الإيصالات مطابقة ومحدثة ولا توجد تغييرات معلقة.",
                                    "مزامنة الإيصالات", MessageBoxButton.OK, MessageBoxImage.Information);
             }
         }
         catch (Exception ex)
         {
-            ZenneLia.Show("تعذر التحقق وتحديث حالات الإيصالات من مصلحة الضرائب:\n" + EtaErrorTranslator.Translate(ex.Message), "خطأ في الاتصال", MessageBoxButton.OK, MessageBoxImage.Error);
+            AppMessageBox.Show("تعذر التحقق وتحديث حالات الإيصالات من مصلحة الضرائب:\n" + EtaErrorTranslator.Translate(ex.Message), "خطأ في الاتصال", MessageBoxButton.OK, MessageBoxImage.Error);
         }
         finally
         {
@@ -201,12 +201,12 @@ public partial class MainWindow : Window
         {
             if (IsCurrentSuperAdmin())
             {
-                ZenneLia.Show("يرجى إدخال وتأكيد بيانات ربط نقاط البيع (ClientId & Secret POS) في الإعدادات أولاً للجلب من مصلحة الضرائب.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show("يرجى إدخال وتأكيد بيانات ربط نقاط البيع (ClientId & Secret POS) في الإعدادات أولاً للجلب من مصلحة الضرائب.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 Nav_Click(NavSettings, new RoutedEventArgs());
             }
             else
             {
-                ZenneLia.Show("لم يتم ضبط بيانات ربط نقاط البيع (ClientId & Secret POS) بعد. يرجى مراجعة مدير النظام الأعلى (Super Admin) لضبط الإعدادات.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show("لم يتم ضبط بيانات ربط نقاط البيع (ClientId & Secret POS) بعد. يرجى مراجعة مدير النظام الأعلى (Super Admin) لضبط الإعدادات.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
             return;
         }
@@ -310,7 +310,7 @@ public partial class MainWindow : Window
                 ? $"خلال الفترة المحددة ({fromDate:yyyy/MM/dd} إلى {toDate:yyyy/MM/dd})"
                 : "لكافة الفترات السابقة";
 
-            ZenneLia.Show($"تم فحص وجلب الإيصالات الصادرة من منظومة مصلحة الضرائب {periodStr} بنجاح:\n\n" +
+            AppMessageBox.Show($"تم فحص وجلب الإيصالات الصادرة من منظومة مصلحة الضرائب {periodStr} بنجاح:\n\n" +
                                $"• إجمالي الإيصالات المسترجعة من المصلحة: {totalFetched}\n" +
                                $"• إيصالات جديدة تمت إضافتها: {newCount}\n" +
                                $"• إيصالات حالية تم تحديث حالاتها: {updatedCount}",
@@ -318,7 +318,7 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            ZenneLia.Show("حدث خطأ أثناء جلب الإيصالات الصادرة من المصلحة:\n" + EtaErrorTranslator.Translate(ex.Message), "خطأ في الجلب", MessageBoxButton.OK, MessageBoxImage.Error);
+            AppMessageBox.Show("حدث خطأ أثناء جلب الإيصالات الصادرة من المصلحة:\n" + EtaErrorTranslator.Translate(ex.Message), "خطأ في الجلب", MessageBoxButton.OK, MessageBoxImage.Error);
         }
         finally
         {
@@ -352,7 +352,7 @@ public partial class MainWindow : Window
 
         if (selectedReceipt == null)
         {
-            ZenneLia.Show("يرجى اختيار إيصال من الجدول أولاً لإصدار إشعار مردودات (إيصال مرتجع) له.",
+            AppMessageBox.Show("يرجى اختيار إيصال من الجدول أولاً لإصدار إشعار مردودات (إيصال مرتجع) له.",
                                "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
@@ -363,7 +363,7 @@ public partial class MainWindow : Window
         if (TxtReceiptOriginalUuid != null) TxtReceiptOriginalUuid.Text = !string.IsNullOrWhiteSpace(selectedReceipt.Uuid) ? selectedReceipt.Uuid : selectedReceipt.ReceiptNumber;
         if (TxtReceiptReturnReason != null) TxtReceiptReturnReason.Text = $"مردودات مبيعات للإيصال رقم {selectedReceipt.ReceiptNumber}";
 
-        ZenneLia.Show($"تم تهيئة شاشة نقطة البيع لإصدار إيصال مردودات (Return Receipt - R) مرتبط بالإيصال الأصلي:\n\n" +
+        AppMessageBox.Show($"تم تهيئة شاشة نقطة البيع لإصدار إيصال مردودات (Return Receipt - R) مرتبط بالإيصال الأصلي:\n\n" +
                            $"• رقم الإيصال الأصلي: {selectedReceipt.ReceiptNumber}\n" +
                            $"• معرّف الإيصال (UUID): {(!string.IsNullOrWhiteSpace(selectedReceipt.Uuid) ? selectedReceipt.Uuid : "غير محدد")}\n\n" +
                            $"يرجى إضافة الأصناف أو الكميات المرتجعة ثم الضغط على (حفظ وطباعة) أو (إرسال فوري إلى مصلحة الضرائب).",
@@ -385,13 +385,13 @@ public partial class MainWindow : Window
 
         if (selectedReceipt == null)
         {
-            ZenneLia.Show("يرجى اختيار إيصال من الجدول لعرض النسخة الرسمية على بوابة الضرائب.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+            AppMessageBox.Show("يرجى اختيار إيصال من الجدول لعرض النسخة الرسمية على بوابة الضرائب.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
 
         if (string.IsNullOrWhiteSpace(selectedReceipt.Uuid))
         {
-            ZenneLia.Show("هذا الإيصال لا يحتوي على معرّف معتمد (UUID) من مصلحة الضرائب المصرية.\nيرجى إرسال الإيصال للمصلحة أولاً.",
+            AppMessageBox.Show("هذا الإيصال لا يحتوي على معرّف معتمد (UUID) من مصلحة الضرائب المصرية.\nيرجى إرسال الإيصال للمصلحة أولاً.",
                                "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
@@ -403,7 +403,7 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            ZenneLia.Show("تعذر فتح رابط النسخة الرسمية للمصلحة:\n" + ex.Message, "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+            AppMessageBox.Show("تعذر فتح رابط النسخة الرسمية للمصلحة:\n" + ex.Message, "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 }

@@ -18,7 +18,7 @@ namespace Eta.Desktop
         // Logout Action
         private void BtnLogout_Click(object sender, RoutedEventArgs e)
         {
-            if (ZenneLia.Show("هل أنت متأكد من رغبتك في تسجيل الخروج من الجلسة الحالية والعودة لشاشة الدخول؟", "تسجيل الخروج", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
+            if (AppMessageBox.Show("هل أنت متأكد من رغبتك في تسجيل الخروج من الجلسة الحالية والعودة لشاشة الدخول؟", "تسجيل الخروج", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
             {
                 _heartbeatTimer.Stop();
                 App.CurrentUser = null;
@@ -43,7 +43,7 @@ namespace Eta.Desktop
             }
             catch (Exception ex)
             {
-                ZenneLia.Show($"خطأ أثناء استرجاع قائمة المستخدمين: {ex.Message}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+                AppMessageBox.Show($"خطأ أثناء استرجاع قائمة المستخدمين: {ex.Message}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -101,7 +101,7 @@ namespace Eta.Desktop
             {
                 AddUserOverlay.Visibility = Visibility.Collapsed;
                 RefreshUsersList();
-                ZenneLia.Show($"تم إنشاء حساب المستخدم '{username}' بنجاح بصلاحية '{user?.RoleArabic}'!", "نجاح الإضافة", MessageBoxButton.OK, MessageBoxImage.Information);
+                AppMessageBox.Show($"تم إنشاء حساب المستخدم '{username}' بنجاح بصلاحية '{user?.RoleArabic}'!", "نجاح الإضافة", MessageBoxButton.OK, MessageBoxImage.Information);
             }
             else
             {
@@ -162,7 +162,7 @@ namespace Eta.Desktop
             if (success)
             {
                 ChangePasswordOverlay.Visibility = Visibility.Collapsed;
-                ZenneLia.Show($"تم تغيير كلمة المرور للمستخدم '{_selectedUserForPasswordChange.Username}' بنجاح.", "تم الحفظ", MessageBoxButton.OK, MessageBoxImage.Information);
+                AppMessageBox.Show($"تم تغيير كلمة المرور للمستخدم '{_selectedUserForPasswordChange.Username}' بنجاح.", "تم الحفظ", MessageBoxButton.OK, MessageBoxImage.Information);
                 _selectedUserForPasswordChange = null;
             }
             else
@@ -177,18 +177,18 @@ namespace Eta.Desktop
             if (sender is Button btn && btn.Tag is Eta.Domain.Models.AppUser user)
             {
                 string actionText = user.IsActive ? "تعطيل" : "تفعيل";
-                var confirmResult = ZenneLia.Show($"هل أنت متأكد من رغبتك في {actionText} حساب المستخدم '{user.Username}'؟", $"تأكيد {actionText} الحساب", MessageBoxButton.YesNo, MessageBoxImage.Question);
+                var confirmResult = AppMessageBox.Show($"هل أنت متأكد من رغبتك في {actionText} حساب المستخدم '{user.Username}'؟", $"تأكيد {actionText} الحساب", MessageBoxButton.YesNo, MessageBoxImage.Question);
                 if (confirmResult == MessageBoxResult.Yes)
                 {
                     var (success, message) = _userManager.UpdateUser(user.Id, user.FullName, user.Role, !user.IsActive, user.Email, user.Phone);
                     if (success)
                     {
                         RefreshUsersList();
-                        ZenneLia.Show(message, "تم التحديث", MessageBoxButton.OK, MessageBoxImage.Information);
+                        AppMessageBox.Show(message, "تم التحديث", MessageBoxButton.OK, MessageBoxImage.Information);
                     }
                     else
                     {
-                        ZenneLia.Show(message, "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                        AppMessageBox.Show(message, "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                     }
                 }
             }
@@ -200,22 +200,22 @@ namespace Eta.Desktop
             {
                 if (user.Id == App.CurrentUser?.Id)
                 {
-                    ZenneLia.Show("لا يمكنك حذف الحساب الخاص بك وأنت مسجل دخول به حالياً!", "تنبيه أمني", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    AppMessageBox.Show("لا يمكنك حذف الحساب الخاص بك وأنت مسجل دخول به حالياً!", "تنبيه أمني", MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
                 }
 
-                var confirmResult = ZenneLia.Show($"هل أنت متأكد تماماً من رغبتك في حذف المستخدم '{user.Username}' نهائياً من قاعدة البيانات؟ لا يمكن التراجع عن هذا الإجراء.", "تأكيد الحذف النهائي", MessageBoxButton.YesNo, MessageBoxImage.Warning);
+                var confirmResult = AppMessageBox.Show($"هل أنت متأكد تماماً من رغبتك في حذف المستخدم '{user.Username}' نهائياً من قاعدة البيانات؟ لا يمكن التراجع عن هذا الإجراء.", "تأكيد الحذف النهائي", MessageBoxButton.YesNo, MessageBoxImage.Warning);
                 if (confirmResult == MessageBoxResult.Yes)
                 {
                     var (success, message) = _userManager.DeleteUser(user.Id);
                     if (success)
                     {
                         RefreshUsersList();
-                        ZenneLia.Show(message, "تم الحذف", MessageBoxButton.OK, MessageBoxImage.Information);
+                        AppMessageBox.Show(message, "تم الحذف", MessageBoxButton.OK, MessageBoxImage.Information);
                     }
                     else
                     {
-                        ZenneLia.Show(message, "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                        AppMessageBox.Show(message, "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                     }
                 }
             }
@@ -364,7 +364,7 @@ namespace Eta.Desktop
             {
                 // The form now holds defaults: saving it would overwrite the stored settings
                 if (BtnSaveErpSettings != null) BtnSaveErpSettings.IsEnabled = false;
-                ZenneLia.Show($"خطأ أثناء تحميل إعدادات الـ ERP، وتم تعطيل الحفظ حتى لا تُستبدل الإعدادات المحفوظة:\n{ex.Message}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+                AppMessageBox.Show($"خطأ أثناء تحميل إعدادات الـ ERP، وتم تعطيل الحفظ حتى لا تُستبدل الإعدادات المحفوظة:\n{ex.Message}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -424,11 +424,11 @@ namespace Eta.Desktop
                 config.UpdatedAt = DateTime.UtcNow;
                 await _db.SaveChangesAsync();
 
-                ZenneLia.Show("تم حفظ كافة إعدادات موصلات الـ ERP وخادم التوقيع ومراقب المجلدات وموصل SQL بنجاح!", "حفظ الإعدادات", MessageBoxButton.OK, MessageBoxImage.Information);
+                AppMessageBox.Show("تم حفظ كافة إعدادات موصلات الـ ERP وخادم التوقيع ومراقب المجلدات وموصل SQL بنجاح!", "حفظ الإعدادات", MessageBoxButton.OK, MessageBoxImage.Information);
             }
             catch (Exception ex)
             {
-                ZenneLia.Show($"خطأ أثناء حفظ إعدادات الـ ERP:\n{ex.Message}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+                AppMessageBox.Show($"خطأ أثناء حفظ إعدادات الـ ERP:\n{ex.Message}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -442,7 +442,7 @@ namespace Eta.Desktop
             if (string.IsNullOrWhiteSpace(url) || string.IsNullOrWhiteSpace(db) ||
                 string.IsNullOrWhiteSpace(user) || string.IsNullOrWhiteSpace(pass))
             {
-                ZenneLia.Show("يرجى ملء جميع حقول الاتصال بـ Odoo (الرابط، اسم القاعدة، اسم المستخدم، كلمة المرور/API Key).", "بيانات غير مكتملة", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show("يرجى ملء جميع حقول الاتصال بـ Odoo (الرابط، اسم القاعدة، اسم المستخدم، كلمة المرور/API Key).", "بيانات غير مكتملة", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
@@ -458,19 +458,19 @@ namespace Eta.Desktop
                     TxtOdooStatus.Text = $"متصل بنجاح ({version})";
                     BadgeOdooStatus.Background = new SolidColorBrush(Color.FromRgb(220, 252, 231));
                     TxtOdooStatus.Foreground = new SolidColorBrush(Color.FromRgb(22, 101, 52));
-                    ZenneLia.Show($"{message}\n\nجاهز لسحب الفواتير والتزامن مع مصلحة الضرائب المصرية!", "نجاح الاتصال بـ Odoo", MessageBoxButton.OK, MessageBoxImage.Information);
+                    AppMessageBox.Show($"{message}\n\nجاهز لسحب الفواتير والتزامن مع مصلحة الضرائب المصرية!", "نجاح الاتصال بـ Odoo", MessageBoxButton.OK, MessageBoxImage.Information);
                 }
                 else
                 {
                     TxtOdooStatus.Text = "فشل الاتصال";
                     BadgeOdooStatus.Background = new SolidColorBrush(Color.FromRgb(254, 242, 242));
                     TxtOdooStatus.Foreground = new SolidColorBrush(Color.FromRgb(220, 38, 38));
-                    ZenneLia.Show(message, "فشل الاتصال بـ Odoo", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    AppMessageBox.Show(message, "فشل الاتصال بـ Odoo", MessageBoxButton.OK, MessageBoxImage.Warning);
                 }
             }
             catch (Exception ex)
             {
-                ZenneLia.Show($"خطأ أثناء اختبار الاتصال بـ Odoo: {ex.Message}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+                AppMessageBox.Show($"خطأ أثناء اختبار الاتصال بـ Odoo: {ex.Message}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
             {
@@ -505,16 +505,16 @@ namespace Eta.Desktop
                         }
                     }
                     UpdateErpQueueCount();
-                    ZenneLia.Show($"{message}\nتمت إضافة {added} فواتير جديدة إلى قائمة الإرسال بالمنظومة.", "سحب فواتير Odoo", MessageBoxButton.OK, MessageBoxImage.Information);
+                    AppMessageBox.Show($"{message}\nتمت إضافة {added} فواتير جديدة إلى قائمة الإرسال بالمنظومة.", "سحب فواتير Odoo", MessageBoxButton.OK, MessageBoxImage.Information);
                 }
                 else
                 {
-                    ZenneLia.Show(message, "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    AppMessageBox.Show(message, "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 }
             }
             catch (Exception ex)
             {
-                ZenneLia.Show($"خطأ أثناء استيراد الفواتير من Odoo: {ex.Message}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+                AppMessageBox.Show($"خطأ أثناء استيراد الفواتير من Odoo: {ex.Message}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
             {
@@ -531,7 +531,7 @@ namespace Eta.Desktop
 
             if (string.IsNullOrWhiteSpace(url) || string.IsNullOrWhiteSpace(key) || string.IsNullOrWhiteSpace(secret))
             {
-                ZenneLia.Show("يرجى ملء كافة حقول ERPNext (الرابط، API Key، API Secret).", "بيانات غير مكتملة", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show("يرجى ملء كافة حقول ERPNext (الرابط، API Key، API Secret).", "بيانات غير مكتملة", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
@@ -547,19 +547,19 @@ namespace Eta.Desktop
                     TxtErpNextStatus.Text = "متصل بنجاح";
                     BadgeErpNextStatus.Background = new SolidColorBrush(Color.FromRgb(220, 252, 231));
                     TxtErpNextStatus.Foreground = new SolidColorBrush(Color.FromRgb(22, 101, 52));
-                    ZenneLia.Show($"{message}\nتم التحقق من الصلاحيات والاتصال بـ ERPNext بنجاح!", "نجاح الاتصال", MessageBoxButton.OK, MessageBoxImage.Information);
+                    AppMessageBox.Show($"{message}\nتم التحقق من الصلاحيات والاتصال بـ ERPNext بنجاح!", "نجاح الاتصال", MessageBoxButton.OK, MessageBoxImage.Information);
                 }
                 else
                 {
                     TxtErpNextStatus.Text = "فشل الاتصال";
                     BadgeErpNextStatus.Background = new SolidColorBrush(Color.FromRgb(254, 242, 242));
                     TxtErpNextStatus.Foreground = new SolidColorBrush(Color.FromRgb(220, 38, 38));
-                    ZenneLia.Show(message, "فشل الاتصال بـ ERPNext", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    AppMessageBox.Show(message, "فشل الاتصال بـ ERPNext", MessageBoxButton.OK, MessageBoxImage.Warning);
                 }
             }
             catch (Exception ex)
             {
-                ZenneLia.Show($"خطأ أثناء اختبار ERPNext: {ex.Message}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+                AppMessageBox.Show($"خطأ أثناء اختبار ERPNext: {ex.Message}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
             {

@@ -4,11 +4,11 @@ using System.Windows.Media;
 
 namespace Eta.Desktop.UI
 {
-    public partial class ZenneLiaWindow : Window
+    public partial class AppMessageBoxWindow : Window
     {
         public MessageBoxResult Result { get; private set; } = MessageBoxResult.None;
 
-        public ZenneLiaWindow(string message, string caption = "منظومة Aspect", MessageBoxButton button = MessageBoxButton.OK, MessageBoxImage icon = MessageBoxImage.None)
+        public AppMessageBoxWindow(string message, string caption = "منظومة Aspect", MessageBoxButton button = MessageBoxButton.OK, MessageBoxImage icon = MessageBoxImage.None)
         {
             InitializeComponent();
 

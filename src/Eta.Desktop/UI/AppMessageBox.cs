@@ -2,7 +2,7 @@ using System.Windows;
 
 namespace Eta.Desktop.UI;
 
-public static class ZenneLia
+public static class AppMessageBox
 {
     public static MessageBoxResult Show(string messageBoxText)
     {
@@ -33,7 +33,7 @@ public static class ZenneLia
 
         try
         {
-            var win = new ZenneLiaWindow(messageBoxText, caption, button, icon);
+            var win = new AppMessageBoxWindow(messageBoxText, caption, button, icon);
             if (owner != null && owner.IsVisible)
             {
                 win.Owner = owner;
