@@ -89,12 +89,12 @@ namespace Eta.Core.Validation
                     // 1. E-Invoice Submission Structured Rejected Reasons
                     if (root.TryGetProperty("rejectedDocuments", out var rejected) && rejected.ValueKind == JsonValueKind.Array)
                     {
-                        var translatedErrors = new System.Collections.Generic.List<string>();
-                        foreach (var doc_rej in rejected.EnumerateArray())
+                        var translatedErrors = new List<string>();
+                        foreach (var rejectedDoc in rejected.EnumerateArray())
                         {
-                            string internalId = doc_rej.TryGetProperty("internalId", out var iId) ? iId.GetString() ?? "" : "";
+                            string internalId = rejectedDoc.TryGetProperty("internalId", out var iId) ? iId.GetString() ?? "" : "";
 
-                            if (doc_rej.TryGetProperty("error", out var rejErr))
+                            if (rejectedDoc.TryGetProperty("error", out var rejErr))
                             {
                                 string errCode = rejErr.TryGetProperty("code", out var c) ? c.GetString() ?? "" : "";
                                 string errMsg = rejErr.TryGetProperty("message", out var m) ? m.GetString() ?? "" : "";
@@ -104,7 +104,7 @@ namespace Eta.Core.Validation
                                 // Filter/Extract specific details inside 'details' array
                                 if (rejErr.TryGetProperty("details", out var details) && details.ValueKind == JsonValueKind.Array)
                                 {
-                                    var detailMsgs = new System.Collections.Generic.List<string>();
+                                    var detailMsgs = new List<string>();
                                     foreach (var det in details.EnumerateArray())
                                     {
                                         string detMsg = det.TryGetProperty("message", out var dm) ? dm.GetString() ?? "" : "";
@@ -137,7 +137,7 @@ namespace Eta.Core.Validation
                     {
                         if (valResults.TryGetProperty("validationSteps", out var steps) && steps.ValueKind == JsonValueKind.Array)
                         {
-                            var translatedSteps = new System.Collections.Generic.List<string>();
+                            var translatedSteps = new List<string>();
                             foreach (var step in steps.EnumerateArray())
                             {
                                 string stepStatus = step.TryGetProperty("status", out var stStat) ? stStat.GetString() ?? "" : "";
