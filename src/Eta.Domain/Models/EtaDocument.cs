@@ -141,8 +141,8 @@ namespace Eta.Domain.Models
             ? 0
             : TaxableItems
                 .Where(t => t.TaxType != "T4")
-                .Sum(t => t.Amount) is double nonStampTotal && nonStampTotal > 0
-                ? Math.Round(nonStampTotal, 2)
+                .Sum(t => t.Amount) is double nonWithholdingTotal && nonWithholdingTotal > 0
+                ? Math.Round(nonWithholdingTotal, 2)
                 : Math.Round(TaxableItems.Sum(t => t.Amount), 2);
     }
 
