@@ -38,12 +38,11 @@ public class OdooConnectorService
             {
                 jsonrpc = "2.0",
                 method = "call",
-                @params_obj = new { service = "common", method = "version", args = Array.Empty<object>() },
+                @params = new { service = "common", method = "version", args = Array.Empty<object>() },
                 id = 1
             };
 
-            var versionContent = new StringContent(JsonSerializer.Serialize(versionPayload)
-                .Replace("\"params_obj\":", "\"params\":"), Encoding.UTF8, "application/json");
+            var versionContent = new StringContent(JsonSerializer.Serialize(versionPayload), Encoding.UTF8, "application/json");
 
             var versionResp = await _http.PostAsync(cleanUrl + "/jsonrpc", versionContent);
             string versionStr = "Odoo";
@@ -59,12 +58,11 @@ public class OdooConnectorService
             {
                 jsonrpc = "2.0",
                 method = "call",
-                @params_obj = new { service = "common", method = "login", args = new object[] { db, username, password } },
+                @params = new { service = "common", method = "login", args = new object[] { db, username, password } },
                 id = 2
             };
 
-            var authContent = new StringContent(JsonSerializer.Serialize(authPayload)
-                .Replace("\"params_obj\":", "\"params\":"), Encoding.UTF8, "application/json");
+            var authContent = new StringContent(JsonSerializer.Serialize(authPayload), Encoding.UTF8, "application/json");
 
             var authResp = await _http.PostAsync(cleanUrl + "/jsonrpc", authContent);
             if (!authResp.IsSuccessStatusCode)
@@ -116,7 +114,7 @@ public class OdooConnectorService
             {
                 jsonrpc = "2.0",
                 method = "call",
-                @params_obj = new
+                @params = new
                 {
                     service = "object",
                     method = "execute_kw",
@@ -136,8 +134,7 @@ public class OdooConnectorService
                 id = 3
             };
 
-            var content = new StringContent(JsonSerializer.Serialize(payload)
-                .Replace("\"params_obj\":", "\"params\":"), Encoding.UTF8, "application/json");
+            var content = new StringContent(JsonSerializer.Serialize(payload), Encoding.UTF8, "application/json");
 
             var resp = await _http.PostAsync(cleanUrl + "/jsonrpc", content);
             if (!resp.IsSuccessStatusCode)
@@ -244,7 +241,7 @@ public class OdooConnectorService
             {
                 jsonrpc = "2.0",
                 method = "call",
-                @params_obj = new
+                @params = new
                 {
                     service = "object",
                     method = "execute_kw",
@@ -264,8 +261,7 @@ public class OdooConnectorService
                 id = 4
             };
 
-            var content = new StringContent(JsonSerializer.Serialize(payload)
-                .Replace("\"params_obj\":", "\"params\":"), Encoding.UTF8, "application/json");
+            var content = new StringContent(JsonSerializer.Serialize(payload), Encoding.UTF8, "application/json");
 
             var resp = await _http.PostAsync(cleanUrl + "/jsonrpc", content);
             return resp.IsSuccessStatusCode && JsonNode.Parse(await resp.Content.ReadAsStringAsync())?["error"] == null;
