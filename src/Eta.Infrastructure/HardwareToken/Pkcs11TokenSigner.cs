@@ -68,8 +68,8 @@ namespace Eta.Infrastructure.HardwareToken
             string driverPath = FindInstalledDriver(customDriver ?? DriverPath);
 
             // Load library and request active slots
-            var factories = new Net.Pkcs11Interop.HighLevelAPI.Pkcs11InteropFactories();
-            using (IPkcs11Library library = factories.Pkcs11LibraryFactory.LoadPkcs11Library(factories, driverPath, Net.Pkcs11Interop.Common.AppType.MultiThreaded))
+            var factories = new Pkcs11InteropFactories();
+            using (IPkcs11Library library = factories.Pkcs11LibraryFactory.LoadPkcs11Library(factories, driverPath, AppType.MultiThreaded))
             {
                 ISlot? slot = library.GetSlotList(SlotsType.WithTokenPresent).FirstOrDefault();
                 if (slot == null)

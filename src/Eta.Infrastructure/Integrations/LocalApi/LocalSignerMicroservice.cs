@@ -189,7 +189,7 @@ public class LocalSignerMicroservice : IDisposable
                     // فحص حالة العتاد، التوكن، ودليل الـ PKCS#11
                     var defaultBranch = _db.Branches.FirstOrDefault();
                     bool hasPin = !string.IsNullOrWhiteSpace(defaultBranch?.TokenPin);
-                    bool driverExists = System.IO.File.Exists(Pkcs11TokenSigner.FindInstalledDriver(_signer.DriverPath));
+                    bool driverExists = File.Exists(Pkcs11TokenSigner.FindInstalledDriver(_signer.DriverPath));
 
                     var statusData = new
                     {
