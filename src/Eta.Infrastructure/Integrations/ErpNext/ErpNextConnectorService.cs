@@ -105,7 +105,7 @@ namespace Eta.Infrastructure.Integrations.ErpNext
                     double.TryParse(item?["net_total"]?.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var netTotal);
                     double.TryParse(item?["total_taxes_and_charges"]?.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var totalVat);
 
-                    var invo = new ErpFetchedInvoice
+                    var invoice = new ErpFetchedInvoice
                     {
                         ErpSource = "ERPNext",
                         ErpId = name,
@@ -120,21 +120,21 @@ namespace Eta.Infrastructure.Integrations.ErpNext
                     };
 
                     // إضافة بند وهمي أو مبسط للفاتورة لسد المتطلبات
-                    invo.Lines.Add(new ErpFetchedInvoiceLine
+                    invoice.Lines.Add(new ErpFetchedInvoiceLine
                     {
                         ItemCode = "EG-11332766-001",
                         ItemName = $"بضائع / خدمات فاتورة {name}",
                         ItemType = "EGS",
                         Quantity = 1,
                         UnitType = "EA",
-                        UnitPrice = invo.NetAmount,
-                        NetAmount = invo.NetAmount,
-                        VatRate = invo.NetAmount > 0 ? Math.Round((invo.TotalVat / invo.NetAmount) * 100, 2) : 14,
-                        VatAmount = invo.TotalVat,
-                        TotalAmount = invo.GrandTotal
+                        UnitPrice = invoice.NetAmount,
+                        NetAmount = invoice.NetAmount,
+                        VatRate = invoice.NetAmount > 0 ? Math.Round((invoice.TotalVat / invoice.NetAmount) * 100, 2) : 14,
+                        VatAmount = invoice.TotalVat,
+                        TotalAmount = invoice.GrandTotal
                     });
 
-                    list.Add(invo);
+                    list.Add(invoice);
                 }
 
                 return (true, $"تم استيراد {list.Count} فاتورة بنجاح من ERPNext.", list);
