@@ -231,10 +231,10 @@ namespace Eta.Infrastructure.Persistence
                 // 2. تشغيل Seeding للمستخدمين والأدوار الافتراضية (SuperAdmin, Admin, Accountant, Cashier)
                 if (!Users.Any())
                 {
-                    var (superpasswd, superSalt) = Eta.Core.Security.PasswordHasher.HashPassword("SuperAdmin@2026");
-                    var (passwd, salt) = Eta.Core.Security.PasswordHasher.HashPassword("Admin@2026");
-                    var (accPasswd, accSalt) = Eta.Core.Security.PasswordHasher.HashPassword("Acc@2026");
-                    var (cashPasswd, cashSalt) = Eta.Core.Security.PasswordHasher.HashPassword("Cash@2026");
+                    var (superHash, superSalt) = Eta.Core.Security.PasswordHasher.HashPassword("SuperAdmin@2026");
+                    var (adminHash, adminSalt) = Eta.Core.Security.PasswordHasher.HashPassword("Admin@2026");
+                    var (accHash, accSalt) = Eta.Core.Security.PasswordHasher.HashPassword("Acc@2026");
+                    var (cashHash, cashSalt) = Eta.Core.Security.PasswordHasher.HashPassword("Cash@2026");
 
                     Users.AddRange(new[]
                     {
@@ -243,7 +243,7 @@ namespace Eta.Infrastructure.Persistence
                             Username = "superadmin",
                             FullName = "مدير النظام الأعلى (Super Admin)",
                             Role = "SuperAdmin",
-                            PasswordHash = superpasswd,
+                            PasswordHash = superHash,
                             PasswordSalt = superSalt,
                             IsActive = true,
                             CreatedAt = DateTime.UtcNow
@@ -253,8 +253,8 @@ namespace Eta.Infrastructure.Persistence
                             Username = "admin",
                             FullName = "المدير العام للتطبيق (Admin)",
                             Role = "Admin",
-                            PasswordHash = passwd,
-                            PasswordSalt = salt,
+                            PasswordHash = adminHash,
+                            PasswordSalt = adminSalt,
                             IsActive = true,
                             CreatedAt = DateTime.UtcNow
                         },
@@ -263,7 +263,7 @@ namespace Eta.Infrastructure.Persistence
                             Username = "accountant",
                             FullName = "محاسب الضرائب العام",
                             Role = "Accountant",
-                            PasswordHash = accPasswd,
+                            PasswordHash = accHash,
                             PasswordSalt = accSalt,
                             IsActive = true,
                             CreatedAt = DateTime.UtcNow
@@ -273,7 +273,7 @@ namespace Eta.Infrastructure.Persistence
                             Username = "cashier",
                             FullName = "كاشير نقاط البيع (POS)",
                             Role = "Cashier",
-                            PasswordHash = cashPasswd,
+                            PasswordHash = cashHash,
                             PasswordSalt = cashSalt,
                             IsActive = true,
                             CreatedAt = DateTime.UtcNow
@@ -287,13 +287,13 @@ namespace Eta.Infrastructure.Persistence
                     var superAdmin = Users.FirstOrDefault(u => u.Username.ToLower() == "superadmin") ?? Users.FirstOrDefault(u => u.Role == "SuperAdmin");
                     if (superAdmin == null)
                     {
-                        var (superpasswd, superSalt) = Eta.Core.Security.PasswordHasher.HashPassword("SuperAdmin@2026");
+                        var (superHash, superSalt) = Eta.Core.Security.PasswordHasher.HashPassword("SuperAdmin@2026");
                         Users.Add(new AppUser
                         {
                             Username = "superadmin",
                             FullName = "مدير النظام الأعلى (Super Admin)",
                             Role = "SuperAdmin",
-                            PasswordHash = superpasswd,
+                            PasswordHash = superHash,
                             PasswordSalt = superSalt,
                             IsActive = true,
                             CreatedAt = DateTime.UtcNow
