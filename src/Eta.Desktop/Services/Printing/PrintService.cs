@@ -84,7 +84,7 @@ namespace Eta.Desktop.Services.Printing
                 // بناء رابط المشاركة المباشر للإيصال بالرابط القياسي لمصلحة الضرائب
                 if (qrUrl.Contains("/receipts/search/", StringComparison.OrdinalIgnoreCase))
                 {
-                    return qrUrl.Replace("/receipts/search/", "/receipts/search/") + "/share";
+                    return qrUrl + "/share";
                 }
                 return qrUrl;
             }
@@ -100,10 +100,8 @@ namespace Eta.Desktop.Services.Printing
         // -------------------------------------------------------------
         public FrameworkElement BuildInvoiceVisual(Document doc, Branch branch, string? uuid = null)
         {
-            var effectiveUuid = uuid;
-            
             // بناء رابط التحقق والمشاركة الرسمي للفاتورة (فقط عند توفر المعرف الرسمي UUID)
-            var qrContent = !string.IsNullOrWhiteSpace(effectiveUuid) ? GetOfficialInvoiceShareUrl(effectiveUuid, branch.EnvironmentType) : null;
+            var qrContent = !string.IsNullOrWhiteSpace(uuid) ? GetOfficialInvoiceShareUrl(uuid, branch.EnvironmentType) : null;
 
             var container = new Border
             {
@@ -169,10 +167,10 @@ namespace Eta.Desktop.Services.Printing
             invoiceMetaStack.Children.Add(new TextBlock { Text = localizedType, FontWeight = FontWeights.Bold, FontSize = 13, Foreground = BrandBrush });
             invoiceMetaStack.Children.Add(new TextBlock { Text = "رقم الفاتورة: " + doc.InternalId, FontWeight = FontWeights.SemiBold, FontSize = 10, Margin = new Thickness(0, 4, 0, 0) });
             invoiceMetaStack.Children.Add(new TextBlock { Text = $"تاريخ الإصدار: {doc.DateTimeIssued:yyyy-MM-dd HH:mm}", FontSize = 9, Foreground = Brushes.DarkSlateGray });
-            if (!string.IsNullOrWhiteSpace(effectiveUuid))
+            if (!string.IsNullOrWhiteSpace(uuid))
             {
                 invoiceMetaStack.Children.Add(new TextBlock { Text = "معرّف المصلحة (UUID):", FontSize = 8, Foreground = Brushes.DarkSlateGray, Margin = new Thickness(0, 2, 0, 0) });
-                invoiceMetaStack.Children.Add(new TextBlock { Text = effectiveUuid, FontSize = 7.5, TextWrapping = TextWrapping.Wrap, Foreground = DarkNavyBrush });
+                invoiceMetaStack.Children.Add(new TextBlock { Text = uuid, FontSize = 7.5, TextWrapping = TextWrapping.Wrap, Foreground = DarkNavyBrush });
             }
             Grid.SetColumn(invoiceMetaStack, 2);
             headerGrid.Children.Add(invoiceMetaStack);
@@ -329,15 +327,15 @@ namespace Eta.Desktop.Services.Printing
             summaryBorder.Child = summaryStack;
 
             var vatTotal = doc.TaxTotals.FirstOrDefault(t => t.TaxType == "T1")?.Amount ?? 0.0;
-            var fintTotal = doc.TaxTotals.FirstOrDefault(t => t.TaxType == "T4")?.Amount ?? 0.0;
+            var whtTotal = doc.TaxTotals.FirstOrDefault(t => t.TaxType == "T4")?.Amount ?? 0.0;
 
             AddSummaryLine(summaryStack, "إجمالي المبيعات:", doc.TotalSalesAmount.ToString("N2") + " EGP", null, 9.5);
             AddSummaryLine(summaryStack, "إجمالي الخصم التجاري:", (doc.TotalDiscountAmount + doc.ExtraDiscountAmount).ToString("N2") + " EGP", null, 9.5);
             AddSummaryLine(summaryStack, "صافي الوعاء الخاضع للضريبة:", doc.NetAmount.ToString("N2") + " EGP", null, 9.5);
             AddSummaryLine(summaryStack, "ضريبة القيمة المضافة (14% T1):", vatTotal.ToString("N2") + " EGP", null, 9.5);
-            if (fintTotal > 0)
+            if (whtTotal > 0)
             {
-                AddSummaryLine(summaryStack, "خصم تحت حساب الضريبة (T4):", $"-{fintTotal:N2} EGP", Brushes.Crimson, 9.5);
+                AddSummaryLine(summaryStack, "خصم تحت حساب الضريبة (T4):", $"-{whtTotal:N2} EGP", Brushes.Crimson, 9.5);
             }
             summaryStack.Children.Add(new Rectangle { Height = 1, Fill = BorderColorBrush, Margin = new Thickness(0, 4, 0, 4) });
             AddSummaryLine(summaryStack, "المبلغ الإجمالي المستحق:", doc.TotalAmount.ToString("N2") + " EGP", BrandBrush, 12, FontWeights.Bold);
