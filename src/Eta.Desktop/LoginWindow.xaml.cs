@@ -28,7 +28,7 @@ namespace Eta.Desktop
                 // Security measure: closing the login window without authenticating means closing the entire app.
                 if (App.CurrentUser == null)
                 {
-                    System.Windows.Application.Current.Shutdown();
+                    Application.Current.Shutdown();
                 }
             };
         }
@@ -44,7 +44,7 @@ namespace Eta.Desktop
             {
                 App.CurrentUser = user;
                 var mainWindow = new MainWindow();
-                System.Windows.Application.Current.MainWindow = mainWindow;
+                Application.Current.MainWindow = mainWindow;
                 mainWindow.Show();
                 this.Close();
             }
@@ -57,7 +57,7 @@ namespace Eta.Desktop
             }
         }
 
-        private void TxtPassword_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+        private void TxtPassword_KeyDown(object sender, KeyEventArgs e)
         {
             if (e.Key == Key.Enter)
             {
@@ -65,17 +65,17 @@ namespace Eta.Desktop
             }
         }
 
-        private void TxtWebsite_MouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        private void TxtWebsite_MouseDown(object sender, MouseButtonEventArgs e)
         {
             try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://vendor.example") { UseShellExecute = true }); } catch { }
         }
 
-        private void TxtEmail_MouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        private void TxtEmail_MouseDown(object sender, MouseButtonEventArgs e)
         {
             try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mailto:support@vendor.example") { UseShellExecute = true }); } catch { }
         }
 
-        private void TxtWhatsapp_MouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        private void TxtWhatsapp_MouseDown(object sender, MouseButtonEventArgs e)
         {
             try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://wa.me/200000000000") { UseShellExecute = true }); } catch { }
         }

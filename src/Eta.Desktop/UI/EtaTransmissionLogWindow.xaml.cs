@@ -197,7 +197,7 @@ namespace Eta.Desktop.UI
         {
             if (!string.IsNullOrWhiteSpace(TxtRequestJson.Text))
             {
-                System.Windows.Clipboard.SetText(TxtRequestJson.Text);
+                Clipboard.SetText(TxtRequestJson.Text);
                 MessageBox.Show("تم نسخ كود حمولة الإرسال (Request JSON) للحافظة بنجاح.", "تم النسخ", MessageBoxButton.OK, MessageBoxImage.Information);
             }
         }
@@ -206,7 +206,7 @@ namespace Eta.Desktop.UI
         {
             if (!string.IsNullOrWhiteSpace(TxtResponseJson.Text))
             {
-                System.Windows.Clipboard.SetText(TxtResponseJson.Text);
+                Clipboard.SetText(TxtResponseJson.Text);
                 MessageBox.Show("تم نسخ كود استجابة مصلحة الضرائب (Response JSON) للحافظة بنجاح.", "تم النسخ", MessageBoxButton.OK, MessageBoxImage.Information);
             }
         }

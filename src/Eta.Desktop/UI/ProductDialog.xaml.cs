@@ -279,7 +279,7 @@ namespace Eta.Desktop.UI
 
             string tType = (CmbTaxType.SelectedValue as string) ?? "T1";
             string tSub = (CmbTaxSubType.SelectedValue as string) ?? CmbTaxSubType.Text;
-            double.TryParse(TxtTaxRate.Text.Trim(), System.Globalization.NumberStyles.Any, CultureInfo.InvariantCulture, out double rate);
+            double.TryParse(TxtTaxRate.Text.Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out double rate);
 
             if (rate == 0)
             {
@@ -319,14 +319,14 @@ namespace Eta.Desktop.UI
                 return;
             }
 
-            if (!double.TryParse(TxtPrice.Text.Trim(), System.Globalization.NumberStyles.Any, CultureInfo.InvariantCulture, out double parsedPrice) || parsedPrice < 0)
+            if (!double.TryParse(TxtPrice.Text.Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out double parsedPrice) || parsedPrice < 0)
             {
                 TxtValidationMessage.Text = "⚠️ يرجى إدخال سعر افتراضي صالح (قيمة موجبة أو صفر).";
                 TxtPrice.Focus();
                 return;
             }
 
-            if (!double.TryParse(TxtTaxRate.Text.Trim(), System.Globalization.NumberStyles.Any, CultureInfo.InvariantCulture, out double parsedRate) || parsedRate < 0 || parsedRate > 100)
+            if (!double.TryParse(TxtTaxRate.Text.Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out double parsedRate) || parsedRate < 0 || parsedRate > 100)
             {
                 TxtValidationMessage.Text = "⚠️ نسبة الضريبة يجب أن تكون رقماً صالحاً بين 0% و 100%.";
                 TxtTaxRate.Focus();
