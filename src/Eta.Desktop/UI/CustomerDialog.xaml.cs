@@ -109,11 +109,11 @@ namespace Eta.Desktop.UI
             }
 
             string regNo = TxtRegistrationNumber.Text.Trim();
-            string typ = "B";
+            string customerType = "B";
 
             if (RbPerson.IsChecked == true)
             {
-                typ = "P";
+                customerType = "P";
                 if (!string.IsNullOrWhiteSpace(regNo))
                 {
                     string digitsOnly = System.Text.RegularExpressions.Regex.Replace(regNo, @"[^\d]", "");
@@ -128,11 +128,11 @@ namespace Eta.Desktop.UI
             }
             else if (RbForeigner.IsChecked == true)
             {
-                typ = "F";
+                customerType = "F";
             }
             else // Business
             {
-                typ = "B";
+                customerType = "B";
                 if (string.IsNullOrWhiteSpace(regNo))
                 {
                     TxtValidationMessage.Text = "⚠️ رقم التسجيل الضريبي إلزامي لمعاملات الشركات B2B.";
@@ -151,7 +151,7 @@ namespace Eta.Desktop.UI
 
             CustomerResult!.RowCode = string.IsNullOrWhiteSpace(TxtRowCode.Text.Trim()) ? $"CUST-{DateTime.Now:yyyyMMddHHmmssfff}" : TxtRowCode.Text.Trim();
             CustomerResult.Name = name;
-            CustomerResult.CustomerType = typ;
+            CustomerResult.CustomerType = customerType;
             CustomerResult.RegistrationNumber = regNo;
             CustomerResult.Phone = TxtPhone.Text.Trim();
             CustomerResult.Country = string.IsNullOrWhiteSpace(TxtCountry.Text.Trim()) ? "EG" : TxtCountry.Text.Trim().ToUpperInvariant();
