@@ -432,7 +432,7 @@ namespace Eta.Infrastructure.Excel
                         {
                             if (!double.TryParse(qtyStr, out double qty) || qty <= 0)
                                 errors.Add($"الكمية غير صالحة للصنف '{desc}' (الصف {rIdx}).");
-                            else if (!double.TryParse(upStr, out double priceSV) || priceSV < 0)
+                            else if (!double.TryParse(upStr, out double unitPrice) || unitPrice < 0)
                                 errors.Add($"سعر الوحدة غير صالح للصنف '{desc}' (الصف {rIdx}).");
                             else
                             {
@@ -446,7 +446,7 @@ namespace Eta.Infrastructure.Excel
                                 if (!string.IsNullOrWhiteSpace(rateStr) && double.TryParse(rateStr, out double r))
                                     rate = Math.Max(0, r);
 
-                                double salesTotal = Math.Round(qty * priceSV * exchangeRate, 5);
+                                double salesTotal = Math.Round(qty * unitPrice * exchangeRate, 5);
                                 double netTotal = Math.Round(salesTotal - disc, 5);
                                 double taxAmt = Math.Round(netTotal * (rate / 100.0), 2);
                                 double total = Math.Round(netTotal + taxAmt, 2);
@@ -479,8 +479,8 @@ namespace Eta.Infrastructure.Excel
                                     line.UnitValue = new UnitValue
                                     {
                                         CurrencySold = currency,
-                                        AmountEgp = Math.Round(priceSV * exchangeRate, 5),
-                                        AmountSold = priceSV,
+                                        AmountEgp = Math.Round(unitPrice * exchangeRate, 5),
+                                        AmountSold = unitPrice,
                                         CurrencyExchangeRate = exchangeRate
                                     };
                                 }
@@ -489,7 +489,7 @@ namespace Eta.Infrastructure.Excel
                                     line.UnitValue = new UnitValue
                                     {
                                         CurrencySold = currency,
-                                        AmountEgp = Math.Round(priceSV * exchangeRate, 5),
+                                        AmountEgp = Math.Round(unitPrice * exchangeRate, 5),
                                         AmountSold = null,
                                         CurrencyExchangeRate = null
                                     };
