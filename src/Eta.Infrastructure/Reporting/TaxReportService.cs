@@ -519,7 +519,7 @@ namespace Eta.Infrastructure.Reporting
             int rowItem = 3;
             int itemCounter = 1;
             
-            double totalSales = 0, totalDisc = 0, totalNet = 0, totalVat = 0, totalTax = 0, totalFullTax = 0, totalAmt = 0;
+            double totalSales = 0, totalDisc = 0, totalNet = 0, totalVat = 0, totalWht = 0, totalFullTax = 0, totalAmt = 0;
 
             for (int i = 0; i < list.Count; i++)
             {
@@ -574,7 +574,7 @@ namespace Eta.Infrastructure.Reporting
                 totalDisc += discount;
                 totalNet += d.NetAmount;
                 totalVat += vat;
-                totalTax += wht;
+                totalWht += wht;
                 totalFullTax += fullTax;
                 totalAmt += d.TotalAmount;
 
@@ -697,7 +697,7 @@ namespace Eta.Infrastructure.Reporting
             ws.Cell(rowS, 17).Value = totalDisc;
             ws.Cell(rowS, 18).Value = totalNet;
             ws.Cell(rowS, 19).Value = totalVat;
-            ws.Cell(rowS, 20).Value = totalTax;
+            ws.Cell(rowS, 20).Value = totalWht;
             ws.Cell(rowS, 21).Value = totalFullTax;
             ws.Cell(rowS, 22).Value = totalAmt;
 
