@@ -17,7 +17,7 @@ namespace Eta.Infrastructure.Reporting
             _db = db;
         }
 
-        // ==== 1. COMPREHENSIVE VAT RETURN FORM 10 REPORT ====
+        // ==== COMPREHENSIVE VAT RETURN FORM 10 REPORT ====
         public VatReturnReport GenerateVatReturn(DateTime from, DateTime to, Branch? branch = null)
         {
             var start = from.Date;
@@ -79,7 +79,7 @@ namespace Eta.Infrastructure.Reporting
             };
         }
 
-        // ==== 2. WHT FORM 41 COMPLETE LIST REPORT ====
+        // ==== WHT FORM 41 COMPLETE LIST REPORT ====
         public WhtForm41Report GenerateWhtForm41(int quarter, int year, Branch? branch = null)
         {
             var dates = GetQuarterDates(quarter, year);
@@ -124,7 +124,7 @@ namespace Eta.Infrastructure.Reporting
             };
         }
 
-        // ==== 2b. COMPREHENSIVE SALES & CUSTOMER ANALYTICS REPORT ====
+        // ==== COMPREHENSIVE SALES & CUSTOMER ANALYTICS REPORT ====
         public SalesAnalyticsReport GenerateSalesAnalytics(DateTime from, DateTime to)
         {
             var start = from.Date;
@@ -182,7 +182,7 @@ namespace Eta.Infrastructure.Reporting
             };
         }
 
-        // ==== 2c. COMPREHENSIVE PURCHASES & SUPPLIER ANALYTICS REPORT ====
+        // ==== COMPREHENSIVE PURCHASES & SUPPLIER ANALYTICS REPORT ====
         public PurchasesAnalyticsReport GeneratePurchasesAnalytics(DateTime from, DateTime to)
         {
             var start = from.Date;
@@ -221,7 +221,7 @@ namespace Eta.Infrastructure.Reporting
             };
         }
 
-        // ==== 2d. POS DAILY Z-REPORT ====
+        // ==== POS DAILY Z-REPORT ====
         public PosDailyZReport GeneratePosDailyZReport(DateTime date, Branch? branch = null, string? cashierName = null)
         {
             var start = date.Date;
@@ -250,7 +250,7 @@ namespace Eta.Infrastructure.Reporting
             };
         }
 
-        // ==== 3. EXCEL EXPORT FORM 10 ====
+        // ==== EXCEL EXPORT FORM 10 ====
         public void ExportVatReturnToExcel(VatReturnReport r, string filePath)
         {
             using var wb = new XLWorkbook();
@@ -321,7 +321,7 @@ namespace Eta.Infrastructure.Reporting
             wb.SaveAs(filePath);
         }
 
-        // ==== 4. EXCEL EXPORT FORM 41 COMPLETE MASTER ====
+        // ==== EXCEL EXPORT FORM 41 COMPLETE MASTER ====
         public void ExportWhtForm41ToExcel(WhtForm41Report r, string filePath)
         {
             using var wb = new XLWorkbook();
@@ -394,7 +394,7 @@ namespace Eta.Infrastructure.Reporting
             wb.SaveAs(filePath);
         }
 
-        // ==== 5. EXCEL EXPORT RECEIVED INVOICES LOG ====
+        // ==== EXCEL EXPORT RECEIVED INVOICES LOG ====
         public void ExportReceivedInvoicesToExcel(IEnumerable<StoredReceivedDocument> docs, string filePath)
         {
             using var wb = new XLWorkbook();
@@ -447,7 +447,7 @@ namespace Eta.Infrastructure.Reporting
             wb.SaveAs(filePath);
         }
 
-        // ==== 5b. EXPORT SENT INVOICES LOG ====
+        // ==== EXPORT SENT INVOICES LOG ====
         public void ExportSentInvoicesToExcel(IEnumerable<StoredDocument> docs, string filePath)
         {
             using var wb = new XLWorkbook();
@@ -714,7 +714,7 @@ namespace Eta.Infrastructure.Reporting
             wb.SaveAs(filePath);
         }
 
-        // ==== 5c. EXPORT SENT RECEIPTS LOG ====
+        // ==== EXPORT SENT RECEIPTS LOG ====
         public void ExportSentReceiptsToExcel(IEnumerable<StoredReceipt> receipts, string filePath)
         {
             using var wb = new XLWorkbook();
@@ -761,7 +761,7 @@ namespace Eta.Infrastructure.Reporting
             wb.SaveAs(filePath);
         }
 
-        // ==== 5d. EXCEL EXPORT SALES ANALYTICS ====
+        // ==== EXCEL EXPORT SALES ANALYTICS ====
         public void ExportSalesAnalyticsToExcel(SalesAnalyticsReport r, string filePath)
         {
             using var wb = new XLWorkbook();
@@ -807,7 +807,7 @@ namespace Eta.Infrastructure.Reporting
             wb.SaveAs(filePath);
         }
 
-        // ==== 5e. EXCEL EXPORT PURCHASES ANALYTICS ====
+        // ==== EXCEL EXPORT PURCHASES ANALYTICS ====
         public void ExportPurchasesAnalyticsToExcel(PurchasesAnalyticsReport r, string filePath)
         {
             using var wb = new XLWorkbook();
@@ -854,7 +854,7 @@ namespace Eta.Infrastructure.Reporting
             wb.SaveAs(filePath);
         }
 
-        // ==== 5f. EXCEL EXPORT POS Z-REPORT ====
+        // ==== EXCEL EXPORT POS Z-REPORT ====
         public void ExportPosDailyZToExcel(PosDailyZReport r, string filePath)
         {
             using var wb = new XLWorkbook();
