@@ -51,7 +51,7 @@ namespace Eta.Infrastructure.Excel
         public double TotalTaxAmount { get; set; }
         public double TotalReceiptAmount { get; set; }
 
-        public List<Eta.Domain.Models.Receipt> ValidReceipts { get; set; } = new List<Eta.Domain.Models.Receipt>();
+        public List<Receipt> ValidReceipts { get; set; } = new List<Receipt>();
         public List<BulkReceiptItem> AllItems { get; set; } = new List<BulkReceiptItem>();
         public List<string> GlobalWarnings { get; set; } = new List<string>();
     }
