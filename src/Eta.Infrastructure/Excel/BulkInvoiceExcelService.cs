@@ -519,7 +519,7 @@ namespace Eta.Infrastructure.Excel
 
                     bool isValid = !allErrors.Any();
 
-                    var itemRecord = new BulkInvoiceItem
+                    result.AllItems.Add(new BulkInvoiceItem
                     {
                         InternalId = invId,
                         StartRow = invRowIndex,
@@ -529,9 +529,7 @@ namespace Eta.Infrastructure.Excel
                         IsValid = isValid,
                         Errors = allErrors,
                         Document = doc
-                    };
-
-                    result.AllItems.Add(itemRecord);
+                    });
 
                     if (!isValid)
                     {
