@@ -11,6 +11,7 @@ using System.Windows.Threading;
 using Eta.Core.Chaining;
 using Eta.Core.Serialization;
 using Eta.Core.Validation;
+using Eta.Desktop.UI;
 using Eta.Domain.Models;
 using Eta.Domain.Enums;
 using Eta.Infrastructure.Excel;
@@ -99,7 +100,7 @@ namespace Eta.Desktop
         {
             if (row.EtaStatus == "Accepted")
             {
-                Eta.Desktop.UI.AppMessageBox.Show("تم قبول هذا الإيصال بالفعل لدى مصلحة الضرائب ولا يمكن تعديله.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Information);
+                AppMessageBox.Show("تم قبول هذا الإيصال بالفعل لدى مصلحة الضرائب ولا يمكن تعديله.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
             var initialErrors = string.IsNullOrWhiteSpace(row.ErrorMessages) 
@@ -127,7 +128,7 @@ namespace Eta.Desktop
         private void BtnClearBulkRecList_Click(object sender, RoutedEventArgs e)
         {
             if (!_bulkReceipts.Any()) return;
-            var res = Eta.Desktop.UI.AppMessageBox.Show("هل أنت متأكد من مسح جميع الإيصالات من هذه القائمة؟", "تأكيد المسح", MessageBoxButton.YesNo, MessageBoxImage.Question);
+            var res = AppMessageBox.Show("هل أنت متأكد من مسح جميع الإيصالات من هذه القائمة؟", "تأكيد المسح", MessageBoxButton.YesNo, MessageBoxImage.Question);
             if (res == MessageBoxResult.Yes)
             {
                 _bulkReceipts.Clear();
@@ -139,7 +140,7 @@ namespace Eta.Desktop
         {
             if (!_bulkReceipts.Any())
             {
-                Eta.Desktop.UI.AppMessageBox.Show("لا توجد إيصالات في القائمة لتصديرها.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Information);
+                AppMessageBox.Show("لا توجد إيصالات في القائمة لتصديرها.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
             var sfdlg = new Microsoft.Win32.SaveFileDialog
@@ -174,7 +175,7 @@ namespace Eta.Desktop
                         ErrorOrNotes = x.ErrorMessages
                     });
                     _bulkReceiptExcelService.ExportSubmissionResults(sfdlg.FileName, records);
-                    if (Eta.Desktop.UI.AppMessageBox.Show(
+                    if (AppMessageBox.Show(
                         $"تم تصدير التقرير بنجاح إلى:\n{sfdlg.FileName}\n\nهل ترغب في فتح الملف الآن؟",
                         "تم التصدير",
                         MessageBoxButton.YesNo,
@@ -186,7 +187,7 @@ namespace Eta.Desktop
                 }
                 catch (Exception ex)
                 {
-                    Eta.Desktop.UI.AppMessageBox.Show($"تعذر التصدير: {Eta.Core.Validation.EtaErrorTranslator.Translate(ex.Message)}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+                    AppMessageBox.Show($"تعذر التصدير: {Eta.Core.Validation.EtaErrorTranslator.Translate(ex.Message)}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
         }
@@ -200,7 +201,7 @@ namespace Eta.Desktop
             var toSend = _bulkReceipts.Where(x => x.IsSelected && x.IsValid && x.EtaStatus != "Accepted").ToList();
             if (!toSend.Any())
             {
-                Eta.Desktop.UI.AppMessageBox.Show("يرجى تحديد إيصال صالح واحد على الأقل للإرسال إلى مصلحة الضرائب.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show("يرجى تحديد إيصال صالح واحد على الأقل للإرسال إلى مصلحة الضرائب.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
             var branch = _db.Branches.FirstOrDefault();
@@ -214,10 +215,10 @@ namespace Eta.Desktop
             string osVersion = !string.IsNullOrWhiteSpace(selectedDev?.OsVersion) ? selectedDev.OsVersion : branch?.SystemVersion ?? "1.0";
             if (branch == null || string.IsNullOrWhiteSpace(clientId) || string.IsNullOrWhiteSpace(clientSecret))
             {
-                Eta.Desktop.UI.AppMessageBox.Show("يرجى إدخال ClientId و ClientSecret الخاصة بنقطة البيع (POS) في الإعدادات أولاً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show("يرجى إدخال ClientId و ClientSecret الخاصة بنقطة البيع (POS) في الإعدادات أولاً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
-            if (Eta.Desktop.UI.AppMessageBox.Show(
+            if (AppMessageBox.Show(
                 $"سيتم الآن تشفير التسلسل الزمني (UUID Chaining) وإرسال عدد ({toSend.Count}) إيصال صالح إلى منظومة الإيصال الإلكتروني ({branch.EnvironmentType}).\n\nهل أنت متأكد من المتابعة؟",
                 "تأكيد الإرسال لمصلحة الضرائب",
                 MessageBoxButton.YesNo,
@@ -398,7 +399,7 @@ namespace Eta.Desktop
                 UpdateDashboardStats();
                 RefreshBulkReceiptsGrid();
                 UpdateBulkReceiptStats();
-                Eta.Desktop.UI.AppMessageBox.Show(
+                AppMessageBox.Show(
                     $"اكتملت عملية الإرسال المجمع للإيصالات إلى مصلحة الضرائب:\n\n" +
                     $"✅ إيصالات مقبولة بنجاح: {acceptedCount}\n" +
                     $"❌ إيصالات مرفوضة أو تعذر إرسالها: {rejectedCount}\n\n" +
@@ -409,7 +410,7 @@ namespace Eta.Desktop
             }
             catch (Exception ex)
             {
-                Eta.Desktop.UI.AppMessageBox.Show($"تعذر الاتصال بمصلحة الضرائب:\n{Eta.Core.Validation.EtaErrorTranslator.Translate(ex.Message)}", "خطأ في الاتصال", MessageBoxButton.OK, MessageBoxImage.Error);
+                AppMessageBox.Show($"تعذر الاتصال بمصلحة الضرائب:\n{Eta.Core.Validation.EtaErrorTranslator.Translate(ex.Message)}", "خطأ في الاتصال", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
             {

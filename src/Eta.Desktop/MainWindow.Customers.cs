@@ -115,7 +115,7 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            UI.AppMessageBox.Show($"خطأ أثناء استرجاع قائمة العملاء: {ex.Message}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+            AppMessageBox.Show($"خطأ أثناء استرجاع قائمة العملاء: {ex.Message}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 
@@ -135,7 +135,7 @@ public partial class MainWindow : Window
             _db.SaveChanges();
 
             RefreshCustomersList(newCust);
-            UI.AppMessageBox.Show($"تمت إضافة العميل ({newCust.Name}) بنجاح إلى دليل العملاء.", "نجاح العملية", MessageBoxButton.OK, MessageBoxImage.Information);
+            AppMessageBox.Show($"تمت إضافة العميل ({newCust.Name}) بنجاح إلى دليل العملاء.", "نجاح العملية", MessageBoxButton.OK, MessageBoxImage.Information);
         }
     }
 
@@ -162,7 +162,7 @@ public partial class MainWindow : Window
                 CmbCustomers.SelectedValue = newCust.Id;
             }
 
-            UI.AppMessageBox.Show($"تمت إضافة العميل ({newCust.Name}) وتحديده تلقائياً للفاتورة الحالية.", "تمت الإضافة والتحديد", MessageBoxButton.OK, MessageBoxImage.Information);
+            AppMessageBox.Show($"تمت إضافة العميل ({newCust.Name}) وتحديده تلقائياً للفاتورة الحالية.", "تمت الإضافة والتحديد", MessageBoxButton.OK, MessageBoxImage.Information);
         }
     }
 
@@ -170,7 +170,7 @@ public partial class MainWindow : Window
     {
         if (DgCustomers.SelectedItem is not Customer selected)
         {
-            UI.AppMessageBox.Show("يرجى اختيار عميل من الجدول أولاً للقيام بتعديل بياناته.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+            AppMessageBox.Show("يرجى اختيار عميل من الجدول أولاً للقيام بتعديل بياناته.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
 
@@ -183,7 +183,7 @@ public partial class MainWindow : Window
         {
             _db.SaveChanges();
             RefreshCustomersList(selected);
-            UI.AppMessageBox.Show($"تم تحديث بيانات العميل ({selected.Name}) بنجاح.", "تم التحديث", MessageBoxButton.OK, MessageBoxImage.Information);
+            AppMessageBox.Show($"تم تحديث بيانات العميل ({selected.Name}) بنجاح.", "تم التحديث", MessageBoxButton.OK, MessageBoxImage.Information);
         }
     }
 
@@ -199,14 +199,14 @@ public partial class MainWindow : Window
     {
         if (DgCustomers.SelectedItem is not Customer selected)
         {
-            UI.AppMessageBox.Show("يرجى اختيار العميل المراد حذفه من الجدول.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+            AppMessageBox.Show("يرجى اختيار العميل المراد حذفه من الجدول.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
 
         var usedInDocs = _db.Documents.Count(d => d.ReceiverName == selected.Name || d.ReceiverId == selected.RegistrationNumber);
         if (usedInDocs > 0)
         {
-            if (UI.AppMessageBox.Show($"⚠️ تنبيه هام:\nالعميل ({selected.Name}) مسجل له عدد ({usedInDocs}) فاتورة سابقة في المنظومة.\n\nهل أنت متأكد من رغبتك في حذفه من دليل العملاء؟\n(لن تتأثر الفواتير المصدرة السابقة ولكن لن يظهر هذا العميل في القوائم الجديدة).", 
+            if (AppMessageBox.Show($"⚠️ تنبيه هام:\nالعميل ({selected.Name}) مسجل له عدد ({usedInDocs}) فاتورة سابقة في المنظومة.\n\nهل أنت متأكد من رغبتك في حذفه من دليل العملاء؟\n(لن تتأثر الفواتير المصدرة السابقة ولكن لن يظهر هذا العميل في القوائم الجديدة).", 
                 "تأكيد حذف العميل", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
             {
                 return;
@@ -214,7 +214,7 @@ public partial class MainWindow : Window
         }
         else
         {
-            if (UI.AppMessageBox.Show($"هل أنت متأكد من رغبتك في حذف العميل ({selected.Name}) من دليل العملاء نهائياً؟",
+            if (AppMessageBox.Show($"هل أنت متأكد من رغبتك في حذف العميل ({selected.Name}) من دليل العملاء نهائياً؟",
                 "تأكيد حذف العميل", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
             {
                 return;
@@ -224,7 +224,7 @@ public partial class MainWindow : Window
         _db.Customers.Remove(selected);
         _db.SaveChanges();
         RefreshCustomersList();
-        UI.AppMessageBox.Show($"تم حذف العميل ({selected.Name}) بنجاح.", "تم الحذف", MessageBoxButton.OK, MessageBoxImage.Information);
+        AppMessageBox.Show($"تم حذف العميل ({selected.Name}) بنجاح.", "تم الحذف", MessageBoxButton.OK, MessageBoxImage.Information);
     }
 
     private void TxtCustomerSearch_TextChanged(object sender, TextChangedEventArgs e)
@@ -246,7 +246,7 @@ public partial class MainWindow : Window
             var customerList = DgCustomers.ItemsSource as IEnumerable<Customer> ?? _db.Customers.ToList();
             if (!customerList.Any())
             {
-                UI.AppMessageBox.Show("لا توجد بيانات عملاء لتصديرها.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Information);
+                AppMessageBox.Show("لا توجد بيانات عملاء لتصديرها.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
 
@@ -269,12 +269,12 @@ public partial class MainWindow : Window
                 }
 
                 System.IO.File.WriteAllText(saveDialog.FileName, sb.ToString(), System.Text.Encoding.UTF8);
-                UI.AppMessageBox.Show("تم تصدير قائمة العملاء بنجاح!", "تصدير البيانات", MessageBoxButton.OK, MessageBoxImage.Information);
+                AppMessageBox.Show("تم تصدير قائمة العملاء بنجاح!", "تصدير البيانات", MessageBoxButton.OK, MessageBoxImage.Information);
             }
         }
         catch (Exception ex)
         {
-            UI.AppMessageBox.Show("تعذر تصدير بيانات العملاء: " + ex.Message, "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+            AppMessageBox.Show("تعذر تصدير بيانات العملاء: " + ex.Message, "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 

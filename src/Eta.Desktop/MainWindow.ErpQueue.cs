@@ -6,6 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Eta.Core.Canonicalization;
+using Eta.Desktop.UI;
 using Eta.Domain.Enums;
 using Eta.Domain.Models;
 using Eta.Infrastructure.HardwareToken;
@@ -32,7 +33,7 @@ namespace Eta.Desktop
             Branch branch = _db.Branches.FirstOrDefault();
             if (branch == null || string.IsNullOrWhiteSpace(branch.ClientId) || string.IsNullOrWhiteSpace(branch.TokenPin))
             {
-                Eta.Desktop.UI.AppMessageBox.Show("يرجى ضبط بيانات الـ Client ID والـ Token PIN في شاشة الإعدادات أولاً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show("يرجى ضبط بيانات الـ Client ID والـ Token PIN في شاشة الإعدادات أولاً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
@@ -148,14 +149,14 @@ namespace Eta.Desktop
                 RefreshSentInvoicesList();
                 UpdateDashboardStats();
 
-                Eta.Desktop.UI.AppMessageBox.Show($"تم توقيع وإرسال فاتورة الـ ERP بنجاح لمصلحة الضرائب المصرية!\nمعرّف المستند (UUID):\n{actualUuid}", "نجاح الإرسال", MessageBoxButton.OK, MessageBoxImage.Information);
+                AppMessageBox.Show($"تم توقيع وإرسال فاتورة الـ ERP بنجاح لمصلحة الضرائب المصرية!\nمعرّف المستند (UUID):\n{actualUuid}", "نجاح الإرسال", MessageBoxButton.OK, MessageBoxImage.Information);
             }
             catch (Exception ex)
             {
                 inv.Status = "Error";
                 inv.ErrorMessage = ex.Message;
                 DgErpInvoices.Items.Refresh();
-                Eta.Desktop.UI.AppMessageBox.Show($"خطأ أثناء توقيع وإرسال الفاتورة:\n{Eta.Core.Validation.EtaErrorTranslator.Translate(ex.Message)}", "خطأ في الإرسال", MessageBoxButton.OK, MessageBoxImage.Error);
+                AppMessageBox.Show($"خطأ أثناء توقيع وإرسال الفاتورة:\n{Eta.Core.Validation.EtaErrorTranslator.Translate(ex.Message)}", "خطأ في الإرسال", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
             {
@@ -169,11 +170,11 @@ namespace Eta.Desktop
             var pending = _erpInvoices.Where(i => i.Status == "Ready" || i.Status == "Error").ToList();
             if (!pending.Any())
             {
-                Eta.Desktop.UI.AppMessageBox.Show("لا توجد فواتير معلقة جاهزة للإرسال في القائمة.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show("لا توجد فواتير معلقة جاهزة للإرسال في القائمة.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
-            var confirm = Eta.Desktop.UI.AppMessageBox.Show($"هل أنت متأكد من توقيع وإرسال {pending.Count} فاتورة دفعة واحدة لمصلحة الضرائب المصرية؟", "تأكيد الإرسال الجماعي", MessageBoxButton.YesNo, MessageBoxImage.Question);
+            var confirm = AppMessageBox.Show($"هل أنت متأكد من توقيع وإرسال {pending.Count} فاتورة دفعة واحدة لمصلحة الضرائب المصرية؟", "تأكيد الإرسال الجماعي", MessageBoxButton.YesNo, MessageBoxImage.Question);
             if (confirm != MessageBoxResult.Yes) return;
 
             int successCount = 0;
@@ -292,7 +293,7 @@ namespace Eta.Desktop
             RefreshSentInvoicesList();
             UpdateDashboardStats();
 
-            Eta.Desktop.UI.AppMessageBox.Show($"انتهت المعالجة الجماعية:\n- تم إرسال {successCount} فاتورة بنجاح.\n- تعذر إرسال {errorCount} فاتورة.", "تقرير الإرسال الجماعي", MessageBoxButton.OK, MessageBoxImage.Information);
+            AppMessageBox.Show($"انتهت المعالجة الجماعية:\n- تم إرسال {successCount} فاتورة بنجاح.\n- تعذر إرسال {errorCount} فاتورة.", "تقرير الإرسال الجماعي", MessageBoxButton.OK, MessageBoxImage.Information);
         }
 
         private void BtnDeleteSingleErpInvoice_Click(object sender, RoutedEventArgs e)
@@ -307,7 +308,7 @@ namespace Eta.Desktop
         private void BtnClearErpQueue_Click(object sender, RoutedEventArgs e)
         {
             if (!_erpInvoices.Any()) return;
-            var res = Eta.Desktop.UI.AppMessageBox.Show("هل ترغب في مسح جميع الفواتير من قائمة الـ ERP؟", "تأكيد", MessageBoxButton.YesNo, MessageBoxImage.Question);
+            var res = AppMessageBox.Show("هل ترغب في مسح جميع الفواتير من قائمة الـ ERP؟", "تأكيد", MessageBoxButton.YesNo, MessageBoxImage.Question);
             if (res == MessageBoxResult.Yes)
             {
                 _erpInvoices.Clear();

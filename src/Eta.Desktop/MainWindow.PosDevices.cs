@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using Eta.Desktop.UI;
 
 namespace Eta.Desktop;
 
@@ -76,14 +77,14 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            Eta.Desktop.UI.AppMessageBox.Show("تعذر تفعيل نقطة البيع المختارة:\n\n" + ex.Message, "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+            AppMessageBox.Show("تعذر تفعيل نقطة البيع المختارة:\n\n" + ex.Message, "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 
     private void BtnRefreshPosDevicesInPosTab_Click(object sender, RoutedEventArgs e)
     {
         RefreshPosDevicesList();
-        Eta.Desktop.UI.AppMessageBox.Show(
+        AppMessageBox.Show(
             "تم تحديث قائمة نقاط البيع المسجلة والمتصلة بنجاح.",
             "تحديث نقاط البيع",
             MessageBoxButton.OK,
@@ -156,7 +157,7 @@ public partial class MainWindow : Window
         _db.SaveChanges();
         RefreshPosDevicesList();
 
-        Eta.Desktop.UI.AppMessageBox.Show(
+        AppMessageBox.Show(
             "✅ تم حفظ وتأكيد إعدادات جهاز نقطة البيع (POS) النشط بنجاح.",
             "تم الحفظ بنجاح",
             MessageBoxButton.OK,
@@ -173,12 +174,12 @@ public partial class MainWindow : Window
 
         if (string.IsNullOrWhiteSpace(clientId) || string.IsNullOrWhiteSpace(clientSecret))
         {
-            Eta.Desktop.UI.AppMessageBox.Show("يرجى إدخال Client ID و Client Secret لنقطة البيع أولاً قبل إجراء الفحص.", "بيانات ناقصة", MessageBoxButton.OK, MessageBoxImage.Warning);
+            AppMessageBox.Show("يرجى إدخال Client ID و Client Secret لنقطة البيع أولاً قبل إجراء الفحص.", "بيانات ناقصة", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
         if (string.IsNullOrWhiteSpace(serial))
         {
-            Eta.Desktop.UI.AppMessageBox.Show("يرجى إدخال الرقم التسلسلي لجهاز نقطة البيع (posserial) المسجل لدى مصلحة الضرائب.", "بيانات ناقصة", MessageBoxButton.OK, MessageBoxImage.Warning);
+            AppMessageBox.Show("يرجى إدخال الرقم التسلسلي لجهاز نقطة البيع (posserial) المسجل لدى مصلحة الضرائب.", "بيانات ناقصة", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
 
@@ -193,7 +194,7 @@ public partial class MainWindow : Window
             if (tokenResp != null && !string.IsNullOrWhiteSpace(tokenResp.AccessToken))
             {
                 ClearAllDemoAndMockupData(false);
-                Eta.Desktop.UI.AppMessageBox.Show(
+                AppMessageBox.Show(
                     $"✅ تم الاتصال والمصادقة بنجاح مع منظومة الإيصال الإلكتروني (ETA POS)!\n\n" +
                     $"• بيئة التشغيل: {envName}\n" +
                     $"• الرقم التسلسلي للجهاز: {serial}\n" +
@@ -206,7 +207,7 @@ public partial class MainWindow : Window
         catch (Exception ex)
         {
             string translated = Eta.Core.Validation.EtaErrorTranslator.Translate(ex.Message);
-            Eta.Desktop.UI.AppMessageBox.Show("فشل الاتصال بمنظومة الإيصال الإلكتروني (POS):\n\n" + translated, "خطأ في اتصال نقطة البيع", MessageBoxButton.OK, MessageBoxImage.Error);
+            AppMessageBox.Show("فشل الاتصال بمنظومة الإيصال الإلكتروني (POS):\n\n" + translated, "خطأ في اتصال نقطة البيع", MessageBoxButton.OK, MessageBoxImage.Error);
         }
         finally
         {
@@ -278,7 +279,7 @@ public partial class MainWindow : Window
         AddPosDeviceOverlay.Visibility = Visibility.Collapsed;
         RefreshPosDevicesList();
 
-        Eta.Desktop.UI.AppMessageBox.Show(
+        AppMessageBox.Show(
             $"تمت إضافة جهاز نقطة البيع '{name}' بنجاح.",
             "تمت الإضافة",
             MessageBoxButton.OK,
@@ -312,7 +313,7 @@ public partial class MainWindow : Window
             LoadPosSettingsFromDatabase();
             RefreshPosDevicesList();
 
-            Eta.Desktop.UI.AppMessageBox.Show(
+            AppMessageBox.Show(
                 $"تم تعيين الجهاز '{dev.DeviceName}' (سيريال: {dev.SerialNumber}) كجهاز نقطة البيع النشط حالياً.",
                 "تم التعيين",
                 MessageBoxButton.OK,
@@ -326,7 +327,7 @@ public partial class MainWindow : Window
         {
             if (string.IsNullOrWhiteSpace(dev.ClientId) || string.IsNullOrWhiteSpace(dev.ClientSecret))
             {
-                Eta.Desktop.UI.AppMessageBox.Show("الجهاز '" + dev.DeviceName + "' لا يحتوي على Client ID و Client Secret. يرجى إدخالهما أولاً.", "بيانات غير مكتملة", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show("الجهاز '" + dev.DeviceName + "' لا يحتوي على Client ID و Client Secret. يرجى إدخالهما أولاً.", "بيانات غير مكتملة", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
@@ -343,7 +344,7 @@ public partial class MainWindow : Window
                     dev.LastSyncAt = DateTime.UtcNow;
                     _db.SaveChanges();
                     RefreshPosDevicesList();
-                    Eta.Desktop.UI.AppMessageBox.Show(
+                    AppMessageBox.Show(
                         $"✅ تم الاتصال بنجاح مع مصلحة الضرائب المصرية لجهاز '{dev.DeviceName}' ({envName})!\n\n" +
                         $"• السيريال: {dev.SerialNumber}\n" +
                         $"• مدة صلاحية جلسة التوكن: {tokenResp.ExpiresIn} ثانية",
@@ -353,7 +354,7 @@ public partial class MainWindow : Window
             catch (Exception ex)
             {
                 string translated = Eta.Core.Validation.EtaErrorTranslator.Translate(ex.Message);
-                Eta.Desktop.UI.AppMessageBox.Show("فشل اتصال الجهاز '" + dev.DeviceName + "':\n\n" + translated, "خطأ في الاتصال", MessageBoxButton.OK, MessageBoxImage.Error);
+                AppMessageBox.Show("فشل اتصال الجهاز '" + dev.DeviceName + "':\n\n" + translated, "خطأ في الاتصال", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
             {
@@ -369,11 +370,11 @@ public partial class MainWindow : Window
             int totalDevices = _db.PosDevices.Count();
             if (totalDevices <= 1)
             {
-                Eta.Desktop.UI.AppMessageBox.Show("لا يمكن حذف جهاز نقطة البيع الوحيد المسجل بالنظام.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show("لا يمكن حذف جهاز نقطة البيع الوحيد المسجل بالنظام.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
-            var confirm = Eta.Desktop.UI.AppMessageBox.Show(
+            var confirm = AppMessageBox.Show(
                 "هل أنت متأكد من حذف جهاز نقطة البيع '" + dev.DeviceName + "' من القائمة؟",
                 "تأكيد الحذف", MessageBoxButton.YesNo, MessageBoxImage.Question);
 
@@ -394,12 +395,12 @@ public partial class MainWindow : Window
 
         if (string.IsNullOrWhiteSpace(newPass) || newPass.Length < 4)
         {
-            Eta.Desktop.UI.AppMessageBox.Show("كلمة المرور الجديدة لـ Super Admin يجب ألا تقل عن 4 خانات.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+            AppMessageBox.Show("كلمة المرور الجديدة لـ Super Admin يجب ألا تقل عن 4 خانات.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
         if (newPass != confirmPass)
         {
-            Eta.Desktop.UI.AppMessageBox.Show("كلمة المرور وتأكيدها غير متطابقين.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+            AppMessageBox.Show("كلمة المرور وتأكيدها غير متطابقين.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
 
@@ -408,11 +409,11 @@ public partial class MainWindow : Window
         {
             TxtSettingsSuperAdminNewPass.Password = string.Empty;
             TxtSettingsSuperAdminConfirmPass.Password = string.Empty;
-            Eta.Desktop.UI.AppMessageBox.Show(msg, "تم الحفظ", MessageBoxButton.OK, MessageBoxImage.Information);
+            AppMessageBox.Show(msg, "تم الحفظ", MessageBoxButton.OK, MessageBoxImage.Information);
         }
         else
         {
-            Eta.Desktop.UI.AppMessageBox.Show(msg, "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+            AppMessageBox.Show(msg, "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 

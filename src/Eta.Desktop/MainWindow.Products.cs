@@ -13,6 +13,7 @@ using Microsoft.EntityFrameworkCore;
 using Eta.Domain.Models;
 using Eta.Domain.Enums;
 using Eta.Infrastructure.Persistence;
+using Eta.Desktop.UI;
 
 namespace Eta.Desktop
 {
@@ -20,7 +21,7 @@ namespace Eta.Desktop
     {
         private void BtnPurgeUnrelatedProducts_Click(object sender, RoutedEventArgs e)
         {
-            var confirm = Eta.Desktop.UI.AppMessageBox.Show(
+            var confirm = AppMessageBox.Show(
                 "هل ترغب في حذف الأصناف التجريبية والأصناف غير المرتبطة برقم التسجيل الضريبي لشركتكم من دليل الأصناف؟",
                 "تأكيد حذف الأصناف غير المرتبطة", MessageBoxButton.YesNo, MessageBoxImage.Warning);
 
@@ -32,7 +33,7 @@ namespace Eta.Desktop
 
         private void BtnClearAllDemoData_Click(object sender, RoutedEventArgs e)
         {
-            var confirm = Eta.Desktop.UI.AppMessageBox.Show(
+            var confirm = AppMessageBox.Show(
                 "هل ترغب في تنظيف وحذف كافة البيانات التجريبية والوهمية (Mock Data) من النظام؟\n\n• يشمل ذلك الفواتير والإيصالات والعملاء والأصناف التجريبية غير التابعة لشركتكم.\n• لن يتم المساس بأي فواتير أو بيانات رسمية معتمدة من مصلحة الضرائب.",
                 "تأكيد تنظيف البيانات التجريبية", MessageBoxButton.YesNo, MessageBoxImage.Warning);
 
@@ -146,13 +147,13 @@ namespace Eta.Desktop
                 {
                     if (cleaned > 0)
                     {
-                        Eta.Desktop.UI.AppMessageBox.Show(
+                        AppMessageBox.Show(
                             $"✅ تم تنظيف وتطهير {cleaned} سجلاً من البيانات التجريبية والمحاكاة (Mock Data) بنجاح.\n\nالنظام الآن يعمل حصرياً على البيانات الرسمية لحساب شركتكم.",
                             "تم تنظيف البيانات التجريبية", MessageBoxButton.OK, MessageBoxImage.Information);
                     }
                     else
                     {
-                        Eta.Desktop.UI.AppMessageBox.Show(
+                        AppMessageBox.Show(
                             "النظام نظيف تماماً ولا يحتوي على أي بيانات تجريبية أو وهمية.",
                             "تأكيد", MessageBoxButton.OK, MessageBoxImage.Information);
                     }
@@ -164,7 +165,7 @@ namespace Eta.Desktop
                 cleaned = 0;
                 if (notify)
                 {
-                    Eta.Desktop.UI.AppMessageBox.Show("تعذر تنظيف البيانات التجريبية: " + ex.Message, "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+                    AppMessageBox.Show("تعذر تنظيف البيانات التجريبية: " + ex.Message, "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
             return cleaned;
@@ -248,7 +249,7 @@ namespace Eta.Desktop
             }
             catch (Exception ex)
             {
-                Eta.Desktop.UI.AppMessageBox.Show("خطأ أثناء استرجاع قائمة الأصناف: " + ex.Message, "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+                AppMessageBox.Show("خطأ أثناء استرجاع قائمة الأصناف: " + ex.Message, "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -279,7 +280,7 @@ namespace Eta.Desktop
                 _db.Products.Add(newProd);
                 _db.SaveChanges();
                 RefreshProductsList(newProd);
-                Eta.Desktop.UI.AppMessageBox.Show(
+                AppMessageBox.Show(
                     $"تمت إضافة الصنف ({newProd.DescriptionArabic} - {newProd.ItemCode}) بنجاح إلى دليل الأصناف والخدمات.", 
                     "نجاح الإضافة", 
                     MessageBoxButton.OK, 
@@ -292,7 +293,7 @@ namespace Eta.Desktop
             var selectedProduct = DgProducts.SelectedItem as Product;
             if (selectedProduct == null)
             {
-                Eta.Desktop.UI.AppMessageBox.Show("يرجى تحديد صنف من الجدول أولاً لتعديل بياناته.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show("يرجى تحديد صنف من الجدول أولاً لتعديل بياناته.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
@@ -302,7 +303,7 @@ namespace Eta.Desktop
             {
                 _db.SaveChanges();
                 RefreshProductsList(selectedProduct);
-                Eta.Desktop.UI.AppMessageBox.Show(
+                AppMessageBox.Show(
                     $"تم تحديث وحفظ بيانات الصنف ({selectedProduct.DescriptionArabic}) بنجاح.", 
                     "تم التعديل", 
                     MessageBoxButton.OK, 
@@ -315,11 +316,11 @@ namespace Eta.Desktop
             var selectedProduct = DgProducts.SelectedItem as Product;
             if (selectedProduct == null)
             {
-                Eta.Desktop.UI.AppMessageBox.Show("يرجى تحديد صنف من الجدول أولاً لحذفه.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show("يرجى تحديد صنف من الجدول أولاً لحذفه.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
-            var result = Eta.Desktop.UI.AppMessageBox.Show(
+            var result = AppMessageBox.Show(
                 $"هل أنت متأكد من رغبتك في حذف الصنف التالي من الدليل المحلي؟\n\n• اسم الصنف: {selectedProduct.DescriptionArabic}\n• كود الصنف الضريبي: {selectedProduct.ItemCode}\n• السعر الافتراضي: {selectedProduct.Price:N2} ج.م",
                 "تأكيد حذف الصنف",
                 MessageBoxButton.YesNo,
@@ -330,7 +331,7 @@ namespace Eta.Desktop
                 _db.Products.Remove(selectedProduct);
                 _db.SaveChanges();
                 RefreshProductsList();
-                Eta.Desktop.UI.AppMessageBox.Show("تم حذف الصنف بنجاح من الدليل المحلي.", "تم الحذف", MessageBoxButton.OK, MessageBoxImage.Information);
+                AppMessageBox.Show("تم حذف الصنف بنجاح من الدليل المحلي.", "تم الحذف", MessageBoxButton.OK, MessageBoxImage.Information);
             }
         }
 
@@ -341,7 +342,7 @@ namespace Eta.Desktop
                 var items = DgProducts.ItemsSource as IEnumerable<Product> ?? _db.Products.ToList();
                 if (!items.Any())
                 {
-                    Eta.Desktop.UI.AppMessageBox.Show("لا توجد أصناف متاحة للتصدير.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Information);
+                    AppMessageBox.Show("لا توجد أصناف متاحة للتصدير.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Information);
                     return;
                 }
 
@@ -364,7 +365,7 @@ namespace Eta.Desktop
                     }
 
                     System.IO.File.WriteAllText(saveDialog.FileName, sb.ToString(), System.Text.Encoding.UTF8);
-                    var open = Eta.Desktop.UI.AppMessageBox.Show(
+                    var open = AppMessageBox.Show(
                         "تم تصدير دليل الأصناف إلى ملف Excel CSV بنجاح!\nهل ترغب في فتح الملف الآن؟",
                         "نجاح التصدير",
                         MessageBoxButton.YesNo,
@@ -378,7 +379,7 @@ namespace Eta.Desktop
             }
             catch (Exception ex)
             {
-                Eta.Desktop.UI.AppMessageBox.Show("تعذر تصدير الأصناف: " + ex.Message, "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+                AppMessageBox.Show("تعذر تصدير الأصناف: " + ex.Message, "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
     }
