@@ -129,7 +129,7 @@ namespace Eta.Desktop
 
                         if (rejectedRecord != null || acceptedRecord == null)
                         {
-                            string errorDetail = Core.Validation.EtaErrorTranslator.ExtractEtaErrorMessage(responseJson);
+                            string errorDetail = EtaErrorTranslator.ExtractEtaErrorMessage(responseJson);
                             rowItem.EtaStatus = "Rejected";
                             rowItem.EtaSubmissionId = submissionResponse.SubmissionId ?? "";
                             rowItem.StatusText = "❌ مرفوضة (Rejected)";
@@ -229,7 +229,7 @@ namespace Eta.Desktop
                     }
                     catch (Exception ex)
                     {
-                        string cleanMsg = Core.Validation.EtaErrorTranslator.Translate(ex.Message);
+                        string cleanMsg = EtaErrorTranslator.Translate(ex.Message);
                         rowItem.EtaStatus = "Rejected";
                         rowItem.StatusText = "❌ تعذر الإرسال";
                         rowItem.StatusColor = "#DC2626";
@@ -296,7 +296,7 @@ namespace Eta.Desktop
             }
             catch (Exception ex)
             {
-                AppMessageBox.Show($"تعذر الاتصال بمصلحة الضرائب:\n{Eta.Core.Validation.EtaErrorTranslator.Translate(ex.Message)}", "خطأ في الاتصال", MessageBoxButton.OK, MessageBoxImage.Error);
+                AppMessageBox.Show($"تعذر الاتصال بمصلحة الضرائب:\n{EtaErrorTranslator.Translate(ex.Message)}", "خطأ في الاتصال", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
             {

@@ -66,7 +66,7 @@ public partial class MainWindow
                         continue;
                     }
 
-                    string rawJson = System.Text.Json.JsonSerializer.Serialize(inv);
+                    string rawJson = JsonSerializer.Serialize(inv);
                     var stored = new StoredDocument
                     {
                         Uuid = "",

@@ -143,7 +143,7 @@ namespace Eta.Desktop
                 AppMessageBox.Show("لا توجد إيصالات في القائمة لتصديرها.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
-            var sfdlg = new Microsoft.Win32.SaveFileDialog
+            var sfdlg = new SaveFileDialog
             {
                 FileName = $"نتائج_إيصالات_الإكسيل_{DateTime.Now:yyyyMMdd_HHmm}.xlsx",
                 Filter = "ملفات إكسيل (*.xlsx)|*.xlsx",
@@ -154,7 +154,7 @@ namespace Eta.Desktop
             {
                 try
                 {
-                    var records = _bulkReceipts.Select(x => new Eta.Infrastructure.Excel.BulkReceiptExportRecord
+                    var records = _bulkReceipts.Select(x => new BulkReceiptExportRecord
                     {
                         Status = x.StatusText,
                         ReceiptNumber = x.ReceiptNumber,
@@ -181,13 +181,13 @@ namespace Eta.Desktop
                         MessageBoxButton.YesNo,
                         MessageBoxImage.Information) == MessageBoxResult.Yes)
                     {
-                        var psi = new System.Diagnostics.ProcessStartInfo(sfdlg.FileName) { UseShellExecute = true };
-                        System.Diagnostics.Process.Start(psi);
+                        var psi = new ProcessStartInfo(sfdlg.FileName) { UseShellExecute = true };
+                        Process.Start(psi);
                     }
                 }
                 catch (Exception ex)
                 {
-                    AppMessageBox.Show($"تعذر التصدير: {Eta.Core.Validation.EtaErrorTranslator.Translate(ex.Message)}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+                    AppMessageBox.Show($"تعذر التصدير: {EtaErrorTranslator.Translate(ex.Message)}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
         }
@@ -260,7 +260,7 @@ namespace Eta.Desktop
                     {
                         string uuid = _chainingService.ComputeAndChainUuid(rec, previousUuid);
                         item.EtaUuid = uuid;
-                        var package = new ReceiptSubmissionPackage { Receipts = new List<Eta.Domain.Models.Receipt> { rec } };
+                        var package = new ReceiptSubmissionPackage { Receipts = new List<Receipt> { rec } };
                         var (response, reqJson, respJson) = await _etaApi.SubmitReceiptsDetailedAsync(package, posToken.AccessToken, branch.DocumentTypeVersionPos ?? "1.2", env);
                         string recordJson = JsonSerializer.Serialize(rec, EtaJsonOptions.Relaxed);
                         var rejectedRecord = response.RejectedDocuments?.FirstOrDefault();
@@ -410,7 +410,7 @@ namespace Eta.Desktop
             }
             catch (Exception ex)
             {
-                AppMessageBox.Show($"تعذر الاتصال بمصلحة الضرائب:\n{Eta.Core.Validation.EtaErrorTranslator.Translate(ex.Message)}", "خطأ في الاتصال", MessageBoxButton.OK, MessageBoxImage.Error);
+                AppMessageBox.Show($"تعذر الاتصال بمصلحة الضرائب:\n{EtaErrorTranslator.Translate(ex.Message)}", "خطأ في الاتصال", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
             {

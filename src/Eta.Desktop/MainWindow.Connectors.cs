@@ -25,7 +25,7 @@ public partial class MainWindow
 
         try
         {
-            Mouse.OverrideCursor = System.Windows.Input.Cursors.Wait;
+            Mouse.OverrideCursor = Cursors.Wait;
             BtnFetchErpNext.IsEnabled = false;
 
             var result = await _erpNextService.FetchInvoicesAsync(url, key, secret);
@@ -78,7 +78,7 @@ public partial class MainWindow
 
         try
         {
-            Mouse.OverrideCursor = System.Windows.Input.Cursors.Wait;
+            Mouse.OverrideCursor = Cursors.Wait;
             BtnTestSql.IsEnabled = false;
 
             var result = await _sqlService.TestConnectionAsync(server, db, user, pass, windowsAuth);
@@ -86,16 +86,16 @@ public partial class MainWindow
             if (result.Success)
             {
                 TxtSqlStatus.Text = "متصل بنجاح";
-                BadgeSqlStatus.Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0xDC, 0xFC, 0xE7)); // Light Green
-                TxtSqlStatus.Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0x16, 0x65, 0x34));
+                BadgeSqlStatus.Background = new SolidColorBrush(Color.FromRgb(0xDC, 0xFC, 0xE7)); // Light Green
+                TxtSqlStatus.Foreground = new SolidColorBrush(Color.FromRgb(0x16, 0x65, 0x34));
 
                 AppMessageBox.Show(result.Message + "\n\nالاتصال نشط وجاهز لسحب الفواتير من قاعدة بيانات الـ ERP!", "نجاح الاتصال بـ SQL Server", MessageBoxButton.OK, MessageBoxImage.Information);
             }
             else
             {
                 TxtSqlStatus.Text = "فشل الاتصال";
-                BadgeSqlStatus.Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0xFE, 0xF2, 0xF2)); // Light Red
-                TxtSqlStatus.Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0xDC, 0x26, 0x26));
+                BadgeSqlStatus.Background = new SolidColorBrush(Color.FromRgb(0xFE, 0xF2, 0xF2)); // Light Red
+                TxtSqlStatus.Foreground = new SolidColorBrush(Color.FromRgb(0xDC, 0x26, 0x26));
                 AppMessageBox.Show(result.Message, "فشل الاتصال بـ SQL Server", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
         }
@@ -128,7 +128,7 @@ public partial class MainWindow
 
         try
         {
-            Mouse.OverrideCursor = System.Windows.Input.Cursors.Wait;
+            Mouse.OverrideCursor = Cursors.Wait;
             BtnFetchSql.IsEnabled = false;
 
             var result = await _sqlService.FetchInvoicesAsync(server, db, user, pass, windowsAuth, headerQuery, linesQuery);
@@ -173,7 +173,7 @@ public partial class MainWindow
     {
         try
         {
-            Mouse.OverrideCursor = System.Windows.Input.Cursors.Wait;
+            Mouse.OverrideCursor = Cursors.Wait;
             BtnCheckUpdates.IsEnabled = false;
             TxtUpdateNotes.Text = "[INFO] جارٍ الاتصال بخادم Aspect السحابي للتحقق من التحديثات المتاحة...";
 
@@ -187,18 +187,18 @@ public partial class MainWindow
 
                 if (result.HasUpdate)
                 {
-                    BadgeUpdateStatus.Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0xFE, 0xF3, 0xC7));
+                    BadgeUpdateStatus.Background = new SolidColorBrush(Color.FromRgb(0xFE, 0xF3, 0xC7));
                     TxtUpdateStatus.Text = $"يوجد إصدار أحدث (v{result.LatestVersion})";
-                    TxtUpdateStatus.Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0xB4, 0x53, 0x09));
+                    TxtUpdateStatus.Foreground = new SolidColorBrush(Color.FromRgb(0xB4, 0x53, 0x09));
                     BtnApplyUpdate.IsEnabled = !string.IsNullOrWhiteSpace(result.DownloadUrl);
 
                     AppMessageBox.Show($"يتوفر إصدار جديد من منظومة Aspect (الإصدار {result.LatestVersion})!\n\nيمكنك الآن النقر على 'تنزيل وتثبيت التحديث' لتحديث المنظومة تلقائياً.", "تحديث جديد متاح", MessageBoxButton.OK, MessageBoxImage.Information);
                 }
                 else
                 {
-                    BadgeUpdateStatus.Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0xDC, 0xFC, 0xE7));
+                    BadgeUpdateStatus.Background = new SolidColorBrush(Color.FromRgb(0xDC, 0xFC, 0xE7));
                     TxtUpdateStatus.Text = "المنظومة محدثة (v3.1.0)";
-                    TxtUpdateStatus.Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0x16, 0x65, 0x34));
+                    TxtUpdateStatus.Foreground = new SolidColorBrush(Color.FromRgb(0x16, 0x65, 0x34));
                     BtnApplyUpdate.IsEnabled = false;
 
                     AppMessageBox.Show("أنت تعمل حالياً بأحدث إصدار معتمد من منظومة Aspect Enterprise Suite (v3.1.0).", "المنظومة محدثة", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -260,7 +260,7 @@ public partial class MainWindow
                 var closeConfirm = AppMessageBox.Show("تم إطلاق معالج التثبيت بنجاح.\n\nهل ترغب في إغلاق المنظومة الحالية الآن للسماح للمثبت باستبدال الملفات؟", "تشغيل معالج التثبيت", MessageBoxButton.YesNo, MessageBoxImage.Information);
                 if (closeConfirm == MessageBoxResult.Yes)
                 {
-                    System.Windows.Application.Current.Shutdown();
+                    Application.Current.Shutdown();
                 }
             }
             else
@@ -291,10 +291,10 @@ public partial class MainWindow
             _localSigner.Stop();
             _localSigner = null;
             BtnToggleLocalApi.Content = "🚀 تشغيل خادم التوقيع المحلي (Start Microservice)";
-            BtnToggleLocalApi.Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0x16, 0xA3, 0x4A));
+            BtnToggleLocalApi.Background = new SolidColorBrush(Color.FromRgb(0x16, 0xA3, 0x4A));
             TxtLocalApiStatus.Text = "الخدمة متوقفة";
-            TxtLocalApiStatus.Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0xDC, 0x26, 0x26));
-            BadgeLocalApiStatus.Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0xFE, 0xF2, 0xF2));
+            TxtLocalApiStatus.Foreground = new SolidColorBrush(Color.FromRgb(0xDC, 0x26, 0x26));
+            BadgeLocalApiStatus.Background = new SolidColorBrush(Color.FromRgb(0xFE, 0xF2, 0xF2));
             AppendLocalApiLog("[SYSTEM] تم إيقاف خدمة التوقيع المحلي.");
         }
         else
@@ -322,10 +322,10 @@ public partial class MainWindow
             {
                 _localSigner.Start(port);
                 BtnToggleLocalApi.Content = "⏹️ إيقاف خادم التوقيع المحلي";
-                BtnToggleLocalApi.Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0xDC, 0x26, 0x26));
+                BtnToggleLocalApi.Background = new SolidColorBrush(Color.FromRgb(0xDC, 0x26, 0x26));
                 TxtLocalApiStatus.Text = $"قيد التشغيل على منفذ {port}";
-                TxtLocalApiStatus.Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0x16, 0xA3, 0x4A));
-                BadgeLocalApiStatus.Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0xDC, 0xFC, 0xE7));
+                TxtLocalApiStatus.Foreground = new SolidColorBrush(Color.FromRgb(0x16, 0xA3, 0x4A));
+                BadgeLocalApiStatus.Background = new SolidColorBrush(Color.FromRgb(0xDC, 0xFC, 0xE7));
                 AppendLocalApiLog($"[SYSTEM] جاهز لاستقبال طلبات التوقيع من Odoo/ERPNext على http://localhost:{port}/");
             }
             catch (Exception ex)
@@ -365,10 +365,10 @@ public partial class MainWindow
             _hotFolderWatcher.Stop();
             _hotFolderWatcher = null;
             BtnToggleHotFolder.Content = "▶️ بدء مراقبة المجلد التلقائية";
-            BtnToggleHotFolder.Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0x25, 0x63, 0xEB));
+            BtnToggleHotFolder.Background = new SolidColorBrush(Color.FromRgb(0x25, 0x63, 0xEB));
             TxtHotFolderStatus.Text = "المراقبة متوقفة";
-            TxtHotFolderStatus.Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0xDC, 0x26, 0x26));
-            BadgeHotFolderStatus.Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0xFE, 0xF2, 0xF2));
+            TxtHotFolderStatus.Foreground = new SolidColorBrush(Color.FromRgb(0xDC, 0x26, 0x26));
+            BadgeHotFolderStatus.Background = new SolidColorBrush(Color.FromRgb(0xFE, 0xF2, 0xF2));
 
             AppendHotFolderLog("[INFO] تم إيقاف مراقبة المجلد.");
         }
@@ -400,10 +400,10 @@ public partial class MainWindow
             {
                 _hotFolderWatcher.Start(path);
                 BtnToggleHotFolder.Content = "⏹️ إيقاف مراقبة المجلد";
-                BtnToggleHotFolder.Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0xDC, 0x26, 0x26));
+                BtnToggleHotFolder.Background = new SolidColorBrush(Color.FromRgb(0xDC, 0x26, 0x26));
                 TxtHotFolderStatus.Text = "المراقبة مفعّلة ونشطة";
-                TxtHotFolderStatus.Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0x16, 0xA3, 0x4A));
-                BadgeHotFolderStatus.Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0xDC, 0xFC, 0xE7));
+                TxtHotFolderStatus.Foreground = new SolidColorBrush(Color.FromRgb(0x16, 0xA3, 0x4A));
+                BadgeHotFolderStatus.Background = new SolidColorBrush(Color.FromRgb(0xDC, 0xFC, 0xE7));
                 AppendHotFolderLog($"[INFO] بدء مراقبة المجلد: {Path.Combine(path, "In")}");
             }
             catch (Exception ex)

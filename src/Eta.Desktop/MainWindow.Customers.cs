@@ -123,7 +123,7 @@ public partial class MainWindow : Window
     {
         var lastNo = _db.Customers.Select(c => c.RowCode).AsEnumerable().Select(code => int.TryParse(code?.Replace("CUST-", ""), out var n) ? n : 0).DefaultIfEmpty().Max();
         var nextCode = $"CUST-{lastNo + 1:D3}";
-        var dlg = new UI.CustomerDialog(null, nextCode)
+        var dlg = new CustomerDialog(null, nextCode)
         {
             Owner = this
         };
@@ -143,7 +143,7 @@ public partial class MainWindow : Window
     {
         var lastNo = _db.Customers.Select(c => c.RowCode).AsEnumerable().Select(code => int.TryParse(code?.Replace("CUST-", ""), out var n) ? n : 0).DefaultIfEmpty().Max();
         var nextCode = $"CUST-{lastNo + 1:D3}";
-        var dlg = new UI.CustomerDialog(null, nextCode)
+        var dlg = new CustomerDialog(null, nextCode)
         {
             Owner = this
         };
@@ -174,7 +174,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        var dlg = new UI.CustomerDialog(selected, "")
+        var dlg = new CustomerDialog(selected, "")
         {
             Owner = this
         };

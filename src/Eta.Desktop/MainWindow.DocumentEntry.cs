@@ -42,7 +42,7 @@ namespace Eta.Desktop
             }
             catch (Exception ex)
             {
-                AppMessageBox.Show("خطأ أثناء إعداد الطباعة:\n" + Eta.Core.Validation.EtaErrorTranslator.Translate(ex.Message), "خطأ طباعة", MessageBoxButton.OK, MessageBoxImage.Error);
+                AppMessageBox.Show("خطأ أثناء إعداد الطباعة:\n" + EtaErrorTranslator.Translate(ex.Message), "خطأ طباعة", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -83,7 +83,7 @@ namespace Eta.Desktop
             }
             catch (Exception ex)
             {
-                AppMessageBox.Show("خطأ أثناء التوقيع:\n" + Eta.Core.Validation.EtaErrorTranslator.Translate(ex.Message), "خطأ في التوقيع", MessageBoxButton.OK, MessageBoxImage.Error);
+                AppMessageBox.Show("خطأ أثناء التوقيع:\n" + EtaErrorTranslator.Translate(ex.Message), "خطأ في التوقيع", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -145,7 +145,7 @@ namespace Eta.Desktop
         {
             var lastNo = _db.Customers.Select(c => c.RowCode).AsEnumerable().Select(code => int.TryParse(code?.Replace("CUST-", ""), out var n) ? n : 0).DefaultIfEmpty().Max();
             string suggestedCode = $"CUST-{lastNo + 1:D3}";
-            var dlg = new Eta.Desktop.UI.CustomerDialog(null, suggestedCode);
+            var dlg = new CustomerDialog(null, suggestedCode);
             dlg.Owner = this;
             if (dlg.ShowDialog() == true && dlg.CustomerResult != null)
             {
@@ -495,7 +495,7 @@ namespace Eta.Desktop
                 }
                 catch (Exception ex)
                 {
-                    AppMessageBox.Show($"تعذر حفظ النموذج: {Eta.Core.Validation.EtaErrorTranslator.Translate(ex.Message)}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+                    AppMessageBox.Show($"تعذر حفظ النموذج: {EtaErrorTranslator.Translate(ex.Message)}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
         }

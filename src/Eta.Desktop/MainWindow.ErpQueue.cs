@@ -51,7 +51,7 @@ namespace Eta.Desktop
                     DocumentTypeVersion = branch.DocumentTypeVersion ?? "1.0",
                     DateTimeIssued = inv.InvoiceDate.ToString("yyyy-MM-ddTHH:mm:ssZ"),
                     TaxpayerActivityCode = branch.ActivityCode ?? "4620",
-                    Issuer = new Eta.Domain.Models.Issuer
+                    Issuer = new Issuer
                     {
                         Id = branch.TaxNumber,
                         Name = branch.Name,
@@ -76,28 +76,28 @@ namespace Eta.Desktop
                     TotalSalesAmount = inv.TotalSales,
                     NetAmount = inv.NetAmount,
                     TotalAmount = inv.GrandTotal,
-                    TaxTotals = new List<Eta.Domain.Models.TaxTotal>
+                    TaxTotals = new List<TaxTotal>
                     {
-                        new Eta.Domain.Models.TaxTotal { TaxType = "T1", Amount = inv.TotalVat }
+                        new TaxTotal { TaxType = "T1", Amount = inv.TotalVat }
                     }
                 };
 
                 foreach (var l in inv.Lines)
                 {
-                    doc.InvoiceLines.Add(new Eta.Domain.Models.InvoiceLine
+                    doc.InvoiceLines.Add(new InvoiceLine
                     {
                         ItemCode = l.ItemCode,
                         ItemType = l.ItemType,
                         Description = l.ItemName,
                         UnitType = l.UnitType,
                         Quantity = l.Quantity,
-                        UnitValue = new Eta.Domain.Models.UnitValue { CurrencySold = "EGP", AmountEgp = l.UnitPrice },
+                        UnitValue = new UnitValue { CurrencySold = "EGP", AmountEgp = l.UnitPrice },
                         SalesTotal = l.Quantity * l.UnitPrice,
                         NetTotal = l.NetAmount,
                         Total = l.TotalAmount,
-                        TaxableItems = new List<Eta.Domain.Models.TaxableItem>
+                        TaxableItems = new List<TaxableItem>
                         {
-                            new Eta.Domain.Models.TaxableItem { TaxType = "T1", SubType = "V009", Rate = l.VatRate, Amount = l.VatAmount }
+                            new TaxableItem { TaxType = "T1", SubType = "V009", Rate = l.VatRate, Amount = l.VatAmount }
                         }
                     });
                 }
@@ -195,7 +195,7 @@ namespace Eta.Desktop
                         DocumentTypeVersion = branch.DocumentTypeVersion ?? "1.0",
                         DateTimeIssued = inv.InvoiceDate.ToString("yyyy-MM-ddTHH:mm:ssZ"),
                         TaxpayerActivityCode = branch.ActivityCode ?? "4620",
-                        Issuer = new Eta.Domain.Models.Issuer
+                        Issuer = new Issuer
                         {
                             Id = branch.TaxNumber,
                             Name = branch.Name,
@@ -212,28 +212,28 @@ namespace Eta.Desktop
                         TotalSalesAmount = inv.TotalSales,
                         NetAmount = inv.NetAmount,
                         TotalAmount = inv.GrandTotal,
-                        TaxTotals = new List<Eta.Domain.Models.TaxTotal>
+                        TaxTotals = new List<TaxTotal>
                         {
-                            new Eta.Domain.Models.TaxTotal { TaxType = "T1", Amount = inv.TotalVat }
+                            new TaxTotal { TaxType = "T1", Amount = inv.TotalVat }
                         }
                     };
 
                     foreach (var l in inv.Lines)
                     {
-                        doc.InvoiceLines.Add(new Eta.Domain.Models.InvoiceLine
+                        doc.InvoiceLines.Add(new InvoiceLine
                         {
                             ItemCode = l.ItemCode,
                             ItemType = l.ItemType,
                             Description = l.ItemName,
                             UnitType = l.UnitType,
                             Quantity = l.Quantity,
-                            UnitValue = new Eta.Domain.Models.UnitValue { CurrencySold = "EGP", AmountEgp = l.UnitPrice },
+                            UnitValue = new UnitValue { CurrencySold = "EGP", AmountEgp = l.UnitPrice },
                             SalesTotal = l.Quantity * l.UnitPrice,
                             NetTotal = l.NetAmount,
                             Total = l.TotalAmount,
-                            TaxableItems = new List<Eta.Domain.Models.TaxableItem>
+                            TaxableItems = new List<TaxableItem>
                             {
-                                new Eta.Domain.Models.TaxableItem { TaxType = "T1", SubType = "V009", Rate = l.VatRate, Amount = l.VatAmount }
+                                new TaxableItem { TaxType = "T1", SubType = "V009", Rate = l.VatRate, Amount = l.VatAmount }
                             }
                         });
                     }

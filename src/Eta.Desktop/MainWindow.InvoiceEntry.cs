@@ -192,7 +192,7 @@ namespace Eta.Desktop
 
             if (isExportInv)
             {
-                currency = (CmbExportCurrency?.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Content?.ToString()?.Split(' ')[0] ?? "USD";
+                currency = (CmbExportCurrency?.SelectedItem as ComboBoxItem)?.Content?.ToString()?.Split(' ')[0] ?? "USD";
                 if (double.TryParse(TxtExportExchangeRate?.Text, out double ex) && ex > 0) exRateInv = ex;
                 amountEgp = Math.Round(unitPrice * exRateInv, 5);
             }
@@ -270,7 +270,7 @@ namespace Eta.Desktop
 
             // عرض المجاميع مع التحويل الحي إلى العملة الأجنبية إذا كان نشطاً
             bool isExport = CmbDocType?.SelectedIndex == 3;
-            string currency = (CmbExportCurrency?.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Content?.ToString()?.Split(' ')[0] ?? "USD";
+            string currency = (CmbExportCurrency?.SelectedItem as ComboBoxItem)?.Content?.ToString()?.Split(' ')[0] ?? "USD";
             double rate = double.TryParse(TxtExportExchangeRate?.Text, out double parsedRate) && parsedRate > 0 ? parsedRate : 1.0;
 
             if (isExport && rate > 0)
@@ -324,7 +324,7 @@ namespace Eta.Desktop
         // --- تنزيل نموذج الإكسيل واستيراده ---
         private void BtnDownloadInvoiceTemplate_Click(object sender, RoutedEventArgs e)
         {
-            var saveFileDialog = new Microsoft.Win32.SaveFileDialog
+            var saveFileDialog = new SaveFileDialog
             {
                 FileName = "نموذج_استيراد_الفواتير_Aspect.xlsx",
                 Filter = "ملفات إكسيل (*.xlsx)|*.xlsx",
@@ -348,7 +348,7 @@ namespace Eta.Desktop
 
         private void BtnImportInvoiceExcel_Click(object sender, RoutedEventArgs e)
         {
-            var openFileDialog = new Microsoft.Win32.OpenFileDialog
+            var openFileDialog = new OpenFileDialog
             {
                 Filter = "ملفات إكسيل (*.xlsx)|*.xlsx",
                 Title = "اختر ملف إكسيل لبنود الفاتورة"

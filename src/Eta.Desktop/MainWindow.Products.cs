@@ -273,7 +273,7 @@ namespace Eta.Desktop
         private void BtnAddProduct_Click(object sender, RoutedEventArgs e)
         {
             var currentOrgRin = _db.Branches.FirstOrDefault()?.RegistrationNumber ?? "";
-            var prodDialog = new Eta.Desktop.UI.ProductDialog(null, currentOrgRin) { Owner = this };
+            var prodDialog = new ProductDialog(null, currentOrgRin) { Owner = this };
             if (prodDialog.ShowDialog() == true)
             {
                 var newProd = prodDialog.ProductResult;
@@ -298,7 +298,7 @@ namespace Eta.Desktop
             }
 
             var currentOrgRin = _db.Branches.FirstOrDefault()?.RegistrationNumber ?? "";
-            var prodDialog = new Eta.Desktop.UI.ProductDialog(selectedProduct, currentOrgRin) { Owner = this };
+            var prodDialog = new ProductDialog(selectedProduct, currentOrgRin) { Owner = this };
             if (prodDialog.ShowDialog() == true)
             {
                 _db.SaveChanges();
@@ -356,7 +356,7 @@ namespace Eta.Desktop
                 {
                     string Csv(string? value) => (value ?? "").Replace("\"", "\"\"");
 
-                    var sb = new System.Text.StringBuilder();
+                    var sb = new StringBuilder();
                     sb.AppendLine("كود الصنف الداخلي,كود الصنف الضريبي,نوع الكود,اسم الصنف (عربي),اسم الصنف (إنجليزي),السعر الافتراضي,الوحدة,نوع الضريبة,نسبة الضريبة,النوع الفرعي للضريبة,كود GPC الأساسي,رقم تسجيل الشركة");
 
                     foreach (var p in items)
@@ -364,7 +364,7 @@ namespace Eta.Desktop
                         sb.AppendLine($"\"{Csv(p.RowCode)}\",\"{Csv(p.ItemCode)}\",\"{Csv(p.ItemCodeType)}\",\"{Csv(p.DescriptionArabic)}\",\"{Csv(p.DescriptionEnglish)}\",\"{p.Price:F2}\",\"{Csv(p.UnitCode)}\",\"{Csv(p.TaxType)}\",\"{p.TaxRate:F2}%\",\"{Csv(p.TaxSubType)}\",\"{Csv(p.ParentCodeLookupValue)}\",\"{Csv(p.RegistrationTaxFlag)}\"");
                     }
 
-                    System.IO.File.WriteAllText(saveDialog.FileName, sb.ToString(), System.Text.Encoding.UTF8);
+                    File.WriteAllText(saveDialog.FileName, sb.ToString(), Encoding.UTF8);
                     var open = AppMessageBox.Show(
                         "تم تصدير دليل الأصناف إلى ملف Excel CSV بنجاح!\nهل ترغب في فتح الملف الآن؟",
                         "نجاح التصدير",

@@ -42,7 +42,7 @@ namespace Eta.Desktop
                         return;
                     }
 
-                    var reviewWindow = new Eta.Desktop.ExcelReviewWindow(result) { Owner = this };
+                    var reviewWindow = new ExcelReviewWindow(result) { Owner = this };
                     if (reviewWindow.ShowDialog() == true && reviewWindow.IsConfirmed)
                     {
                         int acceptedCount = 0;
@@ -428,7 +428,7 @@ namespace Eta.Desktop
                 byte[] qrImageBytes = pngQrCode.GetGraphic(20);
 
                 var qrBitmap = new BitmapImage();
-                using (var memoryStream = new System.IO.MemoryStream(qrImageBytes))
+                using (var memoryStream = new MemoryStream(qrImageBytes))
                 {
                     qrBitmap.BeginInit();
                     qrBitmap.CacheOption = BitmapCacheOption.OnLoad;

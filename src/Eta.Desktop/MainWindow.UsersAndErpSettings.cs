@@ -229,9 +229,9 @@ namespace Eta.Desktop
         {
             try
             {
-                new System.Diagnostics.Process
+                new Process
                 {
-                    StartInfo = new System.Diagnostics.ProcessStartInfo("https://vendor-site.example")
+                    StartInfo = new ProcessStartInfo("https://vendor-site.example")
                     {
                         UseShellExecute = true
                     }
@@ -244,9 +244,9 @@ namespace Eta.Desktop
         {
             try
             {
-                new System.Diagnostics.Process
+                new Process
                 {
-                    StartInfo = new System.Diagnostics.ProcessStartInfo("mailto:support@vendor-mail.example")
+                    StartInfo = new ProcessStartInfo("mailto:support@vendor-mail.example")
                     {
                         UseShellExecute = true
                     }
@@ -259,9 +259,9 @@ namespace Eta.Desktop
         {
             try
             {
-                new System.Diagnostics.Process
+                new Process
                 {
-                    StartInfo = new System.Diagnostics.ProcessStartInfo("https://wa.me/000000000000")
+                    StartInfo = new ProcessStartInfo("https://wa.me/000000000000")
                     {
                         UseShellExecute = true
                     }
@@ -274,9 +274,9 @@ namespace Eta.Desktop
         {
             try
             {
-                new System.Diagnostics.Process
+                new Process
                 {
-                    StartInfo = new System.Diagnostics.ProcessStartInfo("https://wa.me/000000000000")
+                    StartInfo = new ProcessStartInfo("https://wa.me/000000000000")
                     {
                         UseShellExecute = true
                     }
@@ -289,9 +289,9 @@ namespace Eta.Desktop
         {
             try
             {
-                new System.Diagnostics.Process
+                new Process
                 {
-                    StartInfo = new System.Diagnostics.ProcessStartInfo("https://vendor-site.example")
+                    StartInfo = new ProcessStartInfo("https://vendor-site.example")
                     {
                         UseShellExecute = true
                     }
