@@ -322,7 +322,7 @@ namespace Eta.Desktop
                     _db.SaveChanges();
                 }
 
-                // Odoo A1
+                // Odoo
                 TxtOdooUrl.Text = string.IsNullOrWhiteSpace(config.OdooUrl) ? "http://localhost:8069" : config.OdooUrl;
                 TxtOdooDb.Text = config.OdooDb ?? "";
                 TxtOdooUser.Text = config.OdooUsername ?? "";
@@ -330,22 +330,22 @@ namespace Eta.Desktop
                 ChkOdooAutoSync.IsChecked = config.OdooAutoSync;
                 TxtOdooInterval.Text = config.OdooSyncIntervalMinutes > 0 ? config.OdooSyncIntervalMinutes.ToString() : "5";
 
-                // ERPNext A2
+                // ERPNext
                 TxtErpNextUrl.Text = string.IsNullOrWhiteSpace(config.ErpNextUrl) ? "https://mycompany.erpnext.com" : config.ErpNextUrl;
                 TxtErpNextKey.Text = config.ErpNextApiKey ?? "";
                 TxtErpNextSecret.Password = config.ErpNextApiSecret ?? "";
                 ChkErpNextAutoSync.IsChecked = config.ErpNextAutoSync;
                 TxtErpNextInterval.Text = config.ErpNextSyncIntervalMinutes > 0 ? config.ErpNextSyncIntervalMinutes.ToString() : "5";
 
-                // Local API B
+                // Local API
                 TxtLocalApiPort.Text = config.LocalApiPort > 0 ? config.LocalApiPort.ToString() : "5055";
                 TxtLocalApiKey.Text = config.LocalApiKey ?? "";
                 ChkRequireApiKey.IsChecked = config.RequireApiKey;
 
-                // Hot Folder C
+                // Hot Folder
                 TxtHotFolderPath.Text = string.IsNullOrWhiteSpace(config.HotFolderPath) ? @"C:\Aspect\HotFolder" : config.HotFolderPath;
 
-                // SQL Server Polling D
+                // SQL Server Polling
                 TxtSqlServer.Text = string.IsNullOrWhiteSpace(config.SqlServer) ? "localhost" : config.SqlServer;
                 TxtSqlDb.Text = config.SqlDatabase ?? "";
                 TxtSqlUser.Text = string.IsNullOrWhiteSpace(config.SqlUsername) ? "sa" : config.SqlUsername;
@@ -387,7 +387,7 @@ namespace Eta.Desktop
                     _db.ErpConfigs.Add(config);
                 }
 
-                // Odoo A1
+                // Odoo
                 config.OdooUrl = TxtOdooUrl.Text.Trim();
                 config.OdooDb = TxtOdooDb.Text.Trim();
                 config.OdooUsername = TxtOdooUser.Text.Trim();
@@ -395,22 +395,22 @@ namespace Eta.Desktop
                 config.OdooAutoSync = ChkOdooAutoSync.IsChecked ?? false;
                 config.OdooSyncIntervalMinutes = int.TryParse(TxtOdooInterval.Text, out int oInv) && oInv > 0 ? oInv : 5;
 
-                // ERPNext A2
+                // ERPNext
                 config.ErpNextUrl = TxtErpNextUrl.Text.Trim();
                 config.ErpNextApiKey = TxtErpNextKey.Text.Trim();
                 config.ErpNextApiSecret = TxtErpNextSecret.Password.Trim();
                 config.ErpNextAutoSync = ChkErpNextAutoSync.IsChecked ?? false;
                 config.ErpNextSyncIntervalMinutes = int.TryParse(TxtErpNextInterval.Text, out int eInv) && eInv > 0 ? eInv : 5;
 
-                // Local API B
+                // Local API
                 config.LocalApiPort = int.TryParse(TxtLocalApiPort.Text, out int lp) && lp > 0 ? lp : 5055;
                 config.LocalApiKey = TxtLocalApiKey.Text.Trim();
                 config.RequireApiKey = ChkRequireApiKey.IsChecked ?? false;
 
-                // Hot Folder C
+                // Hot Folder
                 config.HotFolderPath = TxtHotFolderPath.Text.Trim();
 
-                // SQL Server Polling D
+                // SQL Server Polling
                 config.SqlServer = TxtSqlServer.Text.Trim();
                 config.SqlDatabase = TxtSqlDb.Text.Trim();
                 config.SqlUsername = TxtSqlUser.Text.Trim();
