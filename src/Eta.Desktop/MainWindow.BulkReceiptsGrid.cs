@@ -233,9 +233,8 @@ namespace Eta.Desktop
             try
             {
                 var env = branch.EnvironmentType == "Production" ? EtaEnvironment.Production : EtaEnvironment.Preproduction;
-                string? akc = clientSecret2;
                 TxtBulkRecProgressLabel.Text = "جارٍ المصادقة مع خادم نقاط البيع (POS)...";
-                var posToken = await _etaApi.AuthenticatePosAsync(clientId!, clientSecret!, posSerial ?? "", osVersion, env, akc);
+                var posToken = await _etaApi.AuthenticatePosAsync(clientId!, clientSecret!, posSerial ?? "", osVersion, env, clientSecret2);
                 string previousUuid = branch.LastReceiptUuid ?? "";
                 for (int i = 0; i < toSend.Count; i++)
                 {

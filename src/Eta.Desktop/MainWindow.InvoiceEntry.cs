@@ -98,7 +98,7 @@ namespace Eta.Desktop
                 case 1: // ضريبة جدول
                     TxtInvoiceTaxRate.Text = "5";
                     break;
-                case 2: // أ.ت.ص (Tahbeury)
+                case 2: // أ.ت.ص (Withholding)
                     TxtInvoiceTaxRate.Text = "1";
                     break;
                 case 3: // معفى
@@ -127,11 +127,11 @@ namespace Eta.Desktop
             double totalPrice = Math.Round(qty * unitPrice, 2);
             double netAmount = Math.Max(0.0, totalPrice - itemDiscount);
 
-            if (CmbInvoiceTaxType.SelectedIndex == 2) // أ.ت.ص (Tahbeury)
+            if (CmbInvoiceTaxType.SelectedIndex == 2) // أ.ت.ص (Withholding)
             {
-                double taxTahbeury = Math.Round(taxRate * netAmount / 100.0, 2);
-                double total = Math.Round(netAmount - taxTahbeury, 2);
-                TxtInvoiceLineLivePreview.Text = $"💡 الصافي: {netAmount:N2} EGP | خصم أ.ت.ص: -{taxTahbeury:N2} EGP ({taxRate:0.##}%) | الإجمالي النهائي: {total:N2} EGP";
+                double withholdingTax = Math.Round(taxRate * netAmount / 100.0, 2);
+                double total = Math.Round(netAmount - withholdingTax, 2);
+                TxtInvoiceLineLivePreview.Text = $"💡 الصافي: {netAmount:N2} EGP | خصم أ.ت.ص: -{withholdingTax:N2} EGP ({taxRate:0.##}%) | الإجمالي النهائي: {total:N2} EGP";
             }
             else if (CmbInvoiceTaxType.SelectedIndex == 3) // معفى
             {

@@ -154,7 +154,7 @@ namespace Eta.Desktop
                 RefreshSentReceiptsList();
                 UpdateDashboardStats();
 
-                var areYouSureMessageBox = AppMessageBox.Show(
+                var submitNow = AppMessageBox.Show(
                     $"✅ تم حفظ مسودة الإيصال بنجاح!\n" +
                     $"الرقم الداخلي: {_lastConstructedReceipt.Header.ReceiptNumber}\n\n" +
                     $"هل ترغب في إرسال هذا الإيصال الآن إلى مصلحة الضرائب المصرية؟",
@@ -162,7 +162,7 @@ namespace Eta.Desktop
                     MessageBoxButton.YesNo,
                     MessageBoxImage.Question);
 
-                if (areYouSureMessageBox == MessageBoxResult.Yes)
+                if (submitNow == MessageBoxResult.Yes)
                 {
                     BtnSubmitReceipt_Click(sender, e);
                     return;
@@ -417,8 +417,8 @@ namespace Eta.Desktop
             string currentUuid = _chainingService.ComputeAndChainUuid(_lastConstructedReceipt, prevHash);
             TxtReceiptChainedUuid.Text = $"UUID: {currentUuid}";
 
-            var ETA_ENV = (branchInfo.EnvironmentType == "Production") ? EtaEnvironment.Production : EtaEnvironment.Preproduction;
-            string qrText = _chainingService.GenerateQrCodeUrl(_lastConstructedReceipt, ETA_ENV);
+            var env = (branchInfo.EnvironmentType == "Production") ? EtaEnvironment.Production : EtaEnvironment.Preproduction;
+            string qrText = _chainingService.GenerateQrCodeUrl(_lastConstructedReceipt, env);
 
             // Create real, scannable QR code image inside the UI
             using var qrGenerator = new QRCodeGenerator();
