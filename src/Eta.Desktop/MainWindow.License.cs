@@ -266,7 +266,7 @@ public partial class MainWindow : Window
     }
 
     // =========================================================================
-    // القبالي السريعة (Quick Action Cards Event Handlers)
+    // البطاقات السريعة (Quick Action Cards Event Handlers)
     // =========================================================================
 
     private void BtnQuickNewInvoice_Click(object sender, RoutedEventArgs e)
