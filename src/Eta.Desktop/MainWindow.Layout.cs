@@ -9,7 +9,7 @@ using WpfSolidColorBrush = System.Windows.Media.SolidColorBrush;
 
 namespace Eta.Desktop
 {
-    public partial class MainWindow : System.Windows.Window
+    public partial class MainWindow : Window
     {
         // Builds the window in code from the controls declared in MainWindow.7.xaml.cs.
         // MainTabs indexes (the Tag of each navigation button, read by Nav_Click):

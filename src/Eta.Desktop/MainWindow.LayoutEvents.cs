@@ -12,7 +12,7 @@ using QRCoder;
 
 namespace Eta.Desktop
 {
-    public partial class MainWindow : System.Windows.Window
+    public partial class MainWindow : Window
     {
         // Header
         internal TextBlock TxtCompanySubtitle = new TextBlock();

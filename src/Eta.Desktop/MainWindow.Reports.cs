@@ -75,7 +75,7 @@ namespace Eta.Desktop
                     var res = AppMessageBox.Show("تم تصدير إقرار ضريبة القيمة المضافة بنجاح!\nهل ترغب في فتح الملف الآن؟", "نجاح", MessageBoxButton.YesNo, MessageBoxImage.Information);
                     if (res == MessageBoxResult.Yes)
                     {
-                        System.Diagnostics.Process.Start(new ProcessStartInfo(sfd.FileName) { UseShellExecute = true });
+                        Process.Start(new ProcessStartInfo(sfd.FileName) { UseShellExecute = true });
                     }
                 }
                 catch (Exception ex)
@@ -131,7 +131,7 @@ namespace Eta.Desktop
                     var res = AppMessageBox.Show("تم تصدير بيان نموذج 41 ضرائب بنجاح!\nهل ترغب في فتح الملف الآن؟", "نجاح", MessageBoxButton.YesNo, MessageBoxImage.Information);
                     if (res == MessageBoxResult.Yes)
                     {
-                        System.Diagnostics.Process.Start(new ProcessStartInfo(sfd.FileName) { UseShellExecute = true });
+                        Process.Start(new ProcessStartInfo(sfd.FileName) { UseShellExecute = true });
                     }
                 }
                 catch (Exception ex)
@@ -183,7 +183,7 @@ namespace Eta.Desktop
                     var res = AppMessageBox.Show("تم تصدير تحليل المبيعات والعملاء بنجاح!\nهل ترغب في فتح الملف الآن؟", "نجاح", MessageBoxButton.YesNo, MessageBoxImage.Information);
                     if (res == MessageBoxResult.Yes)
                     {
-                        System.Diagnostics.Process.Start(new ProcessStartInfo(sfd.FileName) { UseShellExecute = true });
+                        Process.Start(new ProcessStartInfo(sfd.FileName) { UseShellExecute = true });
                     }
                 }
                 catch (Exception ex)
@@ -224,7 +224,7 @@ namespace Eta.Desktop
                     var res = AppMessageBox.Show("تم تصدير تحليل المشتريات والموردين بنجاح!\nهل ترغب في فتح الملف الآن؟", "نجاح", MessageBoxButton.YesNo, MessageBoxImage.Information);
                     if (res == MessageBoxResult.Yes)
                     {
-                        System.Diagnostics.Process.Start(new ProcessStartInfo(sfd.FileName) { UseShellExecute = true });
+                        Process.Start(new ProcessStartInfo(sfd.FileName) { UseShellExecute = true });
                     }
                 }
                 catch (Exception ex)
@@ -269,7 +269,7 @@ namespace Eta.Desktop
                     var res = AppMessageBox.Show("تم تصدير تقرير Z اليومي بنجاح!\nهل ترغب في فتح الملف الآن؟", "نجاح", MessageBoxButton.YesNo, MessageBoxImage.Information);
                     if (res == MessageBoxResult.Yes)
                     {
-                        System.Diagnostics.Process.Start(new ProcessStartInfo(sfd.FileName) { UseShellExecute = true });
+                        Process.Start(new ProcessStartInfo(sfd.FileName) { UseShellExecute = true });
                     }
                 }
                 catch (Exception ex)

@@ -104,7 +104,7 @@ namespace Eta.Desktop
 
             try
             {
-                string url = Eta.Desktop.Services.Printing.PrintService.GetOfficialInvoiceShareUrl(
+                string url = PrintService.GetOfficialInvoiceShareUrl(
                     selected.Uuid,
                     branch.EnvironmentType,
                     selected.PublicUrl);
@@ -201,7 +201,7 @@ namespace Eta.Desktop
                                     MessageBoxImage.Warning);
                 return;
             }
-            var win = new Eta.Desktop.UI.EtaTransmissionLogWindow(_db);
+            var win = new EtaTransmissionLogWindow(_db);
             win.Owner = this;
             win.ShowDialog();
         }

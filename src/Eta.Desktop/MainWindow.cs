@@ -40,12 +40,12 @@ namespace Eta.Desktop
         private readonly LicenseManager _licenseManager;
         private readonly HardwareFingerprintService _fingerprintService;
         private readonly UserManager _userManager;
-        private readonly Eta.Infrastructure.Reporting.TaxReportService _reportService;
-        private readonly Eta.Infrastructure.Excel.ExcelTemplateService _excelTemplateService = new();
-        private readonly Eta.Infrastructure.Excel.ExcelImportService _excelImportService = new();
-        private readonly Eta.Infrastructure.Excel.BulkInvoiceExcelService _bulkExcelService = new();
-        private readonly Eta.Infrastructure.Excel.BulkReceiptExcelService _bulkReceiptExcelService = new();
-        private readonly Eta.Desktop.Services.Printing.PrintService _printService = new();
+        private readonly TaxReportService _reportService;
+        private readonly ExcelTemplateService _excelTemplateService = new();
+        private readonly ExcelImportService _excelImportService = new();
+        private readonly BulkInvoiceExcelService _bulkExcelService = new();
+        private readonly BulkReceiptExcelService _bulkReceiptExcelService = new();
+        private readonly PrintService _printService = new();
         private readonly OdooConnectorService _odooService = new();
         private readonly ErpNextConnectorService _erpNextService = new();
         private readonly SqlDatabaseConnectorService _sqlService = new();
@@ -92,7 +92,7 @@ namespace Eta.Desktop
             _licenseManager = new LicenseManager(_db);
             _fingerprintService = new HardwareFingerprintService();
             _userManager = new UserManager(_db);
-            _reportService = new Eta.Infrastructure.Reporting.TaxReportService(_db);
+            _reportService = new TaxReportService(_db);
 
             InitializeComponent();
             
