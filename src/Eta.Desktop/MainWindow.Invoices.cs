@@ -10,6 +10,7 @@ using Eta.Infrastructure.Security;
 using Eta.Infrastructure.Http;
 using Eta.Core.Canonicalization;
 using Eta.Core.Validation;
+using Eta.Desktop.UI;
 using Microsoft.EntityFrameworkCore;
 using System.Text;
 
@@ -23,7 +24,7 @@ public partial class MainWindow
         
         if (!CheckAndApplyLicenseState(false))
         {
-            UI.AppMessageBox.Show("لا يمكن الإرسال: ترخيص المنظومة موقوف أو غير مفعّل على هذا الجهاز.", "تنبيه أمني", MessageBoxButton.OK, MessageBoxImage.Error);
+            AppMessageBox.Show("لا يمكن الإرسال: ترخيص المنظومة موقوف أو غير مفعّل على هذا الجهاز.", "تنبيه أمني", MessageBoxButton.OK, MessageBoxImage.Error);
             return;
         }
 var branch = _db.Branches.FirstOrDefault();
@@ -31,12 +32,12 @@ var branch = _db.Branches.FirstOrDefault();
         {
             if (IsCurrentSuperAdmin())
             {
-                UI.AppMessageBox.Show("يرجى إدخال بيانات الاعتماد (Client ID & Secret) في تبويب إعدادات الربط أولاً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show("يرجى إدخال بيانات الاعتماد (Client ID & Secret) في تبويب إعدادات الربط أولاً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 Nav_Click(NavSettings, new RoutedEventArgs());
             }
             else
             {
-                UI.AppMessageBox.Show("لم يتم ضبط بيانات الاعتماد والربط بالضرائب (Client ID & Secret) بعد. يرجى مراجعة مدير النظام الأعلى (Super Admin) لضبط الإعدادات.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show("لم يتم ضبط بيانات الاعتماد والربط بالضرائب (Client ID & Secret) بعد. يرجى مراجعة مدير النظام الأعلى (Super Admin) لضبط الإعدادات.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
             return;
         }
@@ -49,7 +50,7 @@ var branch = _db.Branches.FirstOrDefault();
             var highlighted = DgSentInvoices.SelectedItem as StoredDocument;
             if (highlighted != null)
             {
-                if (UI.AppMessageBox.Show($"لم تقم بتحديد مربعات الاختيار [✓].\nهل ترغب في إرسال الفاتورة المحددة حالياً ({highlighted.InternalId}) لمصلحة الضرائب؟", "تأكيد الإرسال", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
+                if (AppMessageBox.Show($"لم تقم بتحديد مربعات الاختيار [✓].\nهل ترغب في إرسال الفاتورة المحددة حالياً ({highlighted.InternalId}) لمصلحة الضرائب؟", "تأكيد الإرسال", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
                 {
                     highlighted.IsSelected = true;
                     allInvoices.Add(highlighted);
@@ -61,7 +62,7 @@ var branch = _db.Branches.FirstOrDefault();
             }
             else
             {
-                UI.AppMessageBox.Show("يرجى تحديد فاتورة واحدة أو أكثر بالضغط على مربع الاختيار [✓] في الجدول لبدء الإرسال.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show("يرجى تحديد فاتورة واحدة أو أكثر بالضغط على مربع الاختيار [✓] في الجدول لبدء الإرسال.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
         }
@@ -71,7 +72,7 @@ var branch = _db.Branches.FirstOrDefault();
 
         if (!eligibleInvoices.Any())
         {
-            UI.AppMessageBox.Show("جميع الفواتير المحددة معتمدة مسبقاً لدى مصلحة الضرائب المصرية (حالتها Valid).\nلا يمكن إعادة إرسال فواتير معتمدة منعاً لأخطاء الازدواج.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Information);
+            AppMessageBox.Show("جميع الفواتير المحددة معتمدة مسبقاً لدى مصلحة الضرائب المصرية (حالتها Valid).\nلا يمكن إعادة إرسال فواتير معتمدة منعاً لأخطاء الازدواج.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
 
@@ -82,7 +83,7 @@ var branch = _db.Branches.FirstOrDefault();
         }
         confirmMsg += "\n\nهل ترغب في المتابعة وبدء الإرسال والتوقيع الإلكتروني الآن؟";
 
-        if (UI.AppMessageBox.Show(confirmMsg, "تأكيد إرسال الفواتير المحددة", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+        if (AppMessageBox.Show(confirmMsg, "تأكيد إرسال الفواتير المحددة", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
             return;
 
         BtnSendSelectedInvoices.IsEnabled = false;
@@ -101,7 +102,7 @@ var branch = _db.Branches.FirstOrDefault();
             bool shouldSign = ChkAutoSignInvoices?.IsChecked == true || branch.AutoSignInvoiceOnSend;
             if (shouldSign && string.IsNullOrWhiteSpace(branch.TokenPin))
             {
-                if (UI.AppMessageBox.Show("التوقيع التلقائي بالتوكن مفعل، لكن الرقم السري للتوكن (Token PIN) غير مسجل في شاشة الإعدادات.\n\nهل ترغب في متابعة إرسال الفواتير بدون توقيع؟ (مصلحة الضرائب قد ترفض الفواتير غير الموقعة)", "تنبيه التوقيع التلقائي", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
+                if (AppMessageBox.Show("التوقيع التلقائي بالتوكن مفعل، لكن الرقم السري للتوكن (Token PIN) غير مسجل في شاشة الإعدادات.\n\nهل ترغب في متابعة إرسال الفواتير بدون توقيع؟ (مصلحة الضرائب قد ترفض الفواتير غير الموقعة)", "تنبيه التوقيع التلقائي", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
                 {
                     return;
                 }
@@ -180,7 +181,7 @@ var branch = _db.Branches.FirstOrDefault();
                             catch (Exception sigEx)
                             {
                                 var trSigEx = EtaErrorTranslator.Translate(sigEx.Message);
-                                if (UI.AppMessageBox.Show($"تعذر التوقيع الإلكتروني للفاتورة ({record.InternalId}) بواسطة التوكن:\n{trSigEx}\n\nتأكد من إدخال فلاشة التوكن (USB Token) وصحة الـ PIN.\n\nهل ترغب في إيقاف الإرسال لمعالجة المشكلة؟ (نعم = إيقاف، لا = الاستمرار وإرسال باقي الفواتير بدون توقيع)", "تنبيه التوقيع الإلكتروني", MessageBoxButton.YesNo, MessageBoxImage.Error) == MessageBoxResult.Yes)
+                                if (AppMessageBox.Show($"تعذر التوقيع الإلكتروني للفاتورة ({record.InternalId}) بواسطة التوكن:\n{trSigEx}\n\nتأكد من إدخال فلاشة التوكن (USB Token) وصحة الـ PIN.\n\nهل ترغب في إيقاف الإرسال لمعالجة المشكلة؟ (نعم = إيقاف، لا = الاستمرار وإرسال باقي الفواتير بدون توقيع)", "تنبيه التوقيع الإلكتروني", MessageBoxButton.YesNo, MessageBoxImage.Error) == MessageBoxResult.Yes)
                                 {
                                     return;
                                 }
@@ -311,11 +312,11 @@ var branch = _db.Branches.FirstOrDefault();
             {
                 resMsg += $"\n• تعذر إرسال: {rejectedCount} فاتورة\n• السبب:\n{string.Join("\n", errors.Take(2))}";
             }
-            UI.AppMessageBox.Show(resMsg, "اكتمال الإرسال", MessageBoxButton.OK, rejectedCount > 0 ? MessageBoxImage.Warning : MessageBoxImage.Information);
+            AppMessageBox.Show(resMsg, "اكتمال الإرسال", MessageBoxButton.OK, rejectedCount > 0 ? MessageBoxImage.Warning : MessageBoxImage.Information);
         }
         catch (Exception ex)
         {
-            UI.AppMessageBox.Show("تعذر إتمام الإرسال للمصلحة:\n" + EtaErrorTranslator.Translate(ex.Message), "خطأ في الإرسال", MessageBoxButton.OK, MessageBoxImage.Error);
+            AppMessageBox.Show("تعذر إتمام الإرسال للمصلحة:\n" + EtaErrorTranslator.Translate(ex.Message), "خطأ في الإرسال", MessageBoxButton.OK, MessageBoxImage.Error);
         }
         finally
         {

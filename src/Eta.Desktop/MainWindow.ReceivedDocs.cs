@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using Eta.Desktop.UI;
 using Eta.Domain.Enums;
 using Eta.Domain.Models;
 using Eta.Infrastructure.Http;
@@ -90,19 +91,19 @@ namespace Eta.Desktop
             {
                 if (IsCurrentSuperAdmin())
                 {
-                    Eta.Desktop.UI.AppMessageBox.Show("يرجى إدخال بيانات الاعتماد (Client ID & Secret) في تبويب إعدادات الربط أولاً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    AppMessageBox.Show("يرجى إدخال بيانات الاعتماد (Client ID & Secret) في تبويب إعدادات الربط أولاً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                     Nav_Click(NavSettings, new RoutedEventArgs());
                 }
                 else
                 {
-                    Eta.Desktop.UI.AppMessageBox.Show("لم يتم ضبط بيانات الاعتماد والربط بالضرائب (Client ID & Secret) بعد. يرجى مراجعة مدير النظام الأعلى (Super Admin) لضبط الإعدادات.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    AppMessageBox.Show("لم يتم ضبط بيانات الاعتماد والربط بالضرائب (Client ID & Secret) بعد. يرجى مراجعة مدير النظام الأعلى (Super Admin) لضبط الإعدادات.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 }
                 return;
             }
 
             try
             {
-                System.Windows.Input.Mouse.OverrideCursor = System.Windows.Input.Cursors.Wait;
+                Mouse.OverrideCursor = Cursors.Wait;
                 BtnFetchReceivedFromEta.IsEnabled = false;
                 BtnFetchReceivedFromEta.Content = "⏳ جارٍ جلب فواتير المشتريات من الضرائب...";
 
@@ -229,7 +230,7 @@ namespace Eta.Desktop
                 }
 
                 string dateRangeDesc = (fromDate.HasValue || toDate.HasValue) ? $"خلال الفترة المحددة ({fromDate:yyyy/MM/dd} إلى {toDate:yyyy/MM/dd})" : "لكافة الفترات السابقة";
-                Eta.Desktop.UI.AppMessageBox.Show(
+                AppMessageBox.Show(
                     $"اكتملت مزامنة فواتير المشتريات المستلمة من مصلحة الضرائب المصرية {dateRangeDesc} بنجاح!\n\n" +
                     $"• إجمالي الفواتير المسترجعة من المصلحة: {totalFetched}\n" +
                     $"• عدد الفواتير الجديدة المضافة: {newCount}\n" +
@@ -239,11 +240,11 @@ namespace Eta.Desktop
             catch (Exception ex)
             {
                 var translated = Eta.Core.Validation.EtaErrorTranslator.Translate(ex.Message);
-                Eta.Desktop.UI.AppMessageBox.Show("حدث خطأ أثناء الاتصال بمصلحة الضرائب لجلب فواتير المشتريات:\n\n" + translated, "خطأ في المزامنة", MessageBoxButton.OK, MessageBoxImage.Error);
+                AppMessageBox.Show("حدث خطأ أثناء الاتصال بمصلحة الضرائب لجلب فواتير المشتريات:\n\n" + translated, "خطأ في المزامنة", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
             {
-                System.Windows.Input.Mouse.OverrideCursor = null;
+                Mouse.OverrideCursor = null;
                 BtnFetchReceivedFromEta.IsEnabled = true;
                 BtnFetchReceivedFromEta.Content = "📥 جلب فواتير المشتريات من الضرائب";
             }
@@ -256,7 +257,7 @@ namespace Eta.Desktop
 
             if (!list.Any())
             {
-                Eta.Desktop.UI.AppMessageBox.Show("لا توجد فواتير مشتريات متاحة للتصدير.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show("لا توجد فواتير مشتريات متاحة للتصدير.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
@@ -272,7 +273,7 @@ namespace Eta.Desktop
                 try
                 {
                     _reportService.ExportReceivedInvoicesToExcel(list, saveFileDialog.FileName);
-                    var result = Eta.Desktop.UI.AppMessageBox.Show($"تم تصدير فواتير المشتريات إلى إكسيل بنجاح!\nهل ترغب في فتح الملف الآن؟", "نجاح التصدير", MessageBoxButton.YesNo, MessageBoxImage.Information);
+                    var result = AppMessageBox.Show($"تم تصدير فواتير المشتريات إلى إكسيل بنجاح!\nهل ترغب في فتح الملف الآن؟", "نجاح التصدير", MessageBoxButton.YesNo, MessageBoxImage.Information);
                     if (result == MessageBoxResult.Yes)
                     {
                         System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(saveFileDialog.FileName) { UseShellExecute = true });
@@ -280,7 +281,7 @@ namespace Eta.Desktop
                 }
                 catch (Exception ex)
                 {
-                    Eta.Desktop.UI.AppMessageBox.Show("تعذر تصدير الملف: " + ex.Message, "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+                    AppMessageBox.Show("تعذر تصدير الملف: " + ex.Message, "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
         }
@@ -290,11 +291,11 @@ namespace Eta.Desktop
             var selected = DgReceivedInvoices.SelectedItem as StoredReceivedDocument;
             if (selected == null)
             {
-                Eta.Desktop.UI.AppMessageBox.Show("يرجى تحديد فاتورة مشتريات من الجدول أولاً للطباعة.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show("يرجى تحديد فاتورة مشتريات من الجدول أولاً للطباعة.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
-            var branch = _db.Branches.FirstOrDefault() ?? new Domain.Models.Branch { Name = "شركة نموذجية للتجارة", RegistrationNumber = "113355779" };
+            var branch = _db.Branches.FirstOrDefault() ?? new Branch { Name = "شركة نموذجية للتجارة", RegistrationNumber = "113355779" };
 
             // طباعة المستند عبر خدمة الطباعة
             _printService.PrintReceivedInvoice(selected, branch);
@@ -305,11 +306,11 @@ namespace Eta.Desktop
             var selected = DgReceivedInvoices.SelectedItem as StoredReceivedDocument;
             if (selected == null)
             {
-                Eta.Desktop.UI.AppMessageBox.Show("يرجى تحديد فاتورة مشتريات من الجدول أولاً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show("يرجى تحديد فاتورة مشتريات من الجدول أولاً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
-            Eta.Desktop.UI.AppMessageBox.Show(
+            AppMessageBox.Show(
                 $"معلومات فاتورة المشتريات المستلمة من منظومة مصلحة الضرائب:\n\n" +
                 $"• معرّف الفاتورة (UUID): {selected.Uuid}\n" +
                 $"• الرقم الداخلي للمورد: {selected.InternalId}\n" +
@@ -332,13 +333,13 @@ namespace Eta.Desktop
             var selected = DgReceivedInvoices.SelectedItem as StoredReceivedDocument;
             if (selected == null)
             {
-                Eta.Desktop.UI.AppMessageBox.Show("يرجى تحديد فاتورة مشتريات من الجدول لرفضها.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show("يرجى تحديد فاتورة مشتريات من الجدول لرفضها.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
             if (selected.Status == "Rejected")
             {
-                Eta.Desktop.UI.AppMessageBox.Show("هذه الفاتورة تم رفضها بالفعل مسبقاً لدى مصلحة الضرائب.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Information);
+                AppMessageBox.Show("هذه الفاتورة تم رفضها بالفعل مسبقاً لدى مصلحة الضرائب.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
 
@@ -346,7 +347,7 @@ namespace Eta.Desktop
             var elapsed = DateTime.Now - selected.DateTimeIssued;
             if (elapsed.TotalHours > 72)
             {
-                var msgRes = Eta.Desktop.UI.AppMessageBox.Show(
+                var msgRes = AppMessageBox.Show(
                     $"تنبيه قانوني:\nلقد مضى أكثر من 72 ساعة على إصدار هذه الفاتورة ({elapsed.TotalHours:F0} ساعة).\n" +
                     $"طبقاً لتعليمات مصلحة الضرائب المصرية، تنتهي المهلة القانونية لرفض المستند بعد 72 ساعة.\n" +
                     $"هل ترغب مع ذلك في محاولة إرسال طلب الرفض للمصلحة؟",
@@ -361,14 +362,14 @@ namespace Eta.Desktop
             var branch = _db.Branches.FirstOrDefault();
             if (branch == null || string.IsNullOrWhiteSpace(branch.ClientId))
             {
-                Eta.Desktop.UI.AppMessageBox.Show("بيانات ربط المصلحة غير مكتملة في الإعدادات.", "خطأ", MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppMessageBox.Show("بيانات ربط المصلحة غير مكتملة في الإعدادات.", "خطأ", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
             try
             {
                 Mouse.OverrideCursor = Cursors.Wait;
-                var env = branch.EnvironmentType == "Production" ? Domain.Enums.EtaEnvironment.Production : Domain.Enums.EtaEnvironment.Preproduction;
+                var env = branch.EnvironmentType == "Production" ? EtaEnvironment.Production : EtaEnvironment.Preproduction;
                 var tokenRes = await _etaApi.GetInvoiceTokenAsync(branch.ClientId, branch.ClientSecret, env);
 
                 // استدعاء واجهة الرفض / الإلغاء لدى المصلحة
@@ -379,12 +380,12 @@ namespace Eta.Desktop
                 await _db.SaveChangesAsync();
 
                 RefreshReceivedDocumentsList();
-                Eta.Desktop.UI.AppMessageBox.Show($"تم تسجيل وإرسال رفض فاتورة المشتريات (UUID: {selected.Uuid}) رسمياً لدى مصلحة الضرائب المصرية بنجاح!", "تم الرفض", MessageBoxButton.OK, MessageBoxImage.Information);
+                AppMessageBox.Show($"تم تسجيل وإرسال رفض فاتورة المشتريات (UUID: {selected.Uuid}) رسمياً لدى مصلحة الضرائب المصرية بنجاح!", "تم الرفض", MessageBoxButton.OK, MessageBoxImage.Information);
             }
             catch (Exception ex)
             {
                 var translated = Eta.Core.Validation.EtaErrorTranslator.Translate(ex.Message);
-                Eta.Desktop.UI.AppMessageBox.Show("فشل إرسال طلب الرفض للمصلحة:\n\n" + translated, "خطأ في الرفض", MessageBoxButton.OK, MessageBoxImage.Error);
+                AppMessageBox.Show("فشل إرسال طلب الرفض للمصلحة:\n\n" + translated, "خطأ في الرفض", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
             {

@@ -8,6 +8,7 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using Eta.Infrastructure.Persistence;
 using Eta.Domain.Models;
+using Eta.Desktop.UI;
 using System.Text.Json;
 
 namespace Eta.Desktop
@@ -157,7 +158,7 @@ namespace Eta.Desktop
                 // Restrict Settings Tab (Index 8) to Super Admin
                 if (index == 8 && !IsCurrentSuperAdmin())
                 {
-                    Eta.Desktop.UI.AppMessageBox.Show("عذراً، قسم إعدادات الربط والترخيص محمي ومشفر ومخصص حصرياً لمدير النظام الأعلى (Super Admin).\nيرجى مراجعة مسؤول النظام الأعلى.", "صلاحية غير كافية", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    AppMessageBox.Show("عذراً، قسم إعدادات الربط والترخيص محمي ومشفر ومخصص حصرياً لمدير النظام الأعلى (Super Admin).\nيرجى مراجعة مسؤول النظام الأعلى.", "صلاحية غير كافية", MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
                 }
 
@@ -254,7 +255,7 @@ namespace Eta.Desktop
             }
             catch (Exception ex)
             {
-                Eta.Desktop.UI.AppMessageBox.Show($"خطأ أثناء استرجاع قائمة الفواتير المرسلة: {ex.Message}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+                AppMessageBox.Show($"خطأ أثناء استرجاع قائمة الفواتير المرسلة: {ex.Message}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -324,7 +325,7 @@ namespace Eta.Desktop
             }
             catch (Exception ex)
             {
-                Eta.Desktop.UI.AppMessageBox.Show($"خطأ أثناء استرجاع قائمة الإيصالات المرسلة: {ex.Message}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+                AppMessageBox.Show($"خطأ أثناء استرجاع قائمة الإيصالات المرسلة: {ex.Message}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         
         }
@@ -428,7 +429,7 @@ namespace Eta.Desktop
             }
             catch (Exception ex)
             {
-                Eta.Desktop.UI.AppMessageBox.Show($"خطأ أثناء البحث في قائمة العملاء: {ex.Message}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+                AppMessageBox.Show($"خطأ أثناء البحث في قائمة العملاء: {ex.Message}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
     }
