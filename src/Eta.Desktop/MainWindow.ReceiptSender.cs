@@ -79,7 +79,9 @@ namespace Eta.Desktop
             RefreshSentReceiptsList();
             UpdateDashboardStats();
             AppMessageBox.Show($"تم حذف {eligibleToDelete.Count} إيصال بنجاح.", "تم الحذف", MessageBoxButton.OK, MessageBoxImage.Information);
-        } private async void BtnSendSelectedReceipts_Click(object sender, RoutedEventArgs e)
+        }
+
+        private async void BtnSendSelectedReceipts_Click(object sender, RoutedEventArgs e)
         {
             if (!CheckAndApplyLicenseState(false))
             {
@@ -152,29 +154,29 @@ namespace Eta.Desktop
                 var receiptsToSubmit = new List<Domain.Models.Receipt>();
                 string previousUuid = branch.LastReceiptUuid ?? "";
 
-                foreach (var rRec in readyReceipts)
+                foreach (var storedReceipt in readyReceipts)
                 {
-                    Domain.Models.Receipt? ideaReceipt = null;
-                    if (!string.IsNullOrWhiteSpace(rRec.RawJson))
+                    Domain.Models.Receipt? receipt = null;
+                    if (!string.IsNullOrWhiteSpace(storedReceipt.RawJson))
                     {
                         try
                         {
-                            ideaReceipt = JsonSerializer.Deserialize<Domain.Models.Receipt>(rRec.RawJson);
+                            receipt = JsonSerializer.Deserialize<Domain.Models.Receipt>(storedReceipt.RawJson);
                         }
                         catch (Exception ex)
                         {
-                            throw new InvalidOperationException($"بيانات الإيصال المحفوظة ({rRec.ReceiptNumber}) تالفة ولا يمكن إرسالها.", ex);
+                            throw new InvalidOperationException($"بيانات الإيصال المحفوظة ({storedReceipt.ReceiptNumber}) تالفة ولا يمكن إرسالها.", ex);
                         }
                     }
 
-                    if (ideaReceipt == null)
+                    if (receipt == null)
                     {
-                        ideaReceipt = new Domain.Models.Receipt
+                        receipt = new Domain.Models.Receipt
                         {
                             Header = new Domain.Models.ReceiptHeader
                             {
-                                ReceiptNumber = rRec.ReceiptNumber,
-                                DateTimeIssued = rRec.DateTimeIssued.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ"),
+                                ReceiptNumber = storedReceipt.ReceiptNumber,
+                                DateTimeIssued = storedReceipt.DateTimeIssued.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ"),
                                 Currency = "EGP"
                             },
                             Seller = new Domain.Models.ReceiptSeller
@@ -202,14 +204,14 @@ namespace Eta.Desktop
                             {
                                 Type = "P",
                                 Id = null,
-                                Name = string.IsNullOrWhiteSpace(rRec.BuyerName) ? "مستهلك نهائي" : rRec.BuyerName
+                                Name = string.IsNullOrWhiteSpace(storedReceipt.BuyerName) ? "مستهلك نهائي" : storedReceipt.BuyerName
                             },
-                            TotalSales = rRec.TotalSales,
-                            NetAmount = rRec.NetAmount,
-                            TotalAmount = rRec.TotalAmount,
+                            TotalSales = storedReceipt.TotalSales,
+                            NetAmount = storedReceipt.NetAmount,
+                            TotalAmount = storedReceipt.TotalAmount,
                             TaxTotals = new List<Domain.Models.TaxTotal>
                             {
-                                new Domain.Models.TaxTotal { TaxType = "T1", Amount = Math.Round(rRec.NetAmount * 0.14, 2) }
+                                new Domain.Models.TaxTotal { TaxType = "T1", Amount = Math.Round(storedReceipt.NetAmount * 0.14, 2) }
                             },
                             ItemData = new List<Domain.Models.ReceiptItemData>
                             {
@@ -219,21 +221,21 @@ namespace Eta.Desktop
                                     ItemCode = "EG-123456789-2001",
                                     Description = "صنف بون كاشير",
                                     Quantity = 1,
-                                    UnitPrice = rRec.NetAmount,
-                                    NetSale = rRec.NetAmount,
-                                    Total = rRec.TotalAmount,
+                                    UnitPrice = storedReceipt.NetAmount,
+                                    NetSale = storedReceipt.NetAmount,
+                                    Total = storedReceipt.TotalAmount,
                                     TaxableItems = new List<Domain.Models.TaxableItem>
                                     {
-                                        new Domain.Models.TaxableItem { TaxType = "T1", Rate = 14.0, Amount = Math.Round(rRec.NetAmount * 0.14, 2) }
+                                        new Domain.Models.TaxableItem { TaxType = "T1", Rate = 14.0, Amount = Math.Round(storedReceipt.NetAmount * 0.14, 2) }
                                     }
                                 }
                             }
                         };
                     }
 
-                    _chainingService.ComputeAndChainUuid(ideaReceipt, previousUuid);
-                    previousUuid = ideaReceipt.Header.Uuid;
-                    receiptsToSubmit.Add(ideaReceipt);
+                    _chainingService.ComputeAndChainUuid(receipt, previousUuid);
+                    previousUuid = receipt.Header.Uuid;
+                    receiptsToSubmit.Add(receipt);
                 }
 
                 var package = new Domain.Models.ReceiptSubmissionPackage { Receipts = receiptsToSubmit };
@@ -242,41 +244,41 @@ namespace Eta.Desktop
 
                 for (int i = 0; i < readyReceipts.Count; i++)
                 {
-                    var rRec = readyReceipts[i];
-                    var idRec = receiptsToSubmit[i];
+                    var storedReceipt = readyReceipts[i];
+                    var submittedReceipt = receiptsToSubmit[i];
 
-                    var accepted = jsonRes.AcceptedDocuments?.FirstOrDefault(a => a.InternalId == rRec.ReceiptNumber);
-                    var rejected = jsonRes.RejectedDocuments?.FirstOrDefault(r => r.InternalId == rRec.ReceiptNumber);
+                    var accepted = jsonRes.AcceptedDocuments?.FirstOrDefault(a => a.InternalId == storedReceipt.ReceiptNumber);
+                    var rejected = jsonRes.RejectedDocuments?.FirstOrDefault(r => r.InternalId == storedReceipt.ReceiptNumber);
 
-                    rRec.Uuid = idRec.Header.Uuid;
-                    rRec.PreviousUuid = idRec.Header.PreviousUuid;
-                    rRec.RawJson = JsonSerializer.Serialize(idRec, Eta.Core.Serialization.EtaJsonOptions.Relaxed);
-                    rRec.IsSelected = false;
+                    storedReceipt.Uuid = submittedReceipt.Header.Uuid;
+                    storedReceipt.PreviousUuid = submittedReceipt.Header.PreviousUuid;
+                    storedReceipt.RawJson = JsonSerializer.Serialize(submittedReceipt, Eta.Core.Serialization.EtaJsonOptions.Relaxed);
+                    storedReceipt.IsSelected = false;
 
                     if (accepted != null)
                     {
-                        rRec.Status = "Submitted";
-                        rRec.ErrorMessage = null;
+                        storedReceipt.Status = "Submitted";
+                        storedReceipt.ErrorMessage = null;
                         successCount++;
                     }
                     else if (rejected != null)
                     {
                         string friendlyMsg = EtaErrorTranslator.ExtractEtaErrorMessage(JsonSerializer.Serialize(new { rejectedDocuments = new[] { rejected } }));
-                        rRec.Status = "Rejected";
-                        rRec.ErrorMessage = friendlyMsg;
+                        storedReceipt.Status = "Rejected";
+                        storedReceipt.ErrorMessage = friendlyMsg;
                     }
                     else if (jsonRes.AcceptedDocuments != null && jsonRes.AcceptedDocuments.Count > i)
                     {
                         // Fallback: accepted documents are assumed to follow the receipts' order
-                        rRec.Status = "Submitted";
-                        rRec.ErrorMessage = null;
+                        storedReceipt.Status = "Submitted";
+                        storedReceipt.ErrorMessage = null;
                         successCount++;
                     }
                     else
                     {
                         string friendlyMsg = EtaErrorTranslator.ExtractEtaErrorMessage(responseJson);
-                        rRec.Status = "Rejected";
-                        rRec.ErrorMessage = friendlyMsg;
+                        storedReceipt.Status = "Rejected";
+                        storedReceipt.ErrorMessage = friendlyMsg;
                     }
                 }
 
