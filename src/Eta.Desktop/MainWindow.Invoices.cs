@@ -27,7 +27,7 @@ public partial class MainWindow
             AppMessageBox.Show("لا يمكن الإرسال: ترخيص المنظومة موقوف أو غير مفعّل على هذا الجهاز.", "تنبيه أمني", MessageBoxButton.OK, MessageBoxImage.Error);
             return;
         }
-var branch = _db.Branches.FirstOrDefault();
+        var branch = _db.Branches.FirstOrDefault();
         if (branch == null || string.IsNullOrWhiteSpace(branch.ClientId) || string.IsNullOrWhiteSpace(branch.ClientSecret))
         {
             if (IsCurrentSuperAdmin())
@@ -180,8 +180,8 @@ var branch = _db.Branches.FirstOrDefault();
                             }
                             catch (Exception sigEx)
                             {
-                                var trSigEx = EtaErrorTranslator.Translate(sigEx.Message);
-                                if (AppMessageBox.Show($"تعذر التوقيع الإلكتروني للفاتورة ({record.InternalId}) بواسطة التوكن:\n{trSigEx}\n\nتأكد من إدخال فلاشة التوكن (USB Token) وصحة الـ PIN.\n\nهل ترغب في إيقاف الإرسال لمعالجة المشكلة؟ (نعم = إيقاف، لا = الاستمرار وإرسال باقي الفواتير بدون توقيع)", "تنبيه التوقيع الإلكتروني", MessageBoxButton.YesNo, MessageBoxImage.Error) == MessageBoxResult.Yes)
+                                var signError = EtaErrorTranslator.Translate(sigEx.Message);
+                                if (AppMessageBox.Show($"تعذر التوقيع الإلكتروني للفاتورة ({record.InternalId}) بواسطة التوكن:\n{signError}\n\nتأكد من إدخال فلاشة التوكن (USB Token) وصحة الـ PIN.\n\nهل ترغب في إيقاف الإرسال لمعالجة المشكلة؟ (نعم = إيقاف، لا = الاستمرار وإرسال باقي الفواتير بدون توقيع)", "تنبيه التوقيع الإلكتروني", MessageBoxButton.YesNo, MessageBoxImage.Error) == MessageBoxResult.Yes)
                                 {
                                     return;
                                 }
@@ -201,9 +201,7 @@ var branch = _db.Branches.FirstOrDefault();
                         var package = new DocumentSubmissionPackage { Documents = validDocsInIteration };
 
                         var (res, requestJson, responseJson) = await _etaApi.SubmitDocumentsDetailedAsync(package, tokenResp.AccessToken, branch.DocumentTypeVersion, env);
-                        string sentPayload = requestJson;
-                        string receivedPayload = responseJson;
-                        lastPayload = sentPayload;
+                        lastPayload = requestJson;
 
                         for (int i = 0; i < recordsInIteration.Count; i++)
                         {
@@ -242,7 +240,7 @@ var branch = _db.Branches.FirstOrDefault();
                                 }
                                 else
                                 {
-                                    var translatedReason = EtaErrorTranslator.ExtractEtaErrorMessage(receivedPayload);
+                                    var translatedReason = EtaErrorTranslator.ExtractEtaErrorMessage(responseJson);
                                     rec.Status = "Rejected";
                                     rec.ErrorMessage = translatedReason;
                                     rejectedCount++;
@@ -262,15 +260,15 @@ var branch = _db.Branches.FirstOrDefault();
                             Environment = branch.EnvironmentType,
                             StatusCode = 202,
                             IsSuccess = recordsInIteration.All(d => d.Status == "Submitted"),
-                            RequestPayloadJson = sentPayload,
-                            ResponsePayloadJson = receivedPayload,
+                            RequestPayloadJson = requestJson,
+                            ResponsePayloadJson = responseJson,
                             ErrorMessage = recordsInIteration.Any(d => d.Status == "Rejected") ? string.Join("; ", recordsInIteration.Where(d => d.Status == "Rejected").Select(d => d.ErrorMessage).Distinct().Take(3)) : null,
                             Timestamp = DateTime.UtcNow
                         });
                     }
-                    catch (Exception exEx)
+                    catch (Exception submitEx)
                     {
-                        var translatedEx = EtaErrorTranslator.ExtractEtaErrorMessage(exEx.Message);
+                        var translatedEx = EtaErrorTranslator.ExtractEtaErrorMessage(submitEx.Message);
                         rejectedCount += recordsInIteration.Count;
                         errors.Add(translatedEx);
 
@@ -292,7 +290,7 @@ var branch = _db.Branches.FirstOrDefault();
                                 StatusCode = 500,
                                 IsSuccess = false,
                                 RequestPayloadJson = lastPayload,
-                                ResponsePayloadJson = exEx.ToString(),
+                                ResponsePayloadJson = submitEx.ToString(),
                                 ErrorMessage = translatedEx,
                                 Timestamp = DateTime.UtcNow
                             });
