@@ -408,18 +408,18 @@ namespace Eta.Desktop
                 Background = new SolidColorBrush(Color.FromRgb(248, 250, 252))
             };
 
-            var stackPanel = new Grid { Margin = new Thickness(20) };
-            stackPanel.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            stackPanel.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            stackPanel.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            var grid = new Grid { Margin = new Thickness(20) };
+            grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 
             var tb = new TextBlock { Text = message, FontSize = 12, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 10), FontWeight = FontWeights.SemiBold };
             Grid.SetRow(tb, 0);
-            stackPanel.Children.Add(tb);
+            grid.Children.Add(tb);
 
             var txt = new TextBox { Text = defaultText, Height = 34, FontSize = 12, Margin = new Thickness(0, 0, 0, 16), VerticalContentAlignment = VerticalAlignment.Center };
             Grid.SetRow(txt, 1);
-            stackPanel.Children.Add(txt);
+            grid.Children.Add(txt);
 
             var panel = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Left };
             var btnOk = new Button { Content = "تأكيد وإرسال الرفض", Height = 34, Width = 150, Margin = new Thickness(0, 0, 10, 0), Background = new SolidColorBrush(Color.FromRgb(239, 68, 68)), Foreground = Brushes.White, FontWeight = FontWeights.Bold };
@@ -432,9 +432,9 @@ namespace Eta.Desktop
             panel.Children.Add(btnOk);
             panel.Children.Add(btnCancel);
             Grid.SetRow(panel, 2);
-            stackPanel.Children.Add(panel);
+            grid.Children.Add(panel);
 
-            promptWindow.Content = stackPanel;
+            promptWindow.Content = grid;
             promptWindow.ShowDialog();
 
             return result;

@@ -343,10 +343,10 @@ public partial class MainWindow : Window
         var selectedReceipt = DgSentReceipts.SelectedItem as StoredReceipt;
         if (selectedReceipt == null)
         {
-            var checked_ = (DgSentReceipts.ItemsSource as IEnumerable<StoredReceipt>)?.Where(d => d.IsSelected).ToList();
-            if (checked_ != null && checked_.Count == 1)
+            var checkedReceipts = (DgSentReceipts.ItemsSource as IEnumerable<StoredReceipt>)?.Where(d => d.IsSelected).ToList();
+            if (checkedReceipts != null && checkedReceipts.Count == 1)
             {
-                selectedReceipt = checked_[0];
+                selectedReceipt = checkedReceipts[0];
             }
         }
 
@@ -376,10 +376,10 @@ public partial class MainWindow : Window
         var selectedReceipt = DgSentReceipts.SelectedItem as StoredReceipt;
         if (selectedReceipt == null)
         {
-            var checked_ = (DgSentReceipts.ItemsSource as IEnumerable<StoredReceipt>)?.Where(d => d.IsSelected).ToList();
-            if (checked_ != null && checked_.Count == 1)
+            var checkedReceipts = (DgSentReceipts.ItemsSource as IEnumerable<StoredReceipt>)?.Where(d => d.IsSelected).ToList();
+            if (checkedReceipts != null && checkedReceipts.Count == 1)
             {
-                selectedReceipt = checked_[0];
+                selectedReceipt = checkedReceipts[0];
             }
         }
 
