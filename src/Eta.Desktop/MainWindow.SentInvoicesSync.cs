@@ -37,13 +37,12 @@ namespace Eta.Desktop
             }
 
             var branch = _db.Branches.FirstOrDefault();
-            var selectedPos = CmbPosDevicesSelector?.SelectedItem as PosDevice;
-            if (selectedPos == null)
+            var posDevice = CmbPosDevicesSelector?.SelectedItem as PosDevice;
+            if (posDevice == null)
             {
-                selectedPos = _db.PosDevices.Where(d => d.IsActive).FirstOrDefault() ?? _db.PosDevices.FirstOrDefault();
+                posDevice = _db.PosDevices.Where(d => d.IsActive).FirstOrDefault() ?? _db.PosDevices.FirstOrDefault();
             }
 
-            var posDevice = selectedPos;
             var clientId = !string.IsNullOrWhiteSpace(posDevice?.ClientId) ? posDevice.ClientId : branch?.ClientIdPos;
             var clientSecret = !string.IsNullOrWhiteSpace(posDevice?.ClientSecret) ? posDevice.ClientSecret : branch?.ClientSecretPos;
             var clientSecret2 = !string.IsNullOrWhiteSpace(posDevice?.ClientSecret2) ? posDevice.ClientSecret2 : branch?.ClientSecretPos2;
