@@ -11,7 +11,7 @@ namespace Eta.Desktop
 {
     public partial class MainWindow : Window
     {
-        // Builds the window in code from the controls declared in MainWindow.LayoutEvents.cs.
+        // Builds the window in code from the controls declared in MainWindow.Controls.cs.
         // MainTabs indexes (the Tag of each navigation button, read by Nav_Click):
         // 0 dashboard, 1 invoice, 2 receipt, 3 sent invoices, 4 received, 5 sent receipts, 6 reports,
         // 7 master data, 8 settings, 9 users, 10 ERP/local API/hot folder/updates, 11 bulk invoices, 12 bulk receipts
